@@ -1,0 +1,35 @@
+namespace ZennoRa
+{
+    public static class ActiveMainView
+    {
+        /// <summary>
+        /// Writing this field directly skips the LastActive bookkeeping done in ActivePage.
+        /// </summary>
+        public static int activePage;
+        public const int OpenPageTab1 = 0, OpenPageTab2 = 1, CreatePage = 2, HistorySentPageTab1 = 3,
+                          HistorySentPageTab2 = 4, HistoryApprovedPageTab1 = 5, HistoryApprovedPageTab2 = 6;
+
+        /// <summary>
+        /// Remembers the last tab of each page family; CreatePage and out-of-range values change
+        /// only activePage.
+        /// </summary>
+        public static int ActivePage
+        {
+            get { return activePage;  }
+            set
+            {
+                activePage = value;
+                if (value == OpenPageTab1 || value == OpenPageTab2)
+                    LastActiveOpenPage = value;
+                else    if (value >= HistorySentPageTab1 && value <= HistoryApprovedPageTab2)
+                    LastActiveHistoryPage = value;    
+            }
+        }
+
+        public static int LastActiveHistoryPage { get; set; }
+
+        public static int LastActiveOpenPage { get; set; }
+
+        public static int ActiveButtonAction { get; set; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace ZennoRa {
+	public class Resource : _Microsoft.Android.Resource.Designer.ResourceConstant {
+	}
+}
