@@ -31,5 +31,20 @@ namespace ZennoRa
         public static int LastActiveOpenPage { get; set; }
 
         public static int ActiveButtonAction { get; set; }
+
+        /// <summary>
+        /// ActiveButtonAction values: 0 the documents, 1 the settlements.
+        /// </summary>
+        public static class ActiveButton
+        {
+            public const int Documents = 0;
+            public const int Settlements = 1;
+        }
+
+        /// <summary>
+        /// Lists to pick an existing document from (ExpensesFolder group numbers): 0 the drafts,
+        /// 15 the settlements and the loose documents of the reminder list, 9 the settlements only.
+        /// </summary>
+        public const int Draft = 0, TeamSubmitted = 9, TeamExpenses = 15;
     }
 }

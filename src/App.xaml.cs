@@ -1,9 +1,7 @@
 using CommunityToolkit.Mvvm.Messaging;
 using ZennoRa.AADLogin;
-using ZennoRa.ExpenseStandAlone;
 using ZennoRa.Interface;
 using ZennoRa.PushNotification;
-using ZennoRa.Resources.Localization;
 using ZennoRa.Services;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.Extensions.DependencyInjection;
@@ -120,6 +118,13 @@ public partial class App : Application
     public static bool SortOrderHistoryStatusLatestFirst = true;
     private static ExpensesFolder expensesFolder = new();
     public static ExpensesFolder ExpensesFolder => expensesFolder;
+
+    /// <summary>
+    /// The running app; busy indicators bind to its IsBusy.
+    /// </summary>
+    public static App CurrentApp => Current as App;
+
+    public bool IsBusy { get; set; }
 
     private static double statusBarHeight = 0;
     private static double pageWidth = 0;
@@ -254,7 +259,9 @@ public partial class App : Application
         {
             // Stored as the parent for interactive sign-in; SignIn tries the current activity
             // again if this is still null.
+#if ANDROID
             App.AuthUIParent =   Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
+#endif
 
             if (DeviceInstallationService.NotificationsSupported)
             {
@@ -309,9 +316,11 @@ public partial class App : Application
         // app's visible UI.
         WeakReferenceMessenger.Default.Register<MessageContainer, string>(this, "CloseApp", (sender, msg) =>
         {
+#if ANDROID
             Android.App.Activity UIActiviyty = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
             if (UIActiviyty != null)
                 UIActiviyty.FinishAffinity();
+#endif
         });
 
     }
@@ -538,8 +547,10 @@ public partial class App : Application
         catch (Microsoft.Identity.Client.MsalUiRequiredException)
         { //try and handle it by getting the access token interactively 
             var interactiveRequest = App.PCA.AcquireTokenInteractive(Scopes);
+#if ANDROID
             if (AuthUIParent == null)
                 AuthUIParent = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
+#endif
 
             if (AuthUIParent != null)
                 interactiveRequest = interactiveRequest.WithParentActivityOrWindow(AuthUIParent);
@@ -617,7 +628,7 @@ public partial class App : Application
         {
             ExpensesFolder.expenseInfoPart.RefreshDocumentList = true;
         }
-        MessagingCenter.Send<MessageContainer>(new MessageContainer("ClearNotificationCounter"), "ClearNotificationCounter");
+        WeakReferenceMessenger.Default.Send<MessageContainer, string>(new MessageContainer("ClearNotificationCounter"), "ClearNotificationCounter");
     }
 
     /// <summary>

@@ -24,6 +24,16 @@ namespace ZennoRa
         public const int Employee = 0;
         public const int Guest = 1;
 
+        /// <summary>
+        /// ContactType values as the attendee list toggles them: the organizer is the internal
+        /// attendee (Employee), a required attendee the external one (Guest).
+        /// </summary>
+        public static class ContactTypeLevel
+        {
+            public const int Organizer = Employee;
+            public const int Required = Guest;
+        }
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
@@ -97,6 +107,14 @@ namespace ZennoRa
                     PropertyChanged(this, new PropertyChangedEventArgs("ContactDetails"));
                 }
             }
+        }
+
+        /// <summary>
+        /// Colour of the header text in the list.
+        /// </summary>
+        public Microsoft.Maui.Graphics.Color TextColor
+        {
+            get { return HelperConstants.ColorForegroundBlue; }
         }
 
         public string ContactCompany { get; set; }

@@ -25,13 +25,13 @@ namespace ZennoRa
                 if (attendeeDataLength == -1 && expensePageFields.Any())
                 {
                     bool found = false;
-                    foreach (FieldDefinition field in expensePageFields)
+                    foreach (FieldDefinition @field in expensePageFields)
                     {
-                        if (field.FieldType == (int)DynamicFieldType.CompanyName)
+                        if (@field.FieldType == (int)DynamicFieldType.CompanyName)
                         {
                             // A CompanyName field with a length of 0 or less falls back to 50. If
                             // several CompanyName fields exist, the last one wins.
-                            attendeeDataLength = (field.Length > 0) ? field.Length : 50;
+                            attendeeDataLength = (@field.Length > 0) ? @field.Length : 50;
                             found = true;
                         }
                     }
@@ -959,7 +959,7 @@ namespace ZennoRa
         }
 
         // Currency
-        public static double GetDoubleValueFromString(string valueStr)
+        public static double GetDoubleValueFromString(this string valueStr)
         {
             double valueDouble = 0;
             if (!string.IsNullOrEmpty(valueStr))

@@ -859,7 +859,7 @@ namespace ZennoRa
         /// Matches on the alias code and returns the real code. When nothing is found, the caller
         /// chooses between an empty string and the alias itself.
         /// </summary>
-        public static string GetLookupCodeFromAliasCode(string aliasCode, string fieldName, bool returnAliasCodeIfNotFound)
+        public static string GetLookupCodeFromAliasCode(string aliasCode, string fieldName, bool returnAliasCodeIfNotFound = true)
         {
             foreach (var page in pageFieldLookupValues!)
             {

@@ -1,8 +1,6 @@
 using System;
 using System.Xml.Linq;
 using ZennoRa.Interface;
-using ZennoRa.ViewModels;
-using ZennoRa.Views;
 
 namespace ZennoRa
 {
@@ -290,6 +288,7 @@ namespace ZennoRa
                     DelegateForId = ReadRegAttributeString(doc, "DelegateForID", string.Empty);
                     DelegateForName = ReadRegAttributeString(doc, "DelegateForName", string.Empty);
                     DelegateForGuid = ReadRegAttributeString(doc, "DelegateForGUID", string.Empty);
+                    CompanyLogoUrl = ReadRegAttributeString(doc, "CompanyLogoUrl", string.Empty);
                     AddressManagementEnabled = ReadRegAttributeBool(doc, "AddressManagementEnabled", false);
                     ShowQuickImageDescriptionDialog = ReadRegAttributeBool(doc, "ShowQuickImageDescriptionDialog", true);
                     MileageAttachmentExpectation = ReadRegAttributeInt(doc, "MileageAttachmentExpectation", -1);
@@ -348,6 +347,8 @@ namespace ZennoRa
                                 var version = ReadRegAttributeString(valueNode, "Version", "10000");
                                 var delegCode = ReadRegAttributeString(valueNode, "DelegateForID", string.Empty);
                                 var delegName = ReadRegAttributeString(valueNode, "DelegateForName", string.Empty);
+                                var delegGuid = ReadRegAttributeString(valueNode, "DelegateForGUID", string.Empty);
+                                var logoUrl = ReadRegAttributeString(valueNode, "CompanyLogoUrl", string.Empty);
                                 var choosesDeduc = ReadRegAttributeBool(valueNode, "PerDiemUserChoosesDeductions", false);
                                 var accommodation = ReadRegAttributeBool(valueNode, "PDAccommodationDefaultChoice", false);
                                 var entertainment = ReadRegAttributeBool(valueNode, "PDEntertainmentDefaultChoice", false);
@@ -380,6 +381,8 @@ namespace ZennoRa
                                 doc2.SetAttributeValue("Version", version);
                                 doc2.SetAttributeValue("DelegateForID", delegCode);
                                 doc2.SetAttributeValue("DelegateForName", delegName);
+                                doc2.SetAttributeValue("DelegateForGUID", delegGuid);
+                                doc2.SetAttributeValue("CompanyLogoUrl", logoUrl);
                                 doc2.SetAttributeValue("PerDiemUserChoosesDeductions", choosesDeduc);
                                 doc2.SetAttributeValue("PDAccommodationDefaultChoice", accommodation);
                                 doc2.SetAttributeValue("PDEntertainmentDefaultChoice", entertainment);
@@ -429,7 +432,7 @@ namespace ZennoRa
         /// absent or its text does not convert. The XAttribute casts throw on bad text, and a null
         /// element throws too; both are caught here, so the helper never throws.
         /// </summary>
-        public static bool ReadRegAttributeBool(XElement doc, string attributeName, bool defaultValue)
+        public static bool ReadRegAttributeBool(XElement doc, string attributeName, bool defaultValue = false)
         {
             try
             {
@@ -496,7 +499,7 @@ namespace ZennoRa
             }
         }
 
-        public static Guid ReadRegAttributeGuid(XElement doc, string attributeName, Guid defaultValue)
+        public static Guid ReadRegAttributeGuid(XElement doc, string attributeName, Guid defaultValue = default)
         {
             try
             {
@@ -510,7 +513,7 @@ namespace ZennoRa
             }
         }
 
-        public static int ReadRegAttributeInt(XElement doc, string attributeName, int defaultValue)
+        public static int ReadRegAttributeInt(XElement doc, string attributeName, int defaultValue = 0)
         {
             try
             {
@@ -525,7 +528,7 @@ namespace ZennoRa
             }
         }
 
-        public static double ReadRegAttributeDouble(XElement doc, string attributeName, double defaultValue)
+        public static double ReadRegAttributeDouble(XElement doc, string attributeName, double defaultValue = 0)
         {
             try
             {
@@ -540,7 +543,7 @@ namespace ZennoRa
             }
         }
 
-        public static string ReadRegAttributeString(XElement doc, string attributeName, string defaultValue)
+        public static string ReadRegAttributeString(XElement doc, string attributeName, string defaultValue = "")
         {
             try
             {

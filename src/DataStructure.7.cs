@@ -17,13 +17,17 @@ namespace ZennoRa
     {
         /// <summary>
         /// With companyMustBeSelected true, being logged in is not enough; a company GUID must also
-        /// be set.
+        /// be set. allowIfNotVerified accepts a login whose company is not chosen yet. With
+        /// showBusyDialog, a logged-in user who acts while the start-up load still runs sees the
+        /// busy screen until that load ends.
         /// </summary>
-        public static bool IsLoginToService(bool companyMustBeSelected = true)
+        public static bool IsLoginToService(bool companyMustBeSelected = true, bool showBusyDialog = false, bool allowIfNotVerified = false)
         {
             if (IsLoggedIn)
             {
-                if (!companyMustBeSelected || !string.IsNullOrEmpty(WebCompanyGuid))
+                if (showBusyDialog && App.ExpensesFolder?.IsLoadingData == true)
+                    App.ExpensesFolder.startPageMessageInfo.ShowBusyScreen = true;
+                if (!companyMustBeSelected || allowIfNotVerified || !string.IsNullOrEmpty(WebCompanyGuid))
                     return true;
             }
 

@@ -496,7 +496,11 @@ namespace ZennoRa
             /// </summary>
             SchemaNotSelected = 0,
             NOT_SELECTED      = 1,
-            SELECTED          = 2
+            SELECTED          = 2,
+            // The company's SettlementPreApprovalEnabled: 0 (no setting) = disabled, 3, 4.
+            Disabled          = SchemaNotSelected,
+            Mandatory         = 3,
+            Optional          = 4
         }
         public static PreApprovalEnabledEnum PreApprovalEnabled { get; set; } = PreApprovalEnabledEnum.NOT_SELECTED;
 
@@ -1052,7 +1056,7 @@ namespace ZennoRa
             return lat + "," + lon;
         }
 
-        public static string GetLatitudeFromGeoLocation(string location)
+        public static string GetLatitudeFromGeoLocation(this string location)
         {
             // If either value is missing, don't return location
             if (string.IsNullOrEmpty(location))
@@ -1071,7 +1075,7 @@ namespace ZennoRa
             return geoCodes[0];           
         }
 
-        public static string GetLongitudeFromGeoLocation(string location)
+        public static string GetLongitudeFromGeoLocation(this string location)
         {
             // If either value is missing, don't return location
             if (string.IsNullOrEmpty(location))

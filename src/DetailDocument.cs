@@ -1,4 +1,3 @@
-using ZennoRa.CustomControls;
 using Microsoft.Maui.Controls;
 using System.ComponentModel;
 using Microsoft.Maui.Graphics;

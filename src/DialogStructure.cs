@@ -1,4 +1,3 @@
-using ZennoRa.Helpers;
 using Microsoft.Maui.Controls;
 using System;
 using System.Threading.Tasks;

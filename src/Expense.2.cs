@@ -1,4 +1,3 @@
-using Dalrodex.CM.Library.Core.Models.MobileDevice;
 using ZennoRa.Resx;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ZennoRa.Classes.Utility.Logging;
-using ZennoRa.Helpers;
 using ZennoRa.Resx;
 using ZennoRa.Services;
 using ExifLib;

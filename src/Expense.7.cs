@@ -4,7 +4,6 @@ using System.Collections;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Xml.Linq;
-using static ZennoRa.Device.MobileIdentity;
 
 namespace ZennoRa;
 
@@ -55,7 +54,7 @@ public partial class Expense : INotifyPropertyChanged
                 // Set attachment fetched from online with is Attachement Set to true
                 if (this.IsHistoryDocument && DataStructure.HistoryInOnlineEnabled && !allowDownloadAttachment)
                 {
-					string fullFilePathHistory = FileHelper.GetFullFilePath(filename, isScreenShot: false, documentDataId: "");
+					string fullFilePathHistory = FileHelper.GetFullFilePath(filename);
 					SetImage(fullFilePathHistory, attachmentType, true, -1);
 				}
 				else
@@ -65,7 +64,7 @@ public partial class Expense : INotifyPropertyChanged
             }
             else if (!isAttachmentLink && AttachmentExistLocal && !refreshExistingExpense)
             {
-                string fullFilePath = FileHelper.GetFullFilePath(filename, isScreenShot: false, documentDataId: "");
+                string fullFilePath = FileHelper.GetFullFilePath(filename);
                 SetImage(fullFilePath, attachmentType, true, -1);
                 // An image loaded from local storage is not a user change, so the modified flag is
                 // reset after SetImage.
@@ -83,7 +82,7 @@ public partial class Expense : INotifyPropertyChanged
                 // Set attachment fetched from online with is Attachement Set to true
                 if (this.IsHistoryDocument && DataStructure.HistoryInOnlineEnabled && !allowDownloadAttachment)
                 {
-                    string fullFilePathHistory = FileHelper.GetFullFilePath(filename, isScreenShot: false, documentDataId: "");
+                    string fullFilePathHistory = FileHelper.GetFullFilePath(filename);
                     SetDocument(fullFilePathHistory);
 				}
                 else
@@ -94,7 +93,7 @@ public partial class Expense : INotifyPropertyChanged
             else if (!isAttachmentLink & AttachmentExistLocal && !refreshExistingExpense)
             {
                 // Fetch attachement from loacal storage
-                string fullFilePath = FileHelper.GetFullFilePath(filename, isScreenShot: false, documentDataId: "");
+                string fullFilePath = FileHelper.GetFullFilePath(filename);
                 SetDocument(fullFilePath);
             }
         }
@@ -112,7 +111,7 @@ public partial class Expense : INotifyPropertyChanged
     [SuppressMessage("Style", "UDR0001:Async/await usage not preferred", Justification = "<Pending>")]
     private async Task<string> UpdateFullFilePath(string filePath)
     {
-        string fullFilePath = FileHelper.GetFullFilePath(System.IO.Path.GetFileName(filePath), isScreenShot: false, documentDataId: "");
+        string fullFilePath = FileHelper.GetFullFilePath(System.IO.Path.GetFileName(filePath));
         // Only the file name is kept and rebased onto the current storage folder, so stored
         // absolute paths still resolve if that folder moves.
         if (filePath != fullFilePath)
@@ -155,7 +154,7 @@ public partial class Expense : INotifyPropertyChanged
                         UserActions.WriteLogStaticMap(); // Update map write counter
 
 					// Write the image to be downloaded as a file in the local disk
-					await FileHelper.WriteImagefileAsync(filename, imageFile, isScreenShot: false, changeIsModifiedFlag: false, documentDataId: "");
+					await FileHelper.WriteImagefileAsync(filename, imageFile);
 
                     // Write the reduced scale image to be downloaded as a
                     // file in the local disk to use in file list (Only a copy for thumbnail)
@@ -173,11 +172,11 @@ public partial class Expense : INotifyPropertyChanged
 					if (FileHelper.ExistsAsync(filenameSmall))
 					{
 						// If this file still exist do not rewrite the file (to avoid file already exist is another thread is reading the file
-						fullFilePathThm = FileHelper.GetFullFilePath(filenameSmall, isScreenShot: false, documentDataId: "");
+						fullFilePathThm = FileHelper.GetFullFilePath(filenameSmall);
 					}
 					else
 					{
-						fullFilePathThm = await FileHelper.WriteImagefileAsync(filenameSmall, imageFileResized, isScreenShot: false, changeIsModifiedFlag: false, documentDataId: "");
+						fullFilePathThm = await FileHelper.WriteImagefileAsync(filenameSmall, imageFileResized);
 					}
                     imageFileResized = null;
 
@@ -228,8 +227,7 @@ public partial class Expense : INotifyPropertyChanged
 	{
 		string xmlStringContent = await FileHelper.ReadTextAsync(this.Filename);
 		if (!string.IsNullOrEmpty(xmlStringContent)) 
-			await ParseExpenseXml(xmlStringContent, updateExchangeRates: false, refreshExistingExpense: false, allowDownloadAttachment: false, 
-								  forceDownloadAttachment: false);
+			await ParseExpenseXml(xmlStringContent, false, false, false, false);
 	}
 
 	public async Task LoadDefaultValuesAsync()
@@ -254,7 +252,7 @@ public partial class Expense : INotifyPropertyChanged
             string xmlStringContent = await FileHelper.ReadTextAsync(DataStructure.FileNamePinnedValues);
 			if (!string.IsNullOrEmpty(xmlStringContent))
 			{
-				await ParsePinnedValuesXml(xmlStringContent);
+				await DownloadPinnedValues(xmlStringContent);
 			}
 		}
     }
@@ -436,7 +434,7 @@ public partial class Expense : INotifyPropertyChanged
         return MakeFieldVisibel(field.FieldName);
     }
 
-    public bool FieldIsConfigured(string fieldName, bool configuredDimFieldOnly)
+    public bool FieldIsConfigured(string fieldName, bool configuredDimFieldOnly = false)
     {
         return FieldIsConfigured(fieldName, configuredDimFieldOnly, this.RegistrationType);
 	}
@@ -858,13 +856,13 @@ public partial class Expense : INotifyPropertyChanged
         return FormatDoubleValue(fieldName, value, formatAsAmount, returnEmptyIfZero);
     }
 
-    public string FormatAmountValue(string fieldName, string valueStr, bool formatAsAmount, bool returnEmptyIfZero = true, bool searchAllDocumentPageLists = false)
+    public string FormatAmountValue(string fieldName, string valueStr, bool formatAsAmount = true, bool returnEmptyIfZero = true, bool searchAllDocumentPageLists = false)
     {
         double value = DataStructure.GetDoubleValueFromString(valueStr);
         return FormatDoubleValue(fieldName, value, formatAsAmount, returnEmptyIfZero, searchAllDocumentPageLists);
     }
 
-    public string FormatDoubleValue(string fieldName, double value, bool formatAsAmount, bool returnEmptyIfZero = true, bool searchAllDocumentPageLists = false)
+    public string FormatDoubleValue(string fieldName, double value, bool formatAsAmount = true, bool returnEmptyIfZero = true, bool searchAllDocumentPageLists = false)
     {
         // Allocation amounts use the allocation maximum in place of the field's own maximum, so
         // split lines can hold more decimals than the main amount.

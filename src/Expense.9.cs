@@ -16,6 +16,8 @@ namespace ZennoRa
         public enum PreApprovalStatusEnum
         {
             Unknown = 0,
+            // No pre-approval was asked for.
+            NotApproved = 0,
             Pending = 1,
             Approved = 2,
             Rejected = 3
@@ -565,7 +567,7 @@ namespace ZennoRa
                             // that exists wins. If none exists, actualFileName stays empty and the
                             // name comparison below fails, which reports out of sync.
                             var fileNameWithoutExt = Path.GetFileName(fName + allowedFileTypeExtension);
-                            if (await FileHelper.ExistsAsync(fileNameWithoutExt))
+                            if (FileHelper.ExistsAsync(fileNameWithoutExt))
                             {
                                 actualFileName = fileNameWithoutExt;
                                 break;
@@ -636,7 +638,7 @@ namespace ZennoRa
                                     string FieldHeader = (string)dataAttachment.Attribute("FieldHeader");
                                     string FieldDescription = (string)dataAttachment.Attribute("FieldDescription");
 
-                                    SearchDescription sd = new SearchDescription(this.RegistrationType, FieldHeader, FieldDescription, FieldName, FieldFilter);
+                                    SearchDescription sd = new SearchDescription(this.RegistrationType, FieldHeader, FieldDescription, FieldName, FieldFilter, true, true);
 
                                     DataStructure.AddPinnedValue(FieldName, FieldFilter, sd);
                                 }

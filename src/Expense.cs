@@ -668,16 +668,6 @@ namespace ZennoRa
 				haveAllocation = value;
 			}
 		}
-		public Int32 ExpenseStatus
-		{
-			get {
-				return expenseStatus;
-			}
-			set
-			{
-				expenseStatus = value;
-			}
-		}
 		/// <summary>
 		/// For mileage, route images are left out of the count. Every other entry type reports 0.
 		/// </summary>
@@ -1016,22 +1006,6 @@ namespace ZennoRa
 				}
 			}
 		}
-
-        public int DocumentNeedToFinishSyncWithOnline
-        {
-            get
-            {
-                return documentNeedToFinishSyncWithOnline;
-            }
-
-            set
-            {
-                // The warning image depends on this value, so assigning it raises that image's
-                // notification.
-                documentNeedToFinishSyncWithOnline = value;
-                DocumentWarningImage = null;
-            }
-        }
 
         public bool DocumentCompleted { get; set; }
 

@@ -1,4 +1,3 @@
-using ZennoRa.Attachments;
 using ZennoRa.Interface;
 using ZennoRa.OCR;
 using ZennoRa.Pages;

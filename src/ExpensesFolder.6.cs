@@ -2,7 +2,6 @@ using ZennoRa.Pages;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Xml.Linq;
-using static ZennoRa.Pages.ExpenseListMain;
 
 namespace ZennoRa;
 
@@ -21,11 +20,30 @@ public partial class ExpensesFolder : INotifyPropertyChanged
     private static int noOfSettlements = 0;
 
     /// <summary>
+    /// Group numbers of the document lists (RefreshDocumentList): 16 is the history.
+    /// </summary>
+    public static class DocListGroupDefinition
+    {
+        public const int History = 16;
+    }
+
+    /// <summary>
+    /// RegistrationType values (FieldBelongsTo numbers) of the documents in the lists.
+    /// </summary>
+    public static class expenseType
+    {
+        public const int Mileage = 1;
+        public const int Expense = 2;
+        public const int Settlement = 4;
+        public const int Diem = 8;
+    }
+
+    /// <summary>
     /// Adds the expense only while the group shown is the one given in ifCurrentGropViewIs, so an
     /// expense for another group never appears in the visible list. Any exception is swallowed and
     /// nothing is added.
     /// </summary>
-    async Task AddExpenseToCollection2(Expense expense, int ifCurrentGropViewIs)
+    public async Task AddExpenseToListView(Expense expense, int ifCurrentGropViewIs)
     {
         try
         {
@@ -43,8 +61,9 @@ public partial class ExpensesFolder : INotifyPropertyChanged
     /// <summary>
     /// Empties the visible list and every group list, then resets the group counters. When
     /// clearSubmittedList is false, submittedList, its counter and its label keep their values.
+    /// Returns false when clearing failed.
     /// </summary>
-    async Task ClearExpensesList(bool clearSubmittedList)
+    public async Task<bool> ClearAllExpenseLists(bool clearSubmittedList)
     {
         try
         {
@@ -102,8 +121,9 @@ public partial class ExpensesFolder : INotifyPropertyChanged
         }
         catch
         {
-
+            return false;
         }
+        return true;
     }
     /// <summary>
     /// Matches on Filename, not on ExpenseId.

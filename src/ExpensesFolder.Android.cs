@@ -63,7 +63,7 @@ public partial class ExpensesFolder : INotifyPropertyChanged
 				}
 				// A document still being edited (DocumentCompleted true) is skipped, except for
 				// historic or online-history input where the flag is not read at all.
-				bool documentIsNotCompleted = !(isTransferedHistoricData || isOnlineHistoryData) && DataStructure.ReadRegAttributeBool(element, "DocumentCompleted", def: false);
+				bool documentIsNotCompleted = !(isTransferedHistoricData || isOnlineHistoryData) && DataStructure.ReadRegAttributeBool(element, "DocumentCompleted", defaultValue: false);
 				int historyStatus = (isOnlineHistoryData ? DataStructure.ReadRegAttributeInt(element, "HistoryStatus", 0) : 0);
 				// Online-history input must carry a non-zero HistoryStatus and regular input must
 				// read as zero; since historyStatus is only read for online-history input, the
@@ -166,7 +166,7 @@ public partial class ExpensesFolder : INotifyPropertyChanged
 									expense.AlternativeRoutesNeedValidate = 0;
 									await expense.ClearImageList();
 								}
-								await expense.ParseExpenseXml(element.ToString(), addIfSameAttendee: true, onlyDownloadAttachments: onlyDownloadAttachments, isTransferedHistoricData: false, isOnlineHistoryData);
+								await expense.ParseExpenseXml(element.ToString(), true, onlyDownloadAttachments, false, isOnlineHistoryData);
 								if (expense.IsMileage && RouteIsChanged(fromAddressBefore, expense.AddressFrom, toAddressBefore, expense.AddressTo, distanceBefore, DataStructure.GetDoubleValueFromString(expense.Distance.DistanceEntered)))
 								{
 									await expense.ClearMileageDetails();
@@ -242,7 +242,7 @@ public partial class ExpensesFolder : INotifyPropertyChanged
                         if (addNew)
                         {
                             expense.ExpenseJustAdded = true;
-                            await InsertExpense(expense);
+                            await InsertExpense(expense, false);
                         }
 						else
 						{
@@ -260,7 +260,7 @@ public partial class ExpensesFolder : INotifyPropertyChanged
 							// expense is found in the list it was in and reinserted into the one
 							// its new status selects.
 							await RemoveExpenseFromGroup(expense, expenseStatusBefore);
-							await InsertExpense(expense);
+							await InsertExpense(expense, false);
 						}
 						if (documentIsModified || addNew)
 						{
@@ -530,7 +530,7 @@ public partial class ExpensesFolder : INotifyPropertyChanged
 					await ZennoRa.Interface.FileHelper.CopyFileAsync(thumbnailFilename, newThumbnailFilename);
 					if (!string.IsNullOrEmpty(filePath))
 					{
-						toExpense.SetImage(filePath, "OtherAttachment", enableDeleteAttachments: true, -1);
+						toExpense.SetImage(filePath, "OtherAttachment", true, -1);
 					}
 				}
 				else if (!string.IsNullOrEmpty(imageAttachmentName))
@@ -545,7 +545,7 @@ public partial class ExpensesFolder : INotifyPropertyChanged
 						await ZennoRa.Interface.FileHelper.CopyFileAsync(thumbnailFilename2, newMinimgAttachmentName);
 						if (!string.IsNullOrEmpty(filePath2))
 						{
-							toExpense.SetImage(filePath2, "OtherAttachment", enableDeleteAttachments: true, -1);
+							toExpense.SetImage(filePath2, "OtherAttachment", true, -1);
 						}
 					}
 				}

@@ -3,8 +3,6 @@ using Dalrodex.Nexus;
 using System.Runtime.CompilerServices;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using ZennoRa.View.Items;
-using ZennoRa.View.Lists;
 using System.Net;
 using Microsoft.Maui.Networking;
 using Dalrodex.Nexus.Controller;
@@ -313,7 +311,7 @@ namespace ZennoRa
                                 }
                             }
                         }
-                        if (contactDetail != null && !contactDetail.IsSupplier && contactDetail.EmailList != null && contactDetail.EmailList.Length > 0)
+                        if (contactDetail != null && !contactDetail.IsSupplier && contactDetail.EmailList != null && contactDetail.EmailList.Count > 0)
                         {
                             foreach (Document inbox in list)
                             { 

@@ -1,6 +1,5 @@
 namespace ZennoRa;
 
-using DalrodexMobile.Interface.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -137,7 +136,7 @@ public partial class ExpensesFolder
                                     // This count is overwritten, not added to, if the online reply
                                     // later yields documents through the first-version or
                                     // companyless paths.
-                                    int foundReminders = await ParseReminders(elementsFromDisk);
+                                    int foundReminders = await ParseReminders(elementsFromDisk, forceSync);
                                     noOfExpensesRecieved = foundReminders;
                                 }
                             }

@@ -6,7 +6,6 @@ using Microsoft.Maui;
 using Microsoft.Maui.Layouts;
 using System.Threading.Tasks;
 using ZennoRa;
-using ZennoRa.Constants;
 using ZennoRa.Resx;
 using ZennoRa.Custom_Controls.DocumentFields;
 using ZennoRa.Interface;

@@ -256,6 +256,33 @@ namespace ZennoRa
             get { return 55.0;  }
         }
 
+        /// <summary>
+        /// Size of the thumbnails in the saved images list; with the 15 + 15 margins it fills the
+        /// 100 unit row.
+        /// </summary>
+        public static double ImagePreviewListHeight
+        {
+            get { return 70.0; }
+        }
+
+        public static double ImagePreviewListWidth
+        {
+            get { return 70.0; }
+        }
+
+        public static double ImageCheckBoxSize
+        {
+            get { return 25.0; }
+        }
+
+        /// <summary>
+        /// Height of a MainBarAction button.
+        /// </summary>
+        public static double MainBarActionHeight
+        {
+            get { return 60.0; }
+        }
+
 
 
         /// <summary>

@@ -5,12 +5,10 @@ using Android.OS;
 using Android.Runtime;
 using Android.Webkit;
 using AndroidX.Core.Content;
-using CommunityToolkit.Maui;
 using Microsoft.Identity.Client;
 using Plugin.Fingerprint;
 using System.Globalization;
 using ZennoRa.Services;
-using ZennoRa.Model.Enums;
 using Android.Graphics;
 using ExifLib;
 
@@ -85,7 +83,9 @@ public class MainActivity : MauiAppCompatActivity
 	protected override void OnResume()
 	{
 		base.OnResume();
+#if ANDROID
 		Platform.OnResume(this);
+#endif
 	}
 
 	//for quick button

@@ -751,6 +751,11 @@ namespace ZennoRa
         public const int PerDiemSettlementExpenseMileage = 15;
         public const int PerDiemDetail = 16;
 
+        /// <summary>
+        /// Field type (NavDatatype.Boolean) of a Yes/No field.
+        /// </summary>
+        public const int FieldType_YesNo = 5;
+
         public static bool BelongsToMileage(int no)
         {
             switch (no)
@@ -1118,6 +1123,45 @@ namespace ZennoRa
             Id = Guid.NewGuid();
         }
 
+        /// <summary>
+        /// A contact read from the phone's contact list: the display name, the company (none when
+        /// empty) and the '|'-separated mails, phones and sites, empty entries left out. The first
+        /// phone is kept.
+        /// </summary>
+        public ContactDetail(string displayName, string companyName, string[] mails, string[] phones, string[] sites)
+        {
+            FirstName = string.Empty;
+            MiddleName = string.Empty;
+            LastName = string.Empty;
+            DisplayName = displayName;
+            if (!string.IsNullOrEmpty(companyName))
+            {
+                companyList.Add(companyName);
+            }
+            emailList = mails.Where(x => !string.IsNullOrEmpty(x)).ToList();
+            addressList = sites.Where(x => !string.IsNullOrEmpty(x)).ToList();
+            Phone = phones.FirstOrDefault(x => !string.IsNullOrEmpty(x)) ?? string.Empty;
+            Id = Guid.NewGuid();
+        }
+
+        /// <summary>
+        /// True when one of the contact's mails is not found among the sales persons.
+        /// </summary>
+        public bool IsSupplier
+        {
+            get;
+            set;
+        }
+
+        /// <summary>
+        /// "select" when one of the contact's mails matches a sales person, else empty.
+        /// </summary>
+        public string InboxMatch
+        {
+            get;
+            set;
+        } = string.Empty;
+
         public ContactDetail(string firstName, string middelName, string lastName)
         {
             FirstName = firstName;
@@ -1150,7 +1194,7 @@ namespace ZennoRa
         /// fields the raw text is returned. When the first six fields are all empty the result is
         /// empty. An index at or beyond the count gives an empty string.
         /// </summary>
-        public string AddressShort(int index)
+        public string AddressShort(int index = 0)
         {
             if (index >= addressList.Count())
             {
@@ -1180,7 +1224,7 @@ namespace ZennoRa
             return retVal;
         }
         
-        public string Company(int index)
+        public string Company(int index = 0)
         {
             if (index >= companyList.Count())
             {
@@ -1190,7 +1234,7 @@ namespace ZennoRa
             return companyList[index];
         }
 
-        public string Email(int index)
+        public string Email(int index = 0)
         {
             if (index >= emailList.Count())
             {

@@ -1,4 +1,3 @@
-using ZennoRa.Model.Enums;
 using ZennoRa.Models;
 using ZennoRa.PushNotification;
 using Shiny.Push;

@@ -4,7 +4,6 @@ using Android.OS;
 using Android.Util;
 using ZennoRa.Services;
 using Firebase.Messaging;
-using ZennoRa.Model.Enums;
 
 namespace ZennoRa
 {

@@ -5,7 +5,6 @@ using Microsoft.AppCenter.Crashes;
 using ZennoRa.OCR;
 using System.Globalization;
 using Newtonsoft.Json;
-using ZennoRa.Pages.Controls;
 
 namespace ZennoRa
 {

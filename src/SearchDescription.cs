@@ -43,7 +43,7 @@ namespace ZennoRa
             SetLookupIconImageSource();
         }
 
-        public SearchDescription(int belongsToDocument, string srchCombination, string fieldName, string relatedField, bool pinned, bool isShortcutItem, bool isActiveSelection = false)
+        public SearchDescription(int belongsToDocument, string srchCombination, string fieldName, string relatedField, bool pinned, bool isShortcutItem = false, bool isActiveSelection = false)
         {
             this.belongsToDocument = belongsToDocument;
 

@@ -346,7 +346,7 @@ public class StartPage : ContentPage
                             exp1.ClearPendingField("EXPENSE TYPE", issues);
                             issues.Clear();
 
-                            DocumentPage docPage = new DocumentPage(exp1, true, withTemplate: true);
+                            DocumentPage docPage = new DocumentPage(exp1, true, quickDocument: true);
                             TemplateListPage templateListPage = new TemplateListPage(docPage, true, 2);
                             await base.Navigation.PushAsync(templateListPage, true);
                             // The template list is pushed first, then the document page is
@@ -458,7 +458,7 @@ public class StartPage : ContentPage
                         exp1.ClearPendingField("EXPENSE TYPE", issues);
                         issues.Clear();
 
-                        DocumentPage docPage = new DocumentPage(exp1, true, withTemplate: true);
+                        DocumentPage docPage = new DocumentPage(exp1, true, quickDocument: true);
                         TemplateListPage templateListPage = new TemplateListPage(docPage, true, 1);
                         await base.Navigation.PushAsync(templateListPage, true);
                         base.Navigation.InsertPageBefore(docPage, templateListPage);
@@ -576,7 +576,7 @@ public class StartPage : ContentPage
                         exp1.ClearPendingField("EXPENSE TYPE", issues);
                         issues.Clear();
 
-                        DocumentPage docPage = new DocumentPage(exp1, true, withTemplate: true);
+                        DocumentPage docPage = new DocumentPage(exp1, true, quickDocument: true);
                         TemplateListPage templateListPage = new TemplateListPage(docPage, true, 8);
                         await base.Navigation.PushAsync(templateListPage, true);
                         base.Navigation.InsertPageBefore(docPage, templateListPage);
@@ -791,7 +791,7 @@ public class StartPage : ContentPage
                                     mainPage.SetButtomActionIndex(App.ExpensesFolder.startPageMessageInfo.StartPageTabPageNo, false);
                                     mainPage.SetHistoricInitializingText();
 
-                                    await mainPage.SynchronizeWithDalrodexOnline(refreshSameCompany: true, forceNewCompanyData: false);
+                                    await mainPage.SynchronizeWithDalrodexOnline(true, false);
                                 }
                                 else
                                 {
@@ -1106,8 +1106,7 @@ public class StartPage : ContentPage
                 pushNotificationIsAccepted = true;
                 if (synchronize)
                 {
-                    await mainPage.SynchronizeWithDalrodexOnline(refreshSameCompany: false,
-                                                                    forceNewCompanyData: false);
+                    await mainPage.SynchronizeWithDalrodexOnline(false, false);
                 }
                 return;
             }
@@ -1800,7 +1799,7 @@ public class StartPage : ContentPage
             if (AllowedFileForSavedReceipts(filename))
             {
                 // Before we insert new quick image we make sure that we read reminders from online
-                await App.ExpensesFolder.LoadRemindersFromOnlineAsync();
+                await App.ExpensesFolder.LoadRemindersFromOnlineAsync(false);
                 mainPage.IsBusy(true, true);
 
                 QuickImageDescription quickImageDescription = await App.ExpensesFolder.MoveIncomingFileToQuickImageList();
@@ -1835,7 +1834,7 @@ public class StartPage : ContentPage
                 await DisplayAlert(DalrodexResources.ImageListPageTitle, issue, DalrodexResources.Message_OK);
             }
             incomingFileIsInProgress = false;
-            mainPage.IsBusy(isBusy: false, animate: true);
+            mainPage.IsBusy(false, true);
         }
     }
 

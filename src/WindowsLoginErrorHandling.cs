@@ -9,6 +9,16 @@ namespace ZennoRa
     public static class WindowsLoginErrorHandling
     {
         /// <summary>
+        /// Results of App.SilentSignIn: 0 success, 1 the token was not accepted (sign-in needs the
+        /// user), 2 any other error.
+        /// </summary>
+        public enum LoginFunctionType
+        {
+            SilentLoginAccessTokenNotValid = 1,
+            SilentLoginError = 2
+        }
+
+        /// <summary>
         /// Does nothing when parent is null. A null error message is matched as an empty string and
         /// ends in the default case.
         /// </summary>

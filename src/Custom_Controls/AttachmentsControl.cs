@@ -212,16 +212,16 @@ namespace ZennoRa.Custom_Controls
             // Vertical overlap of the strip with the caption row, per platform: 4 on Android, 6
             // elsewhere.
             double topControlHeight = (DeviceInfo.Platform == DevicePlatform.Android) ? 4 : 6;
-            SetLayoutBounds(attachmentIcon, new Rect(6, 19, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
-            SetLayoutBounds(controlLabel, new Rect(34, 0, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
-            SetLayoutBounds(indicator, new Rect(App.PageWidth / 2 - 10, 10, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
-            SetLayoutBounds(expandCollapseImage, new Rect(App.PageWidth - 40, 23, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(attachmentIcon, new Rect(6, 19, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(controlLabel, new Rect(34, 0, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(indicator, new Rect(App.PageWidth / 2 - 10, 10, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(expandCollapseImage, new Rect(App.PageWidth - 40, 23, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
             // The strip starts just below the caption row, e.g. DocumentElementHeight 60 on
             // Android puts it at y = 56.
-            SetLayoutBounds(attachmentList, new Rect(20, HelperConstants.DocumentElementHeight - topControlHeight, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(attachmentList, new Rect(20, HelperConstants.DocumentElementHeight - topControlHeight, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
             // The separator sits on the bottom pixel of the collapsed row; the expand and collapse
             // code moves it when the height changes.
-            SetLayoutBounds(seperatorLine, new Rect(0, HelperConstants.DocumentElementHeight - 1, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(seperatorLine, new Rect(0, HelperConstants.DocumentElementHeight - 1, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
             Children.Add(attachmentIcon);
             Children.Add(controlLabel);
             Children.Add(indicator);
@@ -275,7 +275,7 @@ namespace ZennoRa.Custom_Controls
                         this.HeightRequest = HelperConstants.DocumentElementHeight;
                     }
 
-                    SetLayoutBounds(seperatorLine, new Rect(0, HelperConstants.DocumentElementHeight - 1, App.PageWidth, 1));
+                    AbsoluteLayout.SetLayoutBounds(seperatorLine, new Rect(0, HelperConstants.DocumentElementHeight - 1, App.PageWidth, 1));
                     // Waits past the 200 ms animation before hiding the strip, so its content does
                     // not disappear before the row has shrunk.
                     await Task.Delay(350);
@@ -301,7 +301,7 @@ namespace ZennoRa.Custom_Controls
                         // final bottom edge.
                         await Task.Delay(200);
 
-                        SetLayoutBounds(seperatorLine, new Rect(0, HelperConstants.DocumentElementHeight + EXPAND_LENGTH - 1, App.PageWidth, 1));
+                        AbsoluteLayout.SetLayoutBounds(seperatorLine, new Rect(0, HelperConstants.DocumentElementHeight + EXPAND_LENGTH - 1, App.PageWidth, 1));
                     }
                     else
                     {
@@ -309,7 +309,7 @@ namespace ZennoRa.Custom_Controls
                         this.HeightRequest = HelperConstants.DocumentElementHeight + EXPAND_LENGTH - 10;
                         // The offset is 11 rather than 1 because the Android height is 10 shorter,
                         // so the line stays on the last pixel.
-                        SetLayoutBounds(seperatorLine, new Rect(0, HelperConstants.DocumentElementHeight + EXPAND_LENGTH - 11, App.PageWidth, 1));
+                        AbsoluteLayout.SetLayoutBounds(seperatorLine, new Rect(0, HelperConstants.DocumentElementHeight + EXPAND_LENGTH - 11, App.PageWidth, 1));
                     }
 
                     seperatorLine.IsVisible = true;

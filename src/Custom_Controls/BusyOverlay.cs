@@ -1,4 +1,3 @@
-using ZennoRa.Model;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Devices;

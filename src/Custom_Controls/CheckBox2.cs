@@ -19,6 +19,13 @@ public class CheckBox2 :
     int checkboxState;
     bool whiteTheme;
 
+    /// <summary>
+    /// A checkbox without a caption yet; DefaultText gives it one.
+    /// </summary>
+    public CheckBox2() : this(string.Empty)
+    {
+    }
+
     public CheckBox2(string captionString, bool whiteTheme = false)
     {
         this.whiteTheme = whiteTheme;
@@ -151,7 +158,32 @@ public class CheckBox2 :
         }
         set
         {
+            bool wasChecked = checkboxState == 1;
             SetCheckboxState(value);
+            if (wasChecked != (checkboxState == 1))
+            {
+                CheckedChanged?.Invoke(this, new CEventArgs<bool>(checkboxState == 1));
+            }
+        }
+    }
+
+    /// <summary>
+    /// Raised when CheckBoxState changes to or from checked; the value is the new checked state.
+    /// </summary>
+    public event EventHandler<CEventArgs<bool>> CheckedChanged;
+
+    /// <summary>
+    /// The caption shown beside the box.
+    /// </summary>
+    public string DefaultText
+    {
+        get
+        {
+            return checkboxCaptionLabel.Text;
+        }
+        set
+        {
+            checkboxCaptionLabel.Text = value;
         }
     }
 

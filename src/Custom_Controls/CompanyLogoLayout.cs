@@ -18,12 +18,12 @@ namespace ZennoRa.Custom_Controls
             UpdateLogo(companyName, companyGuid, fromList);
         }
 
-        public CompanyLogoLayout(string companyName, string companyGuidStr, bool fromList)
+        public CompanyLogoLayout(string companyName, string companyGuidStr, bool fromList = false)
         {
             UpdateLogo(companyName, ParseCompanyToGuid(companyGuidStr), fromList);
         }
 
-        public void UpdateLogo(string companyName, string companyGuidStr, bool fromList)
+        public void UpdateLogo(string companyName, string companyGuidStr, bool fromList = false)
         {
             UpdateLogo(companyName, ParseCompanyToGuid(companyGuidStr), fromList);
         }
@@ -76,18 +76,18 @@ namespace ZennoRa.Custom_Controls
 
                 // On Android the image and label are moved down 5 units inside the 52-unit layout;
                 // both use the same offset so the initials stay centred on the image.
-                SetLayoutBounds(CompanyImage, new Rect(0, DeviceInfo.Platform == DevicePlatform.Android ? 5 : 0, AutoSize, AutoSize));
+                AbsoluteLayout.SetLayoutBounds(CompanyImage, new Rect(0, DeviceInfo.Platform == DevicePlatform.Android ? 5 : 0, AutoSize, AutoSize));
                 Children.Add(CompanyImage);
 
                 companyLabel.WidthRequest = 42;
                 companyLabel.HeightRequest = 42;
 
-                SetLayoutBounds(companyLabel, new Rect(0, DeviceInfo.Platform == DevicePlatform.Android ? 5 : 0, AutoSize, AutoSize));
+                AbsoluteLayout.SetLayoutBounds(companyLabel, new Rect(0, DeviceInfo.Platform == DevicePlatform.Android ? 5 : 0, AutoSize, AutoSize));
                 Children.Add(companyLabel);
             }
             else
             {
-                SetLayoutBounds(CompanyImage, new Rect(0, 0, AutoSize, AutoSize));
+                AbsoluteLayout.SetLayoutBounds(CompanyImage, new Rect(0, 0, AutoSize, AutoSize));
                 Children.Add(CompanyImage);
             }
         }

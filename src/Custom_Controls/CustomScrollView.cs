@@ -1,4 +1,3 @@
-using ZennoRa.Renderers;
 using Microsoft.Maui.Controls;
 
 namespace ZennoRa.Custom_Controls

@@ -68,8 +68,8 @@ namespace ZennoRa.Custom_Controls
                 VerticalTextAlignment = TextAlignment.Center
             };
 
-            SetLayoutBounds(shadowFrame, new Rect(0, 0, AutoSize, AutoSize));
-            SetLayoutBounds(boxLabel, new Rect(0, 0, AutoSize, AutoSize));
+            AbsoluteLayout.SetLayoutBounds(shadowFrame, new Rect(0, 0, AutoSize, AutoSize));
+            AbsoluteLayout.SetLayoutBounds(boxLabel, new Rect(0, 0, AutoSize, AutoSize));
 
             Children.Add(shadowFrame);
             Children.Add(boxLabel);

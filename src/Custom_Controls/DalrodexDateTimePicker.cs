@@ -130,8 +130,8 @@ namespace ZennoRa.Custom_Controls
 				{
                     // The date comes from datePicker and the time from timePicker, seconds
                     // included.
-                    pickerDateTime = new System.DateTime(datePicker.Date.Year, datePicker.Date.Month, datePicker.Date.Day,
-						timePicker.Time.Hours, timePicker.Time.Minutes, timePicker.Time.Seconds);
+                    pickerDateTime = new System.DateTime(datePicker.Date.Value.Year, datePicker.Date.Value.Month, datePicker.Date.Value.Day,
+						timePicker.Time.Value.Hours, timePicker.Time.Value.Minutes, timePicker.Time.Value.Seconds);
 					FormatDateTime();
 
 					DateTimeChangedEventArgs dateTimeEvent = new DateTimeChangedEventArgs();
@@ -288,8 +288,8 @@ namespace ZennoRa.Custom_Controls
         /// </summary>
         private void TimePicker_Unfocused(object sender, FocusEventArgs e)
 		{
-			pickerDateTime = new System.DateTime(datePicker.Date.Year, datePicker.Date.Month, datePicker.Date.Day,
-						timePicker.Time.Hours, timePicker.Time.Minutes, timePicker.Time.Seconds);
+			pickerDateTime = new System.DateTime(datePicker.Date.Value.Year, datePicker.Date.Value.Month, datePicker.Date.Value.Day,
+						timePicker.Time.Value.Hours, timePicker.Time.Value.Minutes, timePicker.Time.Value.Seconds);
 			FormatDateTime();
 			DateTimeChangedEventArgs dateTimeEvent = new DateTimeChangedEventArgs();
 			dateTimeEvent.DateTimeChanged = true;

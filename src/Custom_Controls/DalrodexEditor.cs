@@ -52,8 +52,10 @@ namespace ZennoRa.Custom_Controls
 			// afterwards. Clearing the tint as well removes the underline.
 			EditorHandler.Mapper.AppendToMapping("DalrodexEditor", (handler, view) =>
 			{
+#if ANDROID
 				handler.PlatformView.SetBackgroundColor(Android.Graphics.Color.Transparent);
 				handler.PlatformView.BackgroundTintList = Android.Content.Res.ColorStateList.ValueOf(Android.Graphics.Color.Transparent);
+#endif
 			});
 		}
 

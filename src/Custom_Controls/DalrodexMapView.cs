@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Globalization;
-using ZennoRa.Model;
 using ZennoRa.Pages;
 using Android;
 using Android.Gms.Maps.Model;
@@ -70,7 +69,7 @@ namespace ZennoRa.Custom_Controls
             });
         }
 
-        private void gip(IMapHandler handler, IMap view)
+        private void gip(IMapHandler handler, Microsoft.Maui.Maps.IMap view)
         {
             if (base.AutomationId == view.AutomationId)
             {

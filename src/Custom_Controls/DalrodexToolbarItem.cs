@@ -37,7 +37,7 @@ namespace ZennoRa.Custom_Controls
             ButtonSmallSize = smallButton;
             SetupToolbarItem();
             // Placeholder command; replace it through ToolbarCommand.
-            actionItemImageRecognizer.Command = new Command(action: () =>
+            actionItemImageRecognizer.Command = new Command(execute: () =>
             {
                 //Currently do nothing
             });

@@ -43,6 +43,7 @@ public class DoneEntry : Entry
         // field name.
         Microsoft.Maui.Handlers.EntryHandler.Mapper.AppendToMapping("MyEntryMapper", (handler, view) =>
         {
+#if ANDROID
             EditText platformEntry = handler.PlatformView;
 
             if (platformEntry is not null)
@@ -72,6 +73,7 @@ public class DoneEntry : Entry
                 platformEntry.BackgroundTintList = ColorStateList.ValueOf(Colors.Transparent.ToAndroid());
 #pragma warning restore CS0618 // Type or member is obsolete
             }
+#endif
         });
 
         this.IsNumericKeyboard = false;

@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Converters;
 using Microsoft.Maui.Controls;
 
 namespace ZennoRa.Custom_Controls;

@@ -10,7 +10,6 @@ using ZennoRa.Interface;
 using ZennoRa.Pages;
 using ZennoRa.Resx;
 using Microsoft.Maui.Graphics;
-using ZennoRa.DataInterface;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Layouts;
 

@@ -1,4 +1,3 @@
-using ZennoRa.Helpers;
 using Microsoft.Maui.Graphics;
 #nullable disable
 namespace ZennoRa.Custom_Controls;
@@ -11,7 +10,7 @@ public class MessageDialog : AbsoluteLayout
     private Frame frame;
 
     CheckBox checkBox;
-    DalrodexCheckbox checkBox2;
+    CheckBox2 checkBox2;
 
     DalrodexUnderline underline;
 
@@ -40,7 +39,7 @@ public class MessageDialog : AbsoluteLayout
             frame.BorderColor = Colors.Gray;
         }
 
-        checkBox2 = new DalrodexCheckbox()
+        checkBox2 = new CheckBox2()
         {
             DefaultText = Resx.DalrodexResources.MessageBox_CheckBoxDoNotShowAgain_Str,
         };

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using static ZennoRa.ActiveMainView;
 using System.Linq;
-using Shiny;
 using Microsoft.Identity.Client;
 
 namespace ZennoRa.Custom_Controls
@@ -249,7 +248,7 @@ namespace ZennoRa.Custom_Controls
 
         private void InitializeOpenElementsList()
         {
-			accessHelper = new DelayAccessHelper(delayInMilliseconds: 1500);
+			accessHelper = new DelayAccessHelper(1500);
 			// Instantiate the open elements list gesture recognizer.
 			this.viewGestureRecognizer = new TapGestureRecognizer
             {
@@ -292,7 +291,7 @@ namespace ZennoRa.Custom_Controls
                 }
                 else
                 {
-                    return new Pages.ElementCell(expenseHistory: false, this.SelectionForIncomingFile)
+                    return new Pages.ElementCell(false, this.SelectionForIncomingFile)
                     {
                         _OpenElementsList = this
                     };
@@ -358,7 +357,7 @@ namespace ZennoRa.Custom_Controls
                 this.searchBar = new Pages.DoneSearchBar();
                 this.searchBar.TextChanged += this.SearchBar_TextChanged;
 
-                this.actionListBar.AddListBarAction1(imageSource: ImageSource.FromFile("filtericon_white.png"), action: () =>
+                this.actionListBar.AddListBarAction1(imageSource: ImageSource.FromFile("filtericon_white.png"), imageSourceSelected: null, action: () =>
                   {
                       if (this.searchBar.IsVisible)
                       {
@@ -379,7 +378,7 @@ namespace ZennoRa.Custom_Controls
                       this.SetListFilterPopupVisibility(!this.filterPopupWindow.IsVisible, false);
                       this.actionListBar.ListBarActionActive1(this.filterPopupWindow.PopUpIsVisible || allLinesShown);
                   });
-                this.actionListBar.AddListBarAction2(imageSource: ImageSource.FromFile("search_white.png"), callbackImageSource: null, svLayout: this.searchBar, openCloseAction: false, action: MyAction());
+                this.actionListBar.AddListBarAction2(ImageSource.FromFile("search_white.png"), null, this.searchBar, false, MyAction());
             }
             this.filterPopupWindow = new FilterPopupWindow()
             {
@@ -959,7 +958,7 @@ namespace ZennoRa.Custom_Controls
                     {
                         // Shared images load in the background and are not awaited.
                         App.ExpensesFolder.LoadSharedStoargeImagesFromOnlineAsync();
-                        string metadataSync = await DataStructure.LoginServiceRequest(alsoCacheXmlPageFiles: !fullSync, useCachedVersion: true);
+                        string metadataSync = await DataStructure.LoginServiceRequest(!fullSync, true);
                         // "Connection Not Allowed" is treated as a setting error only when no
                         // Wi-Fi is present; any other non-empty reply is shown as a metadata
                         // download error.

@@ -37,7 +37,9 @@ namespace ZennoRa.Custom_Controls
                     Android.Graphics.Color.ParseColor("#FFFFFFFF"), //checked
                     Android.Graphics.Color.ParseColor("#FFBBBBBB")   //unchecked
                 });
+#if ANDROID
                 handler.PlatformView.TrackTintList = checkedList;
+#endif
             });
 
             if (DeviceInfo.Platform == DevicePlatform.Android)

@@ -601,7 +601,7 @@ public class RouteDetailLayout : StackLayout
                     // details instead of opening the map.
                     if (mapIndex < routeDetailList.Count())
                     {
-                        List<KeyValuePair<double, double>> routePoints = GeoStructure.DecodePolylineList(routeDetailList[mapIndex].PolyLineData);
+                        IList<string> routePoints = GeoStructure.DecodePolylineList(routeDetailList[mapIndex].PolyLineData);
                         // The stored distance is parsed with the invariant culture, independent of
                         // the device locale.
                         double distance = Convert.ToDouble(routeDetailList[mapIndex].Distance, System.Globalization.CultureInfo.InvariantCulture);

@@ -1,4 +1,3 @@
-using ZennoRa.Droid.Localization;
 
 namespace ZennoRa.Custom_Controls
 {

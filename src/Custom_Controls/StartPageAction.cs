@@ -20,15 +20,17 @@ namespace ZennoRa.Custom_Controls
         LabelActionCaption actionCaption;
         Action mainPageAction, secundaryPageAction;
         int actionSize, actionShape;
-        bool isCircle, highContrastShadow;
+        bool isCircle, highContrastShadow, keepSelected;
 
         /// <summary>
         /// Size starts as Small, but the box is not resized until ActionShape or ActionSize is set,
-        /// so callers are expected to set ActionShape after construction.
+        /// so callers are expected to set ActionShape after construction. With keepSelected a
+        /// tapped tile stays dimmed as selected; start page tiles draw the high contrast shadow.
         /// </summary>
-        public StartPageAction(bool isCircle = false, bool highContrastShadow = false)
+        public StartPageAction(bool isCircle = false, bool highContrastShadow = false, bool keepSelected = false, bool isStartPageAction = false)
         {
-            this.highContrastShadow = highContrastShadow;
+            this.highContrastShadow = highContrastShadow || isStartPageAction;
+            this.keepSelected = keepSelected;
 
             actionSize = ActionStyle.Small;
             this.isCircle = isCircle;
@@ -71,7 +73,7 @@ namespace ZennoRa.Custom_Controls
             actionDescription.Children.Add(actionCaption);
             // Places the icon and caption row a third of the way down; at the 72 unit height that
             // is 24 units from the top.
-            SetLayoutBounds(actionDescription, new Rect(15, (actionHeight / 3.0), AutoSize, AutoSize));
+            AbsoluteLayout.SetLayoutBounds(actionDescription, new Rect(15, (actionHeight / 3.0), AutoSize, AutoSize));
             Children.Add(actionDescription);
         }
 
@@ -124,7 +126,7 @@ namespace ZennoRa.Custom_Controls
                 tapBoxSecundary.IsVisible = true;
 
                 Children.Add(tapBoxPrimary);
-                SetLayoutBounds(tapBoxSecundary, new Rect(0, actionBoxHeight / 2, AutoSize, AutoSize));
+                AbsoluteLayout.SetLayoutBounds(tapBoxSecundary, new Rect(0, actionBoxHeight / 2, AutoSize, AutoSize));
                 Children.Add(tapBoxSecundary);
             }
             else
@@ -157,7 +159,7 @@ namespace ZennoRa.Custom_Controls
 
                 actionDescription = new StackLayout { Orientation = StackOrientation.Horizontal };
                 actionDescription.Children.Add(actionImagePrimary);
-                SetLayoutBounds(actionDescription, new Rect(25, (actionHeight / 3.0), AutoSize, AutoSize));
+                AbsoluteLayout.SetLayoutBounds(actionDescription, new Rect(25, (actionHeight / 3.0), AutoSize, AutoSize));
                 Children.Add(actionDescription);
             }
         }
@@ -177,7 +179,7 @@ namespace ZennoRa.Custom_Controls
                     Command = new Command(async () => { })
                 };
 
-                actionItemImageRecognizerPrimary.Command = new Command(mainPageAction);
+                actionItemImageRecognizerPrimary.Command = new Command(() => { if (keepSelected) Opacity = 0.5; mainPageAction(); });
 
                 tapBoxPrimary.GestureRecognizers.Add(actionItemImageRecognizerPrimary);
                 tapBoxPrimary.GestureRecognizers.Add(emptyGestureHackRecognizer);
@@ -197,7 +199,7 @@ namespace ZennoRa.Custom_Controls
                     Command = new Command(async () => { })
                 };
 
-                actionItemImageRecognizerSecundary.Command = new Command(secundaryPageAction);
+                actionItemImageRecognizerSecundary.Command = new Command(() => { if (keepSelected) Opacity = 0.5; secundaryPageAction(); });
 
                 tapBoxSecundary.GestureRecognizers.Add(actionItemImageRecognizerSecundary);
                 tapBoxSecundary.GestureRecognizers.Add(emptyGestureHackRecognizer);
@@ -261,7 +263,7 @@ namespace ZennoRa.Custom_Controls
                     double xpos = Math.Max(3 * (HelperConstants.OneSizeCircleActionDiameter / 4) - 30, 0);
                     double ypos = Math.Max(3 * (HelperConstants.OneSizeCircleActionDiameter / 4) - 30, 0);
                     double xShift = (_MainPageTemplate.OneSizeCircleActionDiameter / 2) - 25;
-                    SetLayoutBounds(actionImageSecundary, new Rect(xShift, DeviceInfo.Platform == DevicePlatform.iOS ? ypos : xpos, AutoSize, AutoSize));
+                    AbsoluteLayout.SetLayoutBounds(actionImageSecundary, new Rect(xShift, DeviceInfo.Platform == DevicePlatform.iOS ? ypos : xpos, AutoSize, AutoSize));
                     Children.Add(actionImageSecundary);
                 }
                 else

@@ -58,6 +58,7 @@ namespace ZennoRa.Custom_Controls
 			// every instance and applies to sliders mapped afterward.
 			Microsoft.Maui.Handlers.SliderHandler.Mapper.AppendToMapping("MySliderHandler", (handler, view) =>
 			{
+#if ANDROID
 				slider = handler.PlatformView;
 
 				if (IsToggleControl)
@@ -71,6 +72,7 @@ namespace ZennoRa.Custom_Controls
 						}
 					};
 				}
+#endif
             });
         }
 

@@ -3,8 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Android.Views;
 using Android.Widget;
-using CommunityToolkit.Maui.Converters;
-using ZennoRa.Model;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Handlers;
@@ -27,7 +25,9 @@ public class ThumpnailAttachment :
     {
         if (view.AutomationId == this.AutomationId)
         {
+#if ANDROID
             thumpnailImage = handler.PlatformView;
+#endif
             if (thumpnailImage != null)
             {
                 thumpnailImage.LongClick += Image_LongClick;
@@ -70,7 +70,9 @@ public class ThumpnailAttachment :
        {
            if (view.AutomationId == this.AutomationId)
            {
+#if ANDROID
                thumpnailImage = handler.PlatformView;
+#endif
                if (thumpnailImage != null)
                {
                    thumpnailImage.LongClick += Image_LongClick;

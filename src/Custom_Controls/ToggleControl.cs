@@ -66,13 +66,13 @@ namespace ZennoRa.Custom_Controls
 		private void SetupToggleControl()
 		{
 			Children.Add(submitFrameBox);
-			SetLayoutBounds(submitSlider, new Rect(4, 2, AutoSize, AutoSize));
+			AbsoluteLayout.SetLayoutBounds(submitSlider, new Rect(4, 2, AutoSize, AutoSize));
 			Children.Add(submitSlider);
 			
 			// On iOS a transparent tap box over the slider turns a tap into a flip.
 			if (DeviceInfo.Platform == DevicePlatform.iOS)
 			{
-				SetLayoutBounds(tapBoxView, new Rect(4, 2, AutoSize, AutoSize));
+				AbsoluteLayout.SetLayoutBounds(tapBoxView, new Rect(4, 2, AutoSize, AutoSize));
 				Children.Add(tapBoxView);
 			}
 		}

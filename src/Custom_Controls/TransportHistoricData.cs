@@ -124,13 +124,13 @@ public class TransportHistoricData : AbsoluteLayout
         Children.Add(progressWindow);
         // Positions are fixed offsets inside the box: header at 8, description at 25, count at
         // 100, and the bar sits 10 above the bottom edge.
-        SetLayoutBounds(transferHeader, new Rect(0, 8, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
-        SetLayoutBounds(transferDescription, new Rect(5, 25, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
-        SetLayoutBounds(countData, new Rect(5, 100, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
-        SetLayoutBounds(progressBar, new Rect(3, boxHeight - 10, boxWidth - 6, 8));
+        AbsoluteLayout.SetLayoutBounds(transferHeader, new Rect(0, 8, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+        AbsoluteLayout.SetLayoutBounds(transferDescription, new Rect(5, 25, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+        AbsoluteLayout.SetLayoutBounds(countData, new Rect(5, 100, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+        AbsoluteLayout.SetLayoutBounds(progressBar, new Rect(3, boxHeight - 10, boxWidth - 6, 8));
         // The close link starts at the horizontal centre, and its label is half the box width less
         // 20, so it ends near the right edge.
-        SetLayoutBounds(closeWindowStack, new Rect((boxWidth / 2), boxHeight - 40, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+        AbsoluteLayout.SetLayoutBounds(closeWindowStack, new Rect((boxWidth / 2), boxHeight - 40, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
         Children.Add(transferHeader);
         Children.Add(transferDescription);
         Children.Add(countData);
@@ -200,7 +200,7 @@ public class TransportHistoricData : AbsoluteLayout
         prepareDownloadStack.Children.Add(dotDotDotText);
         // Added as a new child on every call, so calling SetInitializingValue twice leaves two
         // stacks, and only the last is hidden later.
-        SetLayoutBounds(prepareDownloadStack, new Rect(xCoord + labelOffset, 30, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+        AbsoluteLayout.SetLayoutBounds(prepareDownloadStack, new Rect(xCoord + labelOffset, 30, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
         this.Children.Add(prepareDownloadStack);
 		string dotString = string.Empty;
         int numbersDots = 0;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Android.OS;
 using ZennoRa.Custom_Controls;
-using Shiny.Stores;
 using static ZennoRa.App;
 using System.Threading.Tasks;
 using Microsoft.Maui.Controls;

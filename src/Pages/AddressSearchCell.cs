@@ -1,5 +1,3 @@
-using ZennoRa.Helpers;
-using ZennoRa.Model;
 using ZennoRa.Resx;
 using System;
 using System.Collections.Generic;

@@ -1,10 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using ZennoRa.Classes;
-using ZennoRa.Classes.DataManager;
 using ZennoRa.Custom_Controls;
-using ZennoRa.Custom_Controls.BurgerMenu;
-using ZennoRa.Custom_Controls.ListPageCells;
-using ZennoRa.Resources.Styles;
 using ZennoRa.Resx;
 using Microsoft.Maui.Devices;
 using System.Collections.ObjectModel;

@@ -81,7 +81,7 @@ namespace ZennoRa.Pages
                 {
                     AllocationDefinition.Clear();
                     DocumentExpense.allocationList.Clear();
-                    documentPage.UpdateAllocationView(forceDelete: true);
+                    documentPage.UpdateAllocationView(toggleView: true);
                     Navigation.PopAsync();
                 }
             }
@@ -173,7 +173,7 @@ namespace ZennoRa.Pages
                             }
 
                             // An empty working set removes allocations from the document view.
-                            documentPage.UpdateAllocationView(forceDelete: AllocationDefinition.Allocations.Count < 1);
+                            documentPage.UpdateAllocationView(toggleView: AllocationDefinition.Allocations.Count < 1);
                             Navigation.PopAsync();
                         }
                     };
@@ -192,9 +192,9 @@ namespace ZennoRa.Pages
                     // Newer data structures use ElementCell2, which also shows the trip name and
                     // disables list actions when editing isn't allowed.
                     if (DataStructure.EMVersionFrom650)
-                        return new ElementCell2(showDepartment: false, showProjectNo: false, showTripName: true, showDescription: false, isTemplateSession) { _AllocationsPage = this, ForceNoListAction = !AllowEdit };
+                        return new ElementCell2(false, false, true, false, isTemplateSession) { _AllocationsPage = this, ForceNoListAction = !AllowEdit };
                     else
-                        return new ElementCell(showDepartment: false, showProjectNo: false) { _AllocationsPage = this };
+                        return new ElementCell(false, false) { _AllocationsPage = this };
                 }),
                 HasUnevenRows = true,
                 SeparatorVisibility = SeparatorVisibility.None,
@@ -350,7 +350,7 @@ namespace ZennoRa.Pages
                 {
                     AllocationDefinition.Clear();
                     DocumentExpense.allocationList.Clear();
-                    documentPage.UpdateAllocationView(forceDelete: true);
+                    documentPage.UpdateAllocationView(toggleView: true);
                     Navigation.PopAsync();
                 }
             };

@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Extensions;
 using ZennoRa.Custom_Controls;
 using ZennoRa.Resx;
 

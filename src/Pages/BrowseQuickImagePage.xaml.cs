@@ -498,7 +498,7 @@ public class ImageListCell : ViewCell
         {
             // Sends the item to the page with selection mode on and business card scanning off, no
             // matter what isSelectionMode holds.
-            imageBrowserPage.SetQuickImage(item: quickPhoto, selectionMode: true, scanBusinessCard: false);
+            imageBrowserPage.SetQuickImage(quickPhoto, true, false);
 
         }
     }

@@ -256,7 +256,7 @@ namespace ZennoRa.Pages {
             };
 
             // Setup document UI template framework including if page is a modal pop-up page or not.
-            documentPageContent = new Custom_Controls.DocumentPageTemplate(pageTopBar, tasksRootStack, isModalPopUpPage: false, hasBackButton: true);
+            documentPageContent = new Custom_Controls.DocumentPageTemplate(pageTopBar, tasksRootStack, false, true);
         }
 
         /// <summary>

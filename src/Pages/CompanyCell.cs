@@ -93,7 +93,7 @@ namespace ZennoRa.Pages {
             }
             else {
                 // relatedDensity is read but not used; Android keeps a fixed font size.
-                int relatedDensity = App.RelatedDensity;
+                double relatedDensity = App.RelatedDensity;
                 // It looks like textheights on Android phones are always more or less the same
                 // no matter what screen sizes or platform.
                 companyNameLabel.FontSize = 18;
@@ -217,7 +217,7 @@ namespace ZennoRa.Pages {
                 string companyGuid = c.CompanyGuid;
                 // A logo is added on each binding change without clearing the stack, so a recycled
                 // cell can accumulate logos.
-                companyLogoStack.Children.Add(new Custom_Controls.CompanyLogoLayout(companyName, companyGuid, isCompanyLogoLessLayout:true));
+                companyLogoStack.Children.Add(new Custom_Controls.CompanyLogoLayout(companyName, companyGuid, fromList: true));
             }
         }
     }

@@ -67,7 +67,7 @@ namespace ZennoRa.Pages {
         /// </summary>
         private void SetupCompanyListSelectionPage() {
             // Setup document UI template framework including if page is a modal pop-up page or not.
-            Content = new Custom_Controls.DocumentPageTemplate(pageTopBar, companyListView, isModalPopUpPage: false, hasBackButton: true);
+            Content = new Custom_Controls.DocumentPageTemplate(pageTopBar, companyListView, false, true);
         }
 
         /// <summary>

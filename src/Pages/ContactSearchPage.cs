@@ -1,10 +1,4 @@
 using ZennoRa.Custom_Controls;
-using ZennoRa.Helpers;
-using Hydro.Common.Business_Logic;
-using Hydro.Common.Custom_Controls;
-using Hydro.Common.Helpers;
-using Hydro.Common.Pages;
-using MultiSelectionListview;
 using System.Collections.ObjectModel;
 
 namespace ZennoRa.Pages
@@ -152,7 +146,7 @@ namespace ZennoRa.Pages
             var layPage = new StackLayout { Padding = new Thickness(0, 0, 0, 0), Spacing = 0, };
             layPage.Children.Add(actionListBar);
             layPage.Children.Add(listView);
-            documentPageContent = new ZennoRa.Custom_Controls.DocumentPageTemplate(pageTopBar, body: layPage, progressingState: false, underlinedSearchBar: true);
+            documentPageContent = new ZennoRa.Custom_Controls.DocumentPageTemplate(pageTopBar, layPage, false, true);
         }
 
         void listView_ItemAppearing(object sender, ItemVisibilityEventArgs e)

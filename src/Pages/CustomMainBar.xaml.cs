@@ -291,7 +291,7 @@ namespace ZennoRa.Pages
 
       // The bar is placed 10 units down from the top of this AbsoluteLayout and sized to its
       // content.
-      SetLayoutBounds(resultLayout, new Rect(0, 10, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+      AbsoluteLayout.SetLayoutBounds(resultLayout, new Rect(0, 10, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
 
       //Add Grid to absolute
       Children.Add(resultLayout);

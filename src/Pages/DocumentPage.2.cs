@@ -1,23 +1,15 @@
-using CommunityToolkit.Maui.Converters;
 using ZennoRa.Custom_Controls;
 using ZennoRa.Custom_Controls.DocumentFields;
-using ZennoRa.Custom_Triggers;
 using ZennoRa.Interface;
-using ZennoRa.Platforms.Android.Services;
 using ZennoRa.Resx;
-using ZennoRa.Resources.Fonts;
-using ZennoRa.Utils;
 using ExifLib;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using Microsoft.Graph;
 using Newtonsoft.Json.Linq;
-using PushNotification.Plugin;
-using Shiny.Jobs;
 using System.Data;
 using File = System.IO.File;
 using Path = System.IO.Path;
-using NativeMedia;
 using static ZennoRa.Custom_Controls.CompanyDescription;
 using static ZennoRa.Custom_Controls.DocumentFields.AllocationSelectControl;
 
@@ -132,7 +124,7 @@ public partial class DocumentPage : ContentPage
                     // A via trip keeps the start address and values but clears the destination,
                     // the home flag, the distance, the route details and the images, so the user
                     // must enter a new leg.
-                    returnMileage = new Expense(DocumentExpense, fileName, copyAttachmentList: true, copyExpenseValues: true);
+                    returnMileage = new Expense(DocumentExpense, fileName, true, true);
                     returnMileage.AddressTo.Clear();
                     returnMileage.ToHome = false;
                     returnMileage.Distance.Clear();
@@ -850,7 +842,7 @@ public partial class DocumentPage : ContentPage
 
     public async Task SetAddressFromLookupPage(AddressSearchDescription addressDetails)
     {
-        MileageAddressBase address = await GeoStructure.GetFullMileageAddress(addressDetails, true);
+        MileageAddress address = await GeoStructure.GetFullMileageAddress(addressDetails, true);
         await DataStructure.AddHomeAddress(address);
     }
 

@@ -657,7 +657,7 @@ public partial class DocumentPage : ContentPage
                 }
                 else if (!IsControlVisible(childPageElement) 
                          & finalCompile 
-                         && childPageElement.FieldType == (int)DataStructure.FieldType.Boolean)
+                         && childPageElement.FieldType == DataStructure.FieldTypeColumn_Boolean)
                 {
                     // Clean out the boolean fields
                     DocumentExpense.InsertFieldValue(childPageElement.FieldName, string.Empty, childPageElement.FieldType);

@@ -391,7 +391,7 @@ public partial class DocumentPage : ContentPage
         }
     }
 
-	public void UpdateAllocationView(bool toggleView)
+	public void UpdateAllocationView(bool toggleView = false)
 	{
 		// Read before HaveAllocations changes the toggle's visibility, so a newly shown toggle is
 		// always run through the collapse logic once.

@@ -21,20 +21,6 @@ namespace ZennoRa.Pages;
 
 public partial class DocumentPage : ContentPage
 {
-    private StackLayout fieldStack;
-    private PerDiemDetailsLocationControl perDiemDetailLocationControl;
-    private AllocationSelectControl allocationSelectControl;
-    private ToggleDetailLines toggleDetailLines;
-    private DocumentPageElement distanceField;
-    public QuickImageHandling quickImageHandler;
-    private KlippaConnect klippaConnect;
-    private bool askToSaveImageInPhotos = false;
-    private bool accommodationTypeOverwriteValues = false;
-    private string codeValueBefore;
-    private bool firstStartup;
-    private int NumberOfAttachments => DocumentExpense.imageList.Count() + DocumentExpense.documentList.Count();
-    public PerDiemDetailsPage _DetailListPage { get; set; } = null;
-
     private bool ApplyForVatAmountField(IList<VatDataDescription> vatLines)
     {
         // Only a single VAT line qualifies, and its amount including VAT must equal the AMOUNT

@@ -1,17 +1,11 @@
 #nullable enable
 using ZennoRa.Custom_Controls;
 using ZennoRa.Interface;
-using ZennoRa.Pages.ConcurLimitations;
 using Newtonsoft.Json;
-using ZennoRa.Pages.AttendeeDocument;
-using ZennoRa.Pages.AddressDocument;
 using Microsoft.AppCenter.Crashes;
-using ZennoRa.Classes.CaptureContext;
-using ZennoRa.Event;
 using static ZennoRa.Custom_Controls.DocumentFields.ToggleDetailLines;
 using System.Runtime.CompilerServices;
 using Microsoft.AppCenter.Analytics;
-using static ZennoRa.Custom_Controls.ImageListPanel;
 using Microsoft.AppCenter;
 using Microsoft.Maui.Handlers;
 using ZennoRa.Custom_Controls.DocumentFields;

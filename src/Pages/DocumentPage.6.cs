@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Views;
 using Microsoft.AppCenter.Analytics;
 using ZennoRa.Custom_Controls;
 using ZennoRa.Custom_Controls.DocumentFields;
@@ -295,7 +294,7 @@ public partial class DocumentPage : ContentPage
                         if (expenseStatusBefore == 0 || expenseStatusBefore == 1)
                         {
                             if (returnMileage is not null)
-                                Navigation.InsertPageBefore(new DocumentPage(returnMileage), this);
+                                Navigation.InsertPageBefore(new DocumentPage(returnMileage, true), this);
                         }
 
                         if (!string.IsNullOrEmpty(DocumentExpense.AmountLCY) && DocumentExpense.IsExpense && AmountIsChanged)
@@ -471,7 +470,7 @@ public partial class DocumentPage : ContentPage
                 {
                     if (DataStructure.IsConnected)
                     {
-                        this.attachmentAndRouteControl.SetAttachmentProcessing(true);
+                        this.attachmentAndRouteControl.SetAttachmentProcessing(true, false);
                         successDownloadImages = await UpdateImageListFromOnlineOK();
                         // After a failed refresh, the image list is emptied so no attachments that
                         // cannot be opened are shown.
@@ -480,7 +479,7 @@ public partial class DocumentPage : ContentPage
                             DocumentExpense.imageList.Clear();
                         }
                         this.attachmentAndRouteControl.UpdateAttachmentList(false);
-                        this.attachmentAndRouteControl.SetAttachmentProcessing(false);
+                        this.attachmentAndRouteControl.SetAttachmentProcessing(false, false);
                     }
                     else
                     {
@@ -511,7 +510,7 @@ public partial class DocumentPage : ContentPage
                 await App.ExpensesFolder.IsDocumentDependenciesGoodToGo(DocumentExpense);
                 DocumentExpense.DocumentVersionNo = documentVersionNumberStart;
                 isSubmitting = true;
-                await CompileDocumentElements(manualUpdate: true);
+                await CompileDocumentElements(finalCompile: true);
                 var confirmMessage = string.Empty;
                 // Only invoices and per diems have a confirmation text. For other types, a
                 // similar-document match shows an empty message.

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using CommunityToolkit.Maui.Storage;
 using ZennoRa.Custom_Controls;
 using ZennoRa.OCR;
 using System.Diagnostics;
@@ -257,7 +256,7 @@ public partial class DocumentPage : ContentPage
                 try
                 {
                     double amount = Convert.ToDouble(klippaConnect.Amount_Ocr, CultureInfo.InvariantCulture);
-                    string amountFormatted = DataStructure.FormatDouble(amount, numberCultureInfo: App.AppNumberCultureInfo);
+                    string amountFormatted = DataStructure.FormatDouble(amount, 2, true, App.AppNumberCultureInfo);
                     formatStringALL = string.IsNullOrEmpty(klippaConnect.Currency_Ocr) ? amountFormatted : klippaConnect.Currency_Ocr + " " + amountFormatted;
                     newRow = "\n";
                     amountIsSet = true;

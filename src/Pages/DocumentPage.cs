@@ -59,9 +59,9 @@ namespace ZennoRa.Pages
             if (this.IsTemplateDocument)
             {
                 this.templateNameField = new EntryFieldElement(
-                    title: DalrodexResources.Template_TemplateName_Text,
-                    defaultValue: this.DocumentExpense.RouteName,
-                    editable: false, required: false)
+                    DalrodexResources.Template_TemplateName_Text,
+                    this.DocumentExpense.RouteName,
+                    false, false)
                 {
                     CenterTextData = true,
                     FieldColor = HelperConstants.ColorBackgroundColor,
@@ -82,7 +82,7 @@ namespace ZennoRa.Pages
                     ShowBackgroundRectangle = true,
                     CodeAction = () =>
                     {
-                        this.Navigation.PushAsync(new CompanyListSelectionPage(isCompanylessMove: true, parent: this)
+                        this.Navigation.PushAsync(new CompanyListSelectionPage(isCompanylessSelection: true, parentPage: this)
                         {
                             IsModalPage = false
                         });
@@ -101,7 +101,7 @@ namespace ZennoRa.Pages
                         {
                             if (await this.DisplayAlert(this.CurrentPageTitle, this.LimitExceededMessage + "\n\n" + DalrodexResources.LimitExceeded_OpenSettlementList_Msg, DalrodexResources.MessageConfirm_Yes, DalrodexResources.MessageConfirm_No))
                             {
-                                await this.Navigation.PushAsync(new SettlementListPage(descriptionField: this.DocumentExpense.Description, targetExpense: this.DocumentExpense, isFromIncomingDocument: this.IsFromIncomingFile, allowEdit: this.AllowEdit)
+                                await this.Navigation.PushAsync(new SettlementListPage(this.DocumentExpense.Description, this.DocumentExpense, this.IsFromIncomingFile, this.AllowEdit)
                                 {
                                     _DocumentPage = this
                                 }, animated: true);
@@ -151,17 +151,17 @@ namespace ZennoRa.Pages
                 if (this.DocumentExpense.IsAllocation && (this._AllocationsPage != null))
                 {
                     this.DocumentExpense.Amount = this.allocationAmountBefore;
-                    if (!this.AllocationDefinition.UpdateAmountFromId(true))
+                    if (!AllocationDefinition.UpdateAmountFromId(true))
                     {
                         // The master amount is formatted with the AMOUNT field's formatting so the
                         // error shows the total the allocations must not exceed.
-                        string totalFormat = this.DocumentExpense.FormatDoubleValue("AMOUNT", this.AllocationDefinition.MasterAmount(this.DocumentExpense.AllocationId), true);
+                        string totalFormat = this.DocumentExpense.FormatDoubleValue("AMOUNT", AllocationDefinition.MasterAmount(this.DocumentExpense.AllocationId), true);
 
                         await this.DisplayAlert(this.CurrentPageTitle, string.Format(DalrodexResources.Allocation_AmountToBig_Err, totalFormat), DalrodexResources.Message_OK);
                     }
                     else
                     {
-                        this.AllocationDefinition.UpdateAllPctAmounts();
+                        AllocationDefinition.UpdateAllPctAmounts();
                     }
 
                     this._AllocationsPage.RollBackLastAllocationChanges(this.IsNewAllocation, this.DocumentExpense.AllocationId);
@@ -287,7 +287,7 @@ namespace ZennoRa.Pages
                         bool askToSaveDoc = this.NewDocument && this.DocumentExpense.BelongsToSettlement;
                         if (askToSaveDoc)
                         {
-                            askToSaveDoc = await this.AskToMergeIfDuplicateExists(saveAfterMerge: false, alwaysDisplayQuestion: true);
+                            askToSaveDoc = await this.AskToMergeIfDuplicateExists(false, true);
                         }
 
                         if (askToSaveDoc)
@@ -325,16 +325,16 @@ namespace ZennoRa.Pages
                         // as changed either way.
                         if (this.DocumentExpense.IsAllocation && (this._AllocationsPage != null))
                         {
-                            if (!this.AllocationDefinition.UpdateAmountFromId(true))
+                            if (!AllocationDefinition.UpdateAmountFromId(true))
                             {
-                                string totalFormat = this.DocumentExpense.FormatDoubleValue("AMOUNT", this.AllocationDefinition.MasterAmount(this.DocumentExpense.AllocationId), true);
+                                string totalFormat = this.DocumentExpense.FormatDoubleValue("AMOUNT", AllocationDefinition.MasterAmount(this.DocumentExpense.AllocationId), true);
 
                                 await this.DisplayAlert(this.CurrentPageTitle, string.Format(DalrodexResources.Allocation_AmountToBig_Err, totalFormat), DalrodexResources.Message_OK);
                                 allowSaveDoc = false;
                             }
                             else
                             {
-                                this.AllocationDefinition.UpdateAllPctAmounts();
+                                AllocationDefinition.UpdateAllPctAmounts();
                             }
 
                             this._AllocationsPage.AllocationChanges = true;
@@ -385,7 +385,7 @@ namespace ZennoRa.Pages
 
                             // Field values are compiled into the document before the template name
                             // is read and before saving.
-                            await this.CompileDocumentElements(saveDocument: true);
+                            await this.CompileDocumentElements(finalCompile: true);
 
                             // A template without a name is not saved and the page stays open. A
                             // named one is saved locally, added to the template list, and the page
@@ -464,7 +464,7 @@ namespace ZennoRa.Pages
                 documentStack.Children.Add(this.templateNameField);
                 documentStack.Children.Add(this.pageScrollView);
 
-                this.documentPageContent = new DocumentPageTemplate(pageTopBar: this.pageTopBar, documentPageContentView: documentStack, _hasToolBarControl: true, _hasBottomLines: true);
+                this.documentPageContent = new DocumentPageTemplate(this.pageTopBar, documentStack, true, true);
                 return;
             }
 
@@ -474,11 +474,11 @@ namespace ZennoRa.Pages
                 documentStack.Children.Add(this.companySelectionField);
                 documentStack.Children.Add(this.pageScrollView);
 
-                this.documentPageContent = new DocumentPageTemplate(pageTopBar: this.pageTopBar, documentPageContentView: documentStack, _hasToolBarControl: true, _hasBottomLines: true);
+                this.documentPageContent = new DocumentPageTemplate(this.pageTopBar, documentStack, true, true);
             }
             else
             {
-                this.documentPageContent = new DocumentPageTemplate(pageTopBar: this.pageTopBar, documentPageContentView: this.pageScrollView, _hasToolBarControl: true, _hasBottomLines: true);
+                this.documentPageContent = new DocumentPageTemplate(this.pageTopBar, this.pageScrollView, true, true);
             }
         }
 

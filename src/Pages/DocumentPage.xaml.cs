@@ -13,7 +13,6 @@ using ZennoRa.Interface;
 using Page = Microsoft.Maui.Controls.Page;
 using MainThread = Microsoft.Maui.ApplicationModel.MainThread;
 using Environment = System.Environment;
-using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using ZennoRa.Custom_Controls.DocumentFields;

@@ -1,10 +1,5 @@
 using ZennoRa.Custom_Controls;
 using ZennoRa.Custom_Controls.DocumentFields;
-using ZennoRa.Entities;
-using ZennoRa.Entities.Interface;
-using ZennoRa.Entities.RequestModel;
-using ZennoRa.NAV;
-using ZennoRa.NAV.Helper;
 using ZennoRa.Services;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Storage;
@@ -494,7 +489,7 @@ public class DocumentPageTopBar : AbsoluteLayout
         actionGrid.Add(titleStackLayout, 1, 0);
         actionGrid.Add(rightButton, 2, 0);
 
-        DalrodexUnderline topLine = new DalrodexUnderline(height: 1, appPageWidth: App.PageWidth, foregroundColor: HelperConstants.ColorTopLine);
+        DalrodexUnderline topLine = new DalrodexUnderline(1, App.PageWidth, HelperConstants.ColorTopLine);
         // Both branches lay out the same way. The line sits one unit above the bar's bottom edge
         // so it falls inside the bar height.
         if (DeviceInfo.Platform == DevicePlatform.iOS)

@@ -206,7 +206,7 @@ namespace ZennoRa.Pages
                 this.IsAssigned = true;
                 this.elementcaptionLabel.CaptionSize = "Small";
                 this.elementStack.SetLayoutBounds(this.elementStack, new Rect(this.valueStackXCoordinate, 10, 100, 15));
-                this.elementValueLabel.Text = DataStructure.FormatDate(this.dateValue.Date);
+                this.elementValueLabel.Text = DataStructure.FormatDate(this.dateValue.Date.Value);
                 this.elementValue = this.dateValue.Date.ToString();
                 this.FieldIsAssigned(true);
                 this.DocumentDataIsChanged = true;
@@ -242,7 +242,7 @@ namespace ZennoRa.Pages
                 this.IsAssigned = true;
                 this.elementcaptionLabel.CaptionSize = "Small";
                 this.elementStack.SetLayoutBounds(this.elementStack, new Rect(this.valueStackXCoordinate, 5, 100, 15));
-                this.elementValueLabel.Text = DataStructure.FormatDate(dateValue.Date);
+                this.elementValueLabel.Text = DataStructure.FormatDate(dateValue.Date.Value);
                 this.FieldIsAssigned(true);
             }
 
@@ -402,7 +402,7 @@ namespace ZennoRa.Pages
                 this.elementStack.SetLayoutBounds(this.elementStack, new Rect(this.valueStackXCoordinate, 5, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
                 this.Children.Add(this.elementStack);
                 this.FieldIsAssigned(true);
-                this.elementValueLabel.Text = DataStructure.FormatDate(this.dateValue.Date);
+                this.elementValueLabel.Text = DataStructure.FormatDate(this.dateValue.Date.Value);
             }
             else
             {

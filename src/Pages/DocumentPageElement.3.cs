@@ -1,11 +1,5 @@
-using ZennoRa.Controllers;
 using ZennoRa.Custom_Controls;
-using ZennoRa.Effects;
-using ZennoRa.HRIS;
-using ZennoRa.Localization;
-using ZennoRa.Pages.PageElement;
 using ZennoRa.Resx;
-using CommunityToolkit.Maui.Behaviors;
 using Keyboard = Microsoft.Maui.Keyboard;
 
 namespace ZennoRa.Pages

@@ -1,14 +1,9 @@
 using CommunityToolkit.Maui.Core.Platform;
-using ZennoRa.Converters;
 using ZennoRa.Custom_Controls;
-using ZennoRa.Graph;
 using ZennoRa.Models;
-using ZennoRa.RestService;
-using ZennoRa.Tools;
 using Microsoft.Maui.Devices;
 using Newtonsoft.Json.Linq;
 using System.Security.Policy;
-using static ZennoRa.Pages.TravelExpenseCalculator;
 using static Android.Content.ClipData;
 using Point = Microsoft.Maui.Graphics.Point;
 
@@ -39,12 +34,12 @@ namespace ZennoRa.Pages
             editorValue.TextChanged += EditorValue_TextChanged;
             if (DeviceInfo.Platform == DevicePlatform.iOS)
             {
-                SetLayoutBounds(fieldOcrBackgroundBox, new Rect(30, 28, AutoSize, AutoSize));
-                SetLayoutBounds(captionStack, new Rect(0, 0,
+                AbsoluteLayout.SetLayoutBounds(fieldOcrBackgroundBox, new Rect(30, 28, AutoSize, AutoSize));
+                AbsoluteLayout.SetLayoutBounds(captionStack, new Rect(0, 0,
                                                                      AutoSize, AutoSize));
-                SetLayoutBounds(editorValue, new Rect(valueStackXCoordinate - 5, 21,
+                AbsoluteLayout.SetLayoutBounds(editorValue, new Rect(valueStackXCoordinate - 5, 21,
                                                                      AutoSize, AutoSize));
-                SetLayoutBounds(placeholderLabel, new Rect(valueStackXCoordinate, 23,
+                AbsoluteLayout.SetLayoutBounds(placeholderLabel, new Rect(valueStackXCoordinate, 23,
                                                                      AutoSize, AutoSize));
                 this.Children.Add(fieldOcrBackgroundBox);
 
@@ -56,7 +51,7 @@ namespace ZennoRa.Pages
                 if (IsAssigned)
                 {
                     elementcaptionLabel.CaptionSize = "Small";
-                    SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 5,
+                    AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 5,
                                                                 AutoSize, AutoSize));
                     this.Children.Add(elementStack);
                     editorValue.Text = elementValue;
@@ -64,7 +59,7 @@ namespace ZennoRa.Pages
                 else
                 {
                     elementcaptionLabel.CaptionSize = "Large";
-                    SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 15,
+                    AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 15,
                                                                 AutoSize, AutoSize));
                     this.Children.Add(elementStack);
                 }
@@ -73,18 +68,18 @@ namespace ZennoRa.Pages
                 if (!documentPage.AllowEdit && DocumentExpense.IsHistoryDocument)
                 {
                     overlayBoxView = new LongPressImageBox(FieldName, this, App.PageWidth, 60);
-                    SetLayoutBounds(overlayBoxView, new Rect(0, 0,
+                    AbsoluteLayout.SetLayoutBounds(overlayBoxView, new Rect(0, 0,
                                                     AutoSize, AutoSize));
                     this.Children.Add(overlayBoxView);
                 }
             }
             else
             {
-                SetLayoutBounds(captionStack, new Rect(0, 0,
+                AbsoluteLayout.SetLayoutBounds(captionStack, new Rect(0, 0,
                                                                      AutoSize, AutoSize));
-                SetLayoutBounds(editorValue, new Rect(valueStackXCoordinate - 3, 21,
+                AbsoluteLayout.SetLayoutBounds(editorValue, new Rect(valueStackXCoordinate - 3, 21,
 													 AutoSize, AutoSize));
-                SetLayoutBounds(placeholderLabel, new Rect(valueStackXCoordinate, 23,
+                AbsoluteLayout.SetLayoutBounds(placeholderLabel, new Rect(valueStackXCoordinate, 23,
                                                                      AutoSize, AutoSize));
                 elementStack.Children.Add(captionStack);
                 this.Children.Add(editorValue);
@@ -97,7 +92,7 @@ namespace ZennoRa.Pages
                 if (IsAssigned)
                 {
                     elementcaptionLabel.CaptionSize = "Small";
-					SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 5,
+					AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 5,
                                                                 AutoSize, AutoSize));
                     this.Children.Add(elementStack);
                     editorValue.Text = elementValue;
@@ -105,21 +100,21 @@ namespace ZennoRa.Pages
                 else
                 {
                     elementcaptionLabel.CaptionSize = "Large";
-                    SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 18,
+                    AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 18,
                                                                 AutoSize, AutoSize));
                     this.Children.Add(elementStack);
                 }
                 if (!documentPage.AllowEdit && DocumentExpense.IsHistoryDocument)
                 {
                     overlayBoxView = new LongPressImageBox(FieldName, this, App.PageWidth, 60);
-                    SetLayoutBounds(overlayBoxView, new Rect(0, 0,
+                    AbsoluteLayout.SetLayoutBounds(overlayBoxView, new Rect(0, 0,
                                                     AutoSize, AutoSize));
                     this.Children.Add(overlayBoxView);
                 }
             }
             // The separator sits one unit above the bottom, so it depends on HeightRequest being
             // set before this runs.
-            SetLayoutBounds(seperatorLine, new Rect(0, this.HeightRequest - 1,
+            AbsoluteLayout.SetLayoutBounds(seperatorLine, new Rect(0, this.HeightRequest - 1,
                                                         AutoSize, AutoSize));
             this.Children.Add(seperatorLine);
 
@@ -134,12 +129,12 @@ namespace ZennoRa.Pages
                     elementcaptionLabel.CaptionSize = "Small";
                     if (DeviceInfo.Platform == DevicePlatform.iOS)
                     {
-                        SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 5,
+                        AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 5,
                                                                100, 15));
                     }
                     else
                     {
-                        SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 2,
+                        AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 2,
                                                     100, 39.25));
                         // On Android the editor grows with its text once editing starts.
                         editorValue.AutoSize = EditorAutoSizeOption.TextChanges;
@@ -204,25 +199,25 @@ namespace ZennoRa.Pages
             SetAttendeeIconImage();
             IsCreated = true;
 
-            SetLayoutBounds(captionStack, new Rect(0, 0,
+            AbsoluteLayout.SetLayoutBounds(captionStack, new Rect(0, 0,
                                                         AutoSize, AutoSize));
 
 
-            SetLayoutBounds(elementValueLabel, new Rect(0,
+            AbsoluteLayout.SetLayoutBounds(elementValueLabel, new Rect(0,
                                                         DeviceInfo.Platform == DevicePlatform.iOS ? 21 : 24,
                                                         AutoSize, AutoSize));
 
             elementStack.Children.Add(captionStack);
             elementStack.Children.Add(elementValueLabel);
 
-            SetLayoutBounds(lookupIconImage, new Rect(imageXCoordinate, 18,
+            AbsoluteLayout.SetLayoutBounds(lookupIconImage, new Rect(imageXCoordinate, 18,
                                                        AutoSize, AutoSize));
             this.Children.Add(lookupIconImage);
 
             if (IsAssigned)
             {
 				elementcaptionLabel.CaptionSize = "Small";
-                SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 5,
+                AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 5,
                                                             AutoSize, AutoSize));
                 this.Children.Add(elementStack);
 				elementValueLabel.Text = DocumentExpense.FormatAttendeeValue();
@@ -230,13 +225,13 @@ namespace ZennoRa.Pages
             else
             {
                 elementcaptionLabel.CaptionSize = "Large";
-                SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 15,
+                AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 15,
                                                            AutoSize, AutoSize));
                 this.Children.Add(elementStack);
             }
 
             DalrodexUnderline seperatorLine = new DalrodexUnderline(1, App.PageWidth, HelperConstants.ColorListSeperatorLine);
-            SetLayoutBounds(seperatorLine, new Rect(0, this.HeightRequest - 1,
+            AbsoluteLayout.SetLayoutBounds(seperatorLine, new Rect(0, this.HeightRequest - 1,
                                                         AutoSize, AutoSize));
             this.Children.Add(seperatorLine);
             // Attendees are copied into this element's own list one by one; later changes to the
@@ -276,41 +271,41 @@ namespace ZennoRa.Pages
             IsAssigned = !String.IsNullOrEmpty(elementValue);
             IsCreated = true;
 
-            SetLayoutBounds(captionStack, new Rect(0, 0,
+            AbsoluteLayout.SetLayoutBounds(captionStack, new Rect(0, 0,
                                                         AutoSize, AutoSize));
 
 
-            SetLayoutBounds(elementValueLabel, new Rect(0,
+            AbsoluteLayout.SetLayoutBounds(elementValueLabel, new Rect(0,
                                                         DeviceInfo.Platform == DevicePlatform.iOS ? 21 : 24,
                                                         AutoSize, AutoSize));
 
-            SetLayoutBounds(placeholderLabel, new Rect(0,
+            AbsoluteLayout.SetLayoutBounds(placeholderLabel, new Rect(0,
                                                        DeviceInfo.Platform == DevicePlatform.iOS ? 13 : 16,
                                                        AutoSize, AutoSize));
             elementStack.Children.Add(captionStack);
             elementStack.Children.Add(elementValueLabel);
             elementStack.Children.Add(placeholderLabel);
 
-            SetLayoutBounds(lookupIconImage, new Rect(imageXCoordinate, 18,
+            AbsoluteLayout.SetLayoutBounds(lookupIconImage, new Rect(imageXCoordinate, 18,
                                                        AutoSize, AutoSize));
             this.Children.Add(lookupIconImage);
             if (IsAssigned)
             {
                 elementcaptionLabel.CaptionSize = "Small";
-                SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 5,
+                AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 5,
                                                             AutoSize, AutoSize));
                 this.Children.Add(elementStack);
             }
             else
             {
                 elementcaptionLabel.CaptionSize = "Large";
-                SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 15,
+                AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 15,
                                                            AutoSize, AutoSize));
                 this.Children.Add(elementStack);
             }
 
             DalrodexUnderline seperatorLine = new DalrodexUnderline(1, App.PageWidth, HelperConstants.ColorListSeperatorLine);
-            SetLayoutBounds(seperatorLine, new Rect(0, this.HeightRequest - 1,
+            AbsoluteLayout.SetLayoutBounds(seperatorLine, new Rect(0, this.HeightRequest - 1,
                                                         AutoSize, AutoSize));
             this.Children.Add(seperatorLine);
 
@@ -391,7 +386,7 @@ namespace ZennoRa.Pages
                     {
                         elementcaptionLabel.CaptionSize = "Small";
 
-                        SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 8,
+                        AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 8,
                                                         100, 15));
                     }
                 }
@@ -407,7 +402,7 @@ namespace ZennoRa.Pages
             double rowHeight = 50;
             // Header fields are drawn ten units narrower and hide the picker's set button.
             double width = IsHeaderField ? App.PageWidth - 60 : App.PageWidth - 50;
-            dateTimeValue = new DalrodexDateTimePicker(width, rowHeight, DateTime.MaxValue, hideSetButton: IsHeaderField, FieldName)
+            dateTimeValue = new DalrodexDateTimePicker(width, rowHeight, DateTime.MaxValue, IsHeaderField, FieldName)
             {
                 PlaceholderString = IsHeaderField ? elementCaption : String.Empty
             };

@@ -5,7 +5,6 @@ using ZennoRa.Resx;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
-using ZennoRa.Classes;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 
@@ -67,7 +66,7 @@ namespace ZennoRa.Pages
             };
 
             toggleAddressImage.GestureRecognizers.Add(toggleAddressTap);
-            string fromName = DocumentExpense.AddressFrom.GetName(compact: false);
+            string fromName = DocumentExpense.AddressFrom.GetName(false);
             this.addresselementValueLabel.TextValue = fromName;
 
             switch (Device.RuntimePlatform)

@@ -1,8 +1,5 @@
 using ZennoRa.Custom_Controls;
-using ZennoRa.Rest;
 using ZennoRa.Resx;
-using ZennoRa.SQLiteObjects;
-using ZennoRa.Utils;
 using CommunityToolkit.Maui.Core.Platform;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
@@ -207,7 +204,7 @@ public partial class DocumentPageElement : AbsoluteLayout
                     {
                         AllowActionClick = false;
                         documentPage.CloseSettlementPopupSelection(popup);
-                        TemplateListPage templateListPage = new TemplateListPage(null, false);
+                        TemplateListPage templateListPage = new TemplateListPage(null, false, DocumentList.Expense);
                         templateListPage.SettlementDocument = DocumentExpense;
                         await Navigation.PushAsync(templateListPage, true);
                     }
@@ -334,7 +331,7 @@ public partial class DocumentPageElement : AbsoluteLayout
                 settlementDescriptionValue.Focus();
 
             }
-        }, dateTime: false);
+        });
         AbsoluteLayout absoluteLayout2 = new AbsoluteLayout();
         // The entry and the placeholder share origin (0,0) so the placeholder sits over the empty
         // entry; focus hides it.
@@ -382,7 +379,7 @@ public partial class DocumentPageElement : AbsoluteLayout
         await newExpense.LoadDefaultValuesAsync();
         newExpense.InsertSettlementDefaultValues(DocumentExpense.ExpenseId, DocumentExpense.dynFieldValues);
         newExpense.InsertLookupValuesIfOnlyOne();
-        DocumentPage documentPage = new DocumentPage(newExpense, openAttachmentPage: true, false, fromGPSAssist: false, fromImageAssist: false, null);
+        DocumentPage documentPage = new DocumentPage(newExpense, true, false, false, false, null);
         // The flag marks the new document as created from this settlement.
         documentPage.DocumentCreatedFromSettlement = true;
         await Navigation.PushAsync(documentPage);

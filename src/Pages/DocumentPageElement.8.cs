@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Behaviors;
 using ZennoRa.Custom_Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Layouts;
@@ -776,7 +775,7 @@ namespace ZennoRa.Pages
                         elementcaptionLabel.CaptionSize = "Small";
                         AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 5, 100, 15));
                         FieldIsAssigned(true);
-                        elementValueLabel.Text = DataStructure.FormatDate(this.dateValue.Date);
+                        elementValueLabel.Text = DataStructure.FormatDate(this.dateValue.Date.Value);
                     }
                     else
                     {

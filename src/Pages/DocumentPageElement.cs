@@ -125,94 +125,6 @@ public partial class DocumentPageElement : AbsoluteLayout
 	double codeFieldTextLength;
 	double esgFieldTextLength;
 
-	/// <summary>
-	/// Gets the DocumentExpense belonging to this document page.
-	/// </summary>
-    private Expense DocumentExpense { get { return documentPage.DocumentExpense; } }
-
-	/// <summary>
-	/// Gets or sets a value indicating whether the 
-	/// currency of this document element is enabled.
-	///
-	/// </summary>
-	/// <value>
-	///		<c>true</c> if the currency is enabled;
-	///	otherwise, <c>false</c>.
-	/// </value>
-	public bool CurrencyIsEnabled{get; set;}						
-
-	/// <summary>
-	/// Gets or sets a value indicating whether
-	/// this document element is enabled.
-	/// </summary>
-	/// <value>
-	/// <c>true</c> if this instance is enabled; 
-	///	otherwise, <c>false</c>.
-	/// </value>
-	public bool ElementIsEnabled {get; set;}						
-
-	/// <summary>
-	/// Gets a value indicating whether this instance is 
-	/// a header field.
-	/// </summary>
-	/// <value>
-	/// True if this instance is 
-	/// a header field; otherwise, false.
-	/// </value>
-	bool IsHeaderField
-	{
-		get
-		{
-			return DocumentExpense.IsHeaderField(fieldName);
-		}
-	}
-
-	/// <summary>
-	/// Gets or sets a value indicating whether this instance is mandatory.
-	/// </summary>
-	/// <value>
-	///		<c>true</c> if this instance is mandatory; 
-	///	otherwise, <c>false</c>.
-	/// </value>
-	public bool IsMandatory { get; set; }
-
-	/// <summary>
-	/// Gets or sets a value indicating whether [allow action click].
-	/// </summary>
-	/// <value><c>true</c> if [allow action click]; otherwise, <c>false</c>.</value>
-	public bool AllowActionClick { get; set; }
-
-	/// <summary>
-	/// Gets the name of the field.
-	/// </summary>
-	/// <value>The name of the field.</value>
-	public string FieldName
-	{
-		get
-		{
-			return fieldName;
-		}
-	}
-
-	/// <summary>
-	/// Gets or sets the type of the field.
-	/// </summary>
-	/// <value>
-	/// The type of the field.
-	/// </value>
-	public int FieldType { get; set; }
-
-	/// <summary>
-	/// Gets or sets the field definition.
-	/// </summary>
-	/// <value>The field definition.</value>
-	public FieldDefinition FieldDefinition { get; set; }
-
-	/// <summary>
-	/// Gets or sets a value indicating whether this value has been assigned a value.
-	/// </summary>
-	public bool IsAssigned { get; set; }
-
 
 	List<AttendeeDetail> attendeeList = new List<AttendeeDetail>();
 
@@ -675,7 +587,7 @@ public partial class DocumentPageElement : AbsoluteLayout
 
 		
 
-		dateValue = new DalrodexDatePicker(FieldName)
+		dateValue = new DalrodexDatePicker(FieldName, false)
 		{
 			WidthRequest = App.PageWidth - 50,
 			NullableDate = null,

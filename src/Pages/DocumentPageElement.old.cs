@@ -1,5 +1,4 @@
 using ZennoRa.Custom_Controls;
-using CommunityToolkit.Maui.Views;
 using System.Linq;
 namespace ZennoRa.Pages
 {

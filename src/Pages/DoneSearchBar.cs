@@ -44,8 +44,10 @@ public class DoneSearchBar : SearchBar
                     // Looks up the framework's magnifier icon by name at runtime; if nothing is
                     // found, searchIcon is null and no tint is applied.
                     var searchIconId = Android.App.Application.Context.Resources.GetIdentifier("android:id/search_mag_icon", null, null);
+#if ANDROID
                     var searchIcon = platformSearchBar.FindViewById<Android.Widget.ImageView>(searchIconId);
                     searchIcon?.SetColorFilter(Android.Graphics.Color.DarkGray, Android.Graphics.PorterDuff.Mode.SrcIn);
+#endif
                 }
                 catch (Exception e)
                 {

@@ -268,7 +268,7 @@ public class ElementCell : ViewCell
         }
     }
 
-    bool IsHistoryList => App.ExpensesFolder.ActiveGroupDefinition == cGROUP_HISTORY;
+    bool IsHistoryList => App.ExpensesFolder.ActiveGroupDefinition == DataStructure.cGROUP_HISTORY;
 
     public SelectDocumentPage ParentSelectDocumentPage {get; set;}
 

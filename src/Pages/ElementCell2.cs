@@ -1,5 +1,3 @@
-using ZennoRa.Api;
-using ZennoRa.Controllers;
 using ZennoRa.Custom_Controls;
 using ZennoRa.Resx;
 using System;

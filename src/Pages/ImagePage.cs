@@ -2,8 +2,6 @@ using ZennoRa.Interface;
 using ZennoRa.Models;
 using ZennoRa.Resx;
 using ZennoRa.Custom_Controls;
-using ZennoRa.Persistence;
-using ZennoRa.ViewModels;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Collections.ObjectModel;
@@ -17,7 +15,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Networking;
-using ZennoRa.Messages;
 
 namespace ZennoRa.Pages;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZennoRa.Business_Controller;
 using ZennoRa.Custom_Controls;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;

@@ -146,10 +146,10 @@ public class LocationAndTimePicker : ContentPage
 			}
 		};
 		documentPageContent = new DocumentPageTemplate(
-			topBar: pageTopBar,
-			content: frameContent,
-			scrollable: false,
-			perDiemMainPage: true);
+			pageTopBar,
+			frameContent,
+			false,
+			true);
 	}
 
 	DateTime PerDiemDetailDestinationDateTime

@@ -1,4 +1,3 @@
-using Dalrodex.Models.Descriptor;
 using ZennoRa.Custom_Controls;
 using Microsoft.Maui.Devices;
 

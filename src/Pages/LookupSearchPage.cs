@@ -1,9 +1,5 @@
-using ZennoRa.Classes;
-using ZennoRa.Classes.Helpers;
 using ZennoRa.Custom_Controls;
-using ZennoRa.Custom_Controls.ActionBar;
 using ZennoRa.Custom_Controls.DocumentFields;
-using ZennoRa.Custom_Controls.Search;
 using ZennoRa.Resx;
 using System.Collections.ObjectModel;
 

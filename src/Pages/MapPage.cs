@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using CommunityToolkit.Maui.Core.Extensions;
 using ZennoRa.Custom_Controls;
 using ZennoRa.Resx;
 using Microsoft.Maui;

@@ -98,13 +98,13 @@ public class SettingsPage : ContentPage
     StackLayout CreateSystemSettingsElements()
     {
         // Eg. Language etc.
-        OSSystemSettings = new SettingsFieldElement(isNavigationField: false, hasBottomLine: true, tappedAction: () =>
+        OSSystemSettings = new SettingsFieldElement(haveValueField: false, haveFieldIcon: true, action: () =>
         {
             FileHelper.OpenGeneralAppSettings();
         })
         { SettingsImageSource = "settings_svg.png", SettingsTitle = Resx.DalrodexResources.SystemAppSettings, SettingsValue = string.Empty };
 
-        emailFeedbackSettings = new SettingsFieldElement(isNavigationField: false, hasBottomLine: true, tappedAction: () =>
+        emailFeedbackSettings = new SettingsFieldElement(haveValueField: false, haveFieldIcon: true, action: () =>
         {
             string emailURL = string.Empty;
            
@@ -129,7 +129,7 @@ public class SettingsPage : ContentPage
         })
         { SettingsImageSource = "email_darkblue.png", SettingsTitle = Resx.DalrodexResources.Settings_SendEmailFeedback_FieldCaption, SettingsValue = string.Empty };
 
-        aboutExpenseManagement = new SettingsFieldElement(isNavigationField: false, hasBottomLine: true, tappedAction: () =>
+        aboutExpenseManagement = new SettingsFieldElement(haveValueField: false, haveFieldIcon: true, action: () =>
         {
             // PushAsync is not awaited, and OnDisappearing saves settings before the about page
             // appears.
@@ -152,14 +152,14 @@ public class SettingsPage : ContentPage
     StackLayout CreateLoginSettingsElements()
     {
         // User Settings
-        userSettings = new SettingsFieldElement(isNavigationField: true, hasBottomLine: true, tappedAction: () => { Navigation.PushAsync(new LoginPage(true)); });
+        userSettings = new SettingsFieldElement(haveValueField: true, haveFieldIcon: true, action: () => { Navigation.PushAsync(new LoginPage(true)); });
         userSettings.SettingsImageSource = "profile_darkblue.png";
         userSettings.SettingsTitle = Resx.DalrodexResources.Settings_UserProfile_FieldCaption;
         // Shows the user id as read when the page is built. A change made on the login page does
         // not show here until the page is created again.
         userSettings.SettingsValue = DataStructure.AppUserId;
 
-        appSecurity = new SettingsFieldElement(isNavigationField: false, hasBottomLine: true, tappedAction: () => { Navigation.PushAsync(new SecuritySettingsPage()); });
+        appSecurity = new SettingsFieldElement(haveValueField: false, haveFieldIcon: true, action: () => { Navigation.PushAsync(new SecuritySettingsPage()); });
         appSecurity.SettingsImageSource = "lock_darkblue.png";
         appSecurity.SettingsTitle = Resx.DalrodexResources.AppSikkerhedLabel;
 
@@ -185,7 +185,7 @@ public class SettingsPage : ContentPage
         // Here we decide, after how many days we will intern delete data from the device.
 
         // History Settings
-        deleteHistorySettings = new SettingsFieldElement(isNavigationField: true, hasBottomLine: true, tappedAction: () =>  {  });
+        deleteHistorySettings = new SettingsFieldElement(haveValueField: true, haveFieldIcon: true, action: () =>  {  });
         deleteHistorySettings.SettingsImageSource = "history_darkblue.png";
         deleteHistorySettings.SettingsTitle = Resx.DalrodexResources.DeleteHistoryLabel;
         deleteHistorySettings.SettingsValue = DataStructure.GetDeleteHistoryString();

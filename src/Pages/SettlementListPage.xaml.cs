@@ -14,8 +14,6 @@ using System.Web;
 using Microsoft.Maui.Devices;
 using System.Net.Mime;
 
-using Language = ZennoRa.Custom_Controls.Language;
-
 using CommunityToolkit.Mvvm.Messaging;
 using ExifLib;
 
@@ -445,7 +443,7 @@ namespace ZennoRa.Pages
                 else if (!DataStructure.IsConnected && expense.ExpenseStatus == DocumentStatus.Sending && !DataStructure.IsApiVersion1 && !expense.DocumentCompleted)  // Status is Sending and Api is ver. 2.0 and document not in upload queue
                 {
                     // User has to open the document and submit again
-                    if (await App.ExpensesFolder.RemoveDocumentFromUploadQueue(expense))
+                    if (await App.ExpensesFolder.RemoveDocumentFromUploadQueue(expense, false))
                     {
                         await expense.LoadLocalAsync();
                         await expense.LoadPinnedValuesAsync();

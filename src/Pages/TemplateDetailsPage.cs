@@ -3,8 +3,6 @@ using ZennoRa.Custom_Controls.DocumentFields;
 using ZennoRa.Custom_Controls;
 using ZennoRa.Resx;
 using Microsoft.Maui.Controls;
-using CommunityToolkit.Maui.Core.Extensions;
-using ZennoRa.ModelServices;
 
 
 namespace ZennoRa.Pages;

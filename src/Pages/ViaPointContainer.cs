@@ -1,4 +1,3 @@
-using ZennoRa.Model;
 using ZennoRa.Resx;
 
 namespace ZennoRa.Pages

@@ -4084,5 +4084,20 @@ namespace ZennoRa.Resx {
                 return ResourceManager.GetString("Yesterday", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   The field types of a document page element.
+        /// </summary>
+        internal enum DocumentField {
+            Field = 1,
+            Amount = 3,
+        }
+        
+        /// <summary>
+        ///   The template list kinds that TemplateListPage takes.
+        /// </summary>
+        internal enum TemplateType {
+            Route = 1,
+        }
     }
 }

@@ -146,7 +146,7 @@ public class AllocationSelectControl : AbsoluteLayout
             IsAssigned = false;
             elementcaptionLabel.CaptionSize = "Large";
 			// Uses a fixed 100 by 15 size, unlike the auto size set on creation.
-			SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 15, 100, 15));
+			AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 15, 100, 15));
 		}
         else
         {
@@ -155,14 +155,14 @@ public class AllocationSelectControl : AbsoluteLayout
             switch (Device.RuntimePlatform)
             {
                 case "iOS":
-                    SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 10, 100, 15));
+                    AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 10, 100, 15));
                     break;
                 case "Android":
-                    SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 10, 100, 15));
+                    AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 10, 100, 15));
                     break;
                 default:
 					// Platforms other than iOS and Android use a smaller left offset of 16.
-					SetLayoutBounds(elementStack, new Rect(16, 10, 100, 15));
+					AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(16, 10, 100, 15));
 					break;
             }
         }
@@ -182,8 +182,8 @@ public class AllocationSelectControl : AbsoluteLayout
         captionStack.Children.Add(elementcaptionLabel);
         captionStack.Children.Add(haveErrorImage);
 
-        SetLayoutBounds(elementValueLabel, new Rect(0, 18, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
-        SetLayoutBounds(captionStack, new Rect(0, 0, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+        AbsoluteLayout.SetLayoutBounds(elementValueLabel, new Rect(0, 18, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+        AbsoluteLayout.SetLayoutBounds(captionStack, new Rect(0, 0, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
         
         elementStack.Children.Add(elementValueLabel);
         elementStack.Children.Add(captionStack);
@@ -191,19 +191,19 @@ public class AllocationSelectControl : AbsoluteLayout
         if (!IsAssigned)
         {
             elementcaptionLabel.CaptionSize = "Large";
-			SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 15, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+			AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 15, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
 			Children.Add(elementStack);
 		}
         else
         {
             elementcaptionLabel.CaptionSize = "Small";
-			SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 10, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+			AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 10, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
 			Children.Add(elementStack);
 		}
 
         DalrodexUnderline underlineControl = new(1, App.PageWidth, HelperConstants.ColorListSeperatorLine);
 		// Drawn 1 unit above the bottom of the requested height as a separator line.
-		SetLayoutBounds(underlineControl, new Rect(0, HeightRequest - 1, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+		AbsoluteLayout.SetLayoutBounds(underlineControl, new Rect(0, HeightRequest - 1, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
 		Children.Add(underlineControl);
 		SetupTabGesture();
 	}

@@ -57,12 +57,12 @@ namespace ZennoRa.Custom_Controls.DocumentFields
 
         private void CreateBooleanFieldElement()
         {
-            SetLayoutBounds(elementcaptionLabel, new Rect(33, 0, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(elementcaptionLabel, new Rect(33, 0, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
             // The switch sits 80 units in from the right edge, so a narrow page width can push it
             // over the caption.
-            SetLayoutBounds(booleanField2, new Rect(App.PageWidth - 80, 10, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(booleanField2, new Rect(App.PageWidth - 80, 10, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
             // Placed one unit above the bottom so the one-unit line stays inside the row height.
-            SetLayoutBounds(seperatorLine, new Rect(0, HeightRequest - 1, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(seperatorLine, new Rect(0, HeightRequest - 1, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
 
             Children.Add(elementcaptionLabel);
             Children.Add(booleanField2);

@@ -81,10 +81,10 @@ public class CodeFieldElement : AbsoluteLayout
             BackgroundColor = Colors.Transparent
         };
 
-        SetLayoutBounds(roundedFrameBox, new Rect(0, 0, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+        AbsoluteLayout.SetLayoutBounds(roundedFrameBox, new Rect(0, 0, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
         // Keeps the arrow 30 units in from the box's right edge and roughly centred vertically,
         // given its 25-unit size.
-        SetLayoutBounds(dropdownImage, new Rect(roundedFrameBoxWidth - 30, roundedFrameBoxHeight / 2 - 12, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+        AbsoluteLayout.SetLayoutBounds(dropdownImage, new Rect(roundedFrameBoxWidth - 30, roundedFrameBoxHeight / 2 - 12, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
 
         roundedFrameLayout.Children.Add(roundedFrameBox);
         roundedFrameLayout.Children.Add(dropdownImage);
@@ -132,14 +132,14 @@ public class CodeFieldElement : AbsoluteLayout
         {
             // On iOS the box is positioned relative to the lower half of the row, not centred.
             var yCoord = HeightRequest - (roundedFrameBoxHeight / 2);
-            SetLayoutBounds(roundedFrameLayout, new Rect(valueStackXCoordinate, yCoord - 30, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
-            SetLayoutBounds(placeholderLabel, new Rect(valueStackXCoordinate, showCaptionTitle ? 20 : yCoord - 25, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(roundedFrameLayout, new Rect(valueStackXCoordinate, yCoord - 30, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(placeholderLabel, new Rect(valueStackXCoordinate, showCaptionTitle ? 20 : yCoord - 25, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
             Children.Add(roundedFrameLayout);
             Children.Add(placeholderLabel);
 
 
-            SetLayoutBounds(elementcaptionLabel, new Rect(0, 0, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
-            SetLayoutBounds(elementValueLabel, new Rect(0, 18, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(elementcaptionLabel, new Rect(0, 0, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(elementValueLabel, new Rect(0, 18, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
             elementStack.Children.Add(elementcaptionLabel);
             elementStack.Children.Add(elementValueLabel);
 
@@ -148,13 +148,13 @@ public class CodeFieldElement : AbsoluteLayout
             if (IsAssigned || showCaptionTitle)
             {
                 elementcaptionLabel.CaptionSize = "Small";
-                SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 10, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+                AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 10, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
                 Children.Add(elementStack);
             }
             else
             {
                 elementcaptionLabel.CaptionSize = "Large";
-                SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 15, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+                AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 15, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
                 // Add on the layout adds to Children, so both branches add the stack exactly once.
                 Add(elementStack);
             }
@@ -163,32 +163,32 @@ public class CodeFieldElement : AbsoluteLayout
         {
             // On other platforms the box is centred vertically in the row.
             var yCoord = (HeightRequest - roundedFrameBoxHeight) / 2;
-            SetLayoutBounds(roundedFrameLayout, new Rect(valueStackXCoordinate, yCoord, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
-            SetLayoutBounds(placeholderLabel, new Rect(valueStackXCoordinate, showCaptionTitle ? 22 : yCoord + 5, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(roundedFrameLayout, new Rect(valueStackXCoordinate, yCoord, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(placeholderLabel, new Rect(valueStackXCoordinate, showCaptionTitle ? 22 : yCoord + 5, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
             Children.Add(roundedFrameLayout);
             Children.Add(placeholderLabel);
 
 
-            SetLayoutBounds(elementcaptionLabel, new Rect(0, 0, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
-            SetLayoutBounds(elementValueLabel, new Rect(0, 25, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(elementcaptionLabel, new Rect(0, 0, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutBounds(elementValueLabel, new Rect(0, 25, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
             elementStack.Children.Add(elementcaptionLabel);
             elementStack.Children.Add(elementValueLabel);
             if (IsAssigned)
             {
                 elementcaptionLabel.CaptionSize = "Small";
-                SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 3, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+                AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 3, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
                 Children.Add(elementStack);
             }
             else
             {
                 elementcaptionLabel.CaptionSize = "Large";
-                SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 10, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+                AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 10, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
                 Children.Add(elementStack);
             }
         }
 
-        SetLayoutBounds(seperatorLineTop, new Rect(0, 0, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
-        SetLayoutBounds(seperatorLineButtom, new Rect(0, HeightRequest - 1, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+        AbsoluteLayout.SetLayoutBounds(seperatorLineTop, new Rect(0, 0, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+        AbsoluteLayout.SetLayoutBounds(seperatorLineButtom, new Rect(0, HeightRequest - 1, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
         Children.Add(seperatorLineTop);
         Children.Add(seperatorLineButtom);
         // Applies the final caption size and stack bounds, overriding the per-platform placement
@@ -228,7 +228,7 @@ public class CodeFieldElement : AbsoluteLayout
         {
             elementcaptionLabel.CaptionSize = "Large";
             // Empty value: a large caption, with the stack given a fixed 100 by 15 size.
-            SetLayoutBounds(elementStack, new Rect(33, 18, 100, 15));
+            AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(33, 18, 100, 15));
         }
         else
         {

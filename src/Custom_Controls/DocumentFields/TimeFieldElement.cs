@@ -153,8 +153,8 @@ namespace ZennoRa.Custom_Controls.DocumentFields
 		{
 			if (e.PropertyName == "Time")
 			{
-                this.elementValueLabel.Text = DataStructure.FormatTime(timePicker.Time);
-                this.timeFieldValue = this.timePicker.Time;
+                this.elementValueLabel.Text = DataStructure.FormatTime(timePicker.Time.Value);
+                this.timeFieldValue = this.timePicker.Time.Value;
             }
 		}
 
@@ -192,7 +192,7 @@ namespace ZennoRa.Custom_Controls.DocumentFields
 
                 this.Children.Add(elementStack);
                 this.FieldIsAssigned(true);
-                this.elementValueLabel.Text = DataStructure.FormatTime(this.timePicker.Time);
+                this.elementValueLabel.Text = DataStructure.FormatTime(this.timePicker.Time.Value);
 			}
 			else
 			{
@@ -238,8 +238,8 @@ namespace ZennoRa.Custom_Controls.DocumentFields
 
         void TimePicker_Unfocused(System.Object sender, Microsoft.Maui.Controls.FocusEventArgs e)
         {
-			this.elementValueLabel.Text = DataStructure.FormatTime(this.timePicker.Time);
-            this.timeFieldValue = this.timePicker.Time;
+			this.elementValueLabel.Text = DataStructure.FormatTime(this.timePicker.Time.Value);
+            this.timeFieldValue = this.timePicker.Time.Value;
 
 		}
 

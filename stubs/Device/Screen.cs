@@ -1,0 +1,481 @@
+// Stands in for the phone's screen and touch: reads the page that is shown as lines of text
+// (title, toolbar, labels, fields with their values, buttons, switches, list rows) and carries
+// out touches on it the way the platform would raise them (taps, typing, switches, pickers,
+// swipe actions, drag and drop, slides).
+using System.Collections;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+namespace ZennoRa.Phone;
+
+public sealed class Screen
+{
+    /// <summary>One thing on the screen.</summary>
+    public sealed class Item
+    {
+        public Element Element;
+        public string Text;
+        public string Line;
+        public Row Row;
+    }
+
+    /// <summary>A row of a list, with the list that holds it.</summary>
+    public sealed class Row
+    {
+        public Element List;
+        public object Data;
+        public Cell Cell;
+        public View View;
+        public int Index;
+        public int Group;
+    }
+
+    private static readonly ConditionalWeakTable<object, View> CollectionViews = new();
+    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+    /// <summary>Everything that is shown on the page, in reading order.</summary>
+    public static List<Item> Read(Page page)
+    {
+        var items = new List<Item>();
+        if (page == null) return items;
+        foreach (var tool in page.ToolbarItems)
+            items.Add(new Item { Element = tool, Text = tool.Text, Line = $"[{tool.Text}] (toolbar)" });
+        Walk(page, items, null);
+        return items;
+    }
+
+    public static string Show(Page page)
+    {
+        var lines = new List<string> { $"== {page?.GetType().Name}{(string.IsNullOrEmpty(page?.Title) ? "" : ": " + page.Title)} ==" };
+        Row lastRow = null;
+        var rowText = new List<string>();
+        void FlushRow()
+        {
+            if (lastRow != null) lines.Add($"  row {lastRow.Index}: {string.Join(" | ", rowText)}");
+            rowText.Clear();
+            lastRow = null;
+        }
+        foreach (var item in Read(page))
+        {
+            if (item.Row != null)
+            {
+                if (item.Row != lastRow) FlushRow();
+                lastRow = item.Row;
+                if (!string.IsNullOrWhiteSpace(item.Line)) rowText.Add(item.Line);
+                continue;
+            }
+            FlushRow();
+            if (!string.IsNullOrWhiteSpace(item.Line)) lines.Add(item.Line);
+        }
+        FlushRow();
+        return string.Join(Environment.NewLine, lines);
+    }
+
+    private static void Walk(Element element, List<Item> items, Row row)
+    {
+        if (element is VisualElement visual && !visual.IsVisible) return;
+        var line = Describe(element);
+        if (line != null)
+            items.Add(new Item { Element = element, Text = TextOf(element), Line = (Tappable(element) ? "*" : "") + line, Row = row });
+        else if (Tappable(element) && element is View && !HasText(element))
+            items.Add(new Item { Element = element, Text = null, Line = "*(tap area)", Row = row });
+
+        switch (element)
+        {
+            case ListView list:
+                WalkList(list, items);
+                return;
+            case ItemsView collection:
+                WalkCollection(collection, items);
+                return;
+            case SwipeView swipe:
+                Walk(swipe.Content, items, row);
+                var actions = swipe.LeftItems.Concat(swipe.RightItems).Concat(swipe.TopItems).Concat(swipe.BottomItems)
+                    .Select(i => (i as SwipeItem)?.Text).Where(t => t != null).ToList();
+                if (actions.Count > 0)
+                    items.Add(new Item { Element = swipe, Line = $"(swipe: {string.Join(", ", actions)})", Row = row });
+                return;
+        }
+        foreach (var child in Children(element))
+            Walk(child, items, row);
+    }
+
+    private static IEnumerable<Element> Children(Element element) => element switch
+    {
+        ContentPage page => new[] { page.Content },
+        ScrollView scroll => new[] { scroll.Content },
+        ContentView view => new[] { view.Content },
+        Border border => new[] { border.Content },
+        Layout layout => layout.Children.OfType<Element>(),
+        _ => ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>(),
+    } is var children ? children.Where(c => c != null) : Enumerable.Empty<Element>();
+
+    private static void WalkList(ListView list, List<Item> items)
+    {
+        var templated = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+        var index = 0;
+        foreach (var (cell, group) in Cells(list, templated))
+        {
+            var row = new Row { List = list, Cell = cell, Data = cell.BindingContext, Index = index++, Group = group };
+            var before = items.Count;
+            switch (cell)
+            {
+                case ViewCell viewCell when viewCell.View != null:
+                    row.View = viewCell.View;
+                    Walk(viewCell.View, items, row);
+                    break;
+                case TextCell textCell:
+                    items.Add(new Item { Element = cell, Text = textCell.Text, Line = textCell.Text + (string.IsNullOrEmpty(textCell.Detail) ? "" : " / " + textCell.Detail), Row = row });
+                    break;
+                case SwitchCell switchCell:
+                    items.Add(new Item { Element = cell, Text = switchCell.Text, Line = $"{switchCell.Text} <{(switchCell.On ? "on" : "off")}>", Row = row });
+                    break;
+            }
+            if (items.Count == before)
+                items.Add(new Item { Element = cell, Text = cell.BindingContext?.ToString(), Line = cell.BindingContext?.ToString(), Row = row });
+            if (cell.ContextActions.Count > 0)
+                items.Add(new Item { Element = cell, Line = $"(swipe: {string.Join(", ", cell.ContextActions.Select(a => a.Text))})", Row = row });
+        }
+    }
+
+    private static IEnumerable<(Cell, int)> Cells(ListView list, ITemplatedItemsList<Cell> templated)
+    {
+        if (!list.IsGroupingEnabled)
+        {
+            for (var i = 0; i < ((IList)templated).Count; i++)
+                yield return (templated[i], 0);
+            yield break;
+        }
+        for (var g = 0; g < ((IList)templated).Count; g++)
+        {
+            var group = templated.GetGroup(g);
+            for (var i = 0; i < ((IList)group).Count; i++)
+                yield return (group[i], g);
+        }
+    }
+
+    private static void WalkCollection(ItemsView collection, List<Item> items)
+    {
+        if (collection.ItemsSource == null) return;
+        var index = 0;
+        foreach (var data in Flatten(collection.ItemsSource))
+        {
+            var row = new Row { List = collection, Data = data, Index = index++ };
+            if (!CollectionViews.TryGetValue(data, out var view))
+            {
+                var template = collection.ItemTemplate is DataTemplateSelector selector
+                    ? selector.SelectTemplate(data, collection)
+                    : collection.ItemTemplate;
+                view = template?.CreateContent() as View ?? new Label { Text = data?.ToString() };
+                view.BindingContext = data;
+                view.Parent = collection;
+                CollectionViews.AddOrUpdate(data, view);
+            }
+            row.View = view;
+            Walk(view, items, row);
+        }
+    }
+
+    private static IEnumerable<object> Flatten(IEnumerable source)
+    {
+        foreach (var item in source)
+        {
+            if (item is IEnumerable group and not string)
+                foreach (var inner in group) yield return inner;
+            else
+                yield return item;
+        }
+    }
+
+    private static string Describe(Element element) => element switch
+    {
+        Button b => $"[{b.Text}]",
+        ImageButton ib => $"[image {Source(ib.Source)}]",
+        Label l when !string.IsNullOrWhiteSpace(LabelText(l)) => LabelText(l),
+        Entry e => $"{{{e.Placeholder}}}: \"{(e.IsPassword && !string.IsNullOrEmpty(e.Text) ? new string('*', e.Text.Length) : e.Text)}\"{(e.IsEnabled ? "" : " (read only)")}",
+        Editor ed => $"{{{ed.Placeholder}}}: \"{ed.Text}\"",
+        SearchBar s => $"{{search {s.Placeholder}}}: \"{s.Text}\"",
+        Switch sw => $"<{(sw.IsToggled ? "on" : "off")}>",
+        CheckBox c => c.IsChecked ? "[x]" : "[ ]",
+        RadioButton r => $"({(r.IsChecked ? "o" : " ")}) {r.Content}",
+        DatePicker d => $"date: {d.Date:yyyy-MM-dd}",
+        TimePicker t => $"time: {t.Time:hh\\:mm}",
+        Picker p => $"pick {p.Title}: {(p.SelectedIndex >= 0 && p.SelectedIndex < p.Items.Count ? p.Items[p.SelectedIndex] : "-")}",
+        Slider sl => $"slider {sl.Value}",
+        Image i when Tappable(i) => $"[image {Source(i.Source)}]",
+        ActivityIndicator a when a.IsRunning => "(busy)",
+        _ => null,
+    };
+
+    private static string LabelText(Label label) =>
+        label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text;
+
+    private static string Source(ImageSource source) => source switch
+    {
+        FileImageSource file => file.File,
+        UriImageSource uri => uri.Uri?.ToString(),
+        null => "",
+        _ => source.GetType().Name,
+    };
+
+    private static string TextOf(Element element) => element switch
+    {
+        Button b => b.Text,
+        ImageButton ib => Source(ib.Source),
+        Label l => LabelText(l),
+        Entry e => e.Placeholder,
+        Editor ed => ed.Placeholder,
+        SearchBar s => s.Placeholder,
+        Image i => Source(i.Source),
+        Picker p => p.Title,
+        RadioButton r => r.Content?.ToString(),
+        _ => element.AutomationId,
+    };
+
+    private static bool HasText(Element element) =>
+        element is View view && Children(view).Any(c => Describe(c) != null || HasText(c));
+
+    private static bool Tappable(Element element) =>
+        element is View view && view.GestureRecognizers.Any(g => g is TapGestureRecognizer);
+
+    /// <summary>The first item whose text is the given one, else the first that contains it.</summary>
+    public static Item Find(List<Item> items, string text, Func<Item, bool> where = null)
+    {
+        where ??= _ => true;
+        var candidates = items.Where(i => i.Text != null && where(i)).ToList();
+        var index = 0;
+        var hash = text.LastIndexOf('#');
+        if (hash > 0 && int.TryParse(text[(hash + 1)..], out index))
+            text = text[..hash];
+        var exact = candidates.Where(i => string.Equals(i.Text.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
+        var matches = exact.Count > 0 ? exact : candidates.Where(i => i.Text.Contains(text, StringComparison.OrdinalIgnoreCase)).ToList();
+        if (matches.Count == 0 && int.TryParse(text, out var rowIndex))
+            matches = items.Where(i => i.Row != null && i.Row.Index == rowIndex).Take(1).ToList();
+        return index < matches.Count ? matches[index] : null;
+    }
+
+    /// <summary>Taps an item as a finger would: the control itself, else the nearest tap area around it, else its list row.</summary>
+    public static bool Tap(Item item)
+    {
+        switch (item.Element)
+        {
+            case ToolbarItem tool:
+                ((IMenuItemController)tool).Activate();
+                return true;
+            case Button button when button.IsEnabled:
+                ((IButtonController)button).SendClicked();
+                return true;
+            case ImageButton imageButton when imageButton.IsEnabled:
+                ((IButtonController)imageButton).SendClicked();
+                return true;
+            case CheckBox check:
+                check.IsChecked = !check.IsChecked;
+                return true;
+            case Switch toggle:
+                toggle.IsToggled = !toggle.IsToggled;
+                return true;
+            case RadioButton radio:
+                radio.IsChecked = true;
+                return true;
+        }
+        for (var element = item.Element; element != null && element is not Page; element = element.Parent)
+        {
+            if (element is View view && view.IsEnabled)
+            {
+                var taps = view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
+                if (taps.Count > 0)
+                {
+                    foreach (var tap in taps) SendTapped(tap, view);
+                    return true;
+                }
+            }
+            if (item.Row != null && (element == item.Row.View || element == item.Row.Cell)) break;
+        }
+        return item.Row != null && TapRow(item.Row);
+    }
+
+    private static void SendTapped(TapGestureRecognizer tap, View view)
+    {
+        var send = typeof(TapGestureRecognizer).GetMethods(Any).First(m => m.Name == "SendTapped");
+        var args = send.GetParameters().Select((p, i) => i == 0 ? (object)view : null).ToArray();
+        send.Invoke(tap, args);
+    }
+
+    private static bool TapRow(Row row)
+    {
+        switch (row.List)
+        {
+            case ListView list:
+                var notify = typeof(ListView).GetMethods(Any).FirstOrDefault(m => m.Name == "NotifyRowTapped" && m.GetParameters().Length == 3
+                    && m.GetParameters()[2].ParameterType == typeof(Cell));
+                var inGroup = list.IsGroupingEnabled ? IndexInGroup(list, row) : row.Index;
+                notify.Invoke(list, new object[] { row.Group, inGroup, row.Cell });
+                return true;
+            case SelectableItemsView selectable:
+                if (selectable.SelectionMode == SelectionMode.Multiple)
+                {
+                    if (selectable.SelectedItems.Contains(row.Data)) selectable.SelectedItems.Remove(row.Data);
+                    else selectable.SelectedItems.Add(row.Data);
+                }
+                else
+                {
+                    selectable.SelectedItem = row.Data;
+                }
+                return true;
+        }
+        return false;
+    }
+
+    private static int IndexInGroup(ListView list, Row row)
+    {
+        var group = ((ITemplatedItemsView<Cell>)list).TemplatedItems.GetGroup(row.Group);
+        for (var i = 0; i < ((IList)group).Count; i++)
+            if (group[i] == row.Cell) return i;
+        return row.Index;
+    }
+
+    /// <summary>The input field named by its placeholder, or the first field after a label with that text.</summary>
+    public static Item FindField(List<Item> items, string name)
+    {
+        static bool IsField(Item i) => i.Element is Entry or Editor or SearchBar;
+        var field = Find(items, name, IsField);
+        if (field != null) return field;
+        var label = Find(items, name, i => !IsField(i));
+        if (label == null) return null;
+        return items.Skip(items.IndexOf(label) + 1).FirstOrDefault(IsField);
+    }
+
+    /// <summary>Types into a field as the keyboard does: focus, the text, then focus leaves.</summary>
+    public static void Type(Item field, string text)
+    {
+        var view = (InputView)(field.Element as InputView ?? (object)field.Element);
+        SetFocus(view, true);
+        view.Text = text;
+        SetFocus(view, false);
+    }
+
+    /// <summary>The keyboard's Enter/Done key on a field.</summary>
+    public static void Enter(Item field)
+    {
+        switch (field.Element)
+        {
+            case Entry entry:
+                ((IEntryController)entry).SendCompleted();
+                break;
+            case SearchBar search:
+                ((ISearchBarController)search).OnSearchButtonPressed();
+                break;
+            case Editor editor:
+                typeof(Editor).GetMethod("SendCompleted", Any)?.Invoke(editor, null);
+                break;
+        }
+    }
+
+    private static void SetFocus(VisualElement view, bool focused)
+    {
+        var key = typeof(VisualElement).GetField("IsFocusedPropertyKey", Any)?.GetValue(null) as BindablePropertyKey;
+        if (key != null) view.SetValue(key, focused);
+    }
+
+    /// <summary>Runs a row's swipe action (a context menu item or a swipe item) by its text.</summary>
+    public static bool Swipe(Item item, string action)
+    {
+        for (var element = item.Element; element != null && element is not Page; element = element.Parent)
+        {
+            if (element is SwipeView swipe)
+            {
+                var swipeItem = swipe.LeftItems.Concat(swipe.RightItems).Concat(swipe.TopItems).Concat(swipe.BottomItems)
+                    .OfType<SwipeItem>().FirstOrDefault(s => string.Equals(s.Text, action, StringComparison.OrdinalIgnoreCase));
+                if (swipeItem != null)
+                {
+                    ((Microsoft.Maui.Controls.ISwipeItem)swipeItem).OnInvoked();
+                    return true;
+                }
+            }
+        }
+        var cell = item.Row?.Cell ?? item.Element as Cell;
+        var menu = cell?.ContextActions.FirstOrDefault(m => string.Equals(m.Text, action, StringComparison.OrdinalIgnoreCase));
+        if (menu == null) return false;
+        ((IMenuItemController)menu).Activate();
+        return true;
+    }
+
+    /// <summary>Drags an item onto another, as the drag and drop gestures raise it.</summary>
+    public static bool Drag(Item from, Item onto)
+    {
+        var dragView = Ancestors(from.Element).OfType<View>().FirstOrDefault(v => v.GestureRecognizers.OfType<DragGestureRecognizer>().Any());
+        var dropView = Ancestors(onto.Element).OfType<View>().FirstOrDefault(v => v.GestureRecognizers.OfType<DropGestureRecognizer>().Any());
+        if (dragView == null || dropView == null) return false;
+        var drag = dragView.GestureRecognizers.OfType<DragGestureRecognizer>().First();
+        var drop = dropView.GestureRecognizers.OfType<DropGestureRecognizer>().First();
+        var starting = (DragStartingEventArgs)Invoke(drag, "SendDragStarting", dragView);
+        if (starting == null || starting.Cancel) return false;
+        var data = starting.Data;
+        Invoke(drop, "SendDragOver", new DragEventArgs(data));
+        var dropTask = Invoke(drop, "SendDrop", new DropEventArgs(data.View)) as Task;
+        dropTask?.GetAwaiter().GetResult();
+        Invoke(drag, "SendDropCompleted", new DropCompletedEventArgs());
+        return true;
+    }
+
+    /// <summary>Slides a pan area (a slider to submit) all the way to the right.</summary>
+    public static bool Slide(Item item)
+    {
+        var view = Ancestors(item.Element).OfType<View>().FirstOrDefault(v => v.GestureRecognizers.OfType<PanGestureRecognizer>().Any());
+        if (view == null) return false;
+        var pan = view.GestureRecognizers.OfType<PanGestureRecognizer>().First();
+        var width = view.Width > 0 ? view.Width : (view.WidthRequest > 0 ? view.WidthRequest : 400);
+        Invoke(pan, "SendPanStarted", view, pan.TouchPoints);
+        for (var x = 0.0; x <= width * 1.5; x += width / 10)
+            Invoke(pan, "SendPan", view, x, 0.0, pan.TouchPoints);
+        Invoke(pan, "SendPanCompleted", view, pan.TouchPoints);
+        return true;
+    }
+
+    private static IEnumerable<Element> Ancestors(Element element)
+    {
+        for (; element != null; element = element.Parent) yield return element;
+    }
+
+    private static object Invoke(object target, string name, params object[] args)
+    {
+        var method = target.GetType().GetMethods(Any).FirstOrDefault(m => m.Name == name && m.GetParameters().Length == args.Length);
+        if (method == null) return null;
+        var parameters = method.GetParameters();
+        var converted = args.Select((a, i) => a is IConvertible && parameters[i].ParameterType != a.GetType() && parameters[i].ParameterType.IsPrimitive
+            ? Convert.ChangeType(a, parameters[i].ParameterType) : a).ToArray();
+        return method.Invoke(target, converted);
+    }
+
+    /// <summary>Sets a picker, date or time field (found by its title or the label before it).</summary>
+    public static bool Pick(List<Item> items, string name, string value)
+    {
+        static bool IsPicker(Item i) => i.Element is Picker or DatePicker or TimePicker;
+        var field = Find(items, name, IsPicker);
+        if (field == null)
+        {
+            var label = Find(items, name, i => !IsPicker(i));
+            field = label == null ? null : items.Skip(items.IndexOf(label) + 1).FirstOrDefault(IsPicker);
+        }
+        switch (field?.Element)
+        {
+            case Picker picker:
+                var index = picker.Items.ToList().FindIndex(i => string.Equals(i, value, StringComparison.OrdinalIgnoreCase));
+                if (index < 0) index = picker.Items.ToList().FindIndex(i => i.Contains(value, StringComparison.OrdinalIgnoreCase));
+                if (index < 0) return false;
+                picker.SelectedIndex = index;
+                return true;
+            case DatePicker date:
+                SetFocus(date, true);
+                date.Date = DateTime.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+                SetFocus(date, false);
+                return true;
+            case TimePicker time:
+                SetFocus(time, true);
+                time.Time = TimeSpan.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+                SetFocus(time, false);
+                return true;
+        }
+        return false;
+    }
+}
