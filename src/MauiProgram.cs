@@ -36,6 +36,7 @@ namespace ZennoRa
                 handlers.AddHandler<TimePicker, TimePickerWithFocusHandler>();
             });
 #endif
+            builder.Services.AddSingleton<Interface.ILocalize, Platforms.Localize>();
             builder.ConfigureEssentials(essentials =>
             {
                 essentials.AddAppAction("quickimage", DalrodexResources.AppAction_QuickImage_Title, icon: "camera_quickexpense")

@@ -55,7 +55,10 @@ public static class Essentials
         Set(typeof(SecureStorage), new PhoneSecureStorage());
         Set(typeof(FileSystem), new PhoneFileSystem());
         Set(typeof(Contacts), new PhoneContacts());
+        Set(typeof(AppActions), AppActions);
     }
+
+    public static readonly PhoneAppActions AppActions = new();
 
     private static void Set(Type facade, object implementation)
     {
@@ -358,4 +361,32 @@ internal sealed class PhoneContacts : IContacts
 
     public Task<IEnumerable<Contact>> GetAllAsync(CancellationToken cancellationToken = default) =>
         Task.FromResult<IEnumerable<Contact>>(PhoneState.Contacts.ToList());
+}
+
+/// <summary>The launcher's shortcuts of the app (a long press on its icon).</summary>
+public sealed class PhoneAppActions : IAppActions
+{
+    private List<AppAction> actions = new();
+
+    public bool IsSupported => true;
+
+    public event EventHandler<AppActionEventArgs> AppActionActivated;
+
+    public Task<IEnumerable<AppAction>> GetAsync() => Task.FromResult<IEnumerable<AppAction>>(actions);
+
+    public Task SetAsync(IEnumerable<AppAction> appActions)
+    {
+        actions = appActions.ToList();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The user picks a shortcut; false when the app has none with that id or title.</summary>
+    public bool Activate(string idOrTitle)
+    {
+        var action = actions.FirstOrDefault(a => string.Equals(a.Id, idOrTitle, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(a.Title, idOrTitle, StringComparison.OrdinalIgnoreCase));
+        if (action == null) return false;
+        AppActionActivated?.Invoke(this, new AppActionEventArgs(action));
+        return true;
+    }
 }

@@ -37,8 +37,10 @@ public sealed class Phone
     /// <summary>Starts the app as Android does and waits until its first screen has settled.</summary>
     public void Start()
     {
-        Ui.Error += e => Note("app error: " + e.GetType().Name + ": " + e.Message);
+        Ui.Error += e => Note("app error: " + e);
         TaskScheduler.UnobservedTaskException += (_, e) => { Note("task error: " + e.Exception.InnerException?.Message); e.SetObserved(); };
+        // The app's own documents folder exists on a phone; .NET gives no path for a missing one.
+        Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? ".", "Documents"));
         TrackHttp();
         PatchPermissions();
         Essentials.Install();
@@ -60,6 +62,9 @@ public sealed class Phone
             Activity.PerformResume();
         });
         Settle();
+        // The start page waits two seconds before it asks for the login.
+        Thread.Sleep(2500);
+        Settle();
     }
 
     /// <summary>Waits until the app is idle: no UI work and no request under way.</summary>
@@ -69,7 +74,12 @@ public sealed class Phone
         do
         {
             Ui.Settle(300, Math.Max(100, (int)(end - DateTime.UtcNow).TotalMilliseconds));
-            Ui.Invoke(() => EnableAll(Window?.Page));
+            Ui.Invoke(() =>
+            {
+                Realize(Window?.Page);
+                EnableAll(Window?.Page);
+                ShowTopPage();
+            });
         }
         while (Volatile.Read(ref httpInFlight) > 0 && DateTime.UtcNow < end && SleepTrue(100));
         Ui.Settle(300, 3000);
@@ -140,6 +150,31 @@ public sealed class Phone
     /// <summary>A page queues its alerts until the platform has enabled it; the phone enables every shown element.</summary>
     private static readonly PropertyInfo IsPlatformEnabled =
         typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+
+    private Page shownPage;
+
+    /// <summary>The platform lays out the page that comes on top and tells it it appears (and the one before that it went away).</summary>
+    private void ShowTopPage()
+    {
+        var top = TopPage(Window?.Page);
+        if (top == shownPage) return;
+        var before = shownPage;
+        shownPage = top;
+        before?.SendDisappearing();
+        if (top == null) return;
+        if (top.Width <= 0) top.Layout(new Rect(0, 0, ScreenWidth, ScreenHeight));
+        top.SendAppearing();
+    }
+
+    /// <summary>The phone's screen in device-independent units (1080 x 2400 pixels at 2.625).</summary>
+    public const double ScreenWidth = 411, ScreenHeight = 914;
+
+    /// <summary>The shell shows its current content: the platform creates that page from its template.</summary>
+    private static void Realize(Page page)
+    {
+        if (page is Shell shell && shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content)
+            content.GetOrCreateContent();
+    }
 
     internal static void EnableAll(Element element)
     {

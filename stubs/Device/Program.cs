@@ -24,6 +24,7 @@ public static class Program
   photo FILE                the picture the camera (or gallery) gives next
   file FILE                 the file the file picker gives next
   share FILE                share a file into the app (an Android SEND intent)
+  shortcut ID               pick one of the app's launcher shortcuts (e.g. quickimage)
   push KEY=VALUE ...        a push message to the app's Firebase service
   contact NAME EMAIL PHONE  add a contact to the phone's address book
   location LAT LNG | gps on|off | network wifi|cellular|none | fingerprint yes|no|none | permissions granted|denied
@@ -98,6 +99,7 @@ public sealed class Device
                 "photo" => Do(() => PhoneState.NextPhotos.Enqueue(Existing(Arg(1)))),
                 "file" => Do(() => PhoneState.NextFiles.Enqueue(Existing(Arg(1)))),
                 "share" => Share(Existing(Arg(1))),
+                "shortcut" => phone.Ui.Invoke(() => Essentials.AppActions.Activate(Arg(1))),
                 "push" => Do(() => phone.Push(words.Skip(1).Select(w => w.Split('=', 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : ""))),
                 "contact" => Do(() => PhoneState.Contacts.Add(new Microsoft.Maui.ApplicationModel.Communication.Contact(
                     Guid.NewGuid().ToString(), null, Arg(1).Split(' ')[0], null, Arg(1).Contains(' ') ? Arg(1)[(Arg(1).IndexOf(' ') + 1)..] : null, null,

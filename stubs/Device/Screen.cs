@@ -289,9 +289,30 @@ public sealed class Screen
                     return true;
                 }
             }
+            if (OverlayTapArea(element) is { } overlay)
+            {
+                foreach (var tap in overlay.GestureRecognizers.OfType<TapGestureRecognizer>().ToList()) SendTapped(tap, overlay);
+                return true;
+            }
             if (item.Row != null && (element == item.Row.View || element == item.Row.Cell)) break;
         }
         return item.Row != null && TapRow(item.Row);
+    }
+
+    /// <summary>
+    /// A finger on an element lands on the empty tap area laid over it: a sibling in an absolute
+    /// layout or grid with a tap gesture and no text, preferring the one whose layout bounds hold
+    /// the element's centre.
+    /// </summary>
+    private static View OverlayTapArea(Element element)
+    {
+        if (element is not View view || element.Parent is not (AbsoluteLayout or Grid) || element.Parent is not Layout layout) return null;
+        var areas = layout.Children.OfType<View>().Where(v => v != view && v.IsVisible && v.IsEnabled && Tappable(v) && !HasText(v)).ToList();
+        if (areas.Count <= 1 || layout is not AbsoluteLayout) return areas.FirstOrDefault();
+        var bounds = AbsoluteLayout.GetLayoutBounds(view);
+        var centre = new Point(bounds.X + Math.Max(bounds.Width, 0) / 2, bounds.Y + Math.Max(bounds.Height, 0) / 2);
+        return areas.FirstOrDefault(a => AbsoluteLayout.GetLayoutBounds(a) is var r && centre.X >= r.X && centre.Y >= r.Y
+            && (r.Width < 0 || centre.X <= r.X + r.Width) && (r.Height < 0 || centre.Y <= r.Y + r.Height)) ?? areas[0];
     }
 
     private static void SendTapped(TapGestureRecognizer tap, View view)
