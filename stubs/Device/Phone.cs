@@ -81,9 +81,12 @@ public sealed class Phone
                 ShowTopPage();
             });
         }
-        while (Volatile.Read(ref httpInFlight) > 0 && DateTime.UtcNow < end && SleepTrue(100));
+        while ((Volatile.Read(ref httpInFlight) > 0 || Ui.Invoke(Busy)) && DateTime.UtcNow < end && SleepTrue(100));
         Ui.Settle(300, 3000);
     }
+
+    /// <summary>The page shows a running busy indicator.</summary>
+    private bool Busy() => Screen.Read(TopPage(Window?.Page)).Any(i => i.Element is ActivityIndicator);
 
     private static bool SleepTrue(int ms)
     {
