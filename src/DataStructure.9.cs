@@ -232,23 +232,31 @@ namespace ZennoRa
             MoveToDocument
         }
 
+        /// <summary>
+        /// The document a receipt goes to; Expense and Mileage are the RegistrationType numbers a
+        /// new Expense is made with (DynamicFieldBelongTo).
+        /// </summary>
         public enum DocumentTypeOption
         {
-            Expense = 0,
-            Mileage,
-            RetriewExisting
+            RetriewExisting = 0,
+            Mileage = 1,
+            Expense = 2
         }
 
         // Sync states of a document kept in Expense.ExpenseStatus, apart from the other status schemes.
         public enum ExpenseStatus
         {
             Offline = 100,
-            Created,
-            Settled,
-            SetAsCompleted,
-            DeletePending,
-            Canceling,
-            ActiveDirectoryError
+            // Submitted and waiting to be sent (OpenElementsList.SendExpense sets 1).
+            Created = 1,
+            // A completed settlement (DocumentPage.6.cs sets 13).
+            Settled = 13,
+            SetAsCompleted = 103,
+            // Marked to be deleted (OpenElementsList.DeleteExpense sets 10; SendDeleteExpense: 10 -> 11).
+            DeletePending = 10,
+            // SendDeleteExpense: 12 -> 0.
+            Canceling = 12,
+            ActiveDirectoryError = 106
         }
 
         // The page bits of FieldBelongsTo, as Expense.RegistrationType holds them

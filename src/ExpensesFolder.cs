@@ -198,11 +198,13 @@ namespace ZennoRa
                     if (contacts != null)
                     {
                         // Parsing runs in the background and is not awaited. readingContacts stays
-                        // true until CreateContactList clears it, which blocks a second read in
+                        // true until the parse ends, which blocks a second read in
                         // the meantime.
-                        _ = Task.Run(() =>
+                        _ = Task.Run(async () =>
                           {
-                              CreateContactList(contacts);
+                              // FileHelper hands the phone's contacts over as <Contacts> XML.
+                              await AddContactsFromNAV(contacts);
+                              readingContacts = false;
                           });
                     }
                     else

@@ -255,7 +255,7 @@ namespace ZennoRa.Custom_Controls
 		{
 			if (DeviceInfo.Platform == DevicePlatform.Android)
 			{
-			   ((timePicker.Handler as ITimePickerHandler).PlatformView as Android.Views.View).PerformClick();
+			   ((timePicker.Handler as ITimePickerHandler)?.PlatformView as Android.Views.View)?.PerformClick();
 				 // Set before the Time assignments below so they reach the label and
 				 // DateTimeChanged listeners.
 				 allowTimePickerValue = true;
@@ -307,7 +307,7 @@ namespace ZennoRa.Custom_Controls
                 datePicker.Date = dt;
 				timePicker.Time = new System.TimeSpan(dt.Hour, dt.Minute, dt.Second);
 			}
-			((datePicker.Handler as IDatePickerHandler).PlatformView as Android.Views.View).PerformClick();
+			((datePicker.Handler as IDatePickerHandler)?.PlatformView as Android.Views.View)?.PerformClick();
 		}
 
 		public void GiveFocus(System.DateTime initDateTime)
@@ -321,7 +321,7 @@ namespace ZennoRa.Custom_Controls
 				datePicker.Date = initDateTime;
 				timePicker.Time = new System.TimeSpan(initDateTime.Hour, initDateTime.Minute, initDateTime.Second);
 			}
-			((datePicker.Handler as IDatePickerHandler).PlatformView as Android.Views.View).PerformClick();
+			((datePicker.Handler as IDatePickerHandler)?.PlatformView as Android.Views.View)?.PerformClick();
 		}
 
 

@@ -60,6 +60,15 @@ public class ThumpnailAttachment :
         {
             SetupTabGesture();
         }
+#if !ANDROID
+        else
+        {
+            // No native ImageView to wire without Android: the tap comes through MAUI.
+            TapGestureRecognizer tap = new TapGestureRecognizer();
+            tap.Tapped += Image_Click;
+            GestureRecognizers.Add(tap);
+        }
+#endif
         Source = ImageSource.FromFile(ImageCellSource);
         HeightRequest = imageHeight;
         WidthRequest = imageWidth;

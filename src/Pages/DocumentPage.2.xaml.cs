@@ -53,7 +53,6 @@ public partial class DocumentPage : ContentPage
     public async Task<string> GetCurrentPositionAddress(string fieldName)
     {
         string formattedAddress = String.Empty;
-#if ANDROID
         if (await WebServiceHelper.GpsEnabled())
         {
             if (DataStructure.IsConnected)
@@ -147,7 +146,6 @@ public partial class DocumentPage : ContentPage
         {
             await DisplayAlert(DalrodexResources.PageTitle_Mileage, DalrodexResources.GPSLocationServiceNotEnabled_Err, DalrodexResources.Message_OK);
         }
-#endif
         return formattedAddress;
     }
 

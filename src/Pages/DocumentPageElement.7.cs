@@ -508,6 +508,8 @@ public partial class DocumentPageElement : AbsoluteLayout
         // refuses, the earlier value is put back and the limit is shown formatted.
         if (DocumentExpense.IsAllocation)
         {
+            // The check sums the lines' amounts, so this line counts with its new amount.
+            DocumentExpense.Amount = elementValue;
             if (!AllocationDefinition.UpdateAmountFromId(false))
             {
                 decimalValue.Text = amountFieldBefore;

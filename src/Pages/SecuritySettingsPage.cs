@@ -139,7 +139,7 @@ namespace ZennoRa.Pages
                // instead of the page.
                if (DataStructure.IsConnected)
                {
-                   Navigation.PushAsync(new NewPasswordRequestPage());
+                   Navigation.PushAsync(new ChangePasswordPage());
                }
                else
                {
@@ -308,7 +308,7 @@ namespace ZennoRa.Pages
 
                         if (outErrorCode != 0 && thisSwitch.IsToggled)
                         {
-                            DisplayAlert(DalrodexResources.AppSikkerhedLabel, TouchIdErrorParser(isAvailable), DalrodexResources.Message_OK);
+                            DisplayAlert(DalrodexResources.AppSikkerhedLabel, TouchIdErrorParser(outErrorCode), DalrodexResources.Message_OK);
                             thisSwitch.IsToggled = false;
                         }
                         else

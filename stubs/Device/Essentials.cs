@@ -30,6 +30,28 @@ public static class PhoneState
     public static string ClipboardText;
     public static readonly List<Contact> Contacts = new();
 
+    /// <summary>The address book outlives the app, as on a phone: one line per contact (name, mail, phone).</summary>
+    private static string ContactsFile => Path.Combine(DataFolder, "contacts.txt");
+
+    /// <summary>Adds a contact to the phone's address book ("First Last", mail and phone may be null).</summary>
+    public static void AddContact(string name, string email, string phone, bool keep = true)
+    {
+        Contacts.Add(new Contact(Guid.NewGuid().ToString(), null, name.Split(' ')[0], null, name.Contains(' ') ? name[(name.IndexOf(' ') + 1)..] : null, null,
+            string.IsNullOrEmpty(phone) ? Array.Empty<ContactPhone>() : new[] { new ContactPhone(phone) },
+            string.IsNullOrEmpty(email) ? Array.Empty<ContactEmail>() : new[] { new ContactEmail(email) }, name));
+        if (!keep) return;
+        Directory.CreateDirectory(DataFolder);
+        File.AppendAllLines(ContactsFile, new[] { string.Join('\t', name, email, phone) });
+    }
+
+    /// <summary>The contacts the phone held before the app started.</summary>
+    public static void LoadContacts()
+    {
+        if (!File.Exists(ContactsFile)) return;
+        foreach (var fields in File.ReadAllLines(ContactsFile).Select(l => l.Split('\t')).Where(f => f.Length == 3))
+            AddContact(fields[0], fields[1], fields[2], false);
+    }
+
     public static string DataFolder =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), ".phone");
 }
@@ -55,6 +77,7 @@ public static class Essentials
         Set(typeof(SecureStorage), new PhoneSecureStorage());
         Set(typeof(FileSystem), new PhoneFileSystem());
         Set(typeof(Contacts), new PhoneContacts());
+        PhoneState.LoadContacts();
         Set(typeof(AppActions), AppActions);
     }
 

@@ -38,7 +38,7 @@ public sealed class Phone
     public void Start()
     {
         Ui.Error += e => Note("app error: " + e);
-        TaskScheduler.UnobservedTaskException += (_, e) => { Note("task error: " + e.Exception.InnerException?.Message); e.SetObserved(); };
+        TaskScheduler.UnobservedTaskException += (_, e) => { Note("task error: " + e.Exception.InnerException); e.SetObserved(); };
         // The app's own documents folder exists on a phone; .NET gives no path for a missing one.
         Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? ".", "Documents"));
         TrackHttp();
@@ -53,6 +53,10 @@ public sealed class Phone
             Activity.PerformCreate(null);
             var services = new PhoneServices(application.Services, this);
             var context = new MauiContext(services);
+            // As on a phone, the application has a handler: elements not yet on a page find their animations through it.
+            var appHandler = new PlainApplicationHandler();
+            appHandler.SetMauiContext(context);
+            application.Application.Handler = appHandler;
             Window = (Window)application.Application.CreateWindow(new ActivationState(context));
             var handler = new PlainWindowHandler();
             handler.SetMauiContext(context);
@@ -79,6 +83,7 @@ public sealed class Phone
                 Realize(Window?.Page);
                 EnableAll(Window?.Page);
                 ShowTopPage();
+                Screen.Appear(TopPage(Window?.Page));
             });
         }
         while ((Volatile.Read(ref httpInFlight) > 0 || Ui.Invoke(Busy)) && DateTime.UtcNow < end && SleepTrue(100));
@@ -98,6 +103,43 @@ public sealed class Phone
     public void NewIntent(Android.Content.Intent intent)
     {
         Ui.Invoke(() => Activity.PerformNewIntent(intent));
+        Settle();
+    }
+
+    /// <summary>
+    /// The home button and back to the app, as Android runs it: the activity pauses and stops
+    /// (the window is stopped), then restarts (the window is resumed) and resumes.
+    /// </summary>
+    public void LeaveAndReturn()
+    {
+        Ui.Invoke(() =>
+        {
+            IWindow window = Window;
+            Activity.PerformPause();
+            window.Stopped();
+            window.Resumed();
+            Activity.PerformResume();
+        });
+        Settle();
+    }
+
+    /// <summary>
+    /// A push that came while the app was in the background: Firebase put it in the tray, and the
+    /// user taps it, so Android brings the app back with the push's data as the intent's extras.
+    /// </summary>
+    public void TapNotification(IDictionary<string, string> data)
+    {
+        var intent = new Android.Content.Intent("android.intent.action.MAIN");
+        foreach (var pair in data) intent.PutExtra(pair.Key, pair.Value);
+        Ui.Invoke(() =>
+        {
+            IWindow window = Window;
+            Activity.PerformPause();
+            window.Stopped();
+            Activity.PerformNewIntent(intent);
+            window.Resumed();
+            Activity.PerformResume();
+        });
         Settle();
     }
 
@@ -209,6 +251,15 @@ public sealed class Phone
         var prefix = new HarmonyMethod(typeof(Phone).GetMethod(nameof(PermissionPrefix), BindingFlags.Static | BindingFlags.NonPublic));
         foreach (var name in new[] { "CheckStatusAsync", "RequestAsync" })
             harmony.Patch(typeof(Permissions.BasePlatformPermission).GetMethod(name), prefix: prefix);
+        // A picked or captured file opens from the phone's storage (the reference build throws).
+        harmony.Patch(typeof(FileBase).GetMethod("PlatformOpenReadAsync", BindingFlags.Instance | BindingFlags.NonPublic),
+            prefix: new HarmonyMethod(typeof(Phone).GetMethod(nameof(OpenReadPrefix), BindingFlags.Static | BindingFlags.NonPublic)));
+    }
+
+    private static bool OpenReadPrefix(FileBase __instance, ref Task<Stream> __result)
+    {
+        __result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath));
+        return false;
     }
 
     private static bool PermissionPrefix(ref Task<PermissionStatus> __result)
@@ -228,6 +279,12 @@ public sealed class Phone
         public void OnError(Exception error) { }
 
         public void OnNext(T value) => next(value);
+    }
+
+    /// <summary>An application handler with no native application behind it.</summary>
+    private sealed class PlainApplicationHandler : ApplicationHandler
+    {
+        protected override object CreatePlatformElement() => new object();
     }
 
     /// <summary>A window handler with no native window behind it.</summary>

@@ -14,19 +14,23 @@ public static class Program
   tap TEXT                  tap a button, label, image, tap area, toolbar item or list row
   type FIELD TEXT           type into the field with that placeholder, or the first field after that label
   enter FIELD               the keyboard's Enter/Done key on a field
-  pick FIELD VALUE          choose in a picker; dates as 2026-12-01, times as 14:30
+  pick FIELD VALUE          choose in a picker; dates as 2026-12-01, times as 14:30, date and time as ""2026-12-01 14:30""
   toggle TEXT               flip the switch/check box after TEXT (or TEXT itself)
   swipe TEXT ACTION         run a row's swipe action (e.g. swipe ""Taxi"" Delete)
   drag TEXT ONTO            drag an item and drop it onto another
   slide TEXT                slide a slider (slide to submit) all the way
+  refresh                   pull the list on the page down to refresh it
   back                      the phone's back button
+  home                      the home button, then back to the app (it stops and resumes)
   answer BUTTON             answer the dialog on top (for a prompt: the text typed, or its OK button)
   photo FILE                the picture the camera (or gallery) gives next
   file FILE                 the file the file picker gives next
   share FILE                share a file into the app (an Android SEND intent)
   shortcut ID               pick one of the app's launcher shortcuts (e.g. quickimage)
+  intent ACTION             an Android intent with that action to the running app (e.g. ACTION_XE_APP_ACTION)
   push KEY=VALUE ...        a push message to the app's Firebase service
-  contact NAME EMAIL PHONE  add a contact to the phone's address book
+  notification KEY=VALUE .. a push that came while the app was in the background, tapped in the tray
+  contact NAME EMAIL PHONE  add a contact to the phone's address book (kept; the app reads it at its next start)
   location LAT LNG | gps on|off | network wifi|cellular|none | fingerprint yes|no|none | permissions granted|denied
   wait SECONDS | log | help | quit";
 
@@ -93,18 +97,19 @@ public sealed class Device
                 "toggle" => OnScreen(items => Toggle(items, Arg(1))),
                 "swipe" => OnScreen(items => Find(items, Arg(1)) is { } item && ZennoRa.Phone.Screen.Swipe(item, Arg(2))),
                 "drag" => OnScreen(items => Find(items, Arg(1)) is { } from && Find(items, Arg(2)) is { } onto && ZennoRa.Phone.Screen.Drag(from, onto)),
+                "refresh" => phone.Ui.Invoke(() => ZennoRa.Phone.Screen.Refresh(Phone.TopPage(phone.Window?.Page))),
                 "slide" => OnScreen(items => Find(items, Arg(1)) is { } item && ZennoRa.Phone.Screen.Slide(item)),
                 "back" => Do(() => phone.Ui.Invoke(() => phone.Activity.OnBackPressed())),
+                "home" => Do(() => phone.LeaveAndReturn()),
                 "answer" => Answer(string.Join(" ", words.Skip(1))),
                 "photo" => Do(() => PhoneState.NextPhotos.Enqueue(Existing(Arg(1)))),
                 "file" => Do(() => PhoneState.NextFiles.Enqueue(Existing(Arg(1)))),
                 "share" => Share(Existing(Arg(1))),
                 "shortcut" => phone.Ui.Invoke(() => Essentials.AppActions.Activate(Arg(1))),
+                "intent" => Do(() => phone.NewIntent(new Android.Content.Intent(Arg(1)))),
                 "push" => Do(() => phone.Push(words.Skip(1).Select(w => w.Split('=', 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : ""))),
-                "contact" => Do(() => PhoneState.Contacts.Add(new Microsoft.Maui.ApplicationModel.Communication.Contact(
-                    Guid.NewGuid().ToString(), null, Arg(1).Split(' ')[0], null, Arg(1).Contains(' ') ? Arg(1)[(Arg(1).IndexOf(' ') + 1)..] : null, null,
-                    words.Count > 3 ? new[] { new Microsoft.Maui.ApplicationModel.Communication.ContactPhone(Arg(3)) } : Array.Empty<Microsoft.Maui.ApplicationModel.Communication.ContactPhone>(),
-                    words.Count > 2 ? new[] { new Microsoft.Maui.ApplicationModel.Communication.ContactEmail(Arg(2)) } : Array.Empty<Microsoft.Maui.ApplicationModel.Communication.ContactEmail>(), Arg(1)))),
+                "notification" => Do(() => phone.TapNotification(words.Skip(1).Select(w => w.Split('=', 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : ""))),
+                "contact" => Do(() => PhoneState.AddContact(Arg(1), words.Count > 2 ? Arg(2) : null, words.Count > 3 ? Arg(3) : null)),
                 "location" => Do(() => PhoneState.Location = new Microsoft.Maui.Devices.Sensors.Location(
                     double.Parse(Arg(1), CultureInfo.InvariantCulture), double.Parse(Arg(2), CultureInfo.InvariantCulture)) { Timestamp = DateTimeOffset.UtcNow }),
                 "gps" => Do(() => PhoneState.GpsOn = Arg(1) == "on"),
@@ -112,6 +117,7 @@ public sealed class Device
                 "fingerprint" => Do(() =>
                 {
                     Plugin.Fingerprint.FingerprintSensor.IsAvailable = Arg(1) != "none";
+                    AndroidX.Core.Hardware.Fingerprint.FingerprintManagerCompat.DeviceHasEnrolledFingerprints = Arg(1) != "none";
                     Plugin.Fingerprint.FingerprintSensor.Authenticates = Arg(1) == "yes";
                 }),
                 "permissions" => Do(() => Phone.PermissionAnswer = Arg(1) == "denied" ? PermissionStatus.Denied : PermissionStatus.Granted),

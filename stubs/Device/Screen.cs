@@ -33,6 +33,23 @@ public sealed class Screen
     private static readonly ConditionalWeakTable<object, View> CollectionViews = new();
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
+    private static readonly ConditionalWeakTable<Cell, object> Appeared = new();
+
+    /// <summary>
+    /// Raises the appearing events of the list rows now on the screen, once a row, as the
+    /// platform's list does when it shows a cell (the cell's OnAppearing, the list's ItemAppearing).
+    /// </summary>
+    public static void Appear(Page page)
+    {
+        foreach (var row in Read(page).Select(i => i.Row).Where(r => r?.Cell != null && r.List is ListView).Distinct().ToList())
+        {
+            if (Appeared.TryGetValue(row.Cell, out _)) continue;
+            Appeared.Add(row.Cell, null);
+            row.Cell.SendAppearing();
+            ((ListView)row.List).SendCellAppearing(row.Cell);
+        }
+    }
+
     /// <summary>Everything that is shown on the page, in reading order.</summary>
     public static List<Item> Read(Page page)
     {
@@ -78,7 +95,7 @@ public sealed class Screen
         if (line != null)
             items.Add(new Item { Element = element, Text = TextOf(element), Line = (Tappable(element) ? "*" : "") + line, Row = row });
         else if (Tappable(element) && element is View && !HasText(element))
-            items.Add(new Item { Element = element, Text = null, Line = "*(tap area)", Row = row });
+            items.Add(new Item { Element = element, Text = AreaImage(element), Line = AreaImage(element) is { } image ? $"*(tap area {image})" : "*(tap area)", Row = row });
 
         switch (element)
         {
@@ -90,8 +107,7 @@ public sealed class Screen
                 return;
             case SwipeView swipe:
                 Walk(swipe.Content, items, row);
-                var actions = swipe.LeftItems.Concat(swipe.RightItems).Concat(swipe.TopItems).Concat(swipe.BottomItems)
-                    .Select(i => (i as SwipeItem)?.Text).Where(t => t != null).ToList();
+                var actions = SwipeActions(swipe).Select(a => a.Text).ToList();
                 if (actions.Count > 0)
                     items.Add(new Item { Element = swipe, Line = $"(swipe: {string.Join(", ", actions)})", Row = row });
                 return;
@@ -131,7 +147,7 @@ public sealed class Screen
                     items.Add(new Item { Element = cell, Text = switchCell.Text, Line = $"{switchCell.Text} <{(switchCell.On ? "on" : "off")}>", Row = row });
                     break;
             }
-            if (items.Count == before)
+            if (items.Count == before && cell is not ViewCell { View.IsVisible: false })
                 items.Add(new Item { Element = cell, Text = cell.BindingContext?.ToString(), Line = cell.BindingContext?.ToString(), Row = row });
             if (cell.ContextActions.Count > 0)
                 items.Add(new Item { Element = cell, Line = $"(swipe: {string.Join(", ", cell.ContextActions.Select(a => a.Text))})", Row = row });
@@ -232,6 +248,17 @@ public sealed class Screen
         _ => element.AutomationId,
     };
 
+    /// <summary>The file of the first image inside a tap area (e.g. the burger icon), so it can be tapped by it.</summary>
+    private static string ImageIn(Element element) =>
+        Children(element).Select(c => c is Image { IsVisible: true } i ? Source(i.Source) : c is View ? ImageIn(c) : null).FirstOrDefault(s => !string.IsNullOrEmpty(s));
+
+    /// <summary>
+    /// The picture a finger sees on an empty tap area: one inside it, else the one it is laid over
+    /// (a picture in the same layout, when that layout shows no text).
+    /// </summary>
+    private static string AreaImage(Element element) =>
+        ImageIn(element) ?? (element.Parent is Layout layout && !HasText(layout) ? ImageIn(layout) : null);
+
     private static bool HasText(Element element) =>
         element is View view && Children(view).Any(c => Describe(c) != null || HasText(c));
 
@@ -308,11 +335,13 @@ public sealed class Screen
     {
         if (element is not View view || element.Parent is not (AbsoluteLayout or Grid) || element.Parent is not Layout layout) return null;
         var areas = layout.Children.OfType<View>().Where(v => v != view && v.IsVisible && v.IsEnabled && Tappable(v) && !HasText(v)).ToList();
-        if (areas.Count <= 1 || layout is not AbsoluteLayout) return areas.FirstOrDefault();
+        if (areas.Count == 0 || layout is not AbsoluteLayout) return areas.FirstOrDefault();
         var bounds = AbsoluteLayout.GetLayoutBounds(view);
         var centre = new Point(bounds.X + Math.Max(bounds.Width, 0) / 2, bounds.Y + Math.Max(bounds.Height, 0) / 2);
+        // An area beside the element (not over its centre) takes the touch only when nothing around the element has a tap of its own.
         return areas.FirstOrDefault(a => AbsoluteLayout.GetLayoutBounds(a) is var r && centre.X >= r.X && centre.Y >= r.Y
-            && (r.Width < 0 || centre.X <= r.X + r.Width) && (r.Height < 0 || centre.Y <= r.Y + r.Height)) ?? areas[0];
+            && (r.Width < 0 || centre.X <= r.X + r.Width) && (r.Height < 0 || centre.Y <= r.Y + r.Height))
+            ?? (Ancestors(layout).OfType<View>().Any(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) ? null : areas[0]);
     }
 
     private static void SendTapped(TapGestureRecognizer tap, View view)
@@ -363,6 +392,9 @@ public sealed class Screen
         if (field != null) return field;
         var label = Find(items, name, i => !IsField(i));
         if (label == null) return null;
+        // A label laid over the one field of its own layout (a placeholder text) names that field.
+        var own = items.Where(i => IsField(i) && i.Element.Parent == label.Element.Parent).ToList();
+        if (own.Count == 1 && items.IndexOf(own[0]) < items.IndexOf(label)) return own[0];
         return items.Skip(items.IndexOf(label) + 1).FirstOrDefault(IsField);
     }
 
@@ -405,11 +437,10 @@ public sealed class Screen
         {
             if (element is SwipeView swipe)
             {
-                var swipeItem = swipe.LeftItems.Concat(swipe.RightItems).Concat(swipe.TopItems).Concat(swipe.BottomItems)
-                    .OfType<SwipeItem>().FirstOrDefault(s => string.Equals(s.Text, action, StringComparison.OrdinalIgnoreCase));
+                var swipeItem = SwipeActions(swipe).FirstOrDefault(a => string.Equals(a.Text, action, StringComparison.OrdinalIgnoreCase)).Item;
                 if (swipeItem != null)
                 {
-                    ((Microsoft.Maui.Controls.ISwipeItem)swipeItem).OnInvoked();
+                    swipeItem.OnInvoked();
                     return true;
                 }
             }
@@ -421,6 +452,47 @@ public sealed class Screen
         return true;
     }
 
+    /// <summary>The swipe actions a finger can reveal on a row: visible swipe items, by their text or the text their view shows.</summary>
+    private static IEnumerable<(string Text, Microsoft.Maui.Controls.ISwipeItem Item)> SwipeActions(SwipeView swipe) =>
+        swipe.LeftItems.Concat(swipe.RightItems).Concat(swipe.TopItems).Concat(swipe.BottomItems)
+            .Select(i => i switch
+            {
+                SwipeItem { IsVisible: true } s => (s.Text, (Microsoft.Maui.Controls.ISwipeItem)s),
+                SwipeItemView { IsVisible: true } v => (FirstText(v), v),
+                _ => (null, null),
+            })
+            .Where(a => a.Item1 != null);
+
+    private static string FirstText(Element element)
+    {
+        var items = new List<Item>();
+        Walk(element, items, null);
+        return items.Select(i => i.Text).FirstOrDefault(t => !string.IsNullOrWhiteSpace(t));
+    }
+
+    /// <summary>Pulls a list down to refresh it: the first list with pull-to-refresh on the page (a RefreshView or a ListView).</summary>
+    public static bool Refresh(Page page)
+    {
+        var list = new List<Element>();
+        void Collect(Element element)
+        {
+            if (element is VisualElement { IsVisible: false }) return;
+            if (element is RefreshView { IsEnabled: true } or ListView { IsPullToRefreshEnabled: true }) list.Add(element);
+            foreach (var child in Children(element)) Collect(child);
+        }
+        if (page != null) Collect(page);
+        switch (list.FirstOrDefault())
+        {
+            case RefreshView refresh:
+                refresh.IsRefreshing = true;
+                return true;
+            case ListView listView:
+                ((IListViewController)listView).SendRefreshing();
+                return true;
+        }
+        return false;
+    }
+
     /// <summary>Drags an item onto another, as the drag and drop gestures raise it.</summary>
     public static bool Drag(Item from, Item onto)
     {
@@ -429,7 +501,7 @@ public sealed class Screen
         if (dragView == null || dropView == null) return false;
         var drag = dragView.GestureRecognizers.OfType<DragGestureRecognizer>().First();
         var drop = dropView.GestureRecognizers.OfType<DropGestureRecognizer>().First();
-        var starting = (DragStartingEventArgs)Invoke(drag, "SendDragStarting", dragView);
+        var starting = (DragStartingEventArgs)Invoke(drag, "SendDragStarting", dragView, null, null);
         if (starting == null || starting.Cancel) return false;
         var data = starting.Data;
         Invoke(drop, "SendDragOver", new DragEventArgs(data));
@@ -442,6 +514,14 @@ public sealed class Screen
     /// <summary>Slides a pan area (a slider to submit) all the way to the right.</summary>
     public static bool Slide(Item item)
     {
+        // A slider (slide to submit) with its caption beside it: the thumb is dragged to the end.
+        if ((item.Element as Slider ?? (item.Element.Parent as Layout)?.Children.OfType<Slider>().FirstOrDefault()) is { } slider)
+        {
+            ((ISlider)slider).DragStarted();
+            slider.Value = slider.Maximum;
+            ((ISlider)slider).DragCompleted();
+            return true;
+        }
         var view = Ancestors(item.Element).OfType<View>().FirstOrDefault(v => v.GestureRecognizers.OfType<PanGestureRecognizer>().Any());
         if (view == null) return false;
         var pan = view.GestureRecognizers.OfType<PanGestureRecognizer>().First();
@@ -476,6 +556,13 @@ public sealed class Screen
         if (field == null)
         {
             var label = Find(items, name, i => !IsPicker(i));
+            // A field that shows a label over hidden pickers (their dialogs open on a tap; a date dialog may be
+            // followed by a time dialog: "2026-12-01 14:30").
+            var hidden = Ancestors(label?.Element).Skip(1).Take(3).OfType<Layout>().Select(l => ((IVisualTreeElement)l).GetVisualTreeDescendants().OfType<VisualElement>()
+                .Where(c => c is DatePicker or TimePicker && !c.IsVisible).ToList()).FirstOrDefault(p => p.Count > 0);
+            if (hidden != null)
+                return value.Split(' ', StringSplitOptions.RemoveEmptyEntries).All(part => hidden.FirstOrDefault(c => part.Contains(':') ? c is TimePicker : c is DatePicker) is Element picker
+                    && Pick(new List<Item> { new() { Element = picker, Text = "" } }, "", part));
             field = label == null ? null : items.Skip(items.IndexOf(label) + 1).FirstOrDefault(IsPicker);
         }
         switch (field?.Element)

@@ -206,7 +206,7 @@ public static class AuthApi
             }
             catch (Exception)
             {
-                return null;
+                // Not a JWT after all (e.g. a user name with two dots): the text is the user name.
             }
         }
         var user = state.FindUser(name, demo);

@@ -1,0 +1,160 @@
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using ZennoRa.StubServer;
+using ZennoRa.Tests.Support;
+
+namespace ZennoRa.Tests;
+
+/// <summary>Login and security (J1-J8), from the app's start on the device.</summary>
+public class LoginJobTests
+{
+    private const string UserTag = "17AD8F65-4E24-4964-B17A-AEAAA4B660A7";
+
+    /// <summary>The commands that open App security from the start page.</summary>
+    private static readonly string[] OpenAppSecurity = { "tap burgermenuaction.png", "tap \"App security\"" };
+
+    private static IEnumerable<string> Pin(string digits) => digits.Select(d => "tap " + d);
+
+    /// <summary>The screen after each "show", in order.</summary>
+    private static string[] Screens(string output) => output.Split("> show").Skip(1).ToArray();
+
+    private static ServerState State(ServerStandIn server) => server.App.Services.GetRequiredService<ServerState>();
+
+    [Fact]
+    public async Task LoggingInShowsTheCompanyAndTheStartPage()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Append("show"));
+
+        Assert.Contains("== LoginPage ==", output);
+        var screen = PhoneRun.After(output, "show");
+        Assert.Contains("== StartPage ==", screen);
+        Assert.Contains("Alpine Consulting GmbH", screen);
+        Assert.Contains("Anna Berger", screen);
+    }
+
+    [Fact]
+    public async Task AWrongPasswordShowsTheServersMessageAndStaysOnTheLoginPage()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var output = PhoneRun.Run(server.Url, new[] { $"type \"User name\" {PhoneRun.User}", "type Password wrong", "tap \"Sign in\"", "show" });
+
+        var screen = PhoneRun.After(output, "show");
+        Assert.Contains("== LoginPage ==", screen);
+        Assert.Contains("No user exists", output);
+    }
+
+    /// <summary>The login reply: a refusal shows the server's message, several companies are offered to choose from.</summary>
+    [Fact]
+    public async Task TheLoginReplyGivesEachRefusalItsMessageAndOffersEveryCompany()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var output = PhoneRun.Run(server.Url, new[]
+        {
+            "type \"User name\" otto.gruber@alpine-consult.example", "type Password Gruber-2026", "tap \"Sign in\"", "answer OK",
+            "type \"User name\" max.neu@alpine-consult.example", "type Password NoCompany-1", "tap \"Sign in\"", "answer OK",
+            $"type \"User name\" {PhoneRun.User}", $"type Password {PhoneRun.Password}", "tap \"Sign in\"", "show",
+        });
+
+        Assert.Contains("The user is not authorized for APP use", output);
+        Assert.Contains("No companies are registered for this login", output);
+        var screen = PhoneRun.After(output, "show");
+        Assert.Contains("== CompanyListSelectionPage ==", screen);
+        Assert.Contains("Alpine Consulting GmbH", screen);
+        Assert.Contains("Harbourside Traders Pty Ltd", screen);
+        Assert.Contains("Jonas Keller", screen);
+    }
+
+    /// <summary>J3 and issue 11: logging in registers the phone for pushes, logging out removes it.</summary>
+    [Fact]
+    public async Task LoggingOutRemovesThePushInstallationThatLoggingInRegistered()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+        var home = Directory.CreateTempSubdirectory("zennora-phone").FullName;
+
+        PhoneRun.Run(server.Url, PhoneRun.LogIn, home);
+        Assert.Contains(UserTag, await server.Peek("/_stub/installations"));
+
+        var output = PhoneRun.Run(server.Url, new[] { "answer Later", "answer No", "tap burgermenuaction.png", "tap \"Sign out\"", "show" }, home);
+
+        Assert.Contains("== LoginPage ==", PhoneRun.After(output, "show"));
+        Assert.Equal("[]", await server.Peek("/_stub/installations"));
+    }
+
+    /// <summary>J4: the reset link on the login page.</summary>
+    [Fact]
+    public async Task RequestingANewPasswordMailsOneAndReturnsToTheLoginPage()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var output = PhoneRun.Run(server.Url, new[]
+        {
+            "tap \"Reset password\"", $"type \"User name\" {PhoneRun.User}", "tap \"Request new password\"", "answer Yes", "answer OK", "wait 3", "show",
+        });
+
+        Assert.Contains("A new password has been sent to your email address", output);
+        Assert.Contains("== LoginPage ==", PhoneRun.After(output, "show"));
+        var mail = Assert.Single(State(server).Outbox);
+        Assert.Equal(PhoneRun.User, mail.UserName);
+        Assert.Equal(State(server).FindUser(PhoneRun.User, null).Password, mail.Password);
+    }
+
+    /// <summary>J5: App security, Password.</summary>
+    [Fact]
+    public async Task ChangingThePasswordInAppSecurityChangesItOnTheServer()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(OpenAppSecurity).Concat(new[]
+        {
+            "tap Password", $"type \"Current password\" {PhoneRun.Password}", "type \"New password\" Summit#2027",
+            "type \"Repeat new password\" Summit#2027", "tap Change", "answer OK", "show",
+        }));
+
+        Assert.Contains("Your password has been changed", output);
+        Assert.Contains("== SecuritySettingsPage ==", PhoneRun.After(output, "show"));
+        Assert.Equal("Summit#2027", State(server).FindUser(PhoneRun.User, null).Password);
+    }
+
+    /// <summary>
+    /// J6-J8: a PIN set, changed, turned off and set again, with fingerprint unlock; after a
+    /// restart (the settings file read back) the fingerprint unlocks, after a resume the PIN,
+    /// and too many wrong PINs sign the user out.
+    /// </summary>
+    [Fact]
+    public async Task APinAndAFingerprintGuardTheAppUntilTooManyWrongTries()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+        var home = Directory.CreateTempSubdirectory("zennora-phone").FullName;
+
+        var setup = Screens(PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(OpenAppSecurity)
+            .Append("toggle \"PIN code\"").Concat(Pin("12341234"))
+            .Append("tap \"Change PIN code\"").Concat(Pin("123456785678"))
+            .Append("toggle \"PIN code\"").Concat(Pin("5678")).Append("show")
+            .Append("toggle \"PIN code\"").Concat(Pin("24682468"))
+            .Concat(new[] { "fingerprint yes", "toggle \"Biometric unlock\"", "show" }), home));
+
+        Assert.Contains("PIN code\n*<off>", setup[0]);
+        Assert.Contains("PIN code\n*<on>", setup[1]);
+        Assert.Contains("Biometric unlock\n*<on>", setup[1]);
+
+        var unlock = Screens(PhoneRun.Run(server.Url, new[]
+        {
+            "show", "fingerprint no", "tap biometric_unlock_darkblue.png", "show", "fingerprint yes", "tap biometric_unlock_darkblue.png", "show",
+            "fingerprint no", "home", "wait 2", "show",
+        }.Concat(Pin("2468")).Append("show").Concat(new[] { "home", "wait 2" })
+            .Concat(Pin("99999999999999999999")).Concat(new[] { "answer OK", "wait 4", "show" }), home));
+
+        Assert.Contains("== PinCodePage ==", unlock[0]);
+        Assert.Contains("== PinCodePage ==", unlock[1]);
+        Assert.Contains("== StartPage ==", unlock[2]);
+        Assert.Contains("== PinCodePage ==", unlock[3]);
+        Assert.Contains("== StartPage ==", unlock[4]);
+        Assert.Contains("There are no more attempts left", unlock[4]);
+        Assert.Contains("== LoginPage ==", unlock[5]);
+        Assert.DoesNotContain("UserPinCode=\"2468\"", File.ReadAllText(Path.Combine(home, "Documents", "DalrodexRegEntries.xml")));
+    }
+}
