@@ -16,7 +16,7 @@ public static class PhoneRun
     public static readonly string[] LogIn =
     {
         $"type \"User name\" {User}", $"type Password {Password}", "tap \"Sign in\"", "tap \"Alpine Consulting GmbH\"",
-        "answer No", "answer Later",
+        "answer Later", "answer No",
     };
 
     /// <summary>Runs the commands on a fresh phone (or in the given home folder) and returns all it printed.</summary>
