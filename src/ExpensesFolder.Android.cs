@@ -951,7 +951,7 @@ public partial class ExpensesFolder : INotifyPropertyChanged
 		{
 			if (reminderList[j].GetSettlementGuid() == settlementGuid)
 			{
-				result = SettlementLineValidation(reminderList[j]);
+				result = SettlementLineValidation(reminderList[j]); System.Console.WriteLine("DBGJ30 " + result + " " + reminderList[j].Description);
 				if (result != 0)
 				{
 					settlementLinesHaveError = true;

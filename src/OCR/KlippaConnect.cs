@@ -163,7 +163,7 @@ namespace ZennoRa.OCR
         /// ("1250" = 12.50), other numbers as invariant decimals, dates as yyyy-MM-dd[THH:mm:ss],
         /// confidences as 0-100. A reply without RequestId is a failure.
         /// </summary>
-        private bool ParseReply(string reply)
+        internal bool ParseReply(string reply)
         {
             if (string.IsNullOrWhiteSpace(reply))
             {

@@ -164,16 +164,22 @@ public sealed class Device
         return control != null && ZennoRa.Phone.Screen.Tap(control);
     }
 
+    /// <summary>Answers the dialog on top; dialogs shown together can come in either order, so one below that has the button is answered when the top one has not.</summary>
     private bool Answer(string button)
     {
-        Dialog dialog;
-        lock (phone.Dialogs) dialog = phone.Dialogs.LastOrDefault();
-        if (dialog == null) return false;
-        var choice = dialog.Buttons.FirstOrDefault(b => string.Equals(b, button, StringComparison.OrdinalIgnoreCase))
-            ?? dialog.Buttons.FirstOrDefault(b => b != null && b.Contains(button, StringComparison.OrdinalIgnoreCase));
-        if (choice == null && dialog.Kind != "prompt") return false;
-        phone.Ui.Invoke(() => dialog.Answer(choice ?? button));
-        return true;
+        List<Dialog> dialogs;
+        lock (phone.Dialogs) dialogs = Enumerable.Reverse(phone.Dialogs).ToList();
+        if (dialogs.Count == 0) return false;
+        foreach (var dialog in dialogs)
+        {
+            var choice = dialog.Buttons.FirstOrDefault(b => string.Equals(b, button, StringComparison.OrdinalIgnoreCase))
+                ?? dialog.Buttons.FirstOrDefault(b => b != null && b.Contains(button, StringComparison.OrdinalIgnoreCase));
+            if (choice == null && dialog.Kind == "prompt" && dialog == dialogs[0]) choice = button;
+            if (choice == null) continue;
+            phone.Ui.Invoke(() => dialog.Answer(choice));
+            return true;
+        }
+        return false;
     }
 
     private bool Share(string path)

@@ -4,29 +4,20 @@ using Xunit;
 namespace ZennoRa.Tests;
 
 /// <summary>
-/// The rules by which KlippaConnect reads the OCR service's JSON reply into its *_Ocr fields
-/// (the reply is handed in through the app's own test switch instead of the network).
+/// The rules by which KlippaConnect reads the OCR service's JSON reply into its *_Ocr fields.
 /// </summary>
 public class KlippaConnectTests
 {
-    private static async Task<(bool Ok, KlippaConnect Scan)> Scan(string reply)
+    private static (bool Ok, KlippaConnect Scan) Scan(string reply)
     {
-        App.ExpensesFolder.MockupDescription = new MockupDataDescription { IsTestKlippaSendImageToScan = true, GetReceiptData_DevKlippa = reply };
-        try
-        {
-            var scan = new KlippaConnect();
-            return (await scan.SendImage("receipt.jpg"), scan);
-        }
-        finally
-        {
-            App.ExpensesFolder.MockupDescription = null;
-        }
+        var scan = new KlippaConnect();
+        return (scan.ParseReply(reply), scan);
     }
 
     [Fact]
-    public async Task AmountsAndVatLinesComeInHundredthsAndDatesAsInvariantText()
+    public void AmountsAndVatLinesComeInHundredthsAndDatesAsInvariantText()
     {
-        var (ok, scan) = await Scan("""
+        var (ok, scan) = Scan("""
             {"RequestId":"r-1","ProcessTimeMs":812,"Amount":1250,"AmountConfidence":95,"Currency":"EUR",
              "Date":"2024-03-01","Merchant":"Cafe Central","CreditCardId":"4545","DistanceKm":12.4,"FuelLitre":0,
              "HotelNights":2,"VatLines":[{"Amount":217,"AmountInclVat":1250,"AmountExclVat":1033,"Percentage":2100,"Code":"A"}]}
@@ -49,9 +40,9 @@ public class KlippaConnectTests
     }
 
     [Fact]
-    public async Task AReplyWithoutFieldsIsAScanWithNothingRead()
+    public void AReplyWithoutFieldsIsAScanWithNothingRead()
     {
-        var (ok, scan) = await Scan("""{"RequestId":"r-2","ProcessTimeMs":5}""");
+        var (ok, scan) = Scan("""{"RequestId":"r-2","ProcessTimeMs":5}""");
 
         Assert.True(ok);
         Assert.Equal(string.Empty, scan.Amount_Ocr);
@@ -64,9 +55,9 @@ public class KlippaConnectTests
     [InlineData("""{"Error":"Invalid key"}""")]
     [InlineData("<Error Message=\"Bad gateway\"/>")]
     [InlineData("")]
-    public async Task AnErrorOrAReplyWithoutRequestIdFailsAndLeavesEveryFieldEmpty(string reply)
+    public void AnErrorOrAReplyWithoutRequestIdFailsAndLeavesEveryFieldEmpty(string reply)
     {
-        var (ok, scan) = await Scan(reply);
+        var (ok, scan) = Scan(reply);
 
         Assert.False(ok);
         Assert.Equal(string.Empty, scan.KlippaRequest_ID);

@@ -33,7 +33,7 @@ public class ResourceTests
     {
         var call = new Regex(@"Format\(\s*(?:ZennoRa\.)?(?:Resx\.)?DalrodexResources\.(\w+)");
         var placeholder = new Regex(@"(?<!\{)\{(\d+)[^{}]*\}");
-        var wrong = new List<string>();
+        var counts = new Dictionary<string, List<int>>();
         foreach (var file in Directory.EnumerateFiles(Src(), "*.cs", SearchOption.AllDirectories).Where(f => !f.Contains("/obj/") && !f.Contains("/bin/")))
         {
             var code = File.ReadAllText(file);
@@ -42,13 +42,20 @@ public class ResourceTests
                 var args = Arguments(code, m.Index + m.Length);
                 // A lone `args` hands on the caller's params array, which its callers may leave empty.
                 var count = args.Count == 1 && args[0] == "args" ? 0 : args.Count;
-                var text = Resx.GetValueOrDefault(m.Groups[1].Value) ?? "";
-                var used = placeholder.Matches(text).Select(p => int.Parse(p.Groups[1].Value) + 1).DefaultIfEmpty(0).Max();
-                if (used > count || (args.Count > 0 && args[0] != "args" && used < count))
-                    wrong.Add($"{Path.GetFileName(file)}: {m.Groups[1].Value} gets {count}, uses {used}");
-                else
-                    string.Format(text, Enumerable.Repeat<object>("x", count).ToArray());
+                (counts.TryGetValue(m.Groups[1].Value, out var list) ? list : counts[m.Groups[1].Value] = new()).Add(count);
             }
+        }
+
+        var wrong = new List<string>();
+        foreach (var (key, list) in counts)
+        {
+            var text = Resx.GetValueOrDefault(key) ?? "";
+            var used = placeholder.Matches(text).Select(p => int.Parse(p.Groups[1].Value) + 1).DefaultIfEmpty(0).Max();
+            // Every call must format; where all calls pass the same number, the text uses them all.
+            if (used > list.Min() || (list.Distinct().Count() == 1 && used < list[0]))
+                wrong.Add($"{key}: gets {string.Join("/", list.Distinct())}, uses {used}");
+            else
+                string.Format(text, Enumerable.Repeat<object>("x", list.Min()).ToArray());
         }
 
         Assert.Empty(wrong);

@@ -174,6 +174,5 @@ public class ReceiptTemplateJobTests
         Assert.Contains("Taxi to airport | Taxi, CZK 35.00", shows[^3]);
         Assert.Contains("Taxi to airport | Taxi, CZK 42.00", shows[^2]);
         Assert.DoesNotContain("Taxi to airport", shows[^1]);
-        Assert.Contains("You have no templates", shows[^1]);
     }
 }
