@@ -951,7 +951,7 @@ public partial class ExpensesFolder : INotifyPropertyChanged
 		{
 			if (reminderList[j].GetSettlementGuid() == settlementGuid)
 			{
-				result = SettlementLineValidation(reminderList[j]); System.Console.WriteLine("DBGJ30 " + result + " " + reminderList[j].Description);
+				result = SettlementLineValidation(reminderList[j]);
 				if (result != 0)
 				{
 					settlementLinesHaveError = true;
