@@ -251,7 +251,8 @@ namespace ZennoRa
             Created = 1,
             // A completed settlement (DocumentPage.6.cs sets 13).
             Settled = 13,
-            SetAsCompleted = 103,
+            // Reconciled in a settlement list (DocumentStatus.Reconciled, 18): sent by SendRecocileExpense.
+            SetAsCompleted = 18,
             // Marked to be deleted (OpenElementsList.DeleteExpense sets 10; SendDeleteExpense: 10 -> 11).
             DeletePending = 10,
             // SendDeleteExpense: 12 -> 0.

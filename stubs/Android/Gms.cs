@@ -208,7 +208,10 @@ namespace Android.Gms.Maps
         {
         }
 
-        public void GetMapAsync(IOnMapReadyCallback callback) => callback.OnMapReady(map ??= new GoogleMap());
+        /// <summary>The map this view shows, made on first use.</summary>
+        internal GoogleMap Map => map ??= new GoogleMap();
+
+        public void GetMapAsync(IOnMapReadyCallback callback) => callback.OnMapReady(Map);
     }
 
     /// <summary>Maps screen points to places: here the visible region around the camera.</summary>
@@ -229,10 +232,19 @@ namespace Android.Gms.Maps
         internal readonly List<Polyline> Polylines = new();
 
         // The camera: the centre and the height and width shown, in degrees.
-        private readonly double centerLatitude = 0;
-        private readonly double centerLongitude = 0;
-        private readonly double spanLatitude = 0.01;
-        private readonly double spanLongitude = 0.01;
+        private double centerLatitude = 0;
+        private double centerLongitude = 0;
+        private double spanLatitude = 0.01;
+        private double spanLongitude = 0.01;
+
+        /// <summary>Moves the camera: the centre and the height and width shown, in degrees.</summary>
+        internal void MoveCamera(double latitude, double longitude, double latitudeDegrees, double longitudeDegrees)
+        {
+            centerLatitude = latitude;
+            centerLongitude = longitude;
+            spanLatitude = latitudeDegrees;
+            spanLongitude = longitudeDegrees;
+        }
 
         public event EventHandler<MarkerClickEventArgs> MarkerClick;
 

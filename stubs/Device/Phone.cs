@@ -83,6 +83,7 @@ public sealed class Phone
                 Realize(Window?.Page);
                 EnableAll(Window?.Page);
                 ShowTopPage();
+                ConnectMaps(TopPage(Window?.Page));
                 Screen.Appear(TopPage(Window?.Page));
             });
         }
@@ -219,6 +220,19 @@ public sealed class Phone
     {
         if (page is Shell shell && shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content)
             content.GetOrCreateContent();
+    }
+
+    /// <summary>As the platform does for a shown map, gives each map on the page its handler and native map, and lays it out.</summary>
+    private void ConnectMaps(Page page)
+    {
+        if (page == null) return;
+        foreach (var map in ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<Microsoft.Maui.Controls.Maps.Map>().Where(m => m.Handler == null).ToList())
+        {
+            var handler = new Microsoft.Maui.Maps.Handlers.MapHandler();
+            handler.SetMauiContext(Window.Handler.MauiContext);
+            map.Handler = handler;
+            ((IView)map).Arrange(new Rect(0, 0, map.WidthRequest, map.HeightRequest));
+        }
     }
 
     internal static void EnableAll(Element element)

@@ -19,6 +19,7 @@ public static class Program
   swipe TEXT ACTION         run a row's swipe action (e.g. swipe ""Taxi"" Delete)
   drag TEXT ONTO            drag an item and drop it onto another
   slide TEXT                slide a slider (slide to submit) all the way
+  pan LAT LNG               drag the map on the page until that place is at its centre
   refresh                   pull the list on the page down to refresh it
   back                      the phone's back button
   home                      the home button, then back to the app (it stops and resumes)
@@ -98,6 +99,7 @@ public sealed class Device
                 "swipe" => OnScreen(items => Find(items, Arg(1)) is { } item && ZennoRa.Phone.Screen.Swipe(item, Arg(2))),
                 "drag" => OnScreen(items => Find(items, Arg(1)) is { } from && Find(items, Arg(2)) is { } onto && ZennoRa.Phone.Screen.Drag(from, onto)),
                 "refresh" => phone.Ui.Invoke(() => ZennoRa.Phone.Screen.Refresh(Phone.TopPage(phone.Window?.Page))),
+                "pan" => phone.Ui.Invoke(() => ZennoRa.Phone.Screen.Pan(Phone.TopPage(phone.Window?.Page), double.Parse(Arg(1), CultureInfo.InvariantCulture), double.Parse(Arg(2), CultureInfo.InvariantCulture))),
                 "slide" => OnScreen(items => Find(items, Arg(1)) is { } item && ZennoRa.Phone.Screen.Slide(item)),
                 "back" => Do(() => phone.Ui.Invoke(() => phone.Activity.OnBackPressed())),
                 "home" => Do(() => phone.LeaveAndReturn()),

@@ -512,6 +512,15 @@ public sealed class Screen
     }
 
     /// <summary>Slides a pan area (a slider to submit) all the way to the right.</summary>
+    /// <summary>Drags the map on the page so that the place is at its centre, keeping the zoom.</summary>
+    public static bool Pan(Page page, double latitude, double longitude)
+    {
+        var map = page == null ? null : ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<Microsoft.Maui.Controls.Maps.Map>().FirstOrDefault();
+        if (map?.VisibleRegion == null) return false;
+        map.MoveToRegion(new Microsoft.Maui.Maps.MapSpan(new Location(latitude, longitude), map.VisibleRegion.LatitudeDegrees, map.VisibleRegion.LongitudeDegrees));
+        return true;
+    }
+
     public static bool Slide(Item item)
     {
         // A slider (slide to submit) with its caption beside it: the thumb is dragged to the end.

@@ -1,7 +1,7 @@
 // Stands in for the MAUI maps library (Microsoft.Maui.Maps and Microsoft.Maui.Controls.Maps):
 // Map, Pin, PinType, PinClickedEventArgs, MapType, MapSpan, Distance, IMap, IMapHandler and
-// MapHandler.Mapper. The map is a plain control: it keeps its pins, type and visible region and
-// draws nothing.
+// MapHandler. The map is a plain control: it keeps its pins, type and visible region and draws
+// nothing; its handler, as Android's, puts a native Google MapView behind it and moves its camera.
 using System.Collections.ObjectModel;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -70,10 +70,35 @@ namespace Microsoft.Maui.Maps.Handlers
     {
     }
 
-    public class MapHandler
+    /// <summary>The platform's map handler: a native MapView behind the map, its camera on the map's region.</summary>
+    public class MapHandler : Microsoft.Maui.Handlers.ViewHandler<IMap, Android.Gms.Maps.MapView>, IMapHandler
     {
         /// <summary>The property mapper that a platform's map handler runs for every map.</summary>
         public static IPropertyMapper<IMap, IMapHandler> Mapper = new PropertyMapper<IMap, IMapHandler>(Microsoft.Maui.Handlers.ViewHandler.ViewMapper);
+
+        public static CommandMapper<IMap, IMapHandler> CommandMapper = new(Microsoft.Maui.Handlers.ViewHandler.ViewCommandMapper)
+        {
+            ["MoveToRegion"] = (handler, map, arg) => ((MapHandler)handler).MoveCamera((MapSpan)arg),
+        };
+
+        public MapHandler() : base(Mapper, CommandMapper)
+        {
+        }
+
+        protected override Android.Gms.Maps.MapView CreatePlatformView() => new Android.Gms.Maps.MapView(Android.App.Application.Context);
+
+        protected override void ConnectHandler(Android.Gms.Maps.MapView platformView)
+        {
+            base.ConnectHandler(platformView);
+            MoveCamera(((Microsoft.Maui.Controls.Maps.Map)VirtualView).VisibleRegion);
+        }
+
+        /// <summary>Moves the native camera; once it stops, the map is told the region it shows.</summary>
+        private void MoveCamera(MapSpan span)
+        {
+            PlatformView.Map.MoveCamera(span.Center.Latitude, span.Center.Longitude, span.LatitudeDegrees, span.LongitudeDegrees);
+            ((Microsoft.Maui.Controls.Maps.Map)VirtualView).SetVisibleRegion(span);
+        }
     }
 }
 
@@ -143,7 +168,16 @@ namespace Microsoft.Maui.Controls.Maps
         /// <summary>The region the map shows.</summary>
         public MapSpan VisibleRegion { get; private set; }
 
+        /// <summary>Moves the map to the region: through the native map once the map has a handler.</summary>
         public void MoveToRegion(MapSpan mapSpan)
+        {
+            if (Handler != null)
+                Handler.Invoke(nameof(MoveToRegion), mapSpan);
+            else
+                SetVisibleRegion(mapSpan);
+        }
+
+        internal void SetVisibleRegion(MapSpan mapSpan)
         {
             VisibleRegion = mapSpan;
             OnPropertyChanged(nameof(VisibleRegion));

@@ -57,6 +57,23 @@ public class MileageJobTests
     }
 
     [Fact]
+    public async Task ALocationSetFromTheMapTakesTheAddressAtTheMapsCentre()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(NewMileageAtGraz).Concat(new[]
+        {
+            "tap To", "tap \"Set location from map\"", "wait 2", "show map", "pan 48.21036 16.36542", "wait 2", "tap Done", "wait 1", "show",
+        }));
+
+        Assert.Contains("Hauptplatz 1, 8010 Graz, Austria", PhoneRun.After(output, "show map"));
+        var screen = PhoneRun.After(output, "show");
+        Assert.Contains("== DocumentPage ==", screen);
+        Assert.Contains("Herrengasse 14", screen);
+        Assert.DoesNotContain("could not be retrieved", output);
+    }
+
+    [Fact]
     public async Task TheHomeAddressIsSetFromTheBurgerMenu()
     {
         await using var server = await ServerStandIn.StartAsync();

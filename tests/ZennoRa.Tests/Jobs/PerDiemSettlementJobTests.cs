@@ -109,6 +109,32 @@ public class PerDiemSettlementJobTests
         Assert.Null(documents.Elements("Receipt").Single(r => (string)r.Attribute("Description") == "Parking").Attribute("SettlementId"));
     }
 
+    /// <summary>A long comment line: the commands after it are made only once the phone has read it.</summary>
+    private static readonly string Barrier = "#" + new string(' ', 1 << 20);
+
+    [Fact]
+    public async Task J29_ALineOfAnApprovedSettlementIsReconciledOnTheServer()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        IEnumerable<string> Commands()
+        {
+            foreach (var command in PhoneRun.LogIn.Concat(NewSettlement).Concat(NewSettlementExpense)) yield return command;
+            foreach (var command in new[] { "slide Submit", "answer Yes", "answer \"Submit without attachments\"", "wait 3", Barrier }) yield return command;
+            // The approver approves the settlement once the phone has sent it.
+            var id = (string)Documents(server).Result.Elements("Settlement").Single().Attribute("Id");
+            server.Client.PostAsync($"{server.Url}/_stub/documents/{id}/status?historyStatus=2", null).Result.EnsureSuccessStatusCode();
+            foreach (var command in new[] { "answer OK", "tap HISTORY", "refresh", "tap \"Munich trip\"", "wait 2", "tap Total:", "tap (1)", "swipe Parking Check", "wait 2", "show" })
+                yield return command;
+        }
+
+        var output = PhoneRun.Run(server.Url, Commands());
+
+        Assert.Contains("Uncheck", PhoneRun.After(output, "show"));
+        var line = (await Documents(server)).Elements("Receipt").Single(r => (string)r.Attribute("Description") == "Parking");
+        Assert.Equal("1", (string)line.Attribute("Reconciled"));
+    }
+
     [Fact]
     public async Task J30_ACompletedSettlementIsHeldAsSentWithItsLines()
     {
