@@ -3,9 +3,6 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using ZennoRa.StubServer;
 
@@ -33,10 +30,8 @@ public class ServerTests
 
         public static async Task<Running> StartAsync()
         {
-            var app = StubServerHost.Create(new[] { "--urls", "http://127.0.0.1:0" });
-            await app.StartAsync();
-            string address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
-            return new Running { App = app, Client = new HttpClient(), BaseUrl = address.TrimEnd('/') };
+            var server = await Support.ServerStandIn.StartAsync();
+            return new Running { App = server.App, Client = new HttpClient(), BaseUrl = server.Url };
         }
 
         public async Task<XElement> PostXml(string path, string body, string token = null)

@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Reflection;
-using System.Text;
 using System.Xml.Linq;
 using Xunit;
 using ZennoRa.Tests.Support;
@@ -20,72 +17,18 @@ public class ListJobTests
     private const string JonasTrain = "cd223ab9-fa43-49fe-ada4-97a5289b53bf";
     private const string Parking = "46abfed4-4245-4c0c-942a-6b346f6e6bd0";
 
-    /// <summary>Logs in and chooses Alpine; the start-up questions come historic data first, then the company-less documents.</summary>
-    private static readonly string[] SignIn =
-    {
-        $"type \"User name\" {PhoneRun.User}", $"type Password {PhoneRun.Password}", "tap \"Sign in\"", "tap \"Alpine Consulting GmbH\"",
-        "answer Later", "answer No",
-    };
-
     /// <summary>The screen after the n-th "show" (0 = the first).</summary>
     private static string Shown(string output, int n) => output.Split("> show")[n + 1];
 
     private static async Task<XElement> Document(ServerStandIn server, string id) =>
         XElement.Parse(await server.Peek("/_stub/documents")).Elements().Single(e => (string)e.Attribute("Id") == id);
 
-    /// <summary>
-    /// Runs the phone like PhoneRun.Run, but a step that is an action runs once every command
-    /// before it is done (the back office changing the server's state while the app is open).
-    /// </summary>
-    private static async Task<string> RunWithPauses(string serverUrl, IEnumerable<object> steps)
-    {
-        var program = typeof(PhoneRun).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "PhoneProgram").Value;
-        var start = new ProcessStartInfo("dotnet", program) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.Environment["HOME"] = Directory.CreateTempSubdirectory("zennora-phone").FullName;
-        start.Environment["ZENNORA_SERVER_URL"] = serverUrl;
-        using var process = Process.Start(start);
-        var output = new StringBuilder();
-        void Add(object _, DataReceivedEventArgs e)
-        {
-            if (e.Data != null) lock (output) output.AppendLine(e.Data);
-        }
-        process.OutputDataReceived += Add;
-        process.ErrorDataReceived += Add;
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        var pauses = 0;
-        foreach (var step in steps)
-        {
-            if (step is Func<Task> action)
-            {
-                // The device echoes a command when it reads it, so its echo means all before it are done.
-                var marker = $"wait 0.00{++pauses}";
-                process.StandardInput.WriteLine(marker);
-                process.StandardInput.Flush();
-                var until = DateTime.UtcNow.AddMinutes(3);
-                while (!output.ToString().Contains("> " + marker) && !process.HasExited && DateTime.UtcNow < until)
-                    await Task.Delay(100);
-                await action();
-            }
-            else
-            {
-                process.StandardInput.WriteLine((string)step);
-            }
-        }
-        process.StandardInput.WriteLine("quit");
-        process.StandardInput.Close();
-        if (!process.WaitForExit(TimeSpan.FromMinutes(5)))
-            process.Kill(true);
-        process.WaitForExit();
-        lock (output) return output.ToString();
-    }
-
     [Fact]
     public async Task SwitchingToTheOtherCompanyAndToADelegatesCompanyShowsTheirDocuments()
     {
         await using var server = await ServerStandIn.StartAsync();
 
-        var output = PhoneRun.Run(server.Url, SignIn.Concat(new[]
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(new[]
         {
             "tap \"Alpine Consulting GmbH\"", "tap Harbourside", "tap HISTORY", "show",
             "tap \"Harbourside Traders Pty Ltd\"", "tap \"Jonas Keller\"", "tap OPEN", "show",
@@ -106,7 +49,7 @@ public class ListJobTests
     {
         await using var server = await ServerStandIn.StartAsync();
 
-        var output = PhoneRun.Run(server.Url, SignIn.Concat(new[]
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(new[]
         {
             "tap HISTORY", "show",
             "tap filtericon_white.png", "tap Mileage", "show", "tap Mileage", "tap filtericon_white.png",
@@ -130,14 +73,19 @@ public class ListJobTests
     public async Task PullToRefreshAndTheBurgerSyncBringTheBackOfficesDecisions()
     {
         await using var server = await ServerStandIn.StartAsync();
-        Func<Task> Decide(string id, int historyStatus) =>
-            async () => (await server.Client.PostAsync($"{server.Url}/_stub/documents/{id}/status?historyStatus={historyStatus}", null)).EnsureSuccessStatusCode();
+        void Decide(string id, int historyStatus) =>
+            server.Client.PostAsync($"{server.Url}/_stub/documents/{id}/status?historyStatus={historyStatus}", null).Result.EnsureSuccessStatusCode();
 
-        var output = await RunWithPauses(server.Url, SignIn.Concat(new object[]
+        IEnumerable<string> Commands()
         {
-            "tap OPEN", "show", Decide(Hotel, 2), "refresh", "show", "tap HISTORY", "show",
-            Decide(Taxi, 3), "tap burgermenuaction.png", "tap Synchronize", "tap HISTORY", "show",
-        }));
+            foreach (var command in PhoneRun.LogIn.Concat(new[] { "tap OPEN", "show", PhoneRun.Barrier })) yield return command;
+            Decide(Hotel, 2);
+            foreach (var command in new[] { "refresh", "show", "tap HISTORY", "show", PhoneRun.Barrier }) yield return command;
+            Decide(Taxi, 3);
+            foreach (var command in new[] { "tap burgermenuaction.png", "tap Synchronize", "tap HISTORY", "show" }) yield return command;
+        }
+
+        var output = PhoneRun.Run(server.Url, Commands());
 
         Assert.Contains("Hotel Sacher Wien", Shown(output, 0));
         Assert.DoesNotContain("Hotel Sacher Wien", Shown(output, 1));
@@ -152,7 +100,7 @@ public class ListJobTests
         await using var server = await ServerStandIn.StartAsync();
         var home = Directory.CreateTempSubdirectory("zennora-phone").FullName;
 
-        var output = PhoneRun.Run(server.Url, SignIn.Concat(new[]
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(new[]
         {
             "tap \"Alpine Consulting GmbH\"", "tap \"Jonas Keller\"", "tap OPEN", "swipe Train Delete", "answer Yes", "wait 1", "show",
             "tap \"Alpine Consulting GmbH\"", "tap Harbourside", "tap HISTORY", "show", "swipe \"Office supplies\" Delete", "answer Yes", "show",
@@ -170,7 +118,7 @@ public class ListJobTests
     {
         await using var server = await ServerStandIn.StartAsync();
 
-        var output = PhoneRun.Run(server.Url, SignIn.Concat(new[] { "tap HISTORY", "swipe Taxi Check", "show" }));
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(new[] { "tap HISTORY", "swipe Taxi Check", "show" }));
 
         Assert.Contains("Uncheck", PhoneRun.After(output, "show"));
         var taxi = await Document(server, Taxi);
@@ -184,7 +132,7 @@ public class ListJobTests
         await using var server = await ServerStandIn.StartAsync();
         (await server.Client.PostAsync($"{server.Url}/_stub/documents/{Graz}/status?historyStatus=1", null)).EnsureSuccessStatusCode();
 
-        var output = PhoneRun.Run(server.Url, SignIn.Concat(new[] { "tap HISTORY", "swipe \"Client visit\" Edit", "answer Continue", "show" }));
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(new[] { "tap HISTORY", "swipe \"Client visit\" Edit", "answer Continue", "show" }));
 
         var screen = PhoneRun.After(output, "show");
         Assert.Contains("== DocumentPage", screen);
@@ -197,7 +145,7 @@ public class ListJobTests
     {
         await using var server = await ServerStandIn.StartAsync();
 
-        var output = PhoneRun.Run(server.Url, SignIn.Concat(new[]
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(new[]
         {
             "tap \"New settlement\"", "pick \"Trip start\" \"2026-11-15 08:00\"", "pick \"Trip end\" \"2026-11-20 18:00\"",
             "type Description \"Vienna workshop\"", "tap Create", "answer No", "back",
@@ -214,7 +162,7 @@ public class ListJobTests
     {
         await using var server = await ServerStandIn.StartAsync();
 
-        var output = PhoneRun.Run(server.Url, SignIn.Take(4).Concat(new[]
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Take(4).Concat(new[]
         {
             "answer Later", "answer Yes", "show", "tap 18.40", "tap \"Move to company\"", "tap Harbourside", "tap Save", "show",
         }));

@@ -109,9 +109,6 @@ public class PerDiemSettlementJobTests
         Assert.Null(documents.Elements("Receipt").Single(r => (string)r.Attribute("Description") == "Parking").Attribute("SettlementId"));
     }
 
-    /// <summary>A long comment line: the commands after it are made only once the phone has read it.</summary>
-    private static readonly string Barrier = "#" + new string(' ', 1 << 20);
-
     [Fact]
     public async Task J29_ALineOfAnApprovedSettlementIsReconciledOnTheServer()
     {
@@ -120,7 +117,7 @@ public class PerDiemSettlementJobTests
         IEnumerable<string> Commands()
         {
             foreach (var command in PhoneRun.LogIn.Concat(NewSettlement).Concat(NewSettlementExpense)) yield return command;
-            foreach (var command in new[] { "slide Submit", "answer Yes", "answer \"Submit without attachments\"", "wait 3", Barrier }) yield return command;
+            foreach (var command in new[] { "slide Submit", "answer Yes", "answer \"Submit without attachments\"", "wait 3", PhoneRun.Barrier }) yield return command;
             // The approver approves the settlement once the phone has sent it.
             var id = (string)Documents(server).Result.Elements("Settlement").Single().Attribute("Id");
             server.Client.PostAsync($"{server.Url}/_stub/documents/{id}/status?historyStatus=2", null).Result.EnsureSuccessStatusCode();

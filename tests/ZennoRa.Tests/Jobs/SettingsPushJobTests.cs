@@ -13,11 +13,6 @@ public class SettingsPushJobTests
     private const string Company = "842d91bd-79e0-4831-abe6-0ff262ad0139";
     private const string HotelSacher = "7b70a25a-50ed-45e7-a643-0ac50098990b";
 
-    /// <summary>
-    /// A comment line far longer than the pipe holds: writing it returns only once the phone has
-    /// carried out every command before it, so the test can change the server at that point.
-    /// </summary>
-    private static readonly string Barrier = "#" + new string(' ', 1 << 20);
 
     /// <summary>The log-in, with the company-less documents question answered too.</summary>
     private static readonly string[] LogIn = PhoneRun.LogIn.Append("answer No").ToArray();
@@ -43,7 +38,7 @@ public class SettingsPushJobTests
                 "tap burgermenuaction.png", "toggle \"Synchronize on Wi-Fi only\"", "tap closeburgermenuaction.png", "network cellular",
                 "tap \"New expense\"", "type Amount 12.50", "tap \"Expense type\"", "tap Taxi", "tap \"Payment type\"", "tap \"Company card\"",
                 "tap Nights", "type Nights 1", "pick Date 2026-12-01", $"file {Pdf()}", "tap attachment_lightblue.png", "answer Files",
-                "slide Submit", Barrier,
+                "slide Submit", PhoneRun.Barrier,
             }) yield return command;
             onCellular = server.Peek("/_stub/documents").Result;
             foreach (var command in new[] { "answer OK", "network wifi", "slide Submit", "show" }) yield return command;
@@ -75,7 +70,7 @@ public class SettingsPushJobTests
         IEnumerable<string> Commands()
         {
             foreach (var command in LogIn) yield return command;
-            yield return Barrier;
+            yield return PhoneRun.Barrier;
             // The approver rejects the hotel receipt after the phone has loaded it as open.
             server.Client.PostAsync($"{server.Url}/_stub/documents/{HotelSacher}/status?historyStatus=3", null).Result.EnsureSuccessStatusCode();
             yield return $"notification companyGuid={Company} documentid={HotelSacher} historyStatusEnum=3 notificationDocumentType=0 "

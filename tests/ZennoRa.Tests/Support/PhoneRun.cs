@@ -19,6 +19,13 @@ public static class PhoneRun
         "answer Later", "answer No",
     };
 
+    /// <summary>
+    /// A comment line far longer than the pipe holds: writing it returns only once the phone has
+    /// carried out every command before it, so a test that yields its commands lazily can change
+    /// the server at that point (the back office acting while the app is open).
+    /// </summary>
+    public static readonly string Barrier = "#" + new string(' ', 1 << 20);
+
     /// <summary>Runs the commands on a fresh phone (or in the given home folder) and returns all it printed.</summary>
     public static string Run(string serverUrl, IEnumerable<string> commands, string home = null)
     {
