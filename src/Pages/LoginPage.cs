@@ -823,7 +823,7 @@ namespace ZennoRa.Pages
                 await App.ExpensesFolder.ClearAllExpenseLists(true);
                 busyOverlay.IsBusy(false, true);
 
-                await WindowsLoginErrorHandling.ShowMicroSoftError(string.Format(DalrodexResources.NotPossibleToLogin_Err, detailErrorMsg), this);
+                await WindowsLoginErrorHandling.ShowMicroSoftError(detailErrorMsg, this);
 
                 DataStructure.AppUserPassword = string.Empty;
                 passwordTextBox.Text = string.Empty;

@@ -43,6 +43,7 @@ public sealed class Phone
         Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? ".", "Documents"));
         TrackHttp();
         PatchPermissions();
+        MicrosoftSignIn.Install(this);
         Essentials.Install();
         DispatcherProvider.SetCurrent(Ui);
         Ui.Invoke(() =>

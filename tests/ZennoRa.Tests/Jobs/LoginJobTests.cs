@@ -46,6 +46,32 @@ public class LoginJobTests
         Assert.Contains("No user exists", output);
     }
 
+    /// <summary>J2: the Microsoft sign-in prompt answered with an account set up for it.</summary>
+    [Fact]
+    public async Task SigningInWithMicrosoftOpensTheStartPage()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var output = PhoneRun.Run(server.Url, new[] { "tap \"Sign in with Microsoft\"", "answer lena.hofer@alpine-consult.example", "show" });
+
+        var screen = PhoneRun.After(output, "show");
+        Assert.Contains("== StartPage ==", screen);
+        Assert.Contains("Lena Hofer", screen);
+    }
+
+    /// <summary>J2 and issue 14: a password-only account is refused, and the refusal is said once.</summary>
+    [Fact]
+    public async Task AMicrosoftSignInOfAPasswordOnlyUserShowsTheRefusalOnce()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var output = PhoneRun.Run(server.Url, new[] { "tap \"Sign in with Microsoft\"", "answer jonas.keller@alpine-consult.example", "show" });
+
+        var screen = PhoneRun.After(output, "show");
+        Assert.Contains("== LoginPage ==", screen);
+        Assert.Contains(">> alert: Error - It was not possible to sign in: IDX10223", screen);
+    }
+
     /// <summary>The login reply: a refusal shows the server's message, several companies are offered to choose from.</summary>
     [Fact]
     public async Task TheLoginReplyGivesEachRefusalItsMessageAndOffersEveryCompany()
