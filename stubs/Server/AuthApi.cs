@@ -13,7 +13,8 @@ public static class AuthApi
 {
     public const string UserDoesNotExist = "No user exists from the given parameters";
     public const string NotAuthorizedForApp = "The user is not authorized for APP use";
-    public const string NotSetForPassword = "The user is not set for Username/Password";
+    public const string NotSetForPassword = "The user is not set for Username/Password. Call /LoginSSO instead";
+    public const string NotSetForSso = "The user is not set for Office365 login";
     public const string InvalidCredentials = "Invalid client credentials";
 
     public static void Map(WebApplication app, ServerState state)
@@ -33,7 +34,7 @@ public static class AuthApi
             {
                 UserRecord user;
                 if (!string.IsNullOrEmpty(winToken))
-                    user = UserOfWindowsToken(state, winToken, Http.IsDemoHost(req));
+                    user = UserOfWindowsToken(state, winToken, Http.IsDemoHost(req)) is { AllowsSso: true } ssoUser ? ssoUser : null;
                 else
                 {
                     user = state.FindUser(userName, Http.IsDemoHost(req));
@@ -109,6 +110,8 @@ public static class AuthApi
                 user = string.IsNullOrEmpty(token) ? null : UserOfWindowsToken(state, token, Http.IsDemoHost(req));
                 if (user == null)
                     return Http.Xml(Failed("IDX10223: Lifetime validation failed. The token is expired or not valid."));
+                if (!user.AllowsSso)
+                    return Http.Xml(Failed(NotSetForSso));
             }
             else
             {
@@ -187,7 +190,7 @@ public static class AuthApi
 
     /// <summary>
     /// The user a Microsoft access token stands for: a JWT's preferred_username/upn/unique_name/email
-    /// claim, or the token text itself being the user name. Only users set up for Microsoft sign-in.
+    /// claim, or the token text itself being the user name; the callers refuse one not set up for Microsoft sign-in.
     /// </summary>
     public static UserRecord UserOfWindowsToken(ServerState state, string token, bool? demo)
     {
@@ -210,6 +213,6 @@ public static class AuthApi
             }
         }
         var user = state.FindUser(name, demo);
-        return user != null && user.AllowsSso ? user : null;
+        return user;
     }
 }

@@ -69,7 +69,7 @@ public class LoginJobTests
 
         var screen = PhoneRun.After(output, "show");
         Assert.Contains("== LoginPage ==", screen);
-        Assert.Contains(">> alert: Error - It was not possible to sign in: IDX10223", screen);
+        Assert.Contains(">> alert: Error - It was not possible to sign in: The user is not set for Office365 login", screen);
     }
 
     /// <summary>The login reply: a refusal shows the server's message, several companies are offered to choose from.</summary>
