@@ -1117,7 +1117,7 @@ public class StartPage : ContentPage
             pushOwner.ToUpper() == DataStructure.SessionAppId.ToUpper())
         {
             string companyName = DataStructure.GetCompanyNameFromGuid(NotificationStructure.CompanyGuid.ToString(),
-                NotificationStructure.DocumentOwnderUserId,
+                DataStructure.DelegateForId,
                 out _);
             string message = string.Format(DalrodexResources.PushNotification_UpdateInCompany_Msg, companyName);
             await DisplayAlert(DalrodexResources.PushNotification_Title, message, DalrodexResources.Message_OK);

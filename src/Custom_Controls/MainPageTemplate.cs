@@ -420,7 +420,7 @@ namespace ZennoRa.Custom_Controls
                 if(startPage != null)
                 {
                     string userName; 
-                    string companyName = DataStructure.GetCompanyNameFromGuid(companyGuid.ToString(), documentOwnerId, out userName); 
+                    string companyName = DataStructure.GetCompanyNameFromGuid(companyGuid.ToString(), ownerId.ToUpper() == DataStructure.AppUserId.ToUpper() ? string.Empty : documentOwnerId, out userName); 
 
                     // With no user name, the message names only the company. Otherwise it names
                     // the company and the user. No alert is shown when there is no startPage, for

@@ -1014,6 +1014,8 @@ namespace ZennoRa.Custom_Controls
                             }
                         }
                     }
+                    else
+                        App.ExpensesFolder.startPageMessageInfo.ConnectionNotAllowed = "Error";
                 }
                 else
                 {
@@ -1035,6 +1037,7 @@ namespace ZennoRa.Custom_Controls
                 App.ExpensesFolder.expenseInfoPart.MetadataIsLoading = false;
                 App.ExpensesFolder.expenseInfoPart.SharedImageStorageIsLoading = false;
                 App.ExpensesFolder.startPageMessageInfo.ShowBusyScreenNoProcessIndicator = false;
+                App.ExpensesFolder.startPageMessageInfo.ShowBusyScreen = false;
                 // The list is always re-read after a sync, even when the login check or the
                 // connection check failed.
                 await this.ReReadDocumentList();

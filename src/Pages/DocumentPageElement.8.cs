@@ -297,7 +297,7 @@ namespace ZennoRa.Pages
         {
             if (decimalValue != null)
             {
-                decimalValue.Text = DocumentExpense.FormatAmountValue(FieldName, elementValue, FormatAsAmountValue, true);
+                decimalValue.SetTextNoDelimiterValidate(DocumentExpense.FormatAmountValue(FieldName, elementValue, FormatAsAmountValue, true));
             }
         }
 

@@ -100,7 +100,7 @@ public class TemplateDetailsPage : ContentPage
                 // Inserting the editor below this page and then popping replaces the details page
                 // with the editor, so going back from the editor returns to the template list
                 // instead of reopening these details.
-                Navigation.InsertPageBefore(new DocumentPage(templateDetails, false, false, false), this);
+                Navigation.InsertPageBefore(new DocumentPage(templateDetails, false, false, false, true, null), this);
                 await Navigation.PopAsync(true);
             }
         };

@@ -95,6 +95,20 @@ public class ListJobTests
     }
 
     [Fact]
+    public async Task ASyncRefusedWithoutNetworkSaysWhyAndLeavesTheStartPageUsable()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(new[]
+        {
+            "network none", "tap burgermenuaction.png", "tap Synchronize", "answer OK", "wait 3", "tap burgermenuaction.png", "show",
+        }));
+
+        Assert.Contains("shows alert: Error - The connection is not allowed.", output);
+        Assert.Contains("== BurgerMenuPage", PhoneRun.After(output, "show"));
+    }
+
+    [Fact]
     public async Task DeletingASyncedDocumentDeprecatesItAndAHistoryOneIsDeletedOnThePhone()
     {
         await using var server = await ServerStandIn.StartAsync();

@@ -90,6 +90,22 @@ public class PerDiemSettlementJobTests
     }
 
     [Fact]
+    public async Task J28_APreApprovalAmountReadsTheSameWhenTheSettlementIsOpenedAgain()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(new[]
+        {
+            "tap \"New settlement\"", "answer Yes", "pick \"Trip start\" \"2026-12-07 09:00\"", "pick \"Trip end\" \"2026-12-09 17:00\"",
+            "tap \"Pre-approval amount (EUR)\"", "type \"Pre-approval amount (EUR)\" 1850.50", "type Description \"Client workshop Munich\"",
+            "tap Create", "answer Yes", "back", "tap OPEN", "tap \"Client workshop\"", "wait 2", "show",
+        }));
+
+        Assert.Contains("{}: \"1,850.50\"", PhoneRun.After(output, "show"));
+        Assert.Equal("1850.5", (string)(await Documents(server)).Elements("Settlement").Single().Attribute("PreApprovalAmount"));
+    }
+
+    [Fact]
     public async Task J29_ASettlementTakesAnOpenDocumentAndLetsANewOneGo()
     {
         await using var server = await ServerStandIn.StartAsync();

@@ -175,4 +175,22 @@ public class ReceiptTemplateJobTests
         Assert.Contains("Taxi to airport | Taxi, CZK 42.00", shows[^2]);
         Assert.DoesNotContain("Taxi to airport", shows[^1]);
     }
+
+    [Fact]
+    public async Task J36_EditingATemplateChangesOnlyTheTemplate()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(CreateTemplate).Concat(new[]
+        {
+            "swipe \"Taxi to airport\" Edit", "wait 1", "tap Edit", "wait 1", "show", "type Amount 42.00", "tap Save", "wait 1",
+            "tap OPEN", "tap burgermenuaction.png", "tap Synchronize", "wait 3", "show",
+        }));
+
+        var shows = output.Split("> show").Skip(1).ToArray();
+        Assert.Contains("Expense template", shows[0]);
+        Assert.DoesNotContain("Submit", shows[0]);
+        Assert.DoesNotContain("42.00", shows[1]);
+        Assert.DoesNotContain("Amount=\"42\"", await server.Peek("/_stub/documents"));
+    }
 }

@@ -88,6 +88,18 @@ public class SettingsPushJobTests
     }
 
     [Fact]
+    public async Task J39_APushAboutAnotherOfTheUsersCompaniesNamesIt()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+        var data = "companyGuid=e20a403f-8037-4cb9-937b-5e421c24de27 documentid=c5ba6e22-289d-4327-8d37-52ef319c99c8 historyStatusEnum=2 "
+            + $"notificationDocumentType=0 notificationStatus=0 documentOwnerUserId={PhoneRun.User}";
+
+        var output = PhoneRun.Run(server.Url, LogIn.Concat(new[] { "push " + data, "wait 2", "answer OK", "notification " + data, "wait 6" }));
+
+        Assert.Equal(2, Regex.Matches(output, @"shows alert: Notification - There is an update in Harbourside Traders Pty Ltd\.").Count);
+    }
+
+    [Fact]
     public async Task J40_ASharedPdfLandsInTheQuickReceipts()
     {
         await using var server = await ServerStandIn.StartAsync();
