@@ -25,7 +25,7 @@ public static class PhoneState
     public static readonly List<string> Shared = new();
     public static NetworkAccess Network = NetworkAccess.Internet;
     public static ConnectionProfile Profile = ConnectionProfile.WiFi;
-    public static Location Location = new(59.9139, 10.7522) { Timestamp = DateTimeOffset.UtcNow };
+    public static Location Location = new(48.19638, 16.34478) { Timestamp = DateTimeOffset.UtcNow };
     public static bool GpsOn = true;
     public static string ClipboardText;
     public static readonly List<Contact> Contacts = new();

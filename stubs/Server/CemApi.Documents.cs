@@ -1,6 +1,7 @@
 // Stand-in for the company expense server (https://{prefix}cem.expenses.example), part 2: the
 // document calls. Documents sent by the app (AppReceive*Entirely) are stored with their
-// attachments, get an Id and a new DocumentVersionNo, and come back in the lists, the history and
+// attachments, get an Id and a new DocumentVersionNo (mileages and per diems then their amounts from
+// the company's rates, in a version of their own), and come back in the lists, the history and
 // GetSingleDocument in the shape the app's document parser reads; deprecated, reconcile, reopen,
 // delete approved/rejected, move to settlement and change company change that stored state.
 using System.Globalization;
@@ -249,7 +250,7 @@ public static partial class CemApi
                         || d.Deleted || d.Deprecated || !SameCompany(d, company) || d.Kind != item.Name.LocalName)
                         return Status("REQ-MALFORMED");
                     Guid.TryParse((string)item.Attribute("DocumentVersion"), out var version);
-                    if (d.HistoryStatus > 0 || version != d.Version)
+                    if (d.HistoryStatus > 0 || !IsCurrent(d, version))
                         return Status(d.Kind == "Mileage" ? "MIL-WRONT-STATUS" : "EXP-WRONG-STATUS");
                     moves.Add((d, item));
                 }
@@ -373,7 +374,7 @@ public static partial class CemApi
                 return Http.Error(prefix + "-NOT-FOUND", 400);
             if (doc.HistoryStatus > 0)
                 return Http.Error(prefix + "-IS-HISTORY", 400);
-            if (sentVersion != doc.Version)
+            if (!IsCurrent(doc, sentVersion))
                 return Http.Error(AlreadyUpdatedElsewhere, 409);
         }
         if (kind != "Settlement" && Guid.TryParse((string)data.Attribute("SettlementId"), out var settlementId) && settlementId != Guid.Empty)
@@ -410,6 +411,13 @@ public static partial class CemApi
             }
         }
         Touch(doc);
+        var version = doc.Version;
+        // The back office then works out the amounts, a change of its own that the app fetches at its next sync.
+        if (Price(company, kind, data))
+        {
+            Touch(doc);
+            doc.UnpricedVersion = version;
+        }
         if (IsTrue((string)data.Attribute("DocumentCompleted")))
         {
             doc.HistoryStatus = HistoryStatuses.Released;
@@ -423,7 +431,49 @@ public static partial class CemApi
             }
         }
         return Http.Xml(new XElement("Root", new XElement(kind + "List",
-            new XElement(kind, new XAttribute("Id", doc.Id), new XAttribute("DocumentVersionNo", doc.Version)))));
+            new XElement(kind, new XAttribute("Id", doc.Id), new XAttribute("DocumentVersionNo", version)))));
+    }
+
+    /// <summary>
+    /// The amounts the back office works out from the company's rates: a mileage's AmountLCY is
+    /// its Distance times the rate per km; each per diem day gets the daily rate of its destination
+    /// (the last one it arrives at, else the one before, starting with the per diem's) less the
+    /// meals ticked as provided, and the per diem their sum. A day without a rate stays pending.
+    /// True when an amount changed.
+    /// </summary>
+    private static bool Price(CompanyRecord company, string kind, XElement data)
+    {
+        static decimal Number(XElement e, string name) =>
+            decimal.TryParse((string)e?.Attribute(name), NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : 0;
+        static bool Set(XElement e, string name, decimal value)
+        {
+            bool changed = Number(e, name) != value;
+            e.SetAttributeValue(name, Invariant(value));
+            return changed;
+        }
+        if (company.Rates == null || kind is not ("Mileage" or "PerDiem"))
+            return false;
+        if (kind == "Mileage")
+            return Set(data, "AmountLCY", Math.Round(Number(data, "Distance") * Number(company.Rates, "MileagePerKm"), 2, MidpointRounding.AwayFromZero));
+        string currency = company.Attr("DefaultCurrency");
+        string destination = (string)data.Attribute("DestinationCountryRegion");
+        decimal total = 0;
+        bool changed = false;
+        foreach (var day in data.Descendants("PerDiemDetail"))
+        {
+            destination = (string)day.Descendants("Destination").LastOrDefault()?.Attribute("DestinationCountryRegion") ?? destination;
+            var rate = company.Rates.Elements("PerDiemRate").FirstOrDefault(r => (string)r.Attribute("CountryRegion") == destination);
+            if (rate == null)
+                continue;
+            decimal amount = Number(rate, "Daily") - new[] { "Breakfast", "Lunch", "Dinner" }.Where(m => IsTrue((string)day.Attribute(m))).Sum(m => Number(rate, m));
+            changed |= Set(day, "Amount", amount);
+            day.SetAttributeValue("CurrencyCode", currency);
+            total += amount;
+        }
+        changed |= Set(data, "Amount", total);
+        data.SetAttributeValue("AmountLCY", Invariant(total));
+        data.SetAttributeValue("CurrencyCode", currency);
+        return changed;
     }
 
     private static IEnumerable<DocumentRecord> OwnDocuments(ServerState state, string companyGuid, string owner) =>
@@ -438,8 +488,12 @@ public static partial class CemApi
     internal static void Touch(DocumentRecord d)
     {
         d.Version = Guid.NewGuid();
+        d.UnpricedVersion = null;
         d.LastModified = DateTime.UtcNow;
     }
+
+    /// <summary>A version the app may change the document from: the current one, or the one before the amounts were worked out.</summary>
+    private static bool IsCurrent(DocumentRecord d, Guid version) => version == d.Version || version == d.UnpricedVersion;
 
     private static bool IsTrue(string value) => value == "1" || string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
 

@@ -69,7 +69,7 @@ public static class MapsApi
                 new XElement("candidates", new XElement("name", p.Name), new XElement("formatted_address", p.Address), Geometry(p.Lat, p.Lng), new XElement("place_id", p.Id))));
         });
 
-        // Reverse geocoding (latlng: the nearest place) or geocoding of an address text.
+        // Reverse geocoding (latlng: the nearest place within 200 m) or geocoding of an address text.
         app.MapGet("/maps/api/geocode/xml", (HttpContext ctx) =>
         {
             CheckSignature(ctx, state);
@@ -79,7 +79,7 @@ public static class MapsApi
             {
                 if (!TryCoordinates(latlng, out var lat, out var lng))
                     return Http.Xml(new XElement("GeocodeResponse", Status("INVALID_REQUEST")));
-                p = state.Places.OrderBy(x => Distance(lat, lng, x.Lat, x.Lng)).FirstOrDefault();
+                p = state.Places.Where(x => Distance(lat, lng, x.Lat, x.Lng) < 200).OrderBy(x => Distance(lat, lng, x.Lat, x.Lng)).FirstOrDefault();
             }
             else
                 p = Match(state, Http.Query(ctx.Request, "address"), null).FirstOrDefault();

@@ -39,6 +39,8 @@ public sealed class CompanyRecord
     public XElement FieldData { get; set; }
     public XElement OcrMappingRules { get; set; }
     public XElement FieldDependencies { get; set; }
+    /// <summary>The seed's Rates: mileage rate per km and per diem daily rates by destination.</summary>
+    public XElement Rates { get; set; }
     public string Attr(string name, string def = "") => (string)Setup.Attribute(name) ?? def;
     public int HistoryLengthInMonths => int.TryParse(Attr("HistoryLengthInMonths", "0"), out var m) ? m : 0;
 }
@@ -81,6 +83,8 @@ public sealed class DocumentRecord
     public string CompanyGuid { get; set; }
     public string Owner { get; set; }
     public Guid Version { get; set; } = Guid.NewGuid();
+    /// <summary>The version the app holds while the only change since is the back office's working-out of the amounts.</summary>
+    public Guid? UnpricedVersion { get; set; }
     public string DocumentNo { get; set; }
     /// <summary>The document element as last sent (or seeded), without server-kept attributes.</summary>
     public XElement Data { get; set; }
@@ -179,6 +183,7 @@ public sealed class ServerState
                 FieldData = c.Element("FieldDataReply")?.Elements().FirstOrDefault(),
                 OcrMappingRules = c.Element("OcrMappingRulesReply")?.Elements().FirstOrDefault(),
                 FieldDependencies = c.Element("FieldDependenciesReply")?.Elements().FirstOrDefault(),
+                Rates = c.Element("Rates"),
             };
             company.Setup = new XElement("ValidCompany", c.Attributes());
             state.Companies[company.Guid] = company;

@@ -40,7 +40,7 @@ public class ExpenseJobTests
 
     private static IEnumerable<string> NewTaxiExpense(string amount) => new[]
     {
-        "tap \"New expense\"", $"type Amount {amount}", "tap \"Expense type\"", "tap Taxi", "tap CZK", "tap EUR",
+        "tap \"New expense\"", $"type Amount {amount}", "tap \"Expense type\"", "tap Taxi",
     };
 
     [Fact]
@@ -153,7 +153,7 @@ public class ExpenseJobTests
     }
 
     [Fact]
-    public async Task LookupValuesArePickedAndAPinnedTypeComesFirstAndIsKept()
+    public async Task LookupValuesArePickedAPinnedTypeComesFirstAndATaskFollowsItsProject()
     {
         await using var server = await ServerStandIn.StartAsync();
         var home = NewHome();
@@ -161,19 +161,35 @@ public class ExpenseJobTests
         var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(new[]
         {
             "tap \"New expense\"", "tap \"Expense type\"", "tap favorite.png#3", "tap Taxi",
-            "tap \"Payment type\"", "tap \"Company card\"", "tap CZK", "tap EUR", "tap Project", "tap P200",
-            "tap \"Expense type\"", "show", "tap Cancel", "show",
+            "tap \"Payment type\"", "tap \"Company card\"", "tap Project", "tap P200", "tap Task", "tap T210",
+            "tap Project", "tap P100", "tap Task", "show", "tap Cancel", "tap \"Expense type\"", "show", "tap Cancel", "show",
         }), home);
 
-        var lookup = output.Split("> show")[1];
-        Assert.Contains("row 0: TAXI | Taxi | *(tap area favorite_selected.png)", lookup);
+        var screens = output.Split("> show");
+        Assert.Contains("row 1: T110 | Workshops", screens[1]);
+        Assert.DoesNotContain("T210", screens[1]);
+        Assert.Contains("row 0: TAXI | Taxi | *(tap area favorite_selected.png)", screens[2]);
         var document = PhoneRun.After(output, "show");
         Assert.Contains("== DocumentPage ==", document);
-        foreach (var value in new[] { "Taxi", "Company card", "EUR", "ERP rollout Munich" })
+        foreach (var value in new[] { "Taxi", "Company card", "EUR", "P100" })
             Assert.Contains(value, document);
+        Assert.DoesNotContain("Data migration", document);
         var pins = Directory.GetFiles(Path.Combine(home, "Documents"), "ExpensePinnedValues*.xml").Single();
         var pin = XElement.Load(pins).Elements("PinnedValueList").Single(l => (string)l.Attribute("FieldName") == "EXPENSE TYPE").Element("Pin");
         Assert.Equal("TAXI", (string)pin.Attribute("FieldHeader"));
+    }
+
+    [Fact]
+    public async Task ANewExpenseTakesTheCurrencyWhereThePhoneIsElseTheCompanys()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        // Harbourside pays in AUD; the phone starts in Vienna, and no place of the maps is near Oslo.
+        string NewExpense(params string[] first) => PhoneRun.After(PhoneRun.Run(server.Url, first.Concat(PhoneRun.LogIn)
+            .Select(c => c.Replace("Alpine Consulting GmbH", "Harbourside Traders Pty Ltd")).Concat(new[] { "tap \"New expense\"", "show" })), "show");
+
+        Assert.Contains("{}: \"\"\nEUR\n", NewExpense().Replace("\r", ""));
+        Assert.Contains("{}: \"\"\nAUD\n", NewExpense("location 59.9139 10.7522").Replace("\r", ""));
     }
 
     [Fact]

@@ -16,19 +16,22 @@ public class MileageJobTests
         string.Concat(Directory.GetFiles(Path.Combine(home, "Documents"), pattern).Select(File.ReadAllText));
 
     [Fact]
-    public async Task AMileageFromTheCurrentPositionToASearchedPlaceGetsItsDistanceAndRouteMap()
+    public async Task AMileageFromTheCurrentPositionToASearchedPlaceGetsItsDistanceRouteMapAndAfterASyncItsAmount()
     {
         await using var server = await ServerStandIn.StartAsync();
         var home = Directory.CreateTempSubdirectory("zennora-phone").FullName;
 
         var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(NewMileageAtGraz).Concat(new[]
         {
-            "tap To", "type Search Salzburg", "tap \"Salzburg Hauptbahnhof\"", "pick Date 2026-12-01", "show", "tap Save", "answer Save",
+            "tap To", "type Search Salzburg", "tap \"Salzburg Hauptbahnhof\"", "pick Date 2026-12-01", "show page", "tap Save", "answer Save",
+            "tap OPEN", "refresh", "wait 2", "show list",
         }), home);
 
-        var screen = PhoneRun.After(output, "show");
+        var screen = PhoneRun.After(output, "show page");
         Assert.Contains("Hauptplatz 1", screen);
-        Assert.Contains("{}: \"247.4\"", screen);
+        Assert.Contains("Distance (km)\n{}: \"247.4\"", screen.Replace("\r", ""));
+        // 247.4 km at Alpine's 0.42 per km, worked out by the back office.
+        Assert.Contains("To: Salzburg Hauptbahnhof | 103.91 | EUR", PhoneRun.After(output, "show list"));
         Assert.Contains("Save and create return trip | Save and create via trip", output);
         var mileage = Documents(home, "Exp_*.expense");
         Assert.Contains("To=\"Salzburg Hauptbahnhof;Südtiroler Platz 1, 5020 Salzburg, Austria;False\"", mileage);
@@ -117,13 +120,14 @@ public class MileageJobTests
 
         var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(NewMileageAtGraz).Concat(new[]
         {
-            "tap \"Registration no.\"", "tap Add", "tap \"Registration no.\"", "type \"Registration no.\" W-4711AB",
-            "tap Description", "type Description \"VW Passat\"", "tap Save", "tap W-4711AB", "show",
+            "tap \"Registration no.\"", "tap Add", "tap \"Registration no.\"", "type \"Registration no.\" \"G 2026 XY\"",
+            "tap Description", "type Description \"VW Passat\"", "tap Save", "tap \"G 2026 XY\"", "show", "tap Save", "answer Save",
         }), home);
 
         var screen = PhoneRun.After(output, "show");
         Assert.Contains("== DocumentPage ==", screen);
-        Assert.Contains("Registration no.\nVW Passat", screen.Replace("\r", ""));
-        Assert.Contains("RegistrationNo=\"W-4711AB\" RegistrationDesc=\"VW Passat\"", Documents(home, "CarRegistrationList*.xml"));
+        Assert.Contains("Registration no.\nG 2026 XY", screen.Replace("\r", ""));
+        Assert.Contains("RegistrationNo=\"G 2026 XY\" RegistrationDesc=\"VW Passat\"", Documents(home, "CarRegistrationList*.xml"));
+        Assert.Contains("FieldName=\"VEHICLE REG. NO.\" FieldValue=\"G 2026 XY\"", Documents(home, "Exp_*.expense"));
     }
 }

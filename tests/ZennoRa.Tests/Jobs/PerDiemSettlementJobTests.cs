@@ -34,18 +34,21 @@ public class PerDiemSettlementJobTests
             "tap Destination", "tap Germany", "tap \"Per diem group\"", "tap Domestic", "tap \"Departure from\"", "tap Austria",
             "tap \"3 days\"", "tap 12/02/2026", "tap location_white.png", "tap Destination#1", "tap Italy", "pick \"Arrival time\" 12:15", "tap Save",
             "toggle \"Breakfast provided\"", "tap Save",
-            "tap reset_white.png", "toggle \"Lunch provided\"", "toggle \"Accommodation provided\"", "tap Apply", "answer Yes", "show",
-            "back", "tap Save",
+            "tap reset_white.png", "toggle \"Lunch provided\"", "toggle \"Accommodation provided\"", "tap Apply", "answer Yes", "show days",
+            "back", "tap Save", "tap OPEN", "refresh", "wait 2", "show list",
         }));
 
-        var screen = PhoneRun.After(output, "show");
+        var screen = PhoneRun.After(output, "show days");
         Assert.Contains("== PerDiemDetailsPage", screen);
         Assert.Contains("row 1: 12/02/2026 | Wednesday | Destination: | IT", screen);
+        // Lunch ticked on each day: Germany 50 - 15, then Italy 55 - 15 twice, worked out by the back office.
+        Assert.Contains("| 115.00 | EUR | 12/01/2026 - 12/03/2026", PhoneRun.After(output, "show list"));
         var perDiem = (await Documents(server)).Elements("PerDiem").Single();
         Assert.Equal("2026-12-01T08:30:00", (string)perDiem.Attribute("DepartureDateTime"));
         Assert.Equal("AT", (string)perDiem.Attribute("DepartureCountryRegion"));
         var days = perDiem.Descendants("PerDiemDetail").ToList();
         Assert.Equal(new[] { "2026-12-01T00:00:00", "2026-12-02T00:00:00", "2026-12-03T00:00:00" }, days.Select(d => (string)d.Attribute("Date")));
+        Assert.Equal(new[] { "35", "40", "40" }, days.Select(d => (string)d.Attribute("Amount")));
         // The reset sets every day; the first day never has accommodation; the breakfast ticked before the reset is gone.
         Assert.All(days, d => Assert.Equal(("1", "0"), ((string)d.Attribute("Lunch"), (string)d.Attribute("Breakfast"))));
         Assert.Equal(new[] { "0", "1", "1" }, days.Select(d => (string)d.Attribute("Accommodation")));

@@ -171,8 +171,8 @@ public class ReceiptTemplateJobTests
         }));
 
         var shows = output.Split("> show").Skip(1).ToArray();
-        Assert.Contains("Taxi to airport | Taxi, CZK 35.00", shows[^3]);
-        Assert.Contains("Taxi to airport | Taxi, CZK 42.00", shows[^2]);
+        Assert.Contains("Taxi to airport | Taxi, EUR 35.00", shows[^3]);
+        Assert.Contains("Taxi to airport | Taxi, EUR 42.00", shows[^2]);
         Assert.DoesNotContain("Taxi to airport", shows[^1]);
     }
 }
