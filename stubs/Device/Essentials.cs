@@ -30,6 +30,9 @@ public static class PhoneState
     public static string ClipboardText;
     public static readonly List<Contact> Contacts = new();
 
+    /// <summary>The phone's own screens now open over the app (camera, gallery).</summary>
+    public static int ScreensOpen;
+
     /// <summary>The address book outlives the app, as on a phone: one line per contact (name, mail, phone).</summary>
     private static string ContactsFile => Path.Combine(DataFolder, "contacts.txt");
 
@@ -120,18 +123,37 @@ internal sealed class PhoneMediaPicker : IMediaPicker
 {
     public bool IsCaptureSupported => true;
 
-    public Task<FileResult> CapturePhotoAsync(MediaPickerOptions options = null) => Task.FromResult(Next(PhoneState.NextPhotos));
+    public Task<FileResult> CapturePhotoAsync(MediaPickerOptions options = null) => Open(() => Next(PhoneState.NextPhotos));
 
-    public Task<FileResult> PickPhotoAsync(MediaPickerOptions options = null) => Task.FromResult(Next(PhoneState.NextPhotos));
+    public Task<FileResult> PickPhotoAsync(MediaPickerOptions options = null) => Open(() => Next(PhoneState.NextPhotos));
 
     public Task<List<FileResult>> PickPhotosAsync(MediaPickerOptions options = null) =>
-        Task.FromResult(Next(PhoneState.NextPhotos) is { } f ? new List<FileResult> { f } : new List<FileResult>());
+        Open(() => Next(PhoneState.NextPhotos) is { } f ? new List<FileResult> { f } : new List<FileResult>());
 
     public Task<FileResult> CaptureVideoAsync(MediaPickerOptions options = null) => Task.FromResult<FileResult>(null);
 
     public Task<FileResult> PickVideoAsync(MediaPickerOptions options = null) => Task.FromResult<FileResult>(null);
 
     public Task<List<FileResult>> PickVideosAsync(MediaPickerOptions options = null) => Task.FromResult(new List<FileResult>());
+
+    /// <summary>
+    /// The camera or gallery is open over the app until the user has taken or chosen the picture,
+    /// a short while (longer than the second after which the app shows its attachments busy); the
+    /// phone counts it open meanwhile, so that a command settles only once it has answered.
+    /// </summary>
+    private static async Task<T> Open<T>(Func<T> answer)
+    {
+        Interlocked.Increment(ref PhoneState.ScreensOpen);
+        try
+        {
+            await Task.Delay(2000);
+            return answer();
+        }
+        finally
+        {
+            Interlocked.Decrement(ref PhoneState.ScreensOpen);
+        }
+    }
 
     /// <summary>The next file the user gives; none means the user cancelled.</summary>
     internal static FileResult Next(Queue<string> files) =>

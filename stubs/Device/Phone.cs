@@ -71,7 +71,7 @@ public sealed class Phone
         Settle();
     }
 
-    /// <summary>Waits until the app is idle: no UI work and no request under way.</summary>
+    /// <summary>Waits until the app is idle: no UI work, no request under way, no camera or gallery open and no busy indicator (but for one under a dialog).</summary>
     public void Settle(int maxMs = 20000)
     {
         var end = DateTime.UtcNow.AddMilliseconds(maxMs);
@@ -87,12 +87,17 @@ public sealed class Phone
                 Screen.Appear(TopPage(Window?.Page));
             });
         }
-        while ((Volatile.Read(ref httpInFlight) > 0 || Ui.Invoke(Busy)) && DateTime.UtcNow < end && SleepTrue(100));
+        while ((Volatile.Read(ref httpInFlight) > 0 || Volatile.Read(ref PhoneState.ScreensOpen) > 0 || Ui.Invoke(Busy)) && DateTime.UtcNow < end && SleepTrue(100));
         Ui.Settle(300, 3000);
     }
 
-    /// <summary>The page shows a running busy indicator.</summary>
-    private bool Busy() => Screen.Read(TopPage(Window?.Page)).Any(i => i.Element is ActivityIndicator);
+    /// <summary>The page shows a running busy indicator, and no dialog over it waits on the user.</summary>
+    private bool Busy()
+    {
+        lock (Dialogs)
+            if (Dialogs.Count > 0) return false;
+        return Screen.Read(TopPage(Window?.Page)).Any(i => i.Element is ActivityIndicator);
+    }
 
     private static bool SleepTrue(int ms)
     {

@@ -12,7 +12,7 @@ public static class Program
     public const string Help = @"Commands (TEXT is what the screen shows; quote texts with spaces; TEXT#2 is the third match):
   show                      the screen: page, texts, [buttons], {fields}: ""values"", <switches>, list rows, * = tappable
   tap TEXT                  tap a button, label, image, tap area, toolbar item or list row
-  type FIELD TEXT           type into the field with that placeholder, or the first field after that label
+  type FIELD TEXT           type into the field with that placeholder, or the one field in the same element as that label
   enter FIELD               the keyboard's Enter/Done key on a field
   pick FIELD VALUE          choose in a picker; dates as 2026-12-01, times as 14:30, date and time as ""2026-12-01 14:30""
   toggle TEXT               flip the switch/check box after TEXT (or TEXT itself)

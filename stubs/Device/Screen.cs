@@ -384,7 +384,11 @@ public sealed class Screen
         return row.Index;
     }
 
-    /// <summary>The input field named by its placeholder, or the first field after a label with that text.</summary>
+    /// <summary>
+    /// The input field named by its placeholder, or the field that belongs to a label with that
+    /// text: the one field in the nearest layout around the label that holds any (a field's
+    /// element holds its caption and its entry, whether the entry stands above or below it).
+    /// </summary>
     public static Item FindField(List<Item> items, string name)
     {
         static bool IsField(Item i) => i.Element is Entry or Editor or SearchBar;
@@ -392,10 +396,12 @@ public sealed class Screen
         if (field != null) return field;
         var label = Find(items, name, i => !IsField(i));
         if (label == null) return null;
-        // A label laid over the one field of its own layout (a placeholder text) names that field.
-        var own = items.Where(i => IsField(i) && i.Element.Parent == label.Element.Parent).ToList();
-        if (own.Count == 1 && items.IndexOf(own[0]) < items.IndexOf(label)) return own[0];
-        return items.Skip(items.IndexOf(label) + 1).FirstOrDefault(IsField);
+        foreach (var layout in Ancestors(label.Element).Skip(1))
+        {
+            var own = items.Where(i => IsField(i) && Ancestors(i.Element).Contains(layout)).ToList();
+            if (own.Count > 0) return own.Count == 1 ? own[0] : null;
+        }
+        return null;
     }
 
     /// <summary>Types into a field as the keyboard does: focus, the text, then focus leaves.</summary>

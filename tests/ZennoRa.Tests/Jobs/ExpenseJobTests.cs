@@ -77,6 +77,38 @@ public class ExpenseJobTests
     }
 
     [Fact]
+    public async Task APictureFromTheCameraAndOneFromTheGalleryLeaveTheAttachmentsIdle()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+        var home = NewHome();
+
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(new[]
+        {
+            "tap \"New expense\"", $"photo {Photo(home)}", "tap camera_lightblue.png",
+            $"photo {Photo(home)}", "tap attachment_lightblue.png", "answer \"Photo library\"", "tap \"Payment type\"", "tap Cash", "show",
+        }), home);
+
+        var screen = PhoneRun.After(output, "show");
+        Assert.Contains("Attachments (2)", screen);
+        Assert.DoesNotContain("(busy)", screen);
+    }
+
+    [Fact]
+    public async Task TypingByALabelFillsTheEntryOfThatLabelAlsoWhereItStandsAboveTheLabel()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+        var home = NewHome();
+
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(new[]
+        {
+            "tap \"New expense\"", "type Amount 12", "tap Description", "type Description \"Airport run\"", "type Attendees Nobody", "tap Save",
+        }), home);
+
+        Assert.Contains("?? could not type Attendees Nobody", output);
+        Assert.Equal("Airport run", (string)Assert.Single(LocalDocuments(home), d => (string)d.Attribute("Amount") == "12").Attribute("Description"));
+    }
+
+    [Fact]
     public async Task SlidingToSubmitFirstNamesTheEmptyMandatoryFieldsThenSendsTheExpenseWithItsPhoto()
     {
         await using var server = await ServerStandIn.StartAsync();

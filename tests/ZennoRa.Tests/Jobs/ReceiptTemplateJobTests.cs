@@ -123,7 +123,7 @@ public class ReceiptTemplateJobTests
 
         var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(new[]
         {
-            "answer No", "tap \"New expense\"", "wait 1", $"photo {photo}", "tap camera_lightblue.png", "wait 5", "show",
+            "answer No", "tap \"New expense\"", $"photo {photo}", "tap camera_lightblue.png", "show",
         }));
 
         var screen = PhoneRun.After(output, "show");
