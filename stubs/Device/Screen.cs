@@ -387,7 +387,8 @@ public sealed class Screen
     /// <summary>
     /// The input field named by its placeholder, or the field that belongs to a label with that
     /// text: the one field in the nearest layout around the label that holds any (a field's
-    /// element holds its caption and its entry, whether the entry stands above or below it).
+    /// element holds its caption and its entry, whether the entry stands above or below it). An
+    /// entry still hidden there (shown once its caption is tapped) can't be typed into.
     /// </summary>
     public static Item FindField(List<Item> items, string name)
     {
@@ -398,8 +399,8 @@ public sealed class Screen
         if (label == null) return null;
         foreach (var layout in Ancestors(label.Element).Skip(1))
         {
-            var own = items.Where(i => IsField(i) && Ancestors(i.Element).Contains(layout)).ToList();
-            if (own.Count > 0) return own.Count == 1 ? own[0] : null;
+            var own = ((IVisualTreeElement)layout).GetVisualTreeDescendants().Where(e => e is Entry or Editor or SearchBar).ToList();
+            if (own.Count > 0) return own.Count == 1 ? items.FirstOrDefault(i => i.Element == own[0]) : null;
         }
         return null;
     }
