@@ -11,6 +11,7 @@ using System.Globalization;
 using ZennoRa.Services;
 using Android.Graphics;
 using ExifLib;
+using CommunityToolkit.Mvvm.Messaging;
 
 namespace ZennoRa;
 
@@ -62,10 +63,15 @@ public class MainActivity : MauiAppCompatActivity
     private IDeviceInstallationService DeviceInstallationService =>
         _deviceInstallationService ?? (_deviceInstallationService = ServiceContainer.Resolve<IDeviceInstallationService>());
 
+    // The last "BackButtonStatus" the pages sent: whether Back is allowed, and the text to show when not.
+    private MessageContainer backButtonStatus = new MessageContainer(true, string.Empty);
+
     protected override void OnCreate(Bundle? savedInstanceState)
 	{
         // for finger print
         CrossFingerprint.SetCurrentActivityResolver(() => this);
+
+        WeakReferenceMessenger.Default.Register<MessageContainer, string>(this, "BackButtonStatus", (sender, msg) => backButtonStatus = msg);
 
         if (Intent != null)
 		{
@@ -237,6 +243,12 @@ public class MainActivity : MauiAppCompatActivity
 
 	public override void OnBackPressed()
 	{
+		if (!backButtonStatus.isAllowed)
+		{
+			if (!string.IsNullOrEmpty(backButtonStatus.messageStr))
+				Android.Widget.Toast.MakeText(this, backButtonStatus.messageStr, Android.Widget.ToastLength.Short).Show();
+			return;
+		}
 		base.OnBackPressed();
 	}
 

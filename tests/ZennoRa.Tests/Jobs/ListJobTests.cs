@@ -148,7 +148,7 @@ public class ListJobTests
         var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(new[]
         {
             "tap \"New settlement\"", "pick \"Trip start\" \"2026-11-15 08:00\"", "pick \"Trip end\" \"2026-11-20 18:00\"",
-            "type Description \"Vienna workshop\"", "tap Create", "answer No", "back",
+            "type Description \"Vienna workshop\"", "tap Create", "answer No", "tap Cancel",
             "tap OPEN", "drag \"Hotel Sacher\" \"Vienna workshop\"", "show",
         }));
 
