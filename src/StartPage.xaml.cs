@@ -1488,6 +1488,7 @@ public class StartPage : ContentPage
         if (NavigateToLoginPage)
         {
             NavigateToLoginPage = false;
+            allowForceLogin = true;
             ShowLoginDialogAtStartup();
         }
         if (App.ExpensesFolder.IsLoadingData)
@@ -1588,9 +1589,10 @@ public class StartPage : ContentPage
             }
         }
 
-        // The login page is forced at most once per page instance. It happens when demo mode was
-        // declined, the password is not remembered, or the user is not logged in. Otherwise
-        // companyless expenses are offered for moving.
+        // The login page is forced once per page instance, and again after a PIN lock-out
+        // (NavigateToLoginPage). It happens when demo mode was declined, the password is not
+        // remembered, or the user is not logged in. Otherwise companyless expenses are offered
+        // for moving.
         if (allowForceLogin &&
             (!confirmDemoMode || !DataStructure.RememberPassword || !DataStructure.IsLoginToService(showBusyDialog: false)))
         {
