@@ -612,6 +612,15 @@ public partial class App : Application
         base.OnResume();
     }
 
+    protected override void OnSleep()
+    {
+        // The time the app leaves the foreground: on resume the PIN is asked once more than a
+        // minute has passed (DataStructure.ShowPinCodeLogin). Leaving for the camera is not stamped.
+        if (DataStructure.allowSetLastEnteredPinTime)
+            DataStructure.lastEnteredPinTime = DateTime.Now;
+        base.OnSleep();
+    }
+
 
     /// <summary>
     /// This is async void, so OnResume does not wait for it and any exception it throws is not seen

@@ -50,7 +50,7 @@ namespace ZennoRa
         internal static DateTime lastLoginSuccess = DateTime.MinValue;
         internal static DateTime lastSyncWithOnline = DateTime.MinValue;
         internal static DateTime lastEnteredPinTime = DateTime.MinValue;
-        // Cleared while the camera is open, so returning from it does not count as a new PIN entry.
+        // Stamped by App.OnSleep; cleared while the camera is open, so leaving for it is not stamped.
         internal static bool allowSetLastEnteredPinTime = true;
         internal static bool isLoggedInToService;
         internal static int maxPixelDimensionFull = 1000;

@@ -43,6 +43,7 @@ public sealed class Phone
         Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? ".", "Documents"));
         TrackHttp();
         PatchPermissions();
+        PatchClock();
         Essentials.Install();
         DispatcherProvider.SetCurrent(Ui);
         Ui.Invoke(() =>
@@ -109,20 +110,39 @@ public sealed class Phone
 
     /// <summary>
     /// The home button and back to the app, as Android runs it: the activity pauses and stops
-    /// (the window is stopped), then restarts (the window is resumed) and resumes.
+    /// (the window is stopped), then restarts (the window is resumed) and resumes. The time away
+    /// passes on the phone's clock (PatchClock) without the device waiting it out.
     /// </summary>
-    public void LeaveAndReturn()
+    public void LeaveAndReturn(double secondsAway = 0)
     {
+        IWindow window = Window;
         Ui.Invoke(() =>
         {
-            IWindow window = Window;
             Activity.PerformPause();
             window.Stopped();
+        });
+        Interlocked.Add(ref clockAhead, TimeSpan.FromSeconds(secondsAway).Ticks);
+        Ui.Invoke(() =>
+        {
             window.Resumed();
             Activity.PerformResume();
         });
         Settle();
     }
+
+    /// <summary>How far the phone's clock is ahead of this machine's: the time the app was away.</summary>
+    private static long clockAhead;
+
+    /// <summary>
+    /// The phone's clock: this machine's, moved on by each time away, so the app reads the time
+    /// that has passed. Patched before the app runs, so that no caller compiled with the clock
+    /// inlined reads past it.
+    /// </summary>
+    private static void PatchClock() =>
+        new Harmony("zennora.phone.clock").Patch(AccessTools.PropertyGetter(typeof(DateTime), nameof(DateTime.UtcNow)),
+            postfix: new HarmonyMethod(typeof(Phone).GetMethod(nameof(ClockPostfix), BindingFlags.Static | BindingFlags.NonPublic)));
+
+    private static void ClockPostfix(ref DateTime __result) => __result = __result.AddTicks(Interlocked.Read(ref clockAhead));
 
     /// <summary>
     /// A push that came while the app was in the background: Firebase put it in the tray, and the

@@ -22,7 +22,7 @@ public static class Program
   pan LAT LNG               drag the map on the page until that place is at its centre
   refresh                   pull the list on the page down to refresh it
   back                      the phone's back button
-  home                      the home button, then back to the app (it stops and resumes)
+  home [SECONDS]            the home button, then back to the app (it stops and resumes); away SECONDS on the phone's clock
   answer BUTTON             answer the dialog on top (for a prompt: the text typed, or its OK button)
   photo FILE                the picture the camera (or gallery) gives next
   file FILE                 the file the file picker gives next
@@ -102,7 +102,7 @@ public sealed class Device
                 "pan" => phone.Ui.Invoke(() => ZennoRa.Phone.Screen.Pan(Phone.TopPage(phone.Window?.Page), double.Parse(Arg(1), CultureInfo.InvariantCulture), double.Parse(Arg(2), CultureInfo.InvariantCulture))),
                 "slide" => OnScreen(items => Find(items, Arg(1)) is { } item && ZennoRa.Phone.Screen.Slide(item)),
                 "back" => Do(() => phone.Ui.Invoke(() => phone.Activity.OnBackPressed())),
-                "home" => Do(() => phone.LeaveAndReturn()),
+                "home" => Do(() => phone.LeaveAndReturn(words.Count > 1 ? double.Parse(Arg(1), CultureInfo.InvariantCulture) : 0)),
                 "answer" => Answer(string.Join(" ", words.Skip(1))),
                 "photo" => Do(() => PhoneState.NextPhotos.Enqueue(Existing(Arg(1)))),
                 "file" => Do(() => PhoneState.NextFiles.Enqueue(Existing(Arg(1)))),
