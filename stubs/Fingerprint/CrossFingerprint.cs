@@ -1,5 +1,6 @@
 // Stands in for Plugin.Fingerprint (CrossFingerprint, the biometric sensor). The sensor answers as
-// the device is set: FingerprintSensor.IsAvailable and FingerprintSensor.Authenticates.
+// the device is set (FingerprintSensor.IsAvailable and FingerprintSensor.Authenticates), a moment
+// after its prompt opens, when the finger laid on it has been read.
 using Plugin.Fingerprint.Abstractions;
 
 namespace Plugin.Fingerprint
@@ -30,14 +31,17 @@ namespace Plugin.Fingerprint
         /// <summary>The last dialog asked for (title and reason), for the device to show.</summary>
         public static AuthenticationRequestConfiguration LastRequest { get; private set; }
 
-        public Task<FingerprintAuthenticationResult> AuthenticateAsync(AuthenticationRequestConfiguration authRequestConfig, CancellationToken cancellationToken = default)
+        public async Task<FingerprintAuthenticationResult> AuthenticateAsync(AuthenticationRequestConfiguration authRequestConfig, CancellationToken cancellationToken = default)
         {
             cancellationToken.ThrowIfCancellationRequested();
             LastRequest = authRequestConfig;
             var status = !IsAvailable ? FingerprintAuthenticationResultStatus.NotAvailable
                 : Authenticates ? FingerprintAuthenticationResultStatus.Succeeded
                 : FingerprintAuthenticationResultStatus.Failed;
-            return Task.FromResult(new FingerprintAuthenticationResult { Status = status });
+            // The finger laid on the sensor as the prompt opens is read a second later; no sensor answers at once.
+            if (IsAvailable)
+                await Task.Delay(1000, cancellationToken);
+            return new FingerprintAuthenticationResult { Status = status };
         }
     }
 }
