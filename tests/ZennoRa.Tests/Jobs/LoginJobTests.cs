@@ -15,6 +15,10 @@ public class LoginJobTests
 
     private static IEnumerable<string> Pin(string digits) => digits.Select(d => "tap " + d);
 
+    /// <summary>The commands that log in through the login page and set the PIN 1234 in App security.</summary>
+    private static IEnumerable<string> LogInAndSetPin1234 =>
+        PhoneRun.LogIn.Concat(OpenAppSecurity).Append("toggle \"PIN code\"").Concat(Pin("12341234"));
+
     /// <summary>The screen after each "show", in order.</summary>
     private static string[] Screens(string output) => output.Split("> show").Skip(1).ToArray();
 
@@ -110,10 +114,13 @@ public class LoginJobTests
 
         var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(OpenAppSecurity).Concat(new[]
         {
-            "tap Password", $"type \"Current password\" {PhoneRun.Password}", "type \"New password\" Summit#2027",
+            "tap Password", $"type \"Current password\" {PhoneRun.Password}", "type \"New password\" Summit2027",
+            "type \"Repeat new password\" Summit2027", "tap Change", "answer OK", "type \"New password\" Summit#2027",
             "type \"Repeat new password\" Summit#2027", "tap Change", "answer OK", "show",
         }));
 
+        // Issue 14: a password without a special character is refused with the rule that DataStructure.IsValidPassword applies.
+        Assert.Contains("at least 6 characters long, without spaces, and contain an upper-case letter, a digit and a special character", output);
         Assert.Contains("Your password has been changed", output);
         Assert.Contains("== SecuritySettingsPage ==", PhoneRun.After(output, "show"));
         Assert.Equal("Summit#2027", State(server).FindUser(PhoneRun.User, null).Password);
@@ -135,7 +142,7 @@ public class LoginJobTests
             .Append("tap \"Change PIN code\"").Concat(Pin("123456785678"))
             .Append("toggle \"PIN code\"").Concat(Pin("5678")).Append("show")
             .Append("toggle \"PIN code\"").Concat(Pin("24682468"))
-            .Concat(new[] { "fingerprint yes", "toggle \"Biometric unlock\"", "show" }), home));
+            .Concat(new[] { "fingerprint yes", "toggle \"Biometric unlock\"", "wait 2", "show" }), home));
 
         Assert.Contains("PIN code\n*<off>", setup[0]);
         Assert.Contains("PIN code\n*<on>", setup[1]);
@@ -143,9 +150,9 @@ public class LoginJobTests
 
         var unlock = Screens(PhoneRun.Run(server.Url, new[]
         {
-            "show", "fingerprint no", "tap biometric_unlock_darkblue.png", "show", "fingerprint yes", "tap biometric_unlock_darkblue.png", "show",
-            "fingerprint no", "home", "wait 2", "show",
-        }.Concat(Pin("2468")).Append("show").Concat(new[] { "home", "wait 2" })
+            "show", "fingerprint no", "tap biometric_unlock_darkblue.png", "show", "fingerprint yes", "tap biometric_unlock_darkblue.png", "wait 2", "show",
+            "fingerprint no", "home 61", "wait 2", "show",
+        }.Concat(Pin("2468")).Append("show").Concat(new[] { "home 61", "wait 2" })
             .Concat(Pin("99999999999999999999")).Concat(new[] { "answer OK", "wait 4", "show" }), home));
 
         Assert.Contains("== PinCodePage ==", unlock[0]);
@@ -156,5 +163,56 @@ public class LoginJobTests
         Assert.Contains("There are no more attempts left", unlock[4]);
         Assert.Contains("== LoginPage ==", unlock[5]);
         Assert.DoesNotContain("UserPinCode=\"2468\"", File.ReadAllText(Path.Combine(home, "Documents", "DalrodexRegEntries.xml")));
+    }
+
+    /// <summary>Issue 14: the phone's Back on the lock page is refused with the page's text.</summary>
+    [Fact]
+    public async Task BackOnTheLockPageIsRefusedWithItsText()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var output = PhoneRun.Run(server.Url, LogInAndSetPin1234.Concat(new[] { "home 61", "wait 2", "back", "show" }));
+
+        Assert.Contains("[toast] Authentication is required to continue!", output);
+        Assert.Contains("== PinCodePage ==", PhoneRun.After(output, "show"));
+    }
+
+    /// <summary>Issue 14: too many wrong PINs on resume, in a session that came through the login page, end on the login page.</summary>
+    [Fact]
+    public async Task ALockOutOnResumeEndsOnTheLoginPage()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var output = PhoneRun.Run(server.Url, LogInAndSetPin1234.Concat(new[] { "home 61", "wait 2" })
+            .Concat(Pin("99999999999999999999")).Concat(new[] { "answer OK", "wait 4", "show" }));
+
+        Assert.Contains("There are no more attempts left", output);
+        Assert.Contains("== LoginPage ==", PhoneRun.After(output, "show"));
+    }
+
+    /// <summary>Issue 14: back within a minute, no PIN; after more than a minute away, the PIN page.</summary>
+    [Fact]
+    public async Task ThePinIsAskedOnResumeOnlyAfterMoreThanAMinuteAway()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var screens = Screens(PhoneRun.Run(server.Url, LogInAndSetPin1234.Concat(new[] { "back", "back", "home 50", "wait 2", "show", "home 61", "wait 2", "show" })));
+
+        Assert.Contains("== StartPage ==", screens[0]);
+        Assert.Contains("== PinCodePage ==", screens[1]);
+    }
+
+    /// <summary>Issue 14: on resume, an accepted finger on the PIN page's own fingerprint prompt opens the start page.</summary>
+    [Fact]
+    public async Task AnAcceptedFingerOnResumeOpensTheStartPageByItself()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+
+        var output = PhoneRun.Run(server.Url, LogInAndSetPin1234.Concat(new[]
+        {
+            "fingerprint yes", "toggle \"Biometric unlock\"", "wait 2", "back", "back", "home 61", "wait 3", "show",
+        }));
+
+        Assert.Contains("== StartPage ==", PhoneRun.After(output, "show"));
     }
 }
