@@ -115,15 +115,20 @@ public sealed class Phone
 
     /// <summary>
     /// The home button and back to the app, as Android runs it: the activity pauses and stops
-    /// (the window is stopped), then restarts (the window is resumed) and resumes.
+    /// (the window is stopped), then, after the time away, restarts (the window is resumed) and
+    /// resumes.
     /// </summary>
-    public void LeaveAndReturn()
+    public void LeaveAndReturn(double secondsAway = 0)
     {
+        IWindow window = Window;
         Ui.Invoke(() =>
         {
-            IWindow window = Window;
             Activity.PerformPause();
             window.Stopped();
+        });
+        Thread.Sleep(TimeSpan.FromSeconds(secondsAway));
+        Ui.Invoke(() =>
+        {
             window.Resumed();
             Activity.PerformResume();
         });

@@ -388,7 +388,8 @@ public sealed class Screen
     /// The input field named by its placeholder, or the field that belongs to a label with that
     /// text: the one field in the nearest layout around the label that holds any (a field's
     /// element holds its caption and its entry, whether the entry stands above or below it). An
-    /// entry still hidden there (shown once its caption is tapped) can't be typed into.
+    /// entry still hidden there (shown once its caption is tapped) can't be typed into, nor can
+    /// another field be typed into in its stead.
     /// </summary>
     public static Item FindField(List<Item> items, string name)
     {
@@ -400,7 +401,8 @@ public sealed class Screen
         foreach (var layout in Ancestors(label.Element).Skip(1))
         {
             var own = ((IVisualTreeElement)layout).GetVisualTreeDescendants().Where(e => e is Entry or Editor or SearchBar).ToList();
-            if (own.Count > 0) return own.Count == 1 ? items.FirstOrDefault(i => i.Element == own[0]) : null;
+            var shown = items.Where(i => own.Contains(i.Element)).ToList();
+            if (own.Count > 0) return shown.Count == 1 ? shown[0] : null;
         }
         return null;
     }

@@ -136,10 +136,13 @@ public class LoginJobTests
 
         var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(OpenAppSecurity).Concat(new[]
         {
-            "tap Password", $"type \"Current password\" {PhoneRun.Password}", "type \"New password\" Summit#2027",
+            "tap Password", $"type \"Current password\" {PhoneRun.Password}", "type \"New password\" Summit2027",
+            "type \"Repeat new password\" Summit2027", "tap Change", "answer OK", "type \"New password\" Summit#2027",
             "type \"Repeat new password\" Summit#2027", "tap Change", "answer OK", "show",
         }));
 
+        // Issue 14: a password without a special character is refused with the rule that DataStructure.IsValidPassword applies.
+        Assert.Contains("at least 6 characters long, without spaces, and contain an upper-case letter, a digit and a special character", output);
         Assert.Contains("Your password has been changed", output);
         Assert.Contains("== SecuritySettingsPage ==", PhoneRun.After(output, "show"));
         Assert.Equal("Summit#2027", State(server).FindUser(PhoneRun.User, null).Password);
@@ -147,11 +150,11 @@ public class LoginJobTests
 
     /// <summary>
     /// J6-J8: a PIN set, changed, turned off and set again, with fingerprint unlock; after a
-    /// restart (the settings file read back) the fingerprint unlocks, after a resume the PIN,
-    /// and too many wrong PINs sign the user out.
+    /// restart (the settings file read back) a refused finger leaves the PIN page and the PIN
+    /// unlocks; after more than a minute away the PIN page's own prompt takes an accepted finger.
     /// </summary>
     [Fact]
-    public async Task APinAndAFingerprintGuardTheAppUntilTooManyWrongTries()
+    public async Task APinAndAFingerprintGuardTheApp()
     {
         await using var server = await ServerStandIn.StartAsync();
         var home = Directory.CreateTempSubdirectory("zennora-phone").FullName;
@@ -161,26 +164,42 @@ public class LoginJobTests
             .Append("tap \"Change PIN code\"").Concat(Pin("123456785678"))
             .Append("toggle \"PIN code\"").Concat(Pin("5678")).Append("show")
             .Append("toggle \"PIN code\"").Concat(Pin("24682468"))
-            .Concat(new[] { "fingerprint yes", "toggle \"Biometric unlock\"", "show" }), home));
+            .Concat(new[] { "fingerprint yes", "toggle \"Biometric unlock\"", "wait 2", "show" }), home));
 
         Assert.Contains("PIN code\n*<off>", setup[0]);
         Assert.Contains("PIN code\n*<on>", setup[1]);
         Assert.Contains("Biometric unlock\n*<on>", setup[1]);
 
-        var unlock = Screens(PhoneRun.Run(server.Url, new[]
-        {
-            "show", "fingerprint no", "tap biometric_unlock_darkblue.png", "show", "fingerprint yes", "tap biometric_unlock_darkblue.png", "show",
-            "fingerprint no", "home", "wait 2", "show",
-        }.Concat(Pin("2468")).Append("show").Concat(new[] { "home", "wait 2" })
-            .Concat(Pin("99999999999999999999")).Concat(new[] { "answer OK", "wait 4", "show" }), home));
+        var unlock = Screens(PhoneRun.Run(server.Url, new[] { "show", "tap biometric_unlock_darkblue.png", "wait 2", "show" }
+            .Concat(Pin("2468")).Concat(new[] { "show", "fingerprint yes", "home 61", "wait 2", "show" }), home));
 
         Assert.Contains("== PinCodePage ==", unlock[0]);
         Assert.Contains("== PinCodePage ==", unlock[1]);
         Assert.Contains("== StartPage ==", unlock[2]);
-        Assert.Contains("== PinCodePage ==", unlock[3]);
-        Assert.Contains("== StartPage ==", unlock[4]);
-        Assert.Contains("There are no more attempts left", unlock[4]);
-        Assert.Contains("== LoginPage ==", unlock[5]);
-        Assert.DoesNotContain("UserPinCode=\"2468\"", File.ReadAllText(Path.Combine(home, "Documents", "DalrodexRegEntries.xml")));
+        Assert.Contains("== StartPage ==", unlock[3]);
+    }
+
+    /// <summary>
+    /// J7 and issue 14, in a session that came through the login page: back within a minute, no
+    /// PIN; after more than a minute away the PIN page, whose Back is refused with its text; too
+    /// many wrong PINs end on the login page.
+    /// </summary>
+    [Fact]
+    public async Task OnResumeThePinIsAskedAfterAMinuteAwayAndALockOutEndsOnTheLoginPage()
+    {
+        await using var server = await ServerStandIn.StartAsync();
+        var home = Directory.CreateTempSubdirectory("zennora-phone").FullName;
+
+        var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(OpenAppSecurity).Append("toggle \"PIN code\"").Concat(Pin("12341234"))
+            .Concat(new[] { "back", "back", "home 5", "show", "home 61", "wait 2", "back", "show" })
+            .Concat(Pin("99999999999999999999")).Concat(new[] { "answer OK", "wait 4", "show" }), home);
+
+        var screens = Screens(output);
+        Assert.Contains("== StartPage ==", screens[0]);
+        Assert.Contains("[toast] Authentication is required to continue!", output);
+        Assert.Contains("== PinCodePage ==", screens[1]);
+        Assert.Contains("There are no more attempts left", output);
+        Assert.Contains("== LoginPage ==", screens[2]);
+        Assert.DoesNotContain("UserPinCode=\"1234\"", File.ReadAllText(Path.Combine(home, "Documents", "DalrodexRegEntries.xml")));
     }
 }
