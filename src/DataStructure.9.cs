@@ -95,7 +95,7 @@ namespace ZennoRa
         internal static double loginCemDurationSecondsEun;
         internal static double loginCemDurationSecondsAue;
 
-        // Raw metadata replies of the CEM server (see /work/tools/metadata-v2-format.md)
+        // Raw metadata replies of the CEM server (read by LoadFields, LoadLookupValues, LoadDependencyValues and LoadFieldMapping below)
         internal static string expenseFieldSetupXmlService = string.Empty;
         internal static string expenseFieldDataXmlService = string.Empty;
         internal static string expenseFieldMappingXmlService = string.Empty;

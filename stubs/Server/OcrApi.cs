@@ -1,6 +1,6 @@
 // Stand-in for the OCR service the app sends receipt pictures to (POST
 // https://ocr.expenses.example/ocr/v1/parseDocument, Bearer = a company's OCR key, multipart part
-// "document"; JSON reply as written down in /work/tools/server-notes.md). No served package reads
+// "document"; JSON reply as src/OCR/KlippaConnect.cs, ParseReply, reads it). No served package reads
 // a receipt, so it answers the fields written into the picture's own metadata: a JPEG comment (COM
 // segment) or PNG text chunk such as "Amount=12.50;Currency=EUR;Merchant=Cafe Central;Date=2026-12-01",
 // and an empty result (only RequestId and ProcessTimeMs) for a picture without them.

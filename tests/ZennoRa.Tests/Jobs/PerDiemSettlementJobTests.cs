@@ -24,7 +24,7 @@ public class PerDiemSettlementJobTests
     };
 
     [Fact]
-    public async Task J27_APerDiemGetsOneLinePerDayWithDestinationsAndTheResetDeductions()
+    public async Task J27_APerDiemGetsOneLinePerDayWithDestinationsAndTheResetDeductionsAndIsSent()
     {
         await using var server = await ServerStandIn.StartAsync();
 
@@ -35,15 +35,16 @@ public class PerDiemSettlementJobTests
             "tap \"3 days\"", "tap 12/02/2026", "tap location_white.png", "tap Destination#1", "tap Italy", "pick \"Arrival time\" 12:15", "tap Save",
             "toggle \"Breakfast provided\"", "tap Save",
             "tap reset_white.png", "toggle \"Lunch provided\"", "toggle \"Accommodation provided\"", "tap Apply", "answer Yes", "show days",
-            "back", "tap Save", "tap OPEN", "refresh", "wait 2", "show list",
+            "back", "slide Submit", "wait 3", "tap HISTORY", "refresh", "wait 2", "show list",
         }));
 
         var screen = PhoneRun.After(output, "show days");
         Assert.Contains("== PerDiemDetailsPage", screen);
         Assert.Contains("row 1: 12/02/2026 | Wednesday | Destination: | IT", screen);
         // Lunch ticked on each day: Germany 50 - 15, then Italy 55 - 15 twice, worked out by the back office.
-        Assert.Contains("| 115.00 | EUR | 12/01/2026 - 12/03/2026", PhoneRun.After(output, "show list"));
+        Assert.Contains("Submitted | [No description] | 115.00 | EUR | 12/01/2026 - 12/03/2026", PhoneRun.After(output, "show list"));
         var perDiem = (await Documents(server)).Elements("PerDiem").Single();
+        Assert.Equal("1", (string)perDiem.Attribute("HistoryStatus"));
         Assert.Equal("2026-12-01T08:30:00", (string)perDiem.Attribute("DepartureDateTime"));
         Assert.Equal("AT", (string)perDiem.Attribute("DepartureCountryRegion"));
         var days = perDiem.Descendants("PerDiemDetail").ToList();
