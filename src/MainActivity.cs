@@ -63,15 +63,17 @@ public class MainActivity : MauiAppCompatActivity
     private IDeviceInstallationService DeviceInstallationService =>
         _deviceInstallationService ?? (_deviceInstallationService = ServiceContainer.Resolve<IDeviceInstallationService>());
 
-    // The last "BackButtonStatus" the pages sent: whether Back is allowed, and the text to show when not.
-    private MessageContainer backButtonStatus = new MessageContainer(true, string.Empty);
+    // The pages' "BackButtonStatus" blocks still open (each page's re-enable lifts its own block) and the
+    // text of the latest block: Back is refused while any block is open.
+    private int openBackButtonBlocks;
+    private string backButtonBlockedMessage = string.Empty;
 
     protected override void OnCreate(Bundle? savedInstanceState)
 	{
         // for finger print
         CrossFingerprint.SetCurrentActivityResolver(() => this);
 
-        WeakReferenceMessenger.Default.Register<MessageContainer, string>(this, "BackButtonStatus", (sender, msg) => backButtonStatus = msg);
+        WeakReferenceMessenger.Default.Register<MessageContainer, string>(this, "BackButtonStatus", (sender, msg) => OnBackButtonStatus(msg));
 
         if (Intent != null)
 		{
@@ -241,12 +243,23 @@ public class MainActivity : MauiAppCompatActivity
 		DeviceInstallationService.Token = token;
 	}
 
+	private void OnBackButtonStatus(MessageContainer status)
+	{
+		if (status.isAllowed)
+		{
+			openBackButtonBlocks = Math.Max(0, openBackButtonBlocks - 1);
+			return;
+		}
+		openBackButtonBlocks++;
+		backButtonBlockedMessage = status.messageStr;
+	}
+
 	public override void OnBackPressed()
 	{
-		if (!backButtonStatus.isAllowed)
+		if (openBackButtonBlocks > 0)
 		{
-			if (!string.IsNullOrEmpty(backButtonStatus.messageStr))
-				Android.Widget.Toast.MakeText(this, backButtonStatus.messageStr, Android.Widget.ToastLength.Short).Show();
+			if (!string.IsNullOrEmpty(backButtonBlockedMessage))
+				Android.Widget.Toast.MakeText(this, backButtonBlockedMessage, Android.Widget.ToastLength.Short).Show();
 			return;
 		}
 		base.OnBackPressed();

@@ -181,8 +181,8 @@ public class LoginJobTests
 
     /// <summary>
     /// J7 and issue 14, in a session that came through the login page: back within a minute, no
-    /// PIN; after more than a minute away the PIN page, whose Back is refused with its text; too
-    /// many wrong PINs end on the login page.
+    /// PIN; after more than a minute away from an open document the PIN page, whose Back is refused
+    /// with its text; too many wrong PINs end on the login page.
     /// </summary>
     [Fact]
     public async Task OnResumeThePinIsAskedAfterAMinuteAwayAndALockOutEndsOnTheLoginPage()
@@ -191,7 +191,7 @@ public class LoginJobTests
         var home = Directory.CreateTempSubdirectory("zennora-phone").FullName;
 
         var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(OpenAppSecurity).Append("toggle \"PIN code\"").Concat(Pin("12341234"))
-            .Concat(new[] { "back", "back", "home 5", "show", "home 61", "wait 2", "back", "show" })
+            .Concat(new[] { "back", "back", "home 5", "show", "tap \"New expense\"", "home 61", "wait 2", "back", "show" })
             .Concat(Pin("99999999999999999999")).Concat(new[] { "answer OK", "wait 4", "show" }), home);
 
         var screens = Screens(output);
