@@ -59,7 +59,7 @@ public class MetadataParserTests
         var task = DataStructure.expensePageFields.Single(f => f.FieldName == "PROJECT TASK");
         Assert.Equal(("Task", 2, 20, false, "PROJECT", true, "2:2"), (task.FieldCaption, task.FieldType, task.Length, task.Mandatory, task.PrimaryField, task.Editable, task.DecimalPlaces));
         var day = DataStructure.perDiemDetailPageFields.Single(f => f.FieldName == "PD-DATE");
-        Assert.True(day.Mandatory);
+        Assert.False(day.Mandatory);
         Assert.False(day.Editable);
         Assert.Equal(1, DataStructure.mileagePageFields.Single(f => f.FieldName == "DISTANCE").DecimalPlacesMaximum());
     }
@@ -74,7 +74,8 @@ public class MetadataParserTests
 
         Assert.DoesNotContain(DataStructure.expensePageFields, f => f.FieldName == "NOTE");
         var distance = Assert.Single(DataStructure.mileagePageFields);
-        Assert.Equal(("First", "0:1"), (distance.FieldCaption, distance.DecimalPlaces));
+        // A field set up without Mandatory is mandatory.
+        Assert.Equal(("First", "0:1", true), (distance.FieldCaption, distance.DecimalPlaces, distance.Mandatory));
         Assert.Equal("DISTANCE", DataStructure.DublicatedFieldName);
 
         Assert.False(DataStructure.LoadFields("<FieldSetups><FieldSetup FieldName='AMOUNT' BelongsTo='2'/></FieldSetups>"));
