@@ -360,8 +360,12 @@ namespace ZennoRa
                 Expense currentItem = allocationList.Where(x => x.AllocationId == id).ToList().First();
                 // Formats to two decimals, so 25 of 200 gives "12.50". Any failure returns an
                 // empty string.
-                currentItem.AmountPct = (DataStructure.GetDoubleValueFromString(currentItem.Amount) / HeaderAmount * 100).ToString("0.00", App.AppNumberCultureInfo);
-                pctAmount = currentItem.AmountPct;
+                double pct = DataStructure.GetDoubleValueFromString(currentItem.Amount) / HeaderAmount * 100;
+                if (double.IsFinite(pct))
+                {
+                    currentItem.AmountPct = pct.ToString("0.00", App.AppNumberCultureInfo);
+                    pctAmount = currentItem.AmountPct;
+                }
             }
             catch
             {
