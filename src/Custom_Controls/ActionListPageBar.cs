@@ -168,6 +168,7 @@ namespace ZennoRa.Custom_Controls
 
             // Children added later are drawn on top. The order of adds here sets the stacking of
             // overlapping elements.
+            Children.Add(tapLayoutScrollView);
             Children.Add(listBarAction2);
             Children.Add(listBarAction1);
             Children.Add(moreLabel);
@@ -347,11 +348,16 @@ namespace ZennoRa.Custom_Controls
             listBarAction2.MainActionSourceSelected = imageSourceSelected;
 
             // The bar is removed first so calling this again with the same bar does not add it to
-            // searchBarContext twice. Note that searchBarContext and roundedSearchBox are still
-            // added to Children again on each call.
+            // searchBarContext twice. The earlier searchBarContext and roundedSearchBox are also
+            // taken out of Children, so each call leaves only one of each.
             if (searchBarContext.Children.Contains(searchBar))
             {
                 searchBarContext.Children.Remove(searchBar);
+            }
+            Children.Remove(searchBarContext);
+            if (roundedSearchBox != null)
+            {
+                Children.Remove(roundedSearchBox);
             }
 
             listBarAction2.ActionIsActive = startSearchBarVisible;
