@@ -186,7 +186,7 @@ namespace ZennoRa.Custom_Controls
 
                 // From a document page the tap only hands the choice back and closes; no company
                 // settings change.
-                if (DocumentPageParent != null)
+                if (DocumentPageParent != null && !companyData.IsDelegateForHeader)
                 {
                     DocumentPageParent.SetCompanylessDescription(companyData);
                     ClosePage();
