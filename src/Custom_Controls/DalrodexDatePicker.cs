@@ -18,7 +18,7 @@ namespace ZennoRa.Custom_Controls
         public static readonly BindableProperty NullableDateProperty =
          BindableProperty.Create(
          propertyName: "NullableDate",
-         returnType: typeof(DateTime),
+         returnType: typeof(DateTime?),
          declaringType: typeof(DalrodexDatePicker),
          defaultValue: null,
          defaultBindingMode: BindingMode.TwoWay);
