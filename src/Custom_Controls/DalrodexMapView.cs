@@ -59,11 +59,11 @@ namespace ZennoRa.Custom_Controls
             // The mapping is appended to the global MapHandler.Mapper, so it runs for every map;
             // the AutomationId check keeps only this control's MapView.
             Microsoft.Maui.Maps.Handlers.MapHandler.Mapper.AppendToMapping("MyMappingHandler", (handler, view) => {
-                if (base.AutomationId == view.AutomationId)
+                if ((view is DalrodexMapView dalrodexMap) && (view.AutomationId == "DalrodexMapView"))
                 {
                     if ((handler.PlatformView != null) && (handler.PlatformView is MapView))
                     {
-                        mapView = (MapView) handler.PlatformView;
+                        dalrodexMap.mapView = (MapView) handler.PlatformView;
                     }
                 }
             });
@@ -158,6 +158,7 @@ namespace ZennoRa.Custom_Controls
             if ((googleMap == null) && (mapView != null) && (mapReadyCallback != null))
             {
                 mapView.GetMapAsync(mapReadyCallback);
+                mapReadyCallback = null;
             }
         }
 
