@@ -51,11 +51,11 @@ namespace ZennoRa.Custom_Controls
         }
 
         /// <summary>
-        /// Only HeightRequest is forwarded to the inner entry, and the base method is not called
-        /// for any property.
+        /// Only HeightRequest is forwarded to the inner entry.
         /// </summary>
         protected override void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
+            base.OnPropertyChanged(propertyName);
             if (propertyName == "HeightRequest")
             {
                 passwordField.HeightRequest = HeightRequest;
