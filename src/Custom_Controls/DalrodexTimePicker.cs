@@ -9,15 +9,16 @@ namespace ZennoRa.Custom_Controls
         private string localFormat;
 
         /// <summary>
-        /// Declared as TimeSpan with a null default and read back as TimeSpan?, so null stands for
+        /// Declared as TimeSpan? with a null default and read back as TimeSpan?, so null stands for
         /// no time chosen.
         /// </summary>
         public static readonly BindableProperty NullableTimeProperty = BindableProperty.Create(
             propertyName: "NullableTime",
-            returnType: typeof(TimeSpan),
+            returnType: typeof(TimeSpan?),
             declaringType: typeof(DalrodexTimePicker),
             defaultValue: null,
-            defaultBindingMode: BindingMode.TwoWay);
+            defaultBindingMode: BindingMode.TwoWay,
+            propertyChanged: (bindable, oldValue, newValue) => ((DalrodexTimePicker)bindable).UpdateTime());
 
         public DalrodexTimePicker()
         {
@@ -38,7 +39,6 @@ namespace ZennoRa.Custom_Controls
             set
             {
                 SetValue(NullableTimeProperty, value);
-                UpdateTime();
             }
         }
 
