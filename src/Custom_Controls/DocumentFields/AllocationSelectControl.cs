@@ -117,12 +117,13 @@ public class AllocationSelectControl : AbsoluteLayout
         if (DocumentExpense.HaveAllocations)
         {
             int numberOfAllocations = DocumentExpense.allocationList.Count;
-            // With allocations switched on but no lines, the old count text is left as it was, so
-            // the field can still show as assigned.
+            // With allocations switched on but no lines, the count text is cleared, so
+            // the field shows as not assigned.
             if (numberOfAllocations == 0)
             {
                 elementcaptionLabel.Text = Resx.DalrodexResources.Allocation_AddAllocationCaption;
                 elementCaption = Resx.DalrodexResources.Allocation_AddAllocationCaption;
+                elementValueLabel.Text = string.Empty;
             }
             else
             {
