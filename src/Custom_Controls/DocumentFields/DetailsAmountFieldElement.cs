@@ -253,7 +253,7 @@ namespace ZennoRa.Custom_Controls.DocumentFields
                     {
                         this.decimalValue,this.placeholderLabel
                     },
-                IsEnabled = false
+                IsEnabled = this.allocationsPage != null && !this.DocumentExpense.BankTransaction
             };
             var amountLayout = new StackLayout
             {
@@ -289,7 +289,7 @@ namespace ZennoRa.Custom_Controls.DocumentFields
                 if (this.DocumentExpense.BankTransaction)
                 {
                     var message = string.Format(DalrodexResources.Expense_NotPossibleToChangeField_Err, this.DocumentExpense.GetFieldCaption("AMOUNT"));
-                    this.allocationsPage.DisplayAlert(DalrodexResources.ExpenseAllocation_PageTitle, message, DalrodexResources.Message_OK);
+                    ((Page)this.allocationsPage ?? this.perDiemDetailsPage)?.DisplayAlert(DalrodexResources.ExpenseAllocation_PageTitle, message, DalrodexResources.Message_OK);
                 }
                 else
                 {
@@ -554,7 +554,7 @@ namespace ZennoRa.Custom_Controls.DocumentFields
             {
                 // Changing a header amount that has splits resets the splits. With exactly one
                 // split this happens without asking. With more, the user must confirm.
-                if (DocumentExpense.HaveAllocations)
+                if (DocumentExpense.HaveAllocations && ((tempAmountDec > 0 && !DocumentExpense.IsNegativeAmount) || (tempAmountDec < 0 && DocumentExpense.IsNegativeAmount)))
                 {
                     bool changeHeaderAmount;
                     if (AllocationDefinition.Allocations.Count == 1)
@@ -600,9 +600,11 @@ namespace ZennoRa.Custom_Controls.DocumentFields
                     {
                         this.FieldValue = amountFieldBefore;
                     }
-                    // This runs after either answer, so HeaderAmount takes the typed amount even
-                    // when the user declined and the field was restored.
-                    AllocationDefinition.HeaderAmount = tempAmountDec;
+                    // HeaderAmount takes the typed amount only when the splits were reset.
+                    if (changeHeaderAmount)
+                    {
+                        AllocationDefinition.HeaderAmount = tempAmountDec;
+                    }
                 }
             }
         }
