@@ -459,6 +459,11 @@ namespace ZennoRa.Custom_Controls.DocumentFields
             {
                 fieldIsEnabled = value;
                 editorValue.FieldIsEnabled = value;
+                if (overlayLongPressBox != null)
+                {
+                    Children.Remove(overlayLongPressBox);
+                    overlayLongPressBox = null;
+                }
                 // A disabled field gets an overlay of page width by 60 laid over it, so long
                 // presses still reach this element for copying.
                 if (!fieldIsEnabled)
