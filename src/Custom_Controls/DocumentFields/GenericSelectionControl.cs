@@ -162,6 +162,7 @@ namespace ZennoRa.Custom_Controls.DocumentFields
             else
             {
                 this.IsAssigned = true;
+                this.elementcaptionLabel.CaptionSize = "Small";
                 elementValueLabel.Text = controlValue;
                 AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(20, 5, 100, 35));
             }
