@@ -212,7 +212,7 @@ namespace ZennoRa.Custom_Controls.DocumentFields
         {
             // The returned task is not awaited, so the result and any exception from the predicate
             // are never seen here.
-            var result = togglePredicate(sender, e);
+            var result = togglePredicate?.Invoke(sender, e);
         }
 
         private bool SettingsElementSwitch_Toggled(object sender, ToggledEventArgs e)
