@@ -471,9 +471,13 @@ public class TextFieldElement : AbsoluteLayout
             fieldIsEnabled = value;
             editorValue.FieldIsEnabled = value;
 
-            // A disabled element gets a 60-high overlay that handles long press for copying. Each
-            // assignment of false adds another overlay, and setting true later does not remove
-            // one.
+            // A disabled element gets a 60-high overlay that handles long press for copying. Any
+            // earlier overlay is removed first, so at most one is present.
+            if (overlayLongPressBox != null)
+            {
+                Children.Remove(overlayLongPressBox);
+                overlayLongPressBox = null;
+            }
             if (fieldIsEnabled == false)
             {
                 overlayLongPressBox = new Pages.LongPressImageBox("EditorBox", this, App.PageWidth, 60);
