@@ -15,6 +15,7 @@ namespace ZennoRa.Custom_Controls
         #region Controls
 
         BusyOverlay busyOverlay;
+        TapGestureRecognizer overlayTapRecognizer;
 
         View subContent;
         View mainContent;
@@ -176,7 +177,11 @@ namespace ZennoRa.Custom_Controls
             {
                 if (scanLayout != null && Children.Contains(scanLayout))
                 {
-                    return;
+                    if (scanLayout.IsVisible)
+                    {
+                        return;
+                    }
+                    Children.Remove(scanLayout);
                 }
 
                 scanIndicatorLabel = new Label()
@@ -278,6 +283,7 @@ namespace ZennoRa.Custom_Controls
 
         public void BusyOverlayTapAction(Action action)
         {
+            RemoveBusyOverlayTapAction();
             TapGestureRecognizer tapRecognizer = new TapGestureRecognizer()
             {
                 Command = new Command(action),
@@ -285,8 +291,8 @@ namespace ZennoRa.Custom_Controls
             };
 
             // The same recognizer goes on both the overlay and the whole template;
-            // RemoveBusyOverlayTapAction clears only the overlay's recognizers, so the template
-            // keeps it.
+            // RemoveBusyOverlayTapAction takes it off both.
+            overlayTapRecognizer = tapRecognizer;
             busyOverlay.GestureRecognizers.Add(tapRecognizer);
             GestureRecognizers.Add(tapRecognizer);
         }
@@ -300,6 +306,11 @@ namespace ZennoRa.Custom_Controls
         public void RemoveBusyOverlayTapAction()
         {
             busyOverlay.GestureRecognizers.Clear();
+            if (overlayTapRecognizer != null)
+            {
+                GestureRecognizers.Remove(overlayTapRecognizer);
+                overlayTapRecognizer = null;
+            }
         }
 
         public bool IsProgressing
