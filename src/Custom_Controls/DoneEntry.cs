@@ -22,6 +22,7 @@ public class DoneEntry : Entry
     #region Instance fields ***
     private bool validateInput;
     private Microsoft.Maui.Graphics.Color textColor;
+    private static bool entryMapperAdded;
 
     #endregion
 
@@ -38,9 +39,10 @@ public class DoneEntry : Entry
 
         PlaceholderColor = DeviceInfo.Platform == DevicePlatform.iOS ? Colors.LightGray : Colors.LightGray;
 
-        // The mapping is appended to the shared EntryHandler mapper, so every Entry runs it; the
-        // AutomationId check limits the key filter to entries whose AutomationId matches this
-        // field name.
+        // The mapping is appended once to the shared EntryHandler mapper, so every Entry runs it;
+        // the DoneEntry check limits the key filter to DoneEntry fields and reads each one's own
+        // settings.
+        if (!entryMapperAdded)
         Microsoft.Maui.Handlers.EntryHandler.Mapper.AppendToMapping("MyEntryMapper", (handler, view) =>
         {
 #if ANDROID
@@ -49,23 +51,22 @@ public class DoneEntry : Entry
             if (platformEntry is not null)
             {
 #pragma warning disable CS0618 // Type or member is obsolete
-                if (AutomationId == view.AutomationId)
+                if (view is DoneEntry entry)
                 {
                     // The minus key is allowed only when negative numbers are enabled; both comma
                     // and dot are accepted, and the TextChanged handler settles the separator.
-                    if (IsNumericKeyboard && NegativeNumberEnabled)
+                    if (entry.IsNumericKeyboard && entry.NegativeNumberEnabled)
                         platformEntry.KeyListener = DigitsKeyListener.GetInstance("1234567890,.-");
-                    else if (IsNumericKeyboard)
+                    else if (entry.IsNumericKeyboard)
                         platformEntry.KeyListener = DigitsKeyListener.GetInstance("1234567890,.");
 
-                    if (!IsNumericKeyboard)
+                    if (!entry.IsNumericKeyboard)
                         platformEntry.Gravity = Android.Views.GravityFlags.CenterVertical;
-                }
 
-                // This check is outside the AutomationId test, so it reads this instance's
-                // alignment for every Entry the mapper handles.
-                if (HorizontalTextAlignment == TextAlignment.Center)
-                    platformEntry.Gravity = Android.Views.GravityFlags.CenterHorizontal;
+                    // Reads the alignment of the DoneEntry being mapped.
+                    if (entry.HorizontalTextAlignment == TextAlignment.Center)
+                        platformEntry.Gravity = Android.Views.GravityFlags.CenterHorizontal;
+                }
 
                 // Fjerne underlinen på Entry-feltene:
                 platformEntry.Background = null;
@@ -75,6 +76,7 @@ public class DoneEntry : Entry
             }
 #endif
         });
+        entryMapperAdded = true;
 
         this.IsNumericKeyboard = false;
 
@@ -143,7 +145,7 @@ public class DoneEntry : Entry
                 // Rewriting happens only when the text contains the thousand separator; then every
                 // comma and dot becomes the decimal separator, e.g. "12,5" turns into "12.5" when
                 // the decimal separator is ".".
-                if (doneEntry.Text.Contains(DataStructure.ThousandSeparator))
+                if (doneEntry.Text != null && doneEntry.Text.Contains(DataStructure.ThousandSeparator))
                 {
                     string value = doneEntry.Text.Replace(",", DataStructure.DecimalSeparator);
                     value = value.Replace(".", DataStructure.DecimalSeparator);
@@ -168,7 +170,7 @@ public class DoneEntry : Entry
 
         double fontSize = this.FontSize;
 
-        string textValue = this.Text;
+        string textValue = this.Text ?? string.Empty;
 
         Android.Graphics.Rect stringSize = new Android.Graphics.Rect();
 
@@ -176,12 +178,11 @@ public class DoneEntry : Entry
 
         Android.Text.TextPaint paint = textView.Paint;
 
-        // Throws when Text is null, because Length is read with no check.
+        // A null Text is measured as empty.
         paint.GetTextBounds(textValue, 0, textValue.Length, stringSize);
 
-        // The pixel width is divided by scaled density minus one; at density 1 that divides by
-        // zero.
-        double textWidth = stringSize.Width() / (scaledDensity - 1);
+        // The pixel width is divided by the scaled density.
+        double textWidth = stringSize.Width() / scaledDensity;
 
         DataLength = textWidth;
 
