@@ -41,8 +41,7 @@ public class LabelDocumenValue : Label
     #region Public methods and properties ***
 
     /// <summary>
-    /// Same measurement as DoneEntry but DataLength is not set; a null Text throws, and a scaled
-    /// density of 1 divides by zero.
+    /// Same measurement as DoneEntry but DataLength is not set; a null Text throws.
     /// </summary>
     public double GetDataLength()
     {
@@ -64,7 +63,7 @@ public class LabelDocumenValue : Label
 
         paint.GetTextBounds(textValue, 0, textValue.Length, stringSize);
 
-        double textWidth = stringSize.Width() / (scaledDensity - 1);
+        double textWidth = stringSize.Width() / scaledDensity;
 
         return textWidth;
     }
