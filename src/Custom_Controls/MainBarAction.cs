@@ -147,6 +147,7 @@ namespace ZennoRa.Custom_Controls
             // Stops a running flip or scale first so the icon is not left mid-animation before the
             // plain source is restored.
             actionImage.CancelAnimations();
+            actionImage.RotationY = 0;
             await actionImage.ScaleTo(1, 100);
             actionImage.Source = sourceNotSelected;        
         }
