@@ -79,8 +79,26 @@ namespace ZennoRa.Custom_Controls
                 // Hookup up property changed functions to expense info.
                 App.ExpensesFolder.startPageInfoPart.PropertyChanged += StartPageInfoPart_PropertyChanged;
                 App.ExpensesFolder.expenseInfoPart.PropertyChanged += ExpenseInfoPart_PropertyChanged;
+                // A list shown for an incoming file comes and goes with its page, so it listens
+                // only while loaded; the start page's list listens while covered too.
+                if (incomingFileSelection)
+                {
+                    this.Loaded += (s, e) => this.SetFolderEventsAttached(true);
+                    this.Unloaded += (s, e) => this.SetFolderEventsAttached(false);
+                }
             }
 
+        }
+
+        private void SetFolderEventsAttached(bool attach)
+        {
+            App.ExpensesFolder.startPageInfoPart.PropertyChanged -= StartPageInfoPart_PropertyChanged;
+            App.ExpensesFolder.expenseInfoPart.PropertyChanged -= ExpenseInfoPart_PropertyChanged;
+            if (attach)
+            {
+                App.ExpensesFolder.startPageInfoPart.PropertyChanged += StartPageInfoPart_PropertyChanged;
+                App.ExpensesFolder.expenseInfoPart.PropertyChanged += ExpenseInfoPart_PropertyChanged;
+            }
         }
 
         /// <summary>
@@ -235,7 +253,7 @@ namespace ZennoRa.Custom_Controls
                         // one so its filter options are built again.
                         if (this.Children.Contains(this.filterPopupWindow))
                             this.Children.Remove(this.filterPopupWindow);
-                        this.filterPopupWindow = new FilterPopupWindow() { IsVisible = false };
+                        this.filterPopupWindow = new FilterPopupWindow() { IsVisible = false, _OpenElementsList = this };
                         AbsoluteLayout.SetLayoutBounds(this.filterPopupWindow, new Rect(0, this.actionListBar.ActionBarHeight, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
                         this.Children.Add(this.filterPopupWindow);
                         break;
@@ -438,10 +456,9 @@ namespace ZennoRa.Custom_Controls
                                     exp.AmountLCY != null && exp.AmountLCY.Contains(oneToken);
                             break;
                         case 1:
-                            // AddressTo and its AddressDetails are dereferenced without a null
-                            // check; a mileage entry without an address throws here, which the
-                            // caller's catch turns into an unfiltered list.
-                            result = exp.AddressTo.AddressDetails.ToLower().Contains(oneToken) ||
+                            // A mileage entry without an address is matched on its amount and
+                            // distance only.
+                            result = exp.AddressTo != null && exp.AddressTo.AddressDetails != null && exp.AddressTo.AddressDetails.ToLower().Contains(oneToken) ||
                                     exp.AmountLCY != null && exp.AmountLCY.Contains(oneToken) ||
                                     exp.Distance != null && exp.Distance.DistanceEntered.Contains(oneToken);
                             break;
@@ -1589,9 +1606,9 @@ namespace ZennoRa.Custom_Controls
                     }
                 }
 
-                // This check runs even after the user declined the settlement confirm, and it may
-                // set sendExpense back to true for codes 18 and 19.
-                submitStatusCode = await App.ExpensesFolder.DocumentStatusIsFine(expense);
+                // This check runs only while the document is still to be sent, so a declined or
+                // rejected settlement is not submitted.
+                submitStatusCode = sendExpense ? await App.ExpensesFolder.DocumentStatusIsFine(expense) : 0;
                 if (submitStatusCode != 0)
                 {
                     sendExpense = false;
