@@ -231,10 +231,9 @@ namespace ZennoRa.Custom_Controls
                 double deltaY = _panStartY - yCoor;
                 double deltaX = _panStartX - xCoor;
 
-                // The lower limit here is the full scaled size, not the overflow used by the iOS
-                // pan.
-                this.TranslationX = Math.Max(Math.Min(0, _lastTransX + deltaX), -this.Width * this.Scale);
-                this.TranslationY = Math.Max(Math.Min(0, _lastTransY + deltaY), -this.Height * this.Scale);
+                // The lower limit here is the overflow, the same as in the iOS pan.
+                this.TranslationX = Math.Max(Math.Min(0, _lastTransX + deltaX), -this.Width * (this.Scale - 1));
+                this.TranslationY = Math.Max(Math.Min(0, _lastTransY + deltaY), -this.Height * (this.Scale - 1));
             }
         }
 
