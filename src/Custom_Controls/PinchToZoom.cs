@@ -58,6 +58,7 @@ namespace ZennoRa.Custom_Controls
                 var yCoord = -1 * (tapCoordinates ?? new Microsoft.Maui.Graphics.Point(0, 0)).Y;
 
                 Content.Scale = 2.5;
+                this.currentScale = 2.5;
                 Content.AnchorX = 0;
                 Content.AnchorY = 0;
                 Content.TranslationX = xCoord;
@@ -117,11 +118,11 @@ namespace ZennoRa.Custom_Controls
                 case GestureStatus.Running:
                     {
                         double transX = -Math.Abs(Content.Width * Content.Scale - Content.Width);
-                        // Drag distance is multiplied by Content.Scale, and translation stays
+                        // Drag distance is applied as is, and translation stays
                         // between minus the overflow and 0.
-                        double convertedTransX = Math.Min(0, xOffset + e.TotalX * Content.Scale);
+                        double convertedTransX = Math.Min(0, xOffset + e.TotalX);
                         double transY = -Math.Abs(Content.Height * Content.Scale - Content.Height);
-                        double convertedTransY = Math.Min(0, yOffset + e.TotalY * Content.Scale);
+                        double convertedTransY = Math.Min(0, yOffset + e.TotalY);
 
                         Content.TranslationX = Math.Max(convertedTransX, transX);
                         Content.TranslationY = Math.Max(convertedTransY, transY);
