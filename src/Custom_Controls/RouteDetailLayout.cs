@@ -167,15 +167,20 @@ public class RouteDetailLayout : StackLayout
 
             if (routeDetailList != null && routeDetailList.Any())
             {
-                // mapIndex is not reset here, so reassigning the list keeps the current selection.
-                // It must stay below the new list's count.
+                // Reassigning the list keeps the current selection while it is still below the new
+                // list's count; otherwise the first route is selected.
+                if (mapIndex >= routeDetailList.Count)
+                {
+                    mapIndex = 0;
+                }
+
                 CalculatedDistance = expense.GetDistanceInLocalUnit(routeDetailList[mapIndex].DistanceOrg);
                 FerryDistance = expense.GetDistanceInLocalUnit(routeDetailList[mapIndex].FerryDistance);
                 // The entered distance comes from the value captured at construction, not from the
                 // route's own Distance.
                 EnteredDistance = firstEnteredDistance;
                 // The image list is indexed in parallel with the route list by mapIndex.
-                MapFilename = expense.imageList.Any() ? expense.GetOrgRouteImageFilename(expense.imageList[mapIndex]) : string.Empty;
+                MapFilename = expense.imageList.Count() > mapIndex ? expense.GetOrgRouteImageFilename(expense.imageList[mapIndex]) : string.Empty;
             }
             else
             {
