@@ -54,6 +54,7 @@ public class SettlementSelectionPopup : AbsoluteLayout
 
         selectOpenDocumentsActionLabel = new Label
         {
+            Text = selectOpenDocumentsActionText,
             HorizontalTextAlignment = TextAlignment.Center,
             VerticalTextAlignment = TextAlignment.Center,
             WidthRequest = boxWidth - 70,
@@ -64,6 +65,7 @@ public class SettlementSelectionPopup : AbsoluteLayout
 
         createFromTemplateActionLabel = new Label
         {
+            Text = createFromTemplateActionText,
             HorizontalTextAlignment = TextAlignment.Center,
             VerticalTextAlignment = TextAlignment.Center,
             WidthRequest = boxWidth - 70,
