@@ -777,9 +777,9 @@ namespace ZennoRa
 
             int noOfDecimals;
             int stringLength = numberStr.Length;
-            double fractPart = Convert.ToDouble(numberStr.Substring(decimalIndex + 1));
             try
             {
+                double fractPart = Convert.ToDouble(numberStr.Substring(decimalIndex + 1));
                 noOfDecimals = (fractPart == 0) ? 0 : stringLength - (decimalIndex + 1);
             }
             catch
@@ -979,7 +979,7 @@ namespace ZennoRa
                     int posValuePoint = valueStr.LastIndexOf('.');
                     if (posValueComma >= 0 && DecimalSeparator == ".")
                     {
-                        valueStr = valueStr.Replace(',', '.');
+                        valueStr = (posValuePoint > posValueComma) ? valueStr.Replace(",", "") : valueStr.Replace(',', '.');
                     }
                     else if (posValuePoint >= 0 && DecimalSeparator == ",")
                     {
