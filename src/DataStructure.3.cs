@@ -1128,16 +1128,14 @@ namespace ZennoRa
                 // The sample is 15:00 so that a 12-hour format shows a 3 while a 24-hour format
                 // shows a two-digit hour.
                 TimeSpan time = new(15, 0, 0);
-                // The Android formatter takes milliseconds since the epoch; 15 hours is 54,000,000
-                // ms.
-                long timeInMilliSeconds = time.Ticks / TimeSpan.TicksPerMillisecond;
+                // The Android formatter takes milliseconds since the epoch and renders them in
+                // local time, so the sample is 15:00 local time today.
+                long timeInMilliSeconds = new DateTimeOffset(DateTime.Today.Add(time)).ToUnixTimeMilliseconds();
                 string timeStr = df.Format(timeInMilliSeconds);
 
-                // With a 15:00 input this looks for "16" rather than "15", so it is true only when
-                // the formatter's output contains "16", for example when it renders the
-                // milliseconds shifted by one hour into local time. Any failure reports a 24-hour
+                // True when the formatter's output contains "15". Any failure reports a 24-hour
                 // device.
-                is24hrFormat = timeStr.Contains("16");
+                is24hrFormat = timeStr.Contains("15");
             }
             catch (Exception)
             {
