@@ -127,6 +127,13 @@ namespace ZennoRa
                         valueElement.SetAttributeValue("SettlementEnabled", ReadRegAttributeBool(elm, "SettlementEnabled", true));
                         valueElement.SetAttributeValue("PerDiemEnabled", ReadRegAttributeBool(elm, "PerDiemEnabled", true));
                         valueElement.SetAttributeValue("PerDiemUserChoosesDeductions", ReadRegAttributeBool(elm, "PerDiemUserChoosesDeductions", false));
+                        valueElement.SetAttributeValue("PDAccommodationDefaultChoice", ReadRegAttributeBool(elm, "PDAccommodationDefaultChoice", false));
+                        valueElement.SetAttributeValue("PDEntertainmentDefaultChoice", ReadRegAttributeBool(elm, "PDEntertainmentDefaultChoice", false));
+                        valueElement.SetAttributeValue("PDDrinksDefaultChoice", ReadRegAttributeBool(elm, "PDDrinksDefaultChoice", false));
+                        valueElement.SetAttributeValue("PDTransportDefaultChoice", ReadRegAttributeBool(elm, "PDTransportDefaultChoice", false));
+                        valueElement.SetAttributeValue("PDBreakfastDefaultChoice", ReadRegAttributeBool(elm, "PDBreakfastDefaultChoice", false));
+                        valueElement.SetAttributeValue("PDLunchDefaultChoice", ReadRegAttributeBool(elm, "PDLunchDefaultChoice", false));
+                        valueElement.SetAttributeValue("PDDinnerDefaultChoice", ReadRegAttributeBool(elm, "PDDinnerDefaultChoice", false));
                         valueElement.SetAttributeValue("OnlyUseSettlement", ReadRegAttributeBool(elm, "OnlyUseSettlement", false));
                         valueElement.SetAttributeValue("UserType", ReadRegAttributeInt(elm, "UserType", 0));
                         valueElement.SetAttributeValue("AllowBrowse", ReadRegAttributeBool(elm, "AllowBrowse", true));
@@ -161,7 +168,7 @@ namespace ZennoRa
         }
 
         /// <summary>
-        /// Restores values from the settings file. A read failure is treated as an empty file, and
+        /// Restores values from the settings file. A read failure ends the load without changes, and
         /// an empty file that exists is removed. Any exception while parsing or assigning ends the
         /// load silently; values already assigned stay set and the rest keep their previous values.
         /// </summary>
@@ -177,7 +184,9 @@ namespace ZennoRa
                 existingRegEntries = string.Empty;
             }
 
-            if (string.IsNullOrEmpty(existingRegEntries) && FileHelper.ExistsAsync(FileNameDalrodexRegEntries))
+            // ReadTextAsync answers a read failure with empty text too, so only a file that really
+            // is empty is removed.
+            if (string.IsNullOrEmpty(existingRegEntries) && new FileInfo(FileHelper.GetFilePath(FileNameDalrodexRegEntries)) is { Exists: true, Length: 0 })
             {
                 try
                 {
