@@ -38,6 +38,8 @@ public class DatePickerWithFocusHandler : DatePickerHandler
     {
         // Keeps the dialog so its show and dismiss events can be hooked and later unhooked.
         _dialog = base.CreateDatePickerDialog(year, month, day);
+        _dialog.ShowEvent += OnDialogShown;
+        _dialog.DismissEvent += OnDialogDismissed;
         return _dialog;
     }
 
