@@ -65,7 +65,7 @@ namespace ZennoRa.Droid.Renderers
            var resourceName = "triangle_darkblue";
 
             // An empty or whitespace Source leaves the current image in place.
-            if (!_isDisposed && !string.IsNullOrWhiteSpace(Element.Source))
+            if (!_isDisposed && Element != null && !string.IsNullOrWhiteSpace(Element.Source))
             {
 
                 Context context = Android.App.Application.Context;
