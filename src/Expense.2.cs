@@ -1039,7 +1039,7 @@ public partial class Expense : INotifyPropertyChanged
         if (DataStructure.IsImageFile(imageFile))
         {
             string extension = Path.GetExtension(imageFile);
-            imageFile = string.IsNullOrEmpty(extension) ? attachmentFile : attachmentFile.Remove(attachmentFile.IndexOf(extension));
+            imageFile = string.IsNullOrEmpty(extension) ? imageFile : imageFile.Remove(imageFile.IndexOf(extension));
         }
         foreach (string attachmentPath in this.imageList)
         {
