@@ -481,7 +481,7 @@ public partial class Expense : INotifyPropertyChanged
 
             if (PropertyChanged != null)
             {
-                PropertyChanged(this, new PropertyChangedEventArgs(DocumentDate.GetType().ToString()));
+                PropertyChanged(this, new PropertyChangedEventArgs(nameof(DocumentDate)));
             }
 
             // DateTime.MaxValue serves as the unset date, so it never reaches the first dataline.
