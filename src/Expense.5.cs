@@ -144,12 +144,10 @@ namespace ZennoRa
                 if(IsMileage || IsExpense)
                 {
                     DocumentElement.SetAttributeValue("From", AddressFrom);
-                    // AddressFrom and AddressTo are dereferenced here, so they must be non-null
-                    // for mileage and expense entries; otherwise the catch below makes the whole
-                    // method return null.
-                    DocumentElement.SetAttributeValue("FromLocation", AddressFrom.AddressLocation);
+                    // A null AddressFrom or AddressTo leaves out the matching location attribute.
+                    DocumentElement.SetAttributeValue("FromLocation", AddressFrom?.AddressLocation);
                     DocumentElement.SetAttributeValue("To", AddressTo);
-                    DocumentElement.SetAttributeValue("ToLocation", AddressTo.AddressLocation);
+                    DocumentElement.SetAttributeValue("ToLocation", AddressTo?.AddressLocation);
                     DocumentElement.SetAttributeValue("Distance", Distance);
                     DocumentElement.SetAttributeValue("TravelTime", TravelTime);
                     DocumentElement.SetAttributeValue("TravelTimeUnit", MileageTravelTimeUnit);
