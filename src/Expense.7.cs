@@ -720,10 +720,11 @@ public partial class Expense : INotifyPropertyChanged
             double amount = DataStructure.GetDoubleValueFromString(this.Amount);
             double difference = sumOfAllocationLineAmounts - amount;
             if (difference < 0) difference = -1 * difference; // Abs
-            // For refund allocations, any difference above the tolerance is also reported as zero,
-            // so refund lines may add up to more than the main amount without being flagged. A
-            // difference below the tolerance is still returned as it is in that case.
-            if (difference != 0.0 && ((difference < 0.0001 && !AllocationDefinition.IsRefundAllocations) || (AllocationDefinition.IsRefundAllocations && difference > 0.0001))) 
+            // For refund allocations, lines that add up to more than the main amount beyond the
+            // tolerance are also reported as zero. Refund amounts are negative, so that is a sum
+            // below the amount. A difference below the tolerance is still returned as it is in
+            // that case.
+            if (difference != 0.0 && ((difference < 0.0001 && !AllocationDefinition.IsRefundAllocations) || (AllocationDefinition.IsRefundAllocations && amount - sumOfAllocationLineAmounts > 0.0001))) 
                 return 0; // Round rounding errors corrections (paying allocations are also allowed to be larger than the main ammount)
             return sumOfAllocationLineAmounts - amount;
         }
