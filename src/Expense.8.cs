@@ -503,7 +503,8 @@ namespace ZennoRa
 
             if (!string.IsNullOrEmpty(status))
             {
-                DocumentVersionNo = Guid.Parse(status);
+                if (Guid.TryParse(status, out Guid versionNo))
+                    DocumentVersionNo = versionNo;
                 this.ExpenseStatus = 18;
             }
             else
@@ -559,9 +560,9 @@ namespace ZennoRa
                     ; //nothing to do: status = string.Empty;
                 }
 
-                if (!string.IsNullOrEmpty(status))
+                if (Guid.TryParse(status, out Guid versionNo))
                 {
-                    DocumentVersionNo = Guid.Parse(status);
+                    DocumentVersionNo = versionNo;
                     await this.SaveLocalAsync();
                 }
             }
