@@ -458,8 +458,8 @@ namespace ZennoRa
                                 {
                                 }
                             break;
-                        // Date-only field. The invariant path writes the "s" form at midnight,
-                        // while the fallback path writes "yyyy/MM/dd".
+                        // Date-only field. Both the invariant path and the fallback path write the
+                        // "s" form at midnight.
                         case 6:
                             bool errorOccurred = false;
                             try
@@ -479,7 +479,7 @@ namespace ZennoRa
                                 {
                                     //Try as CurrentCulture in case of system formats such as mm/d//yyyy for locales such as en-US, bg-BG etc.
                                     DateTime tryValue = Convert.ToDateTime(kp.Value);
-                                    returnValue = tryValue.Date.ToString("yyyy/MM/dd");
+                                    returnValue = tryValue.Date.ToString("s", culture);
 
                                     dimElement.SetAttributeValue("FieldValue", returnValue);
                                 }
