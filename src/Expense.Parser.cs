@@ -172,19 +172,18 @@ public partial class Expense
                 if (fromWeb)
                 {
                     AttachmentsIsChanged = false;
-                    // Unlike the per diem branch, empty or whitespace text is not mapped to "0"
-                    // here. Convert.ToDecimal then throws, and the outer catch ends the parse.
-                    var amount = Convert.ToDecimal(DataStructure.ReadRegAttributeString(doc, "Amount", "0"), global::System.Globalization.CultureInfo.InvariantCulture);
+                    // As in the per diem branch, empty or whitespace text is read as "0".
+                    var amount = ReadInvariantDecimalAttribute(doc, "Amount");
                     // Web amounts use AppNumberCultureInfo, while per diem amounts use
                     // AppLocalCultureInfo.
                     Amount = amount != decimal.Zero ? amount.ToString(App.AppNumberCultureInfo) : string.Empty; //we do this cond to have a blank field instead of having zero in the receipt
-                    amount = Convert.ToDecimal(DataStructure.ReadRegAttributeString(doc, "AmountLCY", "0"), global::System.Globalization.CultureInfo.InvariantCulture);
+                    amount = ReadInvariantDecimalAttribute(doc, "AmountLCY");
                     AmountLCY = amount != decimal.Zero ? amount.ToString(App.AppNumberCultureInfo) : string.Empty; //we do this cond to have a blank field instead of having zero in the receipt
-                    amount = Convert.ToDecimal(DataStructure.ReadRegAttributeString(doc, "TaxAmount1", "0"), global::System.Globalization.CultureInfo.InvariantCulture);
+                    amount = ReadInvariantDecimalAttribute(doc, "TaxAmount1");
                     TaxAmount1 = amount != decimal.Zero ? amount.ToString(App.AppNumberCultureInfo) : string.Empty; //we do this cond to have a blank field instead of having zero in the receipt
-                    amount = Convert.ToDecimal(DataStructure.ReadRegAttributeString(doc, "TaxAmount2", "0"), global::System.Globalization.CultureInfo.InvariantCulture);
+                    amount = ReadInvariantDecimalAttribute(doc, "TaxAmount2");
                     TaxAmount2 = amount != decimal.Zero ? amount.ToString(App.AppNumberCultureInfo) : string.Empty; //we do this cond to have a blank field instead of having zero in the receipt
-                    amount = Convert.ToDecimal(DataStructure.ReadRegAttributeString(doc, "AmountIncludingTax", "0"), global::System.Globalization.CultureInfo.InvariantCulture);
+                    amount = ReadInvariantDecimalAttribute(doc, "AmountIncludingTax");
                     AmountIncludingTax = amount != decimal.Zero ? amount.ToString(App.AppNumberCultureInfo) : string.Empty; //we do this cond to have a blank field instead of having zero in the receipt
                     if (IsMileage)
                     {
@@ -466,9 +465,9 @@ public partial class Expense
                     {
                         var fieldName = (string)e.Attribute("FieldName");
                         var fieldValue = (string)e.Attribute("FieldValue");
-                        // A dim without a FieldValue attribute gives null here, and Trim throws.
-                        // The outer catch then stops the whole parse.
-                        fieldValue = fieldValue.Trim();
+                        // A dim without a FieldValue attribute gives null here, which is read as
+                        // an empty value.
+                        fieldValue = fieldValue?.Trim() ?? string.Empty;
                         if (!string.IsNullOrEmpty(fieldName))
                         {
                             if (!refreshExistingExpense && fieldName == "ExpenseImage")
@@ -616,5 +615,12 @@ public partial class Expense
             }
         }
         catch { }
+    }
+
+    private static decimal ReadInvariantDecimalAttribute(XElement doc, string attributeName)
+    {
+        var x = DataStructure.ReadRegAttributeString(doc, attributeName, "0");
+        x = string.IsNullOrWhiteSpace(x) ? "0" : x;
+        return Convert.ToDecimal(x, global::System.Globalization.CultureInfo.InvariantCulture);
     }
 }
