@@ -298,7 +298,7 @@ namespace ZennoRa
 					if (!dynFieldValues.ContainsKey (tmp.Key)) {
 						dynFieldValues.Add (tmp.Key, tmp.Value);
 					}
-					else if (dynFieldValues.ContainsKey (tmp.Key) && string.IsNullOrEmpty(tmp.Value)) {
+					else if (dynFieldValues.ContainsKey (tmp.Key) && string.IsNullOrEmpty(dynFieldValues [tmp.Key])) {
 						dynFieldValues [tmp.Key] = tmp.Value;
 					}
 				}
