@@ -465,7 +465,10 @@ namespace ZennoRa
                             index--;
                             deleteCount++;
                         }
-                        catch { }
+                        catch
+                        {
+                            break;
+                        }
                     }
                     else
                         break;
