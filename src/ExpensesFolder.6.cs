@@ -241,7 +241,7 @@ public partial class ExpensesFolder : INotifyPropertyChanged
                     ContactDetail contactDetail = new(first, middle, last);
 
                     //CompanyName
-                    var companiesNav = contactNav.Element("Companies").Elements("Company");
+                    var companiesNav = contactNav.Element("Companies")?.Elements("Company") ?? Enumerable.Empty<XElement>();
                     foreach (XElement companyNav in companiesNav)
                     {
                         var companyName = DataStructure.ReadRegAttributeString(companyNav, "CompanyName", string.Empty);
@@ -250,7 +250,7 @@ public partial class ExpensesFolder : INotifyPropertyChanged
                     }
 
                     ///Addresses
-                    var adressesNav = contactNav.Element("Addresses").Elements("Address");
+                    var adressesNav = contactNav.Element("Addresses")?.Elements("Address") ?? Enumerable.Empty<XElement>();
                     foreach (XElement addressNav in adressesNav)
                     {
                         var adressType = DataStructure.ReadRegAttributeString(addressNav, "AddressType", "Home");
@@ -268,7 +268,7 @@ public partial class ExpensesFolder : INotifyPropertyChanged
                             contactDetail.AddressList.Add(street1 + ";" + street2 + ";" + postcode + ";" + city + ";" + state + ";" + country);
                     }
                     //Emails
-                    var emailsNav = contactNav.Element("Emails").Elements("Email");
+                    var emailsNav = contactNav.Element("Emails")?.Elements("Email") ?? Enumerable.Empty<XElement>();
                     foreach (XElement emailNav in emailsNav)
                     {
                         string email = DataStructure.ReadRegAttributeString(emailNav, "EmailAddress", string.Empty);
