@@ -235,6 +235,7 @@ public partial class ExpensesFolder
                 xmlString = await WebServiceHelper.WebGetExpensesAsync(diagnosticInformation, token, timeoutValue);
                 if (!string.IsNullOrEmpty(xmlString))
                 {
+                    bool backgroundTaskStarted = false;
                     try
                     {
                         // Save the Expenses to a list that we use to display on the "My expenses" page.
@@ -301,6 +302,7 @@ public partial class ExpensesFolder
                                 
                                 // Paired with EndBeginBackgroundTask below on the success path.
                                 WebServiceHelper.StartBeginBackgroundTask();
+                                backgroundTaskStarted = true;
 
                                 if (elements.Any())
                                 {
@@ -384,6 +386,11 @@ public partial class ExpensesFolder
                     }
                     catch (Exception)
                     {
+                        if (backgroundTaskStarted)
+                        {
+                            startPageMessageInfo.ShowBusyScreen = false;
+                            WebServiceHelper.EndBeginBackgroundTask();
+                        }
                         return -1;
                     }
                 }
