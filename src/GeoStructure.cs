@@ -157,7 +157,7 @@ namespace ZennoRa
                     string lat = geoSplit[0];
                     string lng = geoSplit[1];
 
-                    var location = await Geocoding.GetPlacemarksAsync(Convert.ToDouble(lat), Convert.ToDouble(lng));
+                    var location = await Geocoding.GetPlacemarksAsync(Convert.ToDouble(lat, CultureInfo.InvariantCulture), Convert.ToDouble(lng, CultureInfo.InvariantCulture));
                     var placemark = location?.FirstOrDefault();
                     if (placemark != null)
                     {
@@ -282,7 +282,7 @@ namespace ZennoRa
                         string lat = geoSplit[0];
                         string lng = geoSplit[1];
 
-                        var location = await Geocoding.GetPlacemarksAsync(Convert.ToDouble(lat), Convert.ToDouble(lng));
+                        var location = await Geocoding.GetPlacemarksAsync(Convert.ToDouble(lat, CultureInfo.InvariantCulture), Convert.ToDouble(lng, CultureInfo.InvariantCulture));
                         var placemark = location?.FirstOrDefault();
                         if (placemark != null)
                         {
@@ -617,7 +617,7 @@ namespace ZennoRa
                     }
                     else
                     {
-                        var addressLatLong= await GetCurrentLocationAddress(addressLocation);
+                        var addressLatLong= string.IsNullOrEmpty(addressLocation) ? string.Empty : await GetCurrentLocationAddress(addressLocation);
                         details[0] = string.IsNullOrEmpty(addressLatLong) ? address : addressLatLong;
                     }
                     
