@@ -703,6 +703,8 @@ internal static class FileHelper
         pictureQuality = pictureQuality > 100f ? 100f : pictureQuality;
 
         Bitmap originalImage = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length);
+        if (originalImage == null)
+            return null;
         // Calculate the scaling factor to resize the image
         int width = originalImage.Width;
         int height = originalImage.Height;
