@@ -119,6 +119,7 @@ public class MainActivity : MauiAppCompatActivity
 		else if (Intent.ActionSend.Equals(action) && type != null)
 		{
 			Android.Net.Uri Quri = intent.GetParcelableExtra(Android.Content.Intent.ExtraStream) as Android.Net.Uri;
+			if (Quri == null) return;
 
 			if (intent.Extras != null)
 			{
