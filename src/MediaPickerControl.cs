@@ -23,19 +23,20 @@ namespace ZennoRa
                     App.ExpensesFolder.expenseInfoPart.OpenPinCodeLoginPage = 2;
                 }
 
-                // Fire-and-forget task that sets the processing flag after one second, even if the
-                // picker has already returned by then.
+                // Fire-and-forget task that sets the processing flag after one second, unless the
+                // picker was cancelled before then.
+                var pickCts = new CancellationTokenSource();
                 _ = Task.Run(async () =>
                 {
-                    await Task.Delay(1000);
+                    await Task.Delay(1000, pickCts.Token);
                     App.ExpensesFolder.expenseInfoPart.CameraPictureIsProcessing = true;
                 });
 
                 var photo = await MediaPicker.Default.PickPhotoAsync();
                 if (photo == null)
                 {
-                    // The one-second task above can still set the flag back to true after this
-                    // line runs.
+                    // The one-second task above is cancelled before the flag is cleared.
+                    pickCts.Cancel();
                     App.ExpensesFolder.expenseInfoPart.CameraPictureIsProcessing = false;
                     return null;
                 }
@@ -66,7 +67,7 @@ namespace ZennoRa
 
                     // EXIF stores dates as "yyyy:MM:dd HH:mm:ss". When the date is missing or does
                     // not match, the value is set to DateTime.MaxValue.
-                    if (DateTime.TryParseExact(exifInfo.DateTime, "yyyy:MM:dd HH:mm:ss", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out var imageDateTime))
+                    if (DateTime.TryParseExact(exifInfo.DateTime, "yyyy:MM:dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var imageDateTime))
                     {
                         mediaStruct.dateTime = imageDateTime;
                     }
@@ -152,9 +153,10 @@ namespace ZennoRa
                     return null;
                 }
 
+                var captureCts = new CancellationTokenSource();
                 _ = Task.Run(async () =>
                 {
-                    await Task.Delay(1000);
+                    await Task.Delay(1000, captureCts.Token);
                     App.ExpensesFolder.expenseInfoPart.CameraPictureIsProcessing = true;
                 });
 
@@ -164,6 +166,7 @@ namespace ZennoRa
 
                 if (photo == null)
                 {
+                    captureCts.Cancel();
                     App.ExpensesFolder.expenseInfoPart.CameraPictureIsProcessing = false;
                     return null;
                 }
@@ -171,7 +174,13 @@ namespace ZennoRa
                 var stream = await photo.OpenReadAsync();
                 // EXIF GPS is handed to DataStructure here rather than stored on a return object.
                 // The stream is then rewound so the bytes can be copied from the start.
-                DataStructure.SetGpsLocationfromImageInfo(ExifReader.ReadJpeg(stream));
+                try
+                {
+                    DataStructure.SetGpsLocationfromImageInfo(ExifReader.ReadJpeg(stream));
+                }
+                catch (Exception ex)
+                {
+                }
 
                 stream.Position = 0;
 
