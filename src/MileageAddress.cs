@@ -1217,9 +1217,9 @@ namespace ZennoRa
             string retVal = "";
             retVal = adr[0] + ", " + adr[3] + ", " + adr[5];
             char[] charsToTrim = { ',' };
-            retVal = retVal.Replace(", , ", "");
+            retVal = retVal.Replace(", , ", ", ");
             retVal = retVal.Trim();
-            retVal = retVal.Trim(charsToTrim);
+            retVal = retVal.Trim(charsToTrim).Trim();
 
             return retVal;
         }
