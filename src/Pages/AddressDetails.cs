@@ -248,8 +248,9 @@ public class AddressDetails : ContentPage
             {
                 // new - insert at the start
                 DataStructure.mileageAddressList.Insert(0,
-                    new MileageAddress(newAddressName, newAddressValue, false, System.Guid.NewGuid(), false, 0));
+                    new MileageAddress(newAddressName, MileageAddress.FormatDetails(newAddressValue), false, System.Guid.NewGuid(), false, 0));
                 addressIndex = 0;
+                if (!string.IsNullOrEmpty(geoLocation)) DataStructure.mileageAddressList[0].AddressLocation = geoLocation;
             }
 
             await DataStructure.SaveAddressFileAsync();
