@@ -435,7 +435,7 @@ public class AddressDistanceDetails : ContentPage
     private async void UpdateViaPoints(int routeIndex)
     {
         GeoStructure.CurrentViapointList.Clear();
-        int count = expense.routeDetailList.Count;
+        int count = expense.routeDetailList?.Count ?? 0;
         if (routeIndex < count)
         {
             foreach (string viapoint in expense.routeDetailList[routeIndex].ViaPoints)
@@ -594,6 +594,7 @@ public class AddressDistanceDetails : ContentPage
             }
             AllowChange = true;
             viapointStackList.Remove(id);
+            viapointStackList = new Dictionary<Guid, ViaPointContainer>(viapointStackList);
             routeLayout.SetTapBoxVisibility(!GeoStructure.CurrentViapointList.Any());
             // The task is discarded, not awaited, because this method is synchronous. The rebuild
             // of the address rows runs after the method returns.
