@@ -401,6 +401,22 @@ namespace ZennoRa.Pages
             AddressSearchDescription addressSearchDescription = (AddressSearchDescription)BindingContext;
             if (addressSearchDescription != null)
             {
+                // Restore the default row layout and swipe items, since this cell may be reused.
+                if (descriptionStack.Children.Count < 2)
+                {
+                    descriptionStack.Children.Add(searchDescriptionLabel);
+                }
+                dataStack.IsVisible = true;
+                blockStack.IsVisible = false;
+                blockStack.HeightRequest = 6;
+                View.HeightRequest = -1;
+                deleteSwipeItem.IsVisible = true;
+                favoriteSwipeItem.IsVisible = true;
+                editSwipeItem.IsVisible = true;
+                saveSwipeItem.IsVisible = false;
+                openMapSwipeItem.IsVisible = false;
+                homeAddressSwipeItem.IsVisible = false;
+
                 // This fixed Id marks the row that stands for the current location. It shows a
                 // header only and offers just the open map action.
                 if (addressSearchDescription.Id == new Guid("64D05DBE-3019-461A-8C8D-BA6DE74C814F"))
