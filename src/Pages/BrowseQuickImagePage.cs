@@ -491,7 +491,7 @@ namespace ZennoRa.Pages
 
                     documentPageContent.ShowBackgroundMessage = !ImageListResult.Any();
 
-                    foreach (QuickImageDescription imgsel in quickImageHandler.quickImageSelectionList)
+                    foreach (QuickImageDescription imgsel in quickImageHandler.quickImageSelectionList.Append(item))
                     {
                         if (imgsel.QuickImageFilename == item.QuickImageFilename)
                         {
