@@ -237,8 +237,7 @@ public class ImageListCell : ViewCell
         imageListLayout.Children.Add(indicatorStackLayout);
         imageListLayout.Children.Add(underlineItem);
         CreateSwipeMenu();
-        // The page keeps a reference to this cell through the event until the finalizer removes
-        // the handler.
+        // The page keeps a reference to this cell through the event until the cell disappears.
         imageBrowserPage.CloseSwipeMenuHandler += CloseSwipeMenuHandler;
 
         // The cell shows whatever swipeView holds at this moment, which is the instance
@@ -403,6 +402,19 @@ public class ImageListCell : ViewCell
         {
             swipeView.Close(animated: true);
         }        
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        imageBrowserPage.CloseSwipeMenuHandler -= CloseSwipeMenuHandler;
+        imageBrowserPage.CloseSwipeMenuHandler += CloseSwipeMenuHandler;
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        imageBrowserPage.CloseSwipeMenuHandler -= CloseSwipeMenuHandler;
     }
 
     private void CreateProgressIndicator()
