@@ -71,6 +71,7 @@ namespace ZennoRa.Pages
                 {
                     // The value was changed, so we must let our subscriber know!
                     PropertyChanged(this, new PropertyChangedEventArgs("RegistrationDescription"));
+                    PropertyChanged(this, new PropertyChangedEventArgs("RegistrationDescriptionIsVisible"));
                 }
             }
         }
@@ -109,8 +110,8 @@ namespace ZennoRa.Pages
 
         public bool RegistrationDescriptionIsVisible
         {
-            // Computed from the description, but a change to the description does not notify this
-            // property, so the row's visibility may not update after an edit.
+            // Computed from the description; a change to the description also notifies this
+            // property, so the row's visibility updates after an edit.
             get => !string.IsNullOrEmpty(registrationDescription);
             set
             {
