@@ -154,9 +154,9 @@ namespace ZennoRa.Pages
             var item = (ContactDescription)e.Item;
 
             // Paging starts only when the last appended address-book contact scrolls into view.
-            // The match is by ContactHeader, not by reference. updatingList blocks a second page
-            // load until UpdateContactListAdd resets it.
-            if (lastContactInList != null && item.ContactHeader == lastContactInList.ContactHeader && !updatingList)
+            // The match is by reference, so copies shown in search results never start it.
+            // updatingList blocks a second page load until UpdateContactListAdd resets it.
+            if (lastContactInList != null && ReferenceEquals(item, lastContactInList) && !updatingList)
             {
                 updatingList = true;
                 documentPageContent.IsProgressing = true;
@@ -240,7 +240,7 @@ namespace ZennoRa.Pages
             foreach (ContactDetail contact in App.ExpensesFolder.contactList)
             {
                 var tmpSelected = false;
-                ContactDescription description = new ContactDescription(contact.Id, contact.DisplayName, contact.Company(), 0) { ContactSelected = tmpSelected, ContactCompany = contact.Company(), ContactAddress = contact.AddressShort(), ContactEmail = contact.Email() };
+                ContactDescription description = new ContactDescription(contact.Id, contact.DisplayName, contact.Company(), 0) { ContactSelected = !firstStartup && searchCollection.Any(s => s.Id == contact.Id && s.ContactSelected), ContactCompany = contact.Company(), ContactAddress = contact.AddressShort(), ContactEmail = contact.Email() };
                 // tmpSelected is always false here, so this caps the first load at 100 contacts.
                 if (tmpSelected == false && contactCounter < 100)
                 {
@@ -271,7 +271,7 @@ namespace ZennoRa.Pages
                     // once every contact has been appended, even partway through a batch of 50.
                     if (contactCounter > listItemsCount) break;
                     var contact = App.ExpensesFolder.contactList[contactCounter++];
-                    var description = new ContactDescription(contact.Id, contact.DisplayName, contact.Company(), 0) { ContactSelected = false, ContactCompany = contact.Company(), ContactAddress = contact.AddressShort(), ContactEmail = contact.Email() };
+                    var description = new ContactDescription(contact.Id, contact.DisplayName, contact.Company(), 0) { ContactSelected = searchCollection.Any(s => s.Id == contact.Id && s.ContactSelected), ContactCompany = contact.Company(), ContactAddress = contact.AddressShort(), ContactEmail = contact.Email() };
                     ContactResult.Add(description);
                     lastContactInList = description;
                 }
