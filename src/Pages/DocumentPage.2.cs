@@ -733,7 +733,8 @@ public partial class DocumentPage : ContentPage
     {
         if (DocumentExpense.IsExpense && DocumentExpense.Companyless)
         {
-            amountLcyField.FieldVisible = false;
+            if (amountLcyField != null)
+                amountLcyField.FieldVisible = false;
             return;
         }
         if (!string.IsNullOrEmpty(DataStructure.DefaultCurrency) && DataStructure.EMVersionFrom650 && amountLcyField != null)
@@ -800,7 +801,7 @@ public partial class DocumentPage : ContentPage
                 if (currencyElement != null)
                     currencyElement.IsVisible = !string.IsNullOrEmpty(currencyCode) && !string.IsNullOrEmpty(amountValue);
                 if (perDiemAmountField != null)
-                    perDiemAmountField.IsVisible = currencyElement.IsVisible;
+                    perDiemAmountField.IsVisible = currencyElement != null && currencyElement.IsVisible;
                 if (amountLcyField != null)
                 {
                     // For per diem, the LCY field is shown when the currency differs from the
