@@ -248,7 +248,7 @@ public partial class DocumentPage : ContentPage
 				// hidden cannot be counted as missing.
 				if (control is DocumentPageElement && uiControl != null && allocationInitVisibilityState.ContainsKey(uiControl.Id))
 				{
-                    bool visibleButHidden = uiControl.IsVisible;
+                    bool visibleButHidden = allocationInitVisibilityState[uiControl.Id];
 					if (visibleButHidden && (control as DocumentPageElement).IsMandatory && !(control as DocumentPageElement).IsAssigned)
 						mandatoryMarkIsVisible = true;
                 }
