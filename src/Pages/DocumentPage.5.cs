@@ -571,7 +571,7 @@ namespace ZennoRa.Pages
                         // queued for file deletion, because the copy in the quick list still needs
                         // the file.
                         attachmentAndRouteControl.RemoveAttachmentFromList(attachment);
-                        DeleteAttachment(attachment, false);
+                        DeleteAttachment(attachment, true);
                     }
                     documentPageContent.IsProgressing = false;
                 }
