@@ -13,7 +13,9 @@ public partial class DocumentPage : ContentPage
     {
         if (DocumentExpense.IsMileage && DataStructure.CompanyUserType == 2)
         {
-            DisplayAlert(DalrodexResources.PageTitle_Mileage, DalrodexResources.UserType_NotAllowedToSubmitMileage_Err, DalrodexResources.Message_OK);
+            await DisplayAlert(DalrodexResources.PageTitle_Mileage, DalrodexResources.UserType_NotAllowedToSubmitMileage_Err, DalrodexResources.Message_OK);
+            documentPageContent.IsProgressing = false;
+            isSubmitting = false;
             this.submitControl.SetToMinimum();
         }
         else
