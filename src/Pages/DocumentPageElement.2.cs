@@ -247,9 +247,9 @@ namespace ZennoRa.Pages
             }
 
             this.elementValue = this.dateValue.Date.ToString();
-            this.documentPage.ChangeDocumentDateOnAllocations(this.elementValue);
             if (this.FieldName == "DOCUMENT DATE")
             {
+                this.documentPage.ChangeDocumentDateOnAllocations(this.elementValue);
                 this.documentPage.IsModifiedDocumentDate = true;
             }
         }
@@ -472,7 +472,7 @@ namespace ZennoRa.Pages
                 fieldValue = DateTime.Today;
             }
 
-            this.elementValue = fieldValue.ToString();
+            this.elementValue = fieldValue.ToString(App.AppLocalCultureInfo);
             TimeSpan hoursDifference = new TimeSpan(0, 1, 0, 0);
             this.IsAssigned = fieldValue <= DateTime.MaxValue - hoursDifference;
             this.IsCreated = true;
