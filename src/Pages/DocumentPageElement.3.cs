@@ -172,7 +172,7 @@ namespace ZennoRa.Pages
 			{
 				this.IsAssigned = false;
 				elementcaptionLabel.CaptionSize = "Large";
-				editorValue.IsVisible = false;
+				integerValue.IsVisible = false;
 				this.FieldIsAssigned(false);
 
 				switch (Device.RuntimePlatform)
