@@ -556,9 +556,11 @@ public partial class DocumentPageElement : AbsoluteLayout
                 string amountStr = DocumentExpense.FormatDoubleValue("AMOUNT", amountDec, true, true);
                 decimalValue.Text = amountStr;
             }
-            // HeaderAmount takes the newly typed value on both branches, even when the user kept
-            // the old field text.
-            AllocationDefinition.HeaderAmount = tempAmountDec;
+            // HeaderAmount takes the newly typed value only when the user accepted the change.
+            if (changeHeaderAmount)
+            {
+                AllocationDefinition.HeaderAmount = tempAmountDec;
+            }
         }
         // Amount is written after every branch above, so it ends up with the final elementValue,
         // which may be empty or the previous value.
