@@ -784,7 +784,10 @@ namespace ZennoRa.Pages
                         this.dateValue.NullableDate = null;
                         elementcaptionLabel.CaptionSize = "Large";
                         AbsoluteLayout.SetLayoutBounds(elementStack, new Rect(valueStackXCoordinate, 18, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
-                        this.Add(elementStack);
+                        if (!this.Children.Contains(elementStack))
+                        {
+                            this.Add(elementStack);
+                        }
                         FieldIsAssigned(false);
                     }
                 }
