@@ -37,6 +37,7 @@ namespace ZennoRa.Pages
 		StackLayout AmountLcyStack;
         Label labelDocumentDate, labelPerDiemDatePeriode, labelHistoryStatus, settlementLabelDate;
 		Grid settlementDetailsGrid;
+		List<Microsoft.Maui.IView> expenseLayoutChildren;
 
 		ActivityIndicator indicator;
 
@@ -90,6 +91,8 @@ namespace ZennoRa.Pages
             // its initial content.
             CreateDocumentCellStack();
 
+			expenseLayoutChildren = new List<Microsoft.Maui.IView>(expenseLayoutStack.Children);
+
 			CreateSettlementCellStack();
 
 			CreateSwipeMenu();
@@ -107,8 +110,8 @@ namespace ZennoRa.Pages
         /// </summary>
         void CreateSwipeMenu()
 		{
-            // Hidden on history and multi-selection lists. OnBindingContextChanged only ever sets
-            // it to true, never back to false.
+            // Hidden on history and multi-selection lists. OnBindingContextChanged hides it and
+            // then shows it where the delete rules allow.
             deleteSwipeItem = new SwipeItem
 			{
 				Text = DalrodexResources.ActionMenu_Delete,
@@ -289,8 +292,8 @@ namespace ZennoRa.Pages
 		#endregion
 
 		/// <summary>
-		/// Runs each time the cell appears, so the subscription and the drop recognizer are added
-		/// again on every appearance.
+		/// Runs each time the cell appears, so the subscription is added again on every
+		/// appearance. The drop recognizer is added only once.
 		/// </summary>
 		protected override void OnAppearing()
 		{
@@ -305,7 +308,7 @@ namespace ZennoRa.Pages
 			{
 				// Only settlement rows accept drops, which is how an expense is moved onto a
 				// settlement.
-				if(expense.IsSettlement)
+				if(expense.IsSettlement && dropRecognizer == null)
 				{
 					dropRecognizer = new DropGestureRecognizer();
 					dropRecognizer.AllowDrop = true;
@@ -1312,6 +1315,13 @@ namespace ZennoRa.Pages
                 }
 				else
 				{
+                    if (!this.View.IsVisible)
+                    {
+                        this.View.ClearValue(VisualElement.HeightRequestProperty);
+                        this.View.IsEnabled = true;
+                        this.View.IsVisible = true;
+                    }
+
                     if(ForceNoListAction)
                     {
                         return;
@@ -1345,10 +1355,23 @@ namespace ZennoRa.Pages
 					{
 						// Replaces the whole View, SwipeView included, so section rows have no
 						// swipe actions.
+						if (sectionLayoutStack == null)
+						{
+							createSectionCellStack();
+						}
 						this.View = sectionLayoutStack;
 					}
 					else
 					{
+
+						if (this.View is SwipeView expenseSwipeView && expenseSwipeView.Content is AbsoluteLayout expenseLayout && expenseLayout.Children.Contains(settlementDetailsGrid))
+						{
+							expenseLayout.Children.Clear();
+							foreach (Microsoft.Maui.IView child in expenseLayoutChildren)
+							{
+								expenseLayout.Children.Add(child);
+							}
+						}
 
 						if (expense.IsPerDiem)
 						{
@@ -1368,9 +1391,12 @@ namespace ZennoRa.Pages
 						}
 					}
 
-                    // Statuses 0, 1 and 3 never get the reconcile item. The flags below are only
-                    // set to true, never reset, so a recycled cell keeps items made visible by an
-                    // earlier binding.
+                    // Statuses 0, 1 and 3 never get the reconcile item. The flags are cleared first
+                    // and then set to true where the rules allow.
+                    reconcileSwipeItem.IsVisible = false;
+                    reopenSwipeItem.IsVisible = false;
+                    detatchSwipeItem.IsVisible = false;
+                    deleteSwipeItem.IsVisible = false;
                     if (expense.ExpenseStatus != 0 && expense.ExpenseStatus != 3 && expense.ExpenseStatus != 1)
                     {
 						reconcileSwipeItem.IsVisible = true;
