@@ -25,9 +25,8 @@ public class IncomingFileStart : ContentPage
         InitiallizeIncomingFileStart();
         CreateIncomingFileStart();
         
-        // The page subscribes to a long-lived object, so the handler keeps this page reachable
-        // until the finalizer runs and unsubscribes.
-        App.ExpensesFolder.expenseInfoPart.PropertyChanged += ExpenseInfoPart_PropertyChanged;
+        // The page subscribes to a long-lived object only while it is shown (see OnAppearing and
+        // OnDisappearing), so the handler does not keep this page reachable after it closes.
 
         Content = documentPageContent;
     }
@@ -236,6 +235,14 @@ public class IncomingFileStart : ContentPage
     protected override void OnAppearing()
     {
         base.OnAppearing();
+        App.ExpensesFolder.expenseInfoPart.PropertyChanged -= ExpenseInfoPart_PropertyChanged;
+        App.ExpensesFolder.expenseInfoPart.PropertyChanged += ExpenseInfoPart_PropertyChanged;
         LoadingData(App.ExpensesFolder.expenseInfoPart.MetadataIsLoading);
+    }
+
+    protected override void OnDisappearing()
+    {
+        App.ExpensesFolder.expenseInfoPart.PropertyChanged -= ExpenseInfoPart_PropertyChanged;
+        base.OnDisappearing();
     }
 }
