@@ -199,6 +199,7 @@ namespace ZennoRa.Pages
                 Children = { contactTypeLabel }
             };
             typeStack.GestureRecognizers.Add(tapTypeGesture);
+            checkboxStack.GestureRecognizers.Add(tapCheckBoxGesture);
 
             // grid needed to keep the typeStack from overlapping any truncated descriptionStack
             Grid grid = new Grid
@@ -459,7 +460,7 @@ namespace ZennoRa.Pages
             if (cdesc != null)
             {
                 // Rows flagged as underline are collapsed to zero height and hidden instead of
-                // being drawn as contacts. They are not switched back when the cell is rebound to
+                // being drawn as contacts. They are switched back when the cell is rebound to
                 // a normal row.
                 if (cdesc.IsUnderline)
                 {
@@ -469,6 +470,9 @@ namespace ZennoRa.Pages
                 }
                 else
                 {
+                    View.HeightRequest = -1;
+                    View.IsEnabled = true;
+                    View.IsVisible = true;
                     if (String.IsNullOrEmpty(cdesc.ContactHeader))
                     {
                         descriptionStack.Children.RemoveAt(0);

@@ -176,7 +176,7 @@ public class ExpenseJobTests
         }), home);
 
         var screens = output.Split("> show");
-        Assert.Contains("row 0: Max Muster", screens[1]);
+        Assert.Contains("row 0: *(tap area checkbox_unchecked.png) | Max Muster", screens[1]);
         Assert.Contains("Max Muster", screens[2]);
         Assert.Contains("Erika Beispiel | External attendee", screens[2]);
         Assert.Contains("2 attendees", screens[3]);
