@@ -747,6 +747,8 @@ namespace ZennoRa.Pages
             {
                 this.loginTextBox.Text = parameterLogin;
                 this.passwordTextBox.Text = parameterPassword;
+                parameterLogin = string.Empty;
+                parameterPassword = string.Empty;
                 await this.ActionRequest();
                 App.AppLoginParameterString = string.Empty;
                 App.AppPasswordParameterString = string.Empty;
