@@ -185,6 +185,7 @@ namespace ZennoRa.Pages
                     SearchResult.Add(nextSearchItem);
                     lastSearchDescription = nextSearchItem;
                 }
+                searchCounter++;
             }
 
             // Only the first fill records the starting list and scrolls the current value to the
@@ -483,9 +484,10 @@ namespace ZennoRa.Pages
 
             foreach (var resultItem in searchResultList)
             {
-                // The counter goes up before the check, so this fill takes at most a page of
+                // The counter goes up after the check, so this fill takes at most a page of
                 // source items. Paging then carries on from the same counter.
-                if (searchCounter++ >= numberOfSearchItemsPrSearch) break;
+                if (searchCounter >= numberOfSearchItemsPrSearch) break;
+                searchCounter++;
                 // When the none row was already added above, the first result is skipped once so
                 // it does not appear twice.
                 if (!firstValueIsNone)
@@ -566,7 +568,7 @@ namespace ZennoRa.Pages
                 }
                 if (itemToRemove != null)
                 {
-                    SetPin(false, itemToRemove);
+                    await SetPin(false, itemToRemove);
                 }
             }
 
