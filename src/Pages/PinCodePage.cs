@@ -556,6 +556,7 @@ namespace ZennoRa.Pages
                                     // persists across pages, so failures add up until a correct
                                     // PIN or fingerprint resets it.
                                     DataStructure.PinCodeAttemptCount++;
+                                    await DataStructure.SaveDalrodexRegSettings();
 
                                     string attemptsLeftMsg = string.Format(DalrodexResources.PinCode_WrongPinCode_Err, (DataStructure.PinCodeAttemptMax - DataStructure.PinCodeAttemptCount));
                                     pinCodeStatusLabel.Text = attemptsLeftMsg;
@@ -569,7 +570,10 @@ namespace ZennoRa.Pages
                                     {
                                         await DisplayAlert(DalrodexResources.PinCode_PageTitle, DalrodexResources.PinCode_NoMoreAttemptsLeft_Msg, DalrodexResources.Message_OK);
 
-                                        StartPage.NavigateToLoginPage = true;
+                                        if (StartPage != null)
+                                        {
+                                            StartPage.NavigateToLoginPage = true;
+                                        }
                                         await DataStructure.LogoutFromService(false, "11");
                                         DataStructure.mileageAddressList.Clear();
                                         DataStructure.companyList.Clear();
@@ -664,6 +668,7 @@ namespace ZennoRa.Pages
                                     // A mismatch between the two new entries also counts toward
                                     // the failure limit, even when the current PIN was correct.
                                     DataStructure.PinCodeAttemptCount++;
+                                    await DataStructure.SaveDalrodexRegSettings();
 
                                     // On reaching the limit, the counter is saved and the page
                                     // closes. Unlike stage 0, nothing is wiped here. The code then
@@ -676,7 +681,8 @@ namespace ZennoRa.Pages
                                     }
                                     // A wrong current PIN restarts the whole change from stage 1.
                                     // A correct current PIN with differing new entries restarts at
-                                    // stage 2. Both paths clear all three attempt strings.
+                                    // stage 2. The first path clears all three attempt strings, the
+                                    // second keeps the current PIN and clears the two new entries.
                                     if (currentPinCodeAttempt != DataStructure.AppUserPinCode)
                                     {
                                         await DisplayAlert(DalrodexResources.ChangePasswordPageTitle, DalrodexResources.PinCode_WrongOldPinCode_Msg, DalrodexResources.Message_OK);
@@ -718,7 +724,6 @@ namespace ZennoRa.Pages
                                         this.inputbox = 1;
                                         this.pinCodeInformation.Text = newPinCodeText;
                                         enterType = 2;
-                                        currentPinCodeAttempt = string.Empty;
                                         pinCodeAttempt1 = string.Empty;
                                         pinCodeAttempt2 = string.Empty;
                                     }
