@@ -468,11 +468,11 @@ namespace ZennoRa.Pages
                         return DalrodexResources.QuickExpenseImage_NoImageDetails_Text;
                     }
 
-                    // This getter writes the no-location caption into imageAddress. After one
-                    // read, HaveAddressInfo is true and Address returns the caption text.
+                    // A missing address shows the no-location caption. imageAddress itself is
+                    // left empty, so HaveAddressInfo and Address still report no address.
                     if (string.IsNullOrEmpty(imageAddress))
                     {
-                        imageAddress = DalrodexResources.QuickExpenseImage_NoLocationData_Text;
+                        return receiptDateTime + "\n" + DalrodexResources.QuickExpenseImage_NoLocationData_Text;
                     }
 
                     return receiptDateTime + "\n" + imageAddress;
