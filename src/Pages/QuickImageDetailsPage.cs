@@ -335,16 +335,16 @@ namespace ZennoRa.Pages
                         caption += ":\n";
                     }
 
-                    // The amounts are parsed with invariant culture and no guard. Text that is
-                    // null-free but not numeric throws out of the constructor. A null string
-                    // converts to 0.
-                    double decimalValue = Convert.ToDouble(vatDataLine.VatAmount, CultureInfo.InvariantCulture);
+                    // The amounts are parsed with invariant culture first. Text that does not
+                    // parse that way goes through the shared string-to-number helper. A null
+                    // string converts to 0.
+                    double decimalValue = ParseVatValue(vatDataLine.VatAmount);
                     caption += "   Amount: " + DataStructure.FormatDouble(decimalValue, 2, true, App.AppNumberCultureInfo) + "\n";
 
-                    decimalValue = Convert.ToDouble(vatDataLine.AmountInclVat, CultureInfo.InvariantCulture);
+                    decimalValue = ParseVatValue(vatDataLine.AmountInclVat);
                     caption += "   Incl.: " + DataStructure.FormatDouble(decimalValue, 2, true, App.AppNumberCultureInfo) + "\n";
 
-                    decimalValue = Convert.ToDouble(vatDataLine.AmountExclVat, CultureInfo.InvariantCulture);
+                    decimalValue = ParseVatValue(vatDataLine.AmountExclVat);
                     caption += "   Excl.: " + DataStructure.FormatDouble(decimalValue, 2, true, App.AppNumberCultureInfo);
                     if (index < total)
                     {
@@ -356,6 +356,18 @@ namespace ZennoRa.Pages
             }
 
             return displayString;
+        }
+
+        private static double ParseVatValue(string value)
+        {
+            if (value == null)
+                return 0;
+
+            double result;
+            if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
+                return result;
+
+            return DataStructure.GetDoubleValueFromString(value);
         }
 
         /// <summary>
