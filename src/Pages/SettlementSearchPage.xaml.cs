@@ -56,8 +56,8 @@ namespace ZennoRa.Pages
         }
 
         /// <summary>
-        /// Because this cleanup runs in the finalizer, the page keeps receiving property-changed
-        /// events, and is kept alive by that subscription, until the finalizer runs.
+        /// The property-changed subscription is removed when the page leaves the navigation stack;
+        /// this finalizer remains as a last cleanup.
         /// </summary>
         ~SettlementSearchPage()
         {
@@ -182,6 +182,24 @@ namespace ZennoRa.Pages
             base.OnAppearing();
 
             ShowStartupMessage();
+        }
+
+        protected override void OnNavigatedTo(NavigatedToEventArgs args)
+        {
+            base.OnNavigatedTo(args);
+
+            App.ExpensesFolder.expenseInfoPart.PropertyChanged -= expenseInfoPart_PropertyChanged;
+            App.ExpensesFolder.expenseInfoPart.PropertyChanged += expenseInfoPart_PropertyChanged;
+        }
+
+        protected override void OnNavigatedFrom(NavigatedFromEventArgs args)
+        {
+            base.OnNavigatedFrom(args);
+
+            if (!Navigation.NavigationStack.Contains(this))
+            {
+                App.ExpensesFolder.expenseInfoPart.PropertyChanged -= expenseInfoPart_PropertyChanged;
+            }
         }
 
 
