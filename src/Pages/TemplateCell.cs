@@ -303,8 +303,8 @@ namespace ZennoRa.Pages
                     if (_template.ExpenseId == Guid.Parse ("64D05DBE-3019-461A-8C8D-BA6DE74C814F")) // -- Line Header
                     {
                         // The count check makes the removal happen only once per cell. A recycled
-                        // cell that later binds a normal template keeps the single-label layout
-                        // and the hidden swipe items, because nothing here restores them.
+                        // cell that later binds a normal template gets the description label and
+                        // the swipe items back in the branch for normal rows below.
                         if (descriptionStack.Children.Count >= 2)
                         { 
                             descriptionStack.Children.RemoveAt(1);                          
@@ -323,6 +323,20 @@ namespace ZennoRa.Pages
                     this.View.HeightRequest = 0;
                     this.View.IsEnabled = false;
                     this.View.IsVisible = false;
+            }
+            else
+            {
+                if (descriptionStack.Children.Count < 2)
+                {
+                    descriptionStack.Children.Add(searchDescriptionLabel);
+                    descriptionStack.Margin = new Microsoft.Maui.Thickness(0, 5, 0, 0);
+                    descriptionStack.HeightRequest = HelperConstants.DocumentElementHeight -10;
+                }
+                deleteSwipeItem.IsVisible = true;
+                editSwipeItem.IsVisible = true;
+                this.View.HeightRequest = -1;
+                this.View.IsEnabled = true;
+                this.View.IsVisible = true;
             }
 
             } 
