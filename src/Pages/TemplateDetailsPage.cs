@@ -279,7 +279,7 @@ public class TemplateDetailsPage : ContentPage
             templateDetailStack.Children.Add(mapImage);
         }
 
-        if (templateDetails.HaveAllocations)
+        if (templateDetails.IsExpenseTemplate && templateDetails.HaveAllocations)
         {
             templateDetailStack.Children.Add(allocationSelectControl);
         }
