@@ -30,7 +30,6 @@ public class TopMarginBar : AbsoluteLayout
                     extraMargin = 7;
                     underlineHeight = 24;
                     topMarginBox.HeightRequest += 17;
-                    return;
                 }
                 else
                 {
