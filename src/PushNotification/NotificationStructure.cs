@@ -116,12 +116,14 @@ namespace ZennoRa.PushNotification
             {
                 if (task.IsFaulted)
                 {
-                    App.ExpensesFolder.expenseInfoPart.PushNotificationRegistrationFailMsg = task.Exception.Message;
+                    if (App.ExpensesFolder != null)
+                        App.ExpensesFolder.expenseInfoPart.PushNotificationRegistrationFailMsg = task.Exception.Message;
                 }
                 else
                 {
                     PushNotificationIsRegistered = true;
-                    App.ExpensesFolder.expenseInfoPart.PushNotificationRegistationSuccessMsg = "Device registered";
+                    if (App.ExpensesFolder != null)
+                        App.ExpensesFolder.expenseInfoPart.PushNotificationRegistationSuccessMsg = "Device registered";
                 }
             }));
 
