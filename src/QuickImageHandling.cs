@@ -1184,7 +1184,7 @@ namespace ZennoRa
 
             foreach (var filename in dataFilenames)
             {
-                if (filename.Contains(fileStringToSearch))
+                if (Path.GetFileName(filename) == fileStringToSearch + ".dat")
                 {
                     // The best match
                     return filename;
