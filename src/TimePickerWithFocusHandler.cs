@@ -34,6 +34,8 @@ public class TimePickerWithFocusHandler : TimePickerHandler
     {
         // Keeps the dialog so its show and dismiss events can be hooked and later unhooked.
         _dialog = base.CreateTimePickerDialog(hour, minute);
+        _dialog.ShowEvent += OnDialogShown;
+        _dialog.DismissEvent += OnDialogDismissed;
         return _dialog;
     }
 
