@@ -162,8 +162,7 @@ namespace ZennoRa
         /// <summary>
         /// Writes nothing when the code, the user id or the company guid is empty. A null details
         /// value is logged as an empty field. Unlike the other writers, this one does not catch
-        /// exceptions from the file append. It also does not clear the buffer, so every later call
-        /// appends the whole buffer to the file again.
+        /// exceptions from the file append. It clears the buffer only when the append succeeds.
         /// </summary>
         public static async Task WriteActivity(string code, string details)
         {
@@ -185,7 +184,10 @@ namespace ZennoRa
                             + InstallationId + ";"
                             + myDeviceComputerName + ";"
                             + DeviceOsVersion + "\n"); 
-                await FileHelper.AddTextAsync(ActivityLogFileName, activityLine);
+                if (await FileHelper.AddTextAsync(ActivityLogFileName, activityLine))
+                {
+                    activityLine = string.Empty;
+                }
                 AllowLoginWrite = false;
             }
         }
