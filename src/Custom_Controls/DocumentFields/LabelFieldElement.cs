@@ -451,12 +451,17 @@ public class LabelFieldElement : AbsoluteLayout
     public bool ElementIsEnabled
     {
         get { return fieldIsEnabled; }
-        // Each assignment of false adds a further long-press overlay, 60 high and full page width,
-        // and setting true never removes one. Since LongPressImageBox receives this element, a
-        // long press on the overlay presumably calls LongPressElement.
+        // Each assignment of false adds a long-press overlay, 60 high and full page width, after
+        // any earlier overlay is removed, so at most one is present. Since LongPressImageBox
+        // receives this element, a long press on the overlay presumably calls LongPressElement.
         set
         {
             this.fieldIsEnabled = value;
+            if (overlayLongPressBox != null)
+            {
+                Children.Remove(overlayLongPressBox);
+                overlayLongPressBox = null;
+            }
 
             if(!fieldIsEnabled)
             {
