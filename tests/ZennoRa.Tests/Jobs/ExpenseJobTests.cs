@@ -170,16 +170,18 @@ public class ExpenseJobTests
         var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(new[]
         {
             "tap \"New expense\"", "tap \"Expense type\"", "tap \"Client entertainment\"", "tap Attendees",
-            "tap plus_white.png", "answer \"Select from contacts\"", "show", "tap \"Max Muster\"", "tap Save",
+            "tap plus_white.png", "answer \"Select from contacts\"", "show", "tap \"Max Muster\"",
+            "type Search Max", "type Search \"\"", "show", "tap Save",
             "tap plus_white.png", "answer \"Create attendee details\"", "type Name \"Erika Beispiel\"", "toggle \"External attendee\"", "tap Save",
             "show", "tap Save", "show",
         }), home);
 
         var screens = output.Split("> show");
         Assert.Contains("row 0: *(tap area checkbox_unchecked.png) | Max Muster", screens[1]);
-        Assert.Contains("Max Muster", screens[2]);
-        Assert.Contains("Erika Beispiel | External attendee", screens[2]);
-        Assert.Contains("2 attendees", screens[3]);
+        Assert.Contains("row 0: *(tap area checkbox_checked.png) | Max Muster", screens[2]);
+        Assert.Contains("Max Muster", screens[3]);
+        Assert.Contains("Erika Beispiel | External attendee", screens[3]);
+        Assert.Contains("2 attendees", screens[4]);
         var list = XElement.Load(Path.Combine(home, "Documents", $"AttendeeList{PhoneRun.User.Replace('@', '_')}.xml"));
         Assert.Equal(new[] { "Erika Beispiel", "Max Muster" }, list.Elements("Attendee").Select(a => (string)a.Attribute("Name")).OrderBy(n => n));
     }

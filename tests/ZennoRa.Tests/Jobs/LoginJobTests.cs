@@ -149,9 +149,10 @@ public class LoginJobTests
     }
 
     /// <summary>
-    /// J6-J8: a PIN set, changed, turned off and set again, with fingerprint unlock; after a
-    /// restart (the settings file read back) a refused finger leaves the PIN page and the PIN
-    /// unlocks; after more than a minute away the PIN page's own prompt takes an accepted finger.
+    /// J6-J8: a PIN set, changed (a mistyped repeat of the new PIN typed again), turned off and set
+    /// again, with fingerprint unlock; a wrong PIN still counts after a restart; after a restart
+    /// (the settings file read back) a refused finger leaves the PIN page and the PIN unlocks;
+    /// after more than a minute away the PIN page's own prompt takes an accepted finger.
     /// </summary>
     [Fact]
     public async Task APinAndAFingerprintGuardTheApp()
@@ -161,7 +162,7 @@ public class LoginJobTests
 
         var setup = Screens(PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(OpenAppSecurity)
             .Append("toggle \"PIN code\"").Concat(Pin("12341234"))
-            .Append("tap \"Change PIN code\"").Concat(Pin("123456785678"))
+            .Append("tap \"Change PIN code\"").Concat(Pin("123456785679")).Append("answer OK").Concat(Pin("56785678"))
             .Append("toggle \"PIN code\"").Concat(Pin("5678")).Append("show")
             .Append("toggle \"PIN code\"").Concat(Pin("24682468"))
             .Concat(new[] { "fingerprint yes", "toggle \"Biometric unlock\"", "wait 2", "show" }), home));
@@ -170,10 +171,12 @@ public class LoginJobTests
         Assert.Contains("PIN code\n*<on>", setup[1]);
         Assert.Contains("Biometric unlock\n*<on>", setup[1]);
 
+        PhoneRun.Run(server.Url, Pin("1111"), home);
         var unlock = Screens(PhoneRun.Run(server.Url, new[] { "show", "tap biometric_unlock_darkblue.png", "wait 2", "show" }
             .Concat(Pin("2468")).Concat(new[] { "show", "fingerprint yes", "home 61", "wait 2", "show" }), home));
 
         Assert.Contains("== PinCodePage ==", unlock[0]);
+        Assert.Contains("4 attempts left", unlock[0]);
         Assert.Contains("== PinCodePage ==", unlock[1]);
         Assert.Contains("== StartPage ==", unlock[2]);
         Assert.Contains("== StartPage ==", unlock[3]);

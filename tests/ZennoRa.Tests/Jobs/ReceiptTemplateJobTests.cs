@@ -58,6 +58,7 @@ public class ReceiptTemplateJobTests
     public async Task J32_ASavedReceiptIsRescannedShownWithDetailsAndMapAndDeleted()
     {
         await using var server = await ServerStandIn.StartAsync();
+        var home = Directory.CreateTempSubdirectory("zennora-phone").FullName;
         var state = server.App.Services.GetRequiredService<ServerState>();
         var guid = Guid.NewGuid();
         lock (state.Sync)
@@ -79,7 +80,7 @@ public class ReceiptTemplateJobTests
             "tap \"Sushi Bar Mori\"", "show", "back",
             "swipe \"Sushi Bar Mori\" Edit", "show", "tap Location", "show", "back", "back",
             "swipe \"Sushi Bar Mori\" Delete", "answer Yes", "wait 1", "show",
-        }));
+        }), home);
 
         var shows = output.Split("> show").Skip(1).ToArray();
         Assert.Contains("Sushi Bar Mori | EUR 64.90", shows[^5]);
@@ -90,6 +91,8 @@ public class ReceiptTemplateJobTests
         Assert.Contains("You have no quick receipts", shows[^1]);
         lock (state.Sync)
             Assert.Empty(state.SavedImages);
+        // Deleted online, so the phone keeps none of its files either.
+        Assert.Empty(Directory.GetDirectories(Path.Combine(home, "Documents"), "QuickImageFiles*").SelectMany(Directory.GetFiles));
     }
 
     [Fact]
