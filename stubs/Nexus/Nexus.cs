@@ -12,7 +12,7 @@ namespace Dalrodex.Nexus
 
     /// <summary>
     /// Document states as the app's own status numbers: a document still to send is either new
-    /// (0, never sent) or sent before and reopened for sending again (3, see Expense.8.cs).
+    /// (0, never sent) or sent before and reopened for sending again (3, see Expense.Upload.cs).
     /// </summary>
     public enum STATUS
     {
