@@ -249,7 +249,7 @@ namespace ZennoRa
             Offline = 100,
             // Submitted and waiting to be sent (OpenElementsList.SendExpense sets 1).
             Created = 1,
-            // A completed settlement (DocumentPage.6.cs sets 13).
+            // A completed settlement (DocumentPage.Submission.cs sets 13).
             Settled = 13,
             // Reconciled in a settlement list (DocumentStatus.Reconciled, 18): sent by SendRecocileExpense.
             SetAsCompleted = 18,

@@ -21,7 +21,7 @@ namespace ZennoRa
         PartlyApproved = 8,
         WaitingApprovment = 9,
         InvalidVersion = 10,
-        // 13: a completed settlement waiting to be sent (DocumentPage.6.cs sets 13, then uploads).
+        // 13: a completed settlement waiting to be sent (DocumentPage.Submission.cs sets 13, then uploads).
         FailWhenSubmitting = 13,
         WaitingForProcessing = 12,
         NoCompany = 14,
