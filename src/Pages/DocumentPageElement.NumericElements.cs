@@ -162,7 +162,7 @@ namespace ZennoRa.Pages
 
 			}
 
-			if (resultValue > 1000000000000)
+			if (resultValue > DataStructure.MaxAmount)
 			{
 				documentPage.DisplayAlert(DalrodexResources.ErrorMessageTitle, DalrodexResources.AmountToLarge_Err, DalrodexResources.Message_OK);
 				senderEntry.Text = string.Empty;
@@ -391,7 +391,7 @@ namespace ZennoRa.Pages
 			// A null or empty entry becomes an empty ValueString before parsing.
 			ValueDouble = DataStructure.GetDoubleFromString(ValueString, false);
 
-            if (ValueDouble > 1000000000000)
+            if (ValueDouble > DataStructure.MaxAmount)
 			{
 				documentPage.DisplayAlert(DalrodexResources.ErrorMessageTitle, DalrodexResources.AmountToLarge_Err, DalrodexResources.Message_OK);
 				decimalValue.Text = string.Empty;

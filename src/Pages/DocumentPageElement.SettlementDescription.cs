@@ -467,7 +467,7 @@ public partial class DocumentPageElement : AbsoluteLayout
             tempAmountDec = Math.Round(tempAmountDec, 4);
             // Amounts above one trillion are rejected; the alert is not awaited, so the rest of
             // the handler runs while it is shown.
-            if (tempAmountDec > 1000000000000)
+            if (tempAmountDec > DataStructure.MaxAmount)
             {
                 _ = documentPage.DisplayAlert(DalrodexResources.ErrorMessageTitle, DalrodexResources.AmountToLarge_Err, DalrodexResources.Message_OK);
                 decimalValue.Text = string.Empty;

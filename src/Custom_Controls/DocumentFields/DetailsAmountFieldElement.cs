@@ -505,7 +505,7 @@ namespace ZennoRa.Custom_Controls.DocumentFields
                 tempAmountDec = DataStructure.GetDoubleFromString(amountText);
                 // Amounts above 10^12 are rejected with an alert and the entry is cleared.
                 // tempAmountDec keeps the large value, so the sign check below still runs on it.
-                if (tempAmountDec > 1000000000000)
+                if (tempAmountDec > DataStructure.MaxAmount)
                 {
                     this.allocationsPage.DisplayAlert(DalrodexResources.ErrorMessageTitle, DalrodexResources.AmountToLarge_Err, DalrodexResources.Message_OK);
                     this.decimalValue.Text = string.Empty;
