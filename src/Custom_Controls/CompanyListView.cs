@@ -130,7 +130,7 @@ namespace ZennoRa.Custom_Controls
 
                 if (CompanylessSelection && len  >= 3)
                 {
-                    // The company should only be selectable if it is not a subsidiary company. This is defined as the company No being greater than 200 (see TASK55800)
+                    // The company should only be selectable if it is not a subsidiary company. This is defined as the company No being greater than 200
                     try
                     {
                         // The first three characters are read as a number: "201..." or higher

@@ -8,7 +8,7 @@ using ZennoRa.Resx;
 namespace ZennoRa.Tests;
 
 /// <summary>
-/// Issue 6: every text of src/Resx/DalrodexResources.resx reads back through the designer class,
+/// Every text of src/Resx/DalrodexResources.resx reads back through the designer class,
 /// and every text the code formats fits the arguments its callers pass.
 /// </summary>
 public class ResourceTests

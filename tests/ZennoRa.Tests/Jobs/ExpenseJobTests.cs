@@ -6,7 +6,7 @@ using ZennoRa.Tests.Support;
 
 namespace ZennoRa.Tests;
 
-/// <summary>Documents (J17-J21): expenses with photos, submit, allocations, attendees, lookups.</summary>
+/// <summary>Documents: expenses with photos, submit, allocations, attendees, lookups.</summary>
 public class ExpenseJobTests
 {
     /// <summary>A receipt photo as the camera gives it: a landscape JPEG.</summary>

@@ -5,7 +5,7 @@ using ZennoRa.Tests.Support;
 namespace ZennoRa.Tests;
 
 /// <summary>
-/// The start page and its lists (J9-J16): switch company, browse, filter and search, sync, delete,
+/// The start page and its lists: switch company, browse, filter and search, sync, delete,
 /// reconcile, re-open, drag onto a settlement, give company-less expenses a company.
 /// </summary>
 public class ListJobTests

@@ -5,7 +5,7 @@ using ZennoRa.Tests.Support;
 
 namespace ZennoRa.Tests;
 
-/// <summary>Login and security (J1-J8), from the app's start on the device.</summary>
+/// <summary>Login and security, from the app's start on the device.</summary>
 public class LoginJobTests
 {
     private const string UserTag = "17AD8F65-4E24-4964-B17A-AEAAA4B660A7";
@@ -46,7 +46,7 @@ public class LoginJobTests
         Assert.Contains("No user exists", output);
     }
 
-    /// <summary>J2: the Microsoft sign-in prompt answered with an account set up for it.</summary>
+    /// <summary>The Microsoft sign-in prompt answered with an account set up for it.</summary>
     [Fact]
     public async Task SigningInWithMicrosoftOpensTheStartPage()
     {
@@ -59,7 +59,7 @@ public class LoginJobTests
         Assert.Contains("Lena Hofer", screen);
     }
 
-    /// <summary>J2 and issue 14: a password-only account is refused, and the refusal is said once.</summary>
+    /// <summary>A password-only account is refused, and the refusal is said once.</summary>
     [Fact]
     public async Task AMicrosoftSignInOfAPasswordOnlyUserShowsTheRefusalOnce()
     {
@@ -94,7 +94,7 @@ public class LoginJobTests
         Assert.Contains("Jonas Keller", screen);
     }
 
-    /// <summary>J3 and issue 11: logging in registers the phone for pushes, logging out removes it.</summary>
+    /// <summary>Logging in registers the phone for pushes, logging out removes it.</summary>
     [Fact]
     public async Task LoggingOutRemovesThePushInstallationThatLoggingInRegistered()
     {
@@ -110,7 +110,7 @@ public class LoginJobTests
         Assert.Equal("[]", await server.Peek("/_stub/installations"));
     }
 
-    /// <summary>J4: the reset link on the login page.</summary>
+    /// <summary>The reset link on the login page.</summary>
     [Fact]
     public async Task RequestingANewPasswordMailsOneAndReturnsToTheLoginPage()
     {
@@ -128,7 +128,7 @@ public class LoginJobTests
         Assert.Equal(State(server).FindUser(PhoneRun.User, null).Password, mail.Password);
     }
 
-    /// <summary>J5: App security, Password.</summary>
+    /// <summary>App security, Password.</summary>
     [Fact]
     public async Task ChangingThePasswordInAppSecurityChangesItOnTheServer()
     {
@@ -141,7 +141,7 @@ public class LoginJobTests
             "type \"Repeat new password\" Summit#2027", "tap Change", "answer OK", "show",
         }));
 
-        // Issue 14: a password without a special character is refused with the rule that DataStructure.IsValidPassword applies.
+        // A password without a special character is refused with the rule that DataStructure.IsValidPassword applies.
         Assert.Contains("at least 6 characters long, without spaces, and contain an upper-case letter, a digit and a special character", output);
         Assert.Contains("Your password has been changed", output);
         Assert.Contains("== SecuritySettingsPage ==", PhoneRun.After(output, "show"));
@@ -149,7 +149,7 @@ public class LoginJobTests
     }
 
     /// <summary>
-    /// J6-J8: a PIN set, changed (a mistyped repeat of the new PIN typed again), turned off and set
+    /// A PIN set, changed (a mistyped repeat of the new PIN typed again), turned off and set
     /// again, with fingerprint unlock; a wrong PIN still counts after a restart; after a restart
     /// (the settings file read back) a refused finger leaves the PIN page and the PIN unlocks;
     /// after more than a minute away the PIN page's own prompt takes an accepted finger.
@@ -183,7 +183,7 @@ public class LoginJobTests
     }
 
     /// <summary>
-    /// J7 and issue 14, in a session that came through the login page: back within a minute, no
+    /// In a session that came through the login page: back within a minute, no
     /// PIN; after more than a minute away from an open document the PIN page, whose Back is refused
     /// with its text; too many wrong PINs end on the login page.
     /// </summary>

@@ -3,7 +3,7 @@ using ZennoRa.Tests.Support;
 
 namespace ZennoRa.Tests;
 
-/// <summary>J22-J26: mileage documents, addresses, home address, routes and car registrations, from the app's start on the device.</summary>
+/// <summary>Mileage documents, addresses, home address, routes and car registrations, from the app's start on the device.</summary>
 public class MileageJobTests
 {
     /// <summary>Standing at Graz town hall, a new mileage asks for the home address first (picked from the search).</summary>

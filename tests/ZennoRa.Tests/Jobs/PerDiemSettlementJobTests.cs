@@ -4,7 +4,7 @@ using ZennoRa.Tests.Support;
 
 namespace ZennoRa.Tests.Jobs;
 
-/// <summary>J27-J30: per diems and settlements, from the app's start on the device against the server stand-in.</summary>
+/// <summary>Per diems and settlements, from the app's start on the device against the server stand-in.</summary>
 public class PerDiemSettlementJobTests
 {
     private static async Task<XElement> Documents(ServerStandIn server) => XElement.Parse(await server.Peek("/_stub/documents"));
@@ -24,7 +24,7 @@ public class PerDiemSettlementJobTests
     };
 
     [Fact]
-    public async Task J27_APerDiemGetsOneLinePerDayWithDestinationsAndTheResetDeductionsAndIsSent()
+    public async Task APerDiemGetsOneLinePerDayWithDestinationsAndTheResetDeductionsAndIsSent()
     {
         await using var server = await ServerStandIn.StartAsync();
 
@@ -58,7 +58,7 @@ public class PerDiemSettlementJobTests
     }
 
     [Fact]
-    public async Task J27_DaysRunFromTheDepartureDateToTheReturnDateOverTheYearEnd()
+    public async Task DaysRunFromTheDepartureDateToTheReturnDateOverTheYearEnd()
     {
         await using var server = await ServerStandIn.StartAsync();
 
@@ -75,7 +75,7 @@ public class PerDiemSettlementJobTests
     }
 
     [Fact]
-    public async Task J28_ASettlementWithPreApprovalNeedsItsAmountAndIsSentPending()
+    public async Task ASettlementWithPreApprovalNeedsItsAmountAndIsSentPending()
     {
         await using var server = await ServerStandIn.StartAsync();
 
@@ -94,7 +94,7 @@ public class PerDiemSettlementJobTests
     }
 
     [Fact]
-    public async Task J28_APreApprovalAmountReadsTheSameWhenTheSettlementIsOpenedAgain()
+    public async Task APreApprovalAmountReadsTheSameWhenTheSettlementIsOpenedAgain()
     {
         await using var server = await ServerStandIn.StartAsync();
 
@@ -110,7 +110,7 @@ public class PerDiemSettlementJobTests
     }
 
     [Fact]
-    public async Task J29_ASettlementTakesAnOpenDocumentAndLetsANewOneGo()
+    public async Task ASettlementTakesAnOpenDocumentAndLetsANewOneGo()
     {
         await using var server = await ServerStandIn.StartAsync();
 
@@ -130,7 +130,7 @@ public class PerDiemSettlementJobTests
     }
 
     [Fact]
-    public async Task J29_ALineOfAnApprovedSettlementIsReconciledOnTheServer()
+    public async Task ALineOfAnApprovedSettlementIsReconciledOnTheServer()
     {
         await using var server = await ServerStandIn.StartAsync();
 
@@ -153,7 +153,7 @@ public class PerDiemSettlementJobTests
     }
 
     [Fact]
-    public async Task J30_ACompletedSettlementIsHeldAsSentWithItsLines()
+    public async Task ACompletedSettlementIsHeldAsSentWithItsLines()
     {
         await using var server = await ServerStandIn.StartAsync();
 

@@ -7,7 +7,7 @@ using ZennoRa.Tests.Support;
 namespace ZennoRa.Tests.Jobs;
 
 /// <summary>
-/// J31-J36: saved receipts (quick capture, browse, turn into a document), the OCR scan inside a
+/// Saved receipts (quick capture, browse, turn into a document), the OCR scan inside a
 /// document, and expense templates, from the app's start on the device.
 /// </summary>
 public class ReceiptTemplateJobTests
@@ -35,7 +35,7 @@ public class ReceiptTemplateJobTests
     [InlineData("tap CREATE")]
     [InlineData("shortcut quickimage")]
     [InlineData("intent ACTION_XE_APP_ACTION")]
-    public async Task J31_AQuickCapturedReceiptIsScannedSavedOnlineAndListed(string how)
+    public async Task AQuickCapturedReceiptIsScannedSavedOnlineAndListed(string how)
     {
         await using var server = await ServerStandIn.StartAsync();
         var photo = Receipt("Amount=12.50;Currency=EUR;Merchant=Cafe Central;Date=2026-12-01");
@@ -55,7 +55,7 @@ public class ReceiptTemplateJobTests
     }
 
     [Fact]
-    public async Task J32_ASavedReceiptIsRescannedShownWithDetailsAndMapAndDeleted()
+    public async Task ASavedReceiptIsRescannedShownWithDetailsAndMapAndDeleted()
     {
         await using var server = await ServerStandIn.StartAsync();
         var home = Directory.CreateTempSubdirectory("zennora-phone").FullName;
@@ -96,7 +96,7 @@ public class ReceiptTemplateJobTests
     }
 
     [Fact]
-    public async Task J33_ASavedReceiptBecomesANewExpenseAndIsAttachedToAnExistingOne()
+    public async Task ASavedReceiptBecomesANewExpenseAndIsAttachedToAnExistingOne()
     {
         await using var server = await ServerStandIn.StartAsync();
         var photo = Receipt("Amount=27.30;Currency=EUR;Merchant=Cafe Central;Date=2026-12-01;VatAmount=2.48;VatPercentage=10");
@@ -119,7 +119,7 @@ public class ReceiptTemplateJobTests
     }
 
     [Fact]
-    public async Task J34_AScannedReceiptFillsTheExpenseThroughOcrAndTheMappingRule()
+    public async Task AScannedReceiptFillsTheExpenseThroughOcrAndTheMappingRule()
     {
         await using var server = await ServerStandIn.StartAsync();
         var photo = Receipt("Amount=18.40;Currency=EUR;Merchant=Cafe Central;Date=2026-11-20;VatAmount=1.67;VatPercentage=10");
@@ -148,7 +148,7 @@ public class ReceiptTemplateJobTests
     };
 
     [Fact]
-    public async Task J35_ATemplateFillsANewExpense()
+    public async Task ATemplateFillsANewExpense()
     {
         await using var server = await ServerStandIn.StartAsync();
 
@@ -163,7 +163,7 @@ public class ReceiptTemplateJobTests
     }
 
     [Fact]
-    public async Task J36_ATemplateIsCreatedEditedAndDeleted()
+    public async Task ATemplateIsCreatedEditedAndDeleted()
     {
         await using var server = await ServerStandIn.StartAsync();
 
@@ -180,7 +180,7 @@ public class ReceiptTemplateJobTests
     }
 
     [Fact]
-    public async Task J36_EditingATemplateChangesOnlyTheTemplate()
+    public async Task EditingATemplateChangesOnlyTheTemplate()
     {
         await using var server = await ServerStandIn.StartAsync();
 

@@ -5,7 +5,7 @@ using ZennoRa.Tests.Support;
 namespace ZennoRa.Tests.Jobs;
 
 /// <summary>
-/// J37-J41: the settings menu (Wi-Fi-only uploads, the phone's app settings, About), a push about
+/// The settings menu (Wi-Fi-only uploads, the phone's app settings, About), a push about
 /// a document, and a file shared into the app, from the app's start on the device.
 /// </summary>
 public class SettingsPushJobTests
@@ -25,7 +25,7 @@ public class SettingsPushJobTests
     }
 
     [Fact]
-    public async Task J37_WithWiFiOnlyOnCellularTheSubmitWaitsUntilWiFi()
+    public async Task WithWiFiOnlyOnCellularTheSubmitWaitsUntilWiFi()
     {
         await using var server = await ServerStandIn.StartAsync();
         string onCellular = null;
@@ -53,7 +53,7 @@ public class SettingsPushJobTests
     }
 
     [Fact]
-    public async Task J38_TheMenuOpensThePhonesAppSettings()
+    public async Task TheMenuOpensThePhonesAppSettings()
     {
         await using var server = await ServerStandIn.StartAsync();
 
@@ -63,7 +63,7 @@ public class SettingsPushJobTests
     }
 
     [Fact]
-    public async Task J39_TappingAPushAboutADocumentFetchesAndOpensIt()
+    public async Task TappingAPushAboutADocumentFetchesAndOpensIt()
     {
         await using var server = await ServerStandIn.StartAsync();
 
@@ -88,7 +88,7 @@ public class SettingsPushJobTests
     }
 
     [Fact]
-    public async Task J39_APushAboutAnotherOfTheUsersCompaniesNamesIt()
+    public async Task APushAboutAnotherOfTheUsersCompaniesNamesIt()
     {
         await using var server = await ServerStandIn.StartAsync();
         var data = "companyGuid=e20a403f-8037-4cb9-937b-5e421c24de27 documentid=c5ba6e22-289d-4327-8d37-52ef319c99c8 historyStatusEnum=2 "
@@ -100,7 +100,7 @@ public class SettingsPushJobTests
     }
 
     [Fact]
-    public async Task J40_ASharedPdfLandsInTheQuickReceipts()
+    public async Task ASharedPdfLandsInTheQuickReceipts()
     {
         await using var server = await ServerStandIn.StartAsync();
 
@@ -114,7 +114,7 @@ public class SettingsPushJobTests
     }
 
     [Fact]
-    public async Task J41_AboutShowsTheVersionAndOpensTheCompanyAndPrivacyLinks()
+    public async Task AboutShowsTheVersionAndOpensTheCompanyAndPrivacyLinks()
     {
         await using var server = await ServerStandIn.StartAsync();
 
