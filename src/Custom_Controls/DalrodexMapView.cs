@@ -69,7 +69,7 @@ namespace ZennoRa.Custom_Controls
             });
         }
 
-        private void gip(IMapHandler handler, Microsoft.Maui.Maps.IMap view)
+        private void SetMapViewFromHandler(IMapHandler handler, Microsoft.Maui.Maps.IMap view)
         {
             if (base.AutomationId == view.AutomationId)
             {

@@ -79,7 +79,7 @@ public class SettlementSelectionPopup : AbsoluteLayout
     {
         #region Select open documents
 
-        StackLayout RenewActionLayout = new StackLayout
+        StackLayout selectOpenDocumentsLayout = new StackLayout
         {
             Padding = new Thickness(0, 5, 0, 0),
             Orientation = StackOrientation.Horizontal,
@@ -92,7 +92,7 @@ public class SettlementSelectionPopup : AbsoluteLayout
                 }
         };
 
-        var doNotMixItBackTapRecognizer = new TapGestureRecognizer()
+        var selectOpenDocumentsTapRecognizer = new TapGestureRecognizer()
         {
             Command = new Command(async () =>
             {
@@ -103,7 +103,7 @@ public class SettlementSelectionPopup : AbsoluteLayout
         #endregion
 
         #region Create from template
-        StackLayout CommentActionLayout = new StackLayout
+        StackLayout createFromTemplateLayout = new StackLayout
         {
             Padding = new Thickness(0, 5, 0, 5),
             Orientation = StackOrientation.Horizontal,
@@ -116,7 +116,7 @@ public class SettlementSelectionPopup : AbsoluteLayout
                 }
         };
 
-        var mixItBackTapRecognizer = new TapGestureRecognizer()
+        var createFromTemplateTapRecognizer = new TapGestureRecognizer()
         {
             Command = new Command(async () =>
             {
@@ -134,8 +134,8 @@ public class SettlementSelectionPopup : AbsoluteLayout
             HeightRequest = boxHeight,
             Children =
             {
-                RenewActionLayout,
-                CommentActionLayout
+                selectOpenDocumentsLayout,
+                createFromTemplateLayout
             }
         };
 
