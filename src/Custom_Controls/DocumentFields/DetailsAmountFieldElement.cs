@@ -600,11 +600,6 @@ namespace ZennoRa.Custom_Controls.DocumentFields
                     {
                         this.FieldValue = amountFieldBefore;
                     }
-                    // HeaderAmount takes the typed amount only when the splits were reset.
-                    if (changeHeaderAmount)
-                    {
-                        AllocationDefinition.HeaderAmount = tempAmountDec;
-                    }
                 }
             }
         }
