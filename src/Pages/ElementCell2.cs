@@ -1364,12 +1364,12 @@ namespace ZennoRa.Pages
 					else
 					{
 
-						if (this.View is SwipeView expenseSwipeView && expenseSwipeView.Content is AbsoluteLayout expenseLayout && expenseLayout.Children.Contains(settlementDetailsGrid))
+						if (expenseLayoutStack.Children.Contains(settlementDetailsGrid))
 						{
-							expenseLayout.Children.Clear();
+							expenseLayoutStack.Children.Clear();
 							foreach (Microsoft.Maui.IView child in expenseLayoutChildren)
 							{
-								expenseLayout.Children.Add(child);
+								expenseLayoutStack.Children.Add(child);
 							}
 						}
 
