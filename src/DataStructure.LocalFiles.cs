@@ -217,9 +217,8 @@ internal static partial class DataStructure
     {
         haveLookupIcon = false;
 
-        // This compares the field type with MaxNumberOfSendAttempts. When they match, the
-        // settlement lookup values are used, with a None row at the top.
-        if (GetFieldType(fieldName) == MaxNumberOfSendAttempts)
+        // A settlement field takes the settlement lookup values, with a None row at the top.
+        if (GetFieldType(fieldName) == NavDatatype.Settlement)
         {
             lookupValues.Add(new string[] { DalrodexResources.NoneValue, string.Empty, Guid.Empty.ToString() });
             var settStatusLookup = GetSettlementLookupValues();

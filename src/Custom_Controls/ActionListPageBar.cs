@@ -313,10 +313,9 @@ namespace ZennoRa.Custom_Controls
 
             if (DeviceInfo.Platform == DevicePlatform.Android)
             {
-                // This local hides the roundedSearchBox field, so the field stays as it was.
-                // ListBarActionActive2 and ListBarActionIsVisible2 therefore never toggle this
-                // box.
-                DalrodexBox roundedSearchBox = new DalrodexBox(0, App.PageWidth - 14, 39, true);
+                // Kept in the roundedSearchBox field, so ListBarActionActive2 and
+                // ListBarActionIsVisible2 toggle this box too.
+                roundedSearchBox = new DalrodexBox(0, App.PageWidth - 14, 39, true);
                 AbsoluteLayout.SetLayoutBounds(roundedSearchBox, new Rect(7, 8,
                     AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
 

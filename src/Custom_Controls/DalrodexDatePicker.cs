@@ -12,6 +12,8 @@ namespace ZennoRa.Custom_Controls
 	/// </summary>
 	public class DalrodexDatePicker : DatePicker
 	{
+		static bool datePickerMapperAdded;
+
         /// <summary>
         /// Two-way by default, so a bound source both feeds and receives the picked date.
         /// </summary>
@@ -26,9 +28,11 @@ namespace ZennoRa.Custom_Controls
 		public DalrodexDatePicker(string datePickerId, bool isDateTimePicker) : base()
 		{
 			AutomationId = datePickerId;
+			if (!datePickerMapperAdded)
 			DatePickerHandler.Mapper.AppendToMapping("DalrodexDatePickerMapper", (handler, view) =>
 			{
 			});
+			datePickerMapperAdded = true;
 		}
 
 		public DateTime? NullableDate

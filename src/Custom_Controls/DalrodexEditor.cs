@@ -16,6 +16,7 @@ namespace ZennoRa.Custom_Controls
 	/// </summary>
 	public class DalrodexEditor : Editor
 	{
+		static bool editorMapperAdded;
 		bool sized=false;
 		public double lineHeight;
         public double lineWidth;
@@ -49,7 +50,8 @@ namespace ZennoRa.Custom_Controls
 			Keyboard = Keyboard.Create(KeyboardFlags.All);
 			VerticalOptions = LayoutOptions.CenterAndExpand;
 			// Registered on the shared EditorHandler mapper, so it applies to every Editor handled
-			// afterwards. Clearing the tint as well removes the underline.
+			// afterwards, once. Clearing the tint as well removes the underline.
+			if (!editorMapperAdded)
 			EditorHandler.Mapper.AppendToMapping("DalrodexEditor", (handler, view) =>
 			{
 #if ANDROID
@@ -57,6 +59,7 @@ namespace ZennoRa.Custom_Controls
 				handler.PlatformView.BackgroundTintList = Android.Content.Res.ColorStateList.ValueOf(Android.Graphics.Color.Transparent);
 #endif
 			});
+			editorMapperAdded = true;
 		}
 
 		public bool FieldIsEnabled

@@ -25,6 +25,7 @@ namespace ZennoRa.Custom_Controls
         /// times.
         /// </summary>
         private bool callOnlyOnce = true;
+        private static bool mapMapperAdded;
 
         public event EventHandler<RouteCalculationEventArgs> RouteCalculateHandler;
         public event EventHandler<MapMarkerEventArgs> RemoveMapMarker;
@@ -56,8 +57,9 @@ namespace ZennoRa.Custom_Controls
             RemoveMapMarker += dalrodexMap_RemoveMapMarker;
             AddMapMarker += dalrodexMap_AddMapMarker;
 
-            // The mapping is appended to the global MapHandler.Mapper, so it runs for every map;
-            // the AutomationId check keeps only this control's MapView.
+            // The mapping is appended once to the global MapHandler.Mapper, so it runs for every
+            // map; the AutomationId check keeps only this control's MapView.
+            if (!mapMapperAdded)
             Microsoft.Maui.Maps.Handlers.MapHandler.Mapper.AppendToMapping("MyMappingHandler", (handler, view) => {
                 if ((view is DalrodexMapView dalrodexMap) && (view.AutomationId == "DalrodexMapView"))
                 {
@@ -67,6 +69,7 @@ namespace ZennoRa.Custom_Controls
                     }
                 }
             });
+            mapMapperAdded = true;
         }
 
         private void SetMapViewFromHandler(IMapHandler handler, Microsoft.Maui.Maps.IMap view)

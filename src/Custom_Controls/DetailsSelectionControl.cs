@@ -176,6 +176,7 @@ namespace ZennoRa.Custom_Controls
                 {
                     elementcaptionLabel.Text = "Add Per Diem Detail lines";
                     elementCaption = "Add Per Diem Detail lines";
+                    elementValueLabel.Text = string.Empty;
                 }
 
             }

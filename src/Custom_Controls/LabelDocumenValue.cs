@@ -15,6 +15,8 @@ namespace ZennoRa.Custom_Controls;
 /// </summary>
 public class LabelDocumenValue : Label
 {
+    private static bool labelMapperAdded;
+
     #region Constructor ***
 
     public LabelDocumenValue(string value, bool forHeaderValue = false): base()
@@ -31,10 +33,12 @@ public class LabelDocumenValue : Label
         this.BackgroundColor = Colors.Transparent;
         this.LineBreakMode = LineBreakMode.TailTruncation;
 
-        // Appends an empty mapping to the shared LabelHandler mapper each time one is built.
+        // Appends an empty mapping to the shared LabelHandler mapper once.
+        if (!labelMapperAdded)
         Microsoft.Maui.Handlers.LabelHandler.Mapper.AppendToMapping("MyLabelMappingHandler", (handler, view) => 
         {
         });
+        labelMapperAdded = true;
     }
     #endregion
 

@@ -14,14 +14,15 @@ namespace ZennoRa.Custom_Controls
         TapGestureRecognizer tapGestureRecognizer;
         bool isInitToggled;
         Color thumbColor;
+        static bool switchMapperAdded;
 
         public RoundedSwitch(bool isToggledAtInit)
         {
             thumbColor = Color.FromRgb(232, 233, 237);
             isInitToggled = isToggledAtInit;
 
-            // This appends to the global SwitchHandler mapper, so each new instance adds another
-            // entry that applies to every Switch.
+            // This appends to the global SwitchHandler mapper, once, and applies to every Switch.
+            if (!switchMapperAdded)
             SwitchHandler.Mapper.AppendToMapping("MySwitchMapper", (handler, view) =>
             {
                 // The checked state is listed first because the first matching state wins and the
@@ -41,6 +42,7 @@ namespace ZennoRa.Custom_Controls
                 handler.PlatformView.TrackTintList = checkedList;
 #endif
             });
+            switchMapperAdded = true;
 
             if (DeviceInfo.Platform == DevicePlatform.Android)
             {

@@ -54,11 +54,12 @@ namespace ZennoRa.Custom_Controls
 				HeightRequest = height;
 			}
 
-			// This appends to the shared slider handler mapper, so the touch hook is registered by
-			// every instance and applies to sliders mapped afterward.
-			Microsoft.Maui.Handlers.SliderHandler.Mapper.AppendToMapping("MySliderHandler", (handler, view) =>
+			// The touch hook goes on this slider's own native view whenever it gets a handler.
+			HandlerChanged += (sender, e) =>
 			{
 #if ANDROID
+				if (Handler is not Microsoft.Maui.Handlers.SliderHandler handler)
+					return;
 				slider = handler.PlatformView;
 
 				if (IsToggleControl)
@@ -73,7 +74,7 @@ namespace ZennoRa.Custom_Controls
 					};
 				}
 #endif
-            });
+            };
         }
 
 		void SubmitSlider_DragCompleted (object sender, EventArgs e)

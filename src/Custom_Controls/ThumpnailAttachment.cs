@@ -43,8 +43,7 @@ public class ThumpnailAttachment :
 
     public ThumpnailAttachment(AttachmentsControl parentControl, string attachmentPath, bool isRouteImage, double imageWidth, double imageHeight)
     {
-        // A fresh GUID per instance lets the shared ImageHandler mapping below pick out this
-        // control's native view and skip every other Image.
+        // A fresh GUID per instance tells this control apart from every other Image.
         AutomationId = Guid.NewGuid().ToString();
         attachmentsControl = parentControl;
 
@@ -55,7 +54,7 @@ public class ThumpnailAttachment :
         // Must run before Source is set, because it fills ImageCellSource and PDFDocumentPath.
         ImageCellContent(attachmentPath);         
         // iOS gets a MAUI tap gesture; Android taps come through the native ImageView Click event
-        // wired in the mapper.
+        // wired in HandlerChanged.
         if (Microsoft.Maui.Devices.DeviceInfo.Platform == DevicePlatform.iOS)
         {
             SetupTabGesture();
@@ -72,12 +71,10 @@ public class ThumpnailAttachment :
         Source = ImageSource.FromFile(ImageCellSource);
         HeightRequest = imageHeight;
         WidthRequest = imageWidth;
-        // AppendToMapping changes the global Image mapper, so each new thumbnail appends another
-        // entry that runs for every Image handler; the AutomationId check limits the wiring to
-        // this control.
-        ImageHandler.Mapper.AppendToMapping("MyLongPressThumpnailMapper", (handler, view) =>
+        // The native events are wired on this thumbnail's own view whenever it gets a handler.
+        HandlerChanged += (sender, e) =>
        {
-           if (view.AutomationId == this.AutomationId)
+           if (Handler is IImageHandler handler)
            {
 #if ANDROID
                thumpnailImage = handler.PlatformView;
@@ -89,7 +86,7 @@ public class ThumpnailAttachment :
                }
 
            }
-       });
+       };
     }
 
     /// <summary>

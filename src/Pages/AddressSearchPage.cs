@@ -84,6 +84,7 @@ public class AddressSearchPage : ContentPage
             IconImageSource = ImageSource.FromFile("discard.png"),
             Order = ToolbarItemOrder.Secondary,
         };
+        deleteAllAddressesButton.Clicked += deleteAllAddressesButton_Clicked;
         ToolbarItems.Add(deleteAllAddressesButton);
 
         DalrodexToolbarItem newAddressButton = new DalrodexToolbarItem(async () =>
@@ -393,9 +394,8 @@ public class AddressSearchPage : ContentPage
         {
             try
             {
-                // DoSearch itself marshals its work onto the main thread and returns, so
-                // cancellation and exceptions caught here come mostly from the search setup, not
-                // from the network request.
+                // DoSearch runs its work on the main thread and returns when it is done, so cts
+                // stays set, and a later keystroke can cancel it, until the search ends.
                 await Task.Run(async ()  => await DoSearch(cts.Token), cts.Token);
             }
             catch (OperationCanceledException)
@@ -905,13 +905,16 @@ public class AddressSearchPage : ContentPage
         {
             // The whole result build runs on the main thread because it replaces SearchResult and
             // rebinds the list view.
-            MainThread.BeginInvokeOnMainThread(async () =>
+            await MainThread.InvokeOnMainThreadAsync(async () =>
             {
                 SearchResult = new ObservableCollection<AddressSearchDescription>();
                 List<AddressSearchDescription> addressDescCollection = new List<AddressSearchDescription>();
                 // Online suggestions are requested only for input longer than two characters while
                 // connected; saved addresses are always matched locally.
                 IList<string> addressResult = searchBar.Text.Length > 2 && DataStructure.IsConnected ? await GetGoogleResult(searchToken,ct) : null;
+                // A newer keystroke cancelled this search and builds its own list.
+                if (ct.IsCancellationRequested)
+                    return;
                 addressDescCollection = this.searchCollection.Where(s => s.SearchDetails.ToLower().Contains(searchToken) || s.SearchHeader.ToLower().Contains(searchToken)).ToList();
                 if (addressResult != null)
                 {
@@ -1086,8 +1089,8 @@ public class AddressSearchPage : ContentPage
 
     /// <summary>
     /// While searching, an online suggestion is pinned by storing it as a new pinned address at the
-    /// top. With no search text, the row moves to index 1, with a separator added when none of the
-    /// entries there is pinned.
+    /// top. With no search text, the row moves to index 1 (0 when no other row is left), with a
+    /// separator added when none of the entries there is pinned.
     /// </summary>
     public async Task PinAddress(AddressSearchDescription searchDesc)
     {
@@ -1116,10 +1119,11 @@ public class AddressSearchPage : ContentPage
             if (string.IsNullOrEmpty(searchBar.Text))
             {
                 SearchResult.RemoveAt(indexSearchResult);
-                if (SearchResult.Count() == 1 || !SearchResult[1].Pinned)
-                    SearchResult.Insert(1, new AddressSearchDescription(Guid.Empty, string.Empty, string.Empty, false, false, false, false, null,null,null));
-                SearchResult.Insert(1, searchDesc);
-                SearchResult[1].Pinned = true;
+                int indexPinned = Math.Min(1, SearchResult.Count());
+                if (SearchResult.Count() <= 1 || !SearchResult[1].Pinned)
+                    SearchResult.Insert(indexPinned, new AddressSearchDescription(Guid.Empty, string.Empty, string.Empty, false, false, false, false, null,null,null));
+                SearchResult.Insert(indexPinned, searchDesc);
+                SearchResult[indexPinned].Pinned = true;
             }
             else
             {
@@ -1130,6 +1134,7 @@ public class AddressSearchPage : ContentPage
 
             if (indexCollection >= 0)
                 searchCollection[indexCollection].Pinned = true;
+            AddItemToShortcutList(searchDesc);
         }
     }
 
@@ -1152,7 +1157,7 @@ public class AddressSearchPage : ContentPage
             mapUrl = Uri.EscapeDataString(mapUrl);
             tmpNewAddress.AddressReferenceId = string.Empty;
             tmpNewAddress.AddressUrl = "https://www.google.com/maps/place/" + mapUrl;
-            tmpNewAddress.AddressLocation = DataStructure.GeoLocationCoordinate;
+            tmpNewAddress.AddressLocation = searchDesc.GeoLocation;
 
             DataStructure.mileageAddressList.Insert(0, tmpNewAddress);
 
@@ -1234,7 +1239,7 @@ public class AddressSearchPage : ContentPage
 
                 if (indexCollection >= 0)
                     searchCollection[indexCollection].Pinned = false;
-                await DataStructure.SaveAddressSearchList(SearchResult);
+                await DataStructure.SaveAddressSearchList(searchCollection);
             }
         }
     }
@@ -1286,9 +1291,8 @@ public class AddressSearchPage : ContentPage
 
     void RemoveItemToShortcutList(AddressSearchDescription searchItem)
     {
-        // Unlike the add case there is no catch here, so a missing match throws out of
-        // FavoriteToggled.
-        MileageAddress addressItem = DataStructure.mileageAddressList.First(x => x.Pinned == true && x.Id == searchItem.Id);
+        // A row pinned only in the list has no stored match and changes nothing.
+        MileageAddress addressItem = DataStructure.mileageAddressList.FirstOrDefault(x => x.Pinned == true && x.Id == searchItem.Id);
         if (addressItem != null)
             addressItem.Pinned = false;
     }

@@ -213,10 +213,11 @@ namespace ZennoRa.Pages {
                     return;
                 }
 
+                View = cellStack;
                 string companyName = c.CompanyName;
                 string companyGuid = c.CompanyGuid;
-                // A logo is added on each binding change without clearing the stack, so a recycled
-                // cell can accumulate logos.
+                // A recycled cell drops the logo of its previous company first.
+                companyLogoStack.Children.Clear();
                 companyLogoStack.Children.Add(new Custom_Controls.CompanyLogoLayout(companyName, companyGuid, fromList: true));
             }
         }

@@ -872,9 +872,7 @@ namespace ZennoRa.Pages
             {
                 foreach (var allocation in this.DocumentExpense.allocationList)
                 {
-                    // The country code is written into CurrencyCode on each allocation, the same
-                    // property that ChangeCurrencyCodeOnAllocations sets.
-                    allocation.CurrencyCode = newCountryCode;
+                    allocation.CountryRegion = newCountryCode;
                 }
 
                 SetAllocationDefinition();

@@ -14,6 +14,8 @@ namespace ZennoRa.Pages;
 /// </summary>
 public class DoneSearchBar : SearchBar
 {
+    private static bool searchBarMapperAdded;
+
     public DoneSearchBar()
     {
         if (DeviceInfo.Platform == DevicePlatform.Android)
@@ -31,7 +33,8 @@ public class DoneSearchBar : SearchBar
         BackgroundColor = DeviceInfo.Platform == DevicePlatform.Android ? Colors.Transparent : HelperConstants.ColorMainForegroudColor;
 
         // AppendToMapping changes the shared SearchBarHandler mapper, so this runs for every
-        // SearchBar, and each new instance appends the mapping again.
+        // SearchBar; it is appended once.
+        if (!searchBarMapperAdded)
         Microsoft.Maui.Handlers.SearchBarHandler.Mapper.AppendToMapping("MySearchBarMappingHandler", (handler, view) =>
         {
             var platformSearchBar = handler.PlatformView;
@@ -55,6 +58,7 @@ public class DoneSearchBar : SearchBar
                 }
             }
         });
+        searchBarMapperAdded = true;
     }
 
     /// <summary>

@@ -62,7 +62,7 @@ namespace ZennoRa.Droid.Renderers
 
         private void UpdateBitmap(CustomImageView previous = null)
         {
-           var resourceName = "triangle_darkblue";
+           var resourceName = System.IO.Path.GetFileNameWithoutExtension(Element?.Source);
 
             // An empty or whitespace Source leaves the current image in place.
             if (!_isDisposed && Element != null && !string.IsNullOrWhiteSpace(Element.Source))

@@ -136,7 +136,7 @@ public class ExpenseJobTests
     }
 
     [Fact]
-    public async Task AnExpenseIsSplitIntoAllocationLinesThatSumToItsAmount()
+    public async Task AnExpenseIsSplitIntoAllocationLinesThatSumToItsAmountAndTakeItsCountry()
     {
         await using var server = await ServerStandIn.StartAsync();
         var home = NewHome();
@@ -145,7 +145,7 @@ public class ExpenseJobTests
         {
             "tap \"New expense\"", "type Amount 100", "tap \"Expense type\"", "tap Taxi",
             "tap \"Add allocation\"", "tap plus_white.png", "type Amount 150", "answer OK", "type Amount 30", "tap Save", "show",
-            "tap Save", "tap Save", "show",
+            "tap Save", "tap \"Show more\"", "tap Country", "tap Germany", "tap Save", "show",
         }), home);
 
         Assert.Contains("The allocated amount cannot be larger than 100.00", output);
@@ -157,6 +157,7 @@ public class ExpenseJobTests
         var expense = Assert.Single(LocalDocuments(home), d => (string)d.Attribute("Amount") == "100");
         Assert.Equal("true", (string)expense.Attribute("HaveAllocations"));
         Assert.Equal(new[] { "70", "30" }, expense.Element("Allocations").Elements().Select(a => (string)a.Attribute("Amount")));
+        Assert.All(expense.Element("Allocations").Elements(), a => Assert.Equal(("DE", "EUR"), ((string)a.Attribute("CountryRegion"), (string)a.Attribute("CurrencyCode"))));
     }
 
     [Fact]

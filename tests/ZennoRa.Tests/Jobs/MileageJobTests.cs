@@ -41,7 +41,7 @@ public class MileageJobTests
     }
 
     [Fact]
-    public async Task AnAddressFoundBySearchIsEditedSavedAndKeptAsAFavourite()
+    public async Task AnAddressFoundBySearchIsEditedSavedAndKeptAsAFavouriteWhenAllAreDeleted()
     {
         await using var server = await ServerStandIn.StartAsync();
         var home = Directory.CreateTempSubdirectory("zennora-phone").FullName;
@@ -49,11 +49,12 @@ public class MileageJobTests
         var output = PhoneRun.Run(server.Url, PhoneRun.LogIn.Concat(NewMileageAtGraz).Concat(new[]
         {
             "tap To", "type Search Cafe", "swipe \"Café Central\" Edit", "type Name \"Client cafe\"", "tap Save",
-            "swipe \"Client cafe\" Favorite", "show list", "tap \"Set location from map\"", "show map",
+            "swipe \"Client cafe\" Favorite", "tap \"Delete all\"", "answer Yes", "show list", "tap \"Set location from map\"", "show map",
         }), home);
 
-        var screen = PhoneRun.After(output, "show list");
+        var screen = PhoneRun.After(output, "show list").Split("> tap")[0];
         Assert.Contains("Client cafe | Herrengasse 14, 1010 Wien, Austria | *(tap area favorite_selected.png)", screen);
+        Assert.DoesNotContain("Hauptplatz 1", screen);
         Assert.Contains("== MapPage", PhoneRun.After(output, "show map"));
         var addresses = Documents(home, "AddressList*.xml");
         Assert.Contains("Name=\"Client cafe\" Details=\"Herrengasse 14, 1010 Wien, Austria\" HomeAddress=\"false\" Pinned=\"true\"", addresses);
