@@ -75,17 +75,7 @@ public class ThumpnailAttachment :
         HandlerChanged += (sender, e) =>
        {
            if (Handler is IImageHandler handler)
-           {
-#if ANDROID
-               thumpnailImage = handler.PlatformView;
-#endif
-               if (thumpnailImage != null)
-               {
-                   thumpnailImage.LongClick += Image_LongClick;
-                   thumpnailImage.Click += Image_Click;
-               }
-
-           }
+               AttachPlatformImageHandlers(handler, this);
        };
     }
 

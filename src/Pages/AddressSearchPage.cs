@@ -1134,7 +1134,7 @@ public class AddressSearchPage : ContentPage
 
             if (indexCollection >= 0)
                 searchCollection[indexCollection].Pinned = true;
-            AddItemToShortcutList(searchDesc);
+            SetPinnedValue(searchDesc, true);
         }
     }
 
