@@ -58,7 +58,7 @@ namespace ZennoRa.Custom_Controls
             AddMapMarker += dalrodexMap_AddMapMarker;
 
             // The mapping is appended once to the global MapHandler.Mapper, so it runs for every
-            // map; the AutomationId check keeps only this control's MapView.
+            // map; the type and AutomationId checks hand each DalrodexMapView its own MapView.
             if (!mapMapperAdded)
             Microsoft.Maui.Maps.Handlers.MapHandler.Mapper.AppendToMapping("MyMappingHandler", (handler, view) => {
                 if ((view is DalrodexMapView dalrodexMap) && (view.AutomationId == "DalrodexMapView"))
